@@ -1,0 +1,9 @@
+namespace LanteVo
+{
+	/// <summary>
+	/// ラベルプリンタコマンドクラス
+	/// </summary>
+	class NgPrinterCommand
+	{
+	}
+}
