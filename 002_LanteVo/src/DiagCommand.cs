@@ -1,6 +1,5 @@
 using System.Security.Authentication;
 using LanteVo.Common;
-using static LanteVo.Common.LogData;
 using System;
 
 namespace LanteVo

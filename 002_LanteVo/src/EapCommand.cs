@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
+using LanteVo.Common;
 
 namespace LanteVo
 {
@@ -193,7 +194,7 @@ namespace LanteVo
 				// Up to 5 attempts are made. Each attempt re-sends every chunk and waits for a new
 				// reply, and any error is rethrown unchanged.
 				receiveData = await taskReceive;
-			}, (ex) => { throw ex; }, mSecDilayTime: null, retryCount: 5);
+			}, (ex) => { throw ex; }, exception: null, retryCount: 5);
 
 			ReceiveProtocol protocol = new ReceiveProtocol();
 			// SetProtocol is applied twice. The raw bytes are parsed once, ToLittleEndian reverses

@@ -71,9 +71,7 @@ namespace LanteVo
         private string
             StepNoMaster
         {
-            // The string holds two backslash characters, so the path contains a doubled separator,
-            // which Windows path parsing accepts.
-            get { return JigCommon.SequencePathBase + "\\\\" + "StepNoMaster.csv"; }
+            get { return JigCommon.SequencePathBase + "/" + "StepNoMaster.csv"; }
         }
 
         // ====================================
@@ -742,7 +740,7 @@ namespace LanteVo
 
                 // Dust 移動
                 var tmp = new DirectoryInfo("tmp");
-                var dust = Properties.Settings.Default.LogPath + "\\Dust\\";
+                var dust = Properties.Settings.Default.LogPath + "/Dust/";
                 var saveDust = dust + $"{JigFactoryIni.LineSettings.Inspection}_{JigFactoryIni.LineSettings.LineCode}_{JigFactoryIni.LineSettings.JigNumber}_{DateTime.Now.ToString("yyyyMMdd_HHmmss")}";
 
                 if (!Directory.Exists(dust))
@@ -761,13 +759,13 @@ namespace LanteVo
                             Directory.CreateDirectory(saveDust);
                         }
 
-                        File.Move(file.FullName, saveDust + "\\" + file.Name);
+                        File.Move(file.FullName, saveDust + "/" + file.Name);
                     }
                 }
 
 
                 // フォルダ 移動
-                var startPath = Properties.Settings.Default.LogPath + "\\Tmp\\";
+                var startPath = Properties.Settings.Default.LogPath + "/Tmp/";
 
                 if (!Directory.Exists(startPath))
                 {
@@ -786,7 +784,7 @@ namespace LanteVo
                         Directory.CreateDirectory(saveDust);
                     }
 
-                    Directory.Move(dir.FullName, saveDust + "\\" + dir.Name);
+                    Directory.Move(dir.FullName, saveDust + "/" + dir.Name);
                 }
             }
             catch (JigCustomException)
@@ -1272,7 +1270,7 @@ namespace LanteVo
                         JigStoreCmdResponse.Common.TmpLogFolderName.Reset();
                         JigStoreCmdResponse.Common.TmpLogFolderName.Data = JigFactoryIni.LineSettings.Inspection + "_" + JigFactoryIni.LineSettings.LineCode + "_" + JigFactoryIni.LineSettings.JigNumber + "_"
                             + DateTime.Now.ToString("yyyyMMdd_HHmmss");
-                        JigStoreCmdResponse.Common.TmpLogFolder.Data = Properties.Settings.Default.LogPath + "\\Tmp\\" + JigStoreCmdResponse.Common.TmpLogFolderName.Data;
+                        JigStoreCmdResponse.Common.TmpLogFolder.Data = Properties.Settings.Default.LogPath + "/Tmp/" + JigStoreCmdResponse.Common.TmpLogFolderName.Data;
 
                         if (!Directory.Exists(JigStoreCmdResponse.Common.TmpLogFolder.Data))
                         {
@@ -1789,7 +1787,7 @@ namespace LanteVo
                             // values of 0, the first failure ends the main.
                             ExceptionDispatchInfo.Capture(ex).Throw();
                         },
-                        intervalTime: (uint)RetryNum.Main);
+                        exception: null, retryCount: (uint)RetryNum.Main);
 
                         ProcessInfo[id].State = BaseProcessInformation.STATE.COMPLETE;
                     };
@@ -2282,7 +2280,7 @@ namespace LanteVo
                     {
                         ExceptionDispatchInfo.Capture(ex).Throw();
                     },
-                    intervalTime: (uint)RetryNum.Sub);
+                    exception: null, retryCount: (uint)RetryNum.Sub);
 
                     stopwatch.Stop();
 
@@ -2776,14 +2774,14 @@ namespace LanteVo
             switch (NowStatus.State)
             {
                 case Status.STATE.PASSED:
-                    savePath += "\\Pass\\";
+                    savePath += "/Pass/";
                     break;
 
                 case Status.STATE.FAILED:
                 case Status.STATE.RETRIED:
                 case Status.STATE.RELOAD:
                 case Status.STATE.IDLE:
-                    savePath += "\\Fail\\";
+                    savePath += "/Fail/";
                     break;
             }
 
@@ -2795,7 +2793,7 @@ namespace LanteVo
 
             // Logs are grouped into one subfolder per day under Pass or Fail. Any other state
             // leaves savePath as LogPath with only the date folder added.
-            savePath += tmp[tmp.Length - 2] + "\\";
+            savePath += tmp[tmp.Length - 2] + "/";
 
             if (!Directory.Exists(savePath))
             {

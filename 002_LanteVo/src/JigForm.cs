@@ -1,6 +1,3 @@
-using JigCommandLibrary;
-using JigController;
-using JigCsharpDll;
 using LanteVo.Common;
 using LanteVo.Common.Log;
 using LanteVo.Forms.Traceability;
@@ -1658,7 +1655,7 @@ namespace LanteVo
                                 node.Nodes[subJobNum].BackColor = Color.Pink;
                                 node.Nodes[subJobNum].EnsureVisible();
                             }
-                            else if (mainInfo.Sub[subJobNum].State == JigController.BaseProcessInformation.STATE.WAIT)
+                            else if (mainInfo.Sub[subJobNum].State == JigController.BaseProcessInformation.STATE.STANDBY)
                             {
                                 node.ForeColor = Color.White;
                                 node.Nodes[subJobNum].ForeColor = Color.White;
@@ -1671,7 +1668,7 @@ namespace LanteVo
                         }
 
                     }
-                    else if (mainInfo.State == JigController.BaseProcessInformation.STATE.WAIT)
+                    else if (mainInfo.State == JigController.BaseProcessInformation.STATE.STANDBY)
                     {
                         node.ForeColor = Color.White;
                         for (int subJobNum = 0; subJobNum < mainInfo.Sub.Length; subJobNum++)
@@ -2280,7 +2277,7 @@ namespace LanteVo
             {
                 if (!string.IsNullOrEmpty(fileName))
                 {
-                    String filePath = "data\\sequence\\" + fileName;
+                    String filePath = "data/sequence/" + fileName;
                     if (File.Exists(filePath))
                     {
                         Process.Start(filePath);
@@ -2322,7 +2319,7 @@ namespace LanteVo
             try
             {
 
-                InspectionFileOpen("Command\\Arbitrary.json");
+                InspectionFileOpen("Command/Arbitrary.json");
             }
             catch (Exception ex)
             {
@@ -2335,7 +2332,7 @@ namespace LanteVo
             try
             {
 
-                InspectionFileOpen("Command\\Barcode.json");
+                InspectionFileOpen("Command/Barcode.json");
             }
             catch (Exception ex)
             {
@@ -2347,7 +2344,7 @@ namespace LanteVo
         {
             try
             {
-                InspectionFileOpen("Command\\Diag.json");
+                InspectionFileOpen("Command/Diag.json");
             }
             catch (Exception ex)
             {
@@ -2359,7 +2356,7 @@ namespace LanteVo
         {
             try
             {
-                InspectionFileOpen("Command\\DiagAuth.json");
+                InspectionFileOpen("Command/DiagAuth.json");
             }
             catch (Exception ex)
             {
@@ -2371,7 +2368,7 @@ namespace LanteVo
         {
             try
             {
-                InspectionFileOpen("Command\\Drive.json");
+                InspectionFileOpen("Command/Drive.json");
             }
             catch (Exception ex)
             {
@@ -2383,7 +2380,7 @@ namespace LanteVo
         {
             try
             {
-                InspectionFileOpen("Command\\Eap.json");
+                InspectionFileOpen("Command/Eap.json");
             }
             catch (Exception ex)
             {
@@ -2395,7 +2392,7 @@ namespace LanteVo
         {
             try
             {
-                InspectionFileOpen("Command\\EapSoc.json");
+                InspectionFileOpen("Command/EapSoc.json");
             }
             catch (Exception ex)
             {
@@ -2407,7 +2404,7 @@ namespace LanteVo
         {
             try
             {
-                InspectionFileOpen("Command\\ElectricalSafetyMultiAnalyzer.json");
+                InspectionFileOpen("Command/ElectricalSafetyMultiAnalyzer.json");
             }
             catch (Exception ex)
             {
@@ -2419,7 +2416,7 @@ namespace LanteVo
         {
             try
             {
-                InspectionFileOpen("Command\\Emc.json");
+                InspectionFileOpen("Command/Emc.json");
             }
             catch (Exception ex)
             {
@@ -2431,7 +2428,7 @@ namespace LanteVo
         {
             try
             {
-                InspectionFileOpen("Command\\GroundBondTester.json");
+                InspectionFileOpen("Command/GroundBondTester.json");
             }
             catch (Exception ex)
             {
@@ -2443,7 +2440,7 @@ namespace LanteVo
         {
             try
             {
-                InspectionFileOpen("Command\\HdmiTester.json");
+                InspectionFileOpen("Command/HdmiTester.json");
             }
             catch (Exception ex)
             {
@@ -2455,7 +2452,7 @@ namespace LanteVo
         {
             try
             {
-                InspectionFileOpen("Command\\KernelDiag.json");
+                InspectionFileOpen("Command/KernelDiag.json");
             }
             catch (Exception ex)
             {
@@ -2467,7 +2464,7 @@ namespace LanteVo
         {
             try
             {
-                InspectionFileOpen("Command\\NetworkLoader.json");
+                InspectionFileOpen("Command/NetworkLoader.json");
             }
             catch (Exception ex)
             {
@@ -2479,7 +2476,7 @@ namespace LanteVo
         {
             try
             {
-                InspectionFileOpen("Command\\Pic.json");
+                InspectionFileOpen("Command/Pic.json");
             }
             catch (Exception ex)
             {
@@ -2491,7 +2488,7 @@ namespace LanteVo
         {
             try
             {
-                InspectionFileOpen("Command\\Picsy.json");
+                InspectionFileOpen("Command/Picsy.json");
             }
             catch (Exception ex)
             {
@@ -2503,7 +2500,7 @@ namespace LanteVo
         {
             try
             {
-                InspectionFileOpen("Command\\Rfid.json");
+                InspectionFileOpen("Command/Rfid.json");
             }
             catch (Exception ex)
             {
@@ -2515,7 +2512,7 @@ namespace LanteVo
         {
             try
             {
-                InspectionFileOpen("Command\\RaspberryPi.json");
+                InspectionFileOpen("Command/RaspberryPi.json");
             }
             catch (Exception ex)
             {
@@ -2527,7 +2524,7 @@ namespace LanteVo
         {
             try
             {
-                InspectionFileOpen("Command\\SmallDiag.json");
+                InspectionFileOpen("Command/SmallDiag.json");
             }
             catch (Exception ex)
             {

@@ -1,6 +1,5 @@
 using LanteVo.Common;
 using System.Security.Authentication;
-using static LanteVo.Common.LogData;
 using System;
 
 namespace LanteVo

@@ -60,6 +60,21 @@ namespace LanteVo
         protected override DataWriteDelegate DataWrite { get { return BinaryDataWrite; } }
 
         /// <summary>
+        /// 送信終端文字(バイナリのパケットは受信サイズ指定で読むため、文字列送受信時のみ使用)
+        /// </summary>
+        protected override char WriteEndChar => (char)0x0A;
+
+        /// <summary>
+        /// 受信終端文字列
+        /// </summary>
+        protected override string ReadEndStr => "\n";
+
+        /// <summary>
+        /// 受信バッファサイズ
+        /// </summary>
+        protected override int ReadBufferSize => 512;
+
+        /// <summary>
         /// 受信タイムアウト時間
         /// </summary>
         protected override int ReceiveTimeout => 5000;

@@ -1,7 +1,6 @@
 using LanteVo.Common;
 using System.Threading.Tasks;
 using System.Security.Authentication;
-using static LanteVo.Common.LogData;
 using System;
 
 namespace LanteVo

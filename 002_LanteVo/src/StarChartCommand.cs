@@ -2,7 +2,6 @@ using System;
 using System.Text;
 using LanteVo.Common;
 using System.Threading.Tasks;
-using static LanteVo.Common.LogData;
 
 namespace LanteVo
 {

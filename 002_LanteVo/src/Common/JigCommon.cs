@@ -1,4 +1,3 @@
-using JigDevice.Common;
 using LanteVo.Common;
 using LanteVo.Properties;
 using System;
@@ -60,22 +59,22 @@ namespace LanteVo.Common
 
         public static string SequencePathBase
         {
-            get { return Path.Combine(Path.GetDirectoryName(typeof(JigMain).Assembly.Location), "data\\sequence"); }
+            get { return Path.Combine(Path.GetDirectoryName(typeof(JigMain).Assembly.Location), "data/sequence"); }
         }
 
         public static string ImagePathBase
         {
-            get { return Path.Combine(Path.GetDirectoryName(typeof(JigMain).Assembly.Location), "data\\image"); }
+            get { return Path.Combine(Path.GetDirectoryName(typeof(JigMain).Assembly.Location), "data/image"); }
         }
 
         public static string ConfigPathBase
         {
-            get { return Path.Combine(Path.GetDirectoryName(typeof(JigMain).Assembly.Location), "data\\config"); }
+            get { return Path.Combine(Path.GetDirectoryName(typeof(JigMain).Assembly.Location), "data/config"); }
         }
 
         public static string SettingPathBase
         {
-            get { return Path.Combine(Path.GetDirectoryName(typeof(JigMain).Assembly.Location), "data\\setting"); }
+            get { return Path.Combine(Path.GetDirectoryName(typeof(JigMain).Assembly.Location), "data/setting"); }
         }
 
         public static string LogPathBase

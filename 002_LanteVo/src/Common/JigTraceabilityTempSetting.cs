@@ -41,7 +41,7 @@ namespace LanteVo.Common
         private static string FileDir
         {
             get {
-                return "data\\config";
+                return "data/config";
             }
         }
 

@@ -3,7 +3,6 @@ using Newtonsoft.Json.Linq;
 using System;
 using System.Collections.Generic;
 using Newtonsoft.Json;
-using LanteVo.IO;
 using System.IO;
 
 namespace LanteVo.Common
@@ -27,7 +26,7 @@ namespace LanteVo.Common
 
         protected override string FileName { get { return "PlcRegisterSetting"; } }
 
-        protected override string FileDir { get { return "data\\setting"; } }
+        protected override string FileDir { get { return "data/setting"; } }
 
         private Dictionary<string, int> KeyModelDic { get; set; }
 

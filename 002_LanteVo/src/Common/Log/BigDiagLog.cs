@@ -150,7 +150,7 @@ namespace LanteVo.Common.Log
                 {
                     // Temporary folder for this log. LogOpenDirectory below points to the matching
                     // folder under the log-open path.
-                    return JigStoreCmdResponse.Common.TmpLogFolder.Data + @"\" + "BigDiagLog";
+                    return JigStoreCmdResponse.Common.TmpLogFolder.Data + @"/" + "BigDiagLog";
                 }
             }
 
@@ -161,7 +161,7 @@ namespace LanteVo.Common.Log
             {
                 get
                 {
-                    return JigStoreCmdResponse.Common.LogFileOpenPath.Data + @"\" + "BigDiagLog";
+                    return JigStoreCmdResponse.Common.LogFileOpenPath.Data + @"/" + "BigDiagLog";
                 }
             }
 

@@ -149,7 +149,7 @@ namespace LanteVo.Common.Log
             {
                 get
                 {
-                    return JigStoreCmdResponse.Common.TmpLogFolder.Data + @"\" + "CrashReportLog";
+                    return JigStoreCmdResponse.Common.TmpLogFolder.Data + @"/" + "CrashReportLog";
                 }
             }
 
@@ -160,7 +160,7 @@ namespace LanteVo.Common.Log
             {
                 get
                 {
-                    return JigStoreCmdResponse.Common.LogFileOpenPath.Data + @"\" + "CrashReportLog";
+                    return JigStoreCmdResponse.Common.LogFileOpenPath.Data + @"/" + "CrashReportLog";
                 }
             }
 

@@ -20,7 +20,7 @@ namespace LanteVo.Common.Log
 
         private class LogFileName : LogFileNameBase
         {
-            public override string Directory => Properties.Settings.Default.LogPath + @"\Common\DInfoLog";
+            public override string Directory => Properties.Settings.Default.LogPath + @"/Common/DInfoLog";
             
             public override string Name => "DInfoLog_" + SerialIdFileName + LineCodeFileName + JigNumberFileName + DateTime.Now.ToString("yyyyMMdd_HHmmss");
 

@@ -1,5 +1,4 @@
 using LanteVo.Common.Log.Base;
-using LanteVo.Communication.Base;
 using log4net;
 using log4net.Appender;
 using log4net.Layout;
@@ -219,7 +218,7 @@ namespace LanteVo.Common.Log
                 {
                     // A relative path, resolved against the process working directory. Directory
                     // uses the same folder.
-                    return @"tmp\DevLog";
+                    return @"tmp/DevLog";
                 }
             }
 
@@ -230,7 +229,7 @@ namespace LanteVo.Common.Log
             {
                 get
                 {
-                    return @"tmp\DevLog";
+                    return @"tmp/DevLog";
                 }
             }
 

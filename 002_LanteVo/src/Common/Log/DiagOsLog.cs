@@ -38,12 +38,12 @@ namespace LanteVo.Common.Log
         private class LogFileName : LogFile.LogFileNameBase
         {
             /// <summary>出力先設定</summary>
-            public override string Directory => JigStoreCmdResponse.Common.TmpLogFolder.Data + "\\Oslog";
+            public override string Directory => JigStoreCmdResponse.Common.TmpLogFolder.Data + "/Oslog";
 
             /// <summary>
             /// The folder used to open the file, separate from the folder it is written to.
             /// </summary>
-            public override string LogOpenDirectory => JigStoreCmdResponse.Common.LogFileOpenPath.Data + "\\Oslog";
+            public override string LogOpenDirectory => JigStoreCmdResponse.Common.LogFileOpenPath.Data + "/Oslog";
 
             /// <summary>ファイル名</summary>
             public override string Name =>

@@ -14,7 +14,7 @@ namespace LanteVo.Common.Log
 
         protected override LogFileNameBase LogName { get; } = new LogFileName();
 
-        public DriveAfeGainLog() : base() { }
+        public DriveAfeGainLog() : base(0) { }
 
         #region シリアル
 
@@ -147,7 +147,7 @@ namespace LanteVo.Common.Log
         private class LogFileName : LogFile.LogFileNameBase
         {
             public override string Directory =>
-                $@"{Properties.Settings.Default.LogPath}\Common\AfeGainLog";
+                $@"{Properties.Settings.Default.LogPath}/Common/AfeGainLog";
 
             public override string Name =>
                 $"AfeGainLog_{LineCodeFileName}{JigNumberFileName}{MediaName}";

@@ -42,9 +42,9 @@ namespace LanteVo.Common.Log
         private class LogFileName : LogFileNameBase
         {
             public override string Directory =>
-                $@"{JigStoreCmdResponse.Common.TmpLogFolder.Data}\CmdLog";
+                $@"{JigStoreCmdResponse.Common.TmpLogFolder.Data}/CmdLog";
             public override string LogOpenDirectory =>
-                $@"{JigStoreCmdResponse.Common.LogFileOpenPath.Data}\CmdLog";
+                $@"{JigStoreCmdResponse.Common.LogFileOpenPath.Data}/CmdLog";
 
             public override string Name =>
                 "CmdLog_" +

@@ -15,7 +15,7 @@ namespace LanteVo.Common.Log
     {
         protected override LogFileNameBase LogName { get; } = new LogFileName();
 
-        public DriveDataLog() : base() { }
+        public DriveDataLog() : base(0) { }
 
         #region 以下、シリアル専用
 
@@ -31,7 +31,7 @@ namespace LanteVo.Common.Log
         private class LogFileName : LogFileNameBase
         {
             public override string Directory =>
-                $@"{Properties.Settings.Default.LogPath}\Common\DataLog";
+                $@"{Properties.Settings.Default.LogPath}/Common/DataLog";
 
             public override string Name => "DataLog_" +
                                            InspectionFileName +

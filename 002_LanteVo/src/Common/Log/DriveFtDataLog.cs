@@ -1,5 +1,3 @@
-using JigController;
-using JigLogControl;
 using LanteVo.Common.Log.Base;
 using log4net.Appender;
 using System;
@@ -422,7 +420,7 @@ namespace LanteVo.Common.Log
         private class LogFileName : LogFileNameBase
         {
             public override string Directory => LanteVo.Properties.Settings.Default.LogPath +
-                                                "\\Common\\DataLog";
+                                                "/Common/DataLog";
 
             /// <summary>
             /// The date in the name uses local time, so a new file starts at local midnight, while

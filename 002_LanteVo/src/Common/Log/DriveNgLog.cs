@@ -88,7 +88,7 @@ namespace LanteVo.Common.Log
         private class LogFileName : LogFile.LogFileNameBase
         {
             /// <summary>出力先設定</summary>
-            public override string Directory => Settings.Default.LogPath + "\\Common\\NgLog";
+            public override string Directory => Settings.Default.LogPath + "/Common/NgLog";
 
             /// <summary>
             /// ファイル名

@@ -37,10 +37,10 @@ namespace LanteVo.Common.Log
         private class LogFileName : LogFile.LogFileNameBase
         {
             /// <summary>出力先設定</summary>
-            public override string Directory => JigStoreCmdResponse.Common.TmpLogFolder.Data + "\\SenseLog";
+            public override string Directory => JigStoreCmdResponse.Common.TmpLogFolder.Data + "/SenseLog";
 
             /// <summary>出力先設定 ファイルオープン用</summary>
-            public override string LogOpenDirectory => JigStoreCmdResponse.Common.LogFileOpenPath.Data + "\\SenseLog";
+            public override string LogOpenDirectory => JigStoreCmdResponse.Common.LogFileOpenPath.Data + "/SenseLog";
 
             /// <summary>ファイル名</summary>
             /// <remarks>

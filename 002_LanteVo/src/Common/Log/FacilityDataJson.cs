@@ -8,7 +8,6 @@ using LanteVo.Common.Log;
 using LanteVo.Common.Log.Base;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using LanteVo.Common.Exception;
 
 namespace LanteVo.Common.Log
 {

@@ -1,5 +1,4 @@
 using LanteVo.Common.Log.Base;
-using LanteVo.IO;
 using log4net.Appender;
 using System;
 using System.IO;
@@ -144,7 +143,7 @@ namespace LanteVo.Common.Log
                 {
                     // Ends with a backslash so Save can append the file name, while
                     // LogOpenDirectory has none.
-                    return JigStoreCmdResponse.Common.TmpLogFolder.Data + @"\" + "LsiDiagLog" + @"\";
+                    return JigStoreCmdResponse.Common.TmpLogFolder.Data + @"/" + "LsiDiagLog" + @"/";
                 }
             }
 
@@ -155,7 +154,7 @@ namespace LanteVo.Common.Log
             {
                 get
                 {
-                    return JigStoreCmdResponse.Common.LogFileOpenPath.Data + @"\" + "LsiDiagLog";
+                    return JigStoreCmdResponse.Common.LogFileOpenPath.Data + @"/" + "LsiDiagLog";
                 }
             }
 

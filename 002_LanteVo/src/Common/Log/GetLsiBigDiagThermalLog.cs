@@ -1,5 +1,4 @@
 using LanteVo.Common.Log.Base;
-using LanteVo.IO;
 using log4net.Appender;
 using System;
 using System.Collections.Generic;
@@ -152,7 +151,7 @@ namespace LanteVo.Common.Log
                 get
                 {
                     // The trailing backslash lets Save append fileName directly.
-                    return JigStoreCmdResponse.Common.TmpLogFolder.Data + @"\" + "GetLsiBigDiagThermalLog" + @"\";
+                    return JigStoreCmdResponse.Common.TmpLogFolder.Data + @"/" + "GetLsiBigDiagThermalLog" + @"/";
                 }
             }
 
@@ -163,7 +162,7 @@ namespace LanteVo.Common.Log
             {
                 get
                 {
-                    return JigStoreCmdResponse.Common.LogFileOpenPath.Data + @"\" + "GetLsiBigDiagThermalLog";
+                    return JigStoreCmdResponse.Common.LogFileOpenPath.Data + @"/" + "GetLsiBigDiagThermalLog";
                 }
             }
 

@@ -4,7 +4,6 @@ using System.Linq;
 using log4net.Appender;
 
 using LanteVo.Common.Log.Base;
-using LanteVo.Common.Config.Settings;
 namespace LanteVo.Common.Log
 {
     /// <summary>
@@ -24,8 +23,8 @@ namespace LanteVo.Common.Log
             /// The trailing backslash is needed because Save joins this folder to the file name by
             /// plain concatenation.
             /// </summary>
-            public override string Directory => JigStoreCmdResponse.Common.TmpLogFolder.Data + @"\GetLsiThermalDiagLog\";
-            public override string LogOpenDirectory => JigStoreCmdResponse.Common.LogFileOpenPath.Data + @"\GetLsiThermalDiagLog";
+            public override string Directory => JigStoreCmdResponse.Common.TmpLogFolder.Data + @"/GetLsiThermalDiagLog/";
+            public override string LogOpenDirectory => JigStoreCmdResponse.Common.LogFileOpenPath.Data + @"/GetLsiThermalDiagLog";
             public string ExtensionFromDiag { get; set; }
             public override string Extension => ExtensionFromDiag;
             public string Serial => KibanIdFileName;

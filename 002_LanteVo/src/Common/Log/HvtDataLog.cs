@@ -1,7 +1,6 @@
 using System.IO;
 using System;
-using JigController;
-using JigStoreCmdResponse;
+using static LanteVo.Common.JigStoreCmdResponse;
 using System.Collections.Generic;
 using LanteVo.Properties;
 using System.Linq;
@@ -49,7 +48,7 @@ namespace LanteVo.Common.Log
         /// <summary>
         /// Constructor
         /// </summary>
-        public HvtDataLog() : base(switchIndex: 0) { }
+        public HvtDataLog() : base(0) { }
 
         static HvtDataLog()
         {
@@ -379,7 +378,7 @@ namespace LanteVo.Common.Log
         /// </summary>
         private class LogFileName : Base.LogFile.LogFileNameBase
         {
-            public override string Directory => Settings.Default.LogPath + @"\Common\DataLog";
+            public override string Directory => Settings.Default.LogPath + @"/Common/DataLog";
 
             public string Date { get; set; }
 

@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using LanteVo.Common.Log.Base;
 using log4net.Appender;
-using LanteVo.Common.Exception;
 
 namespace LanteVo.Common.Log
 {
@@ -16,12 +15,12 @@ namespace LanteVo.Common.Log
 		{
 			public override string Directory
 			{
-				get { return Properties.Settings.Default.LogPath + "\\" + "Common" + "\\" + "TotalCount"; }
+				get { return Properties.Settings.Default.LogPath + "/" + "Common" + "/" + "TotalCount"; }
 			}
 
 			public override string LogOpenDirectory
 			{
-				get { return JigStoreCmdResponse.Common.LogFileOpenPath.Data + "\\" + "Common" + "\\" + "TotalCount"; }
+				get { return JigStoreCmdResponse.Common.LogFileOpenPath.Data + "/" + "Common" + "/" + "TotalCount"; }
 			}
 
 			public override string Name

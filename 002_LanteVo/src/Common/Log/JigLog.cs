@@ -5,7 +5,6 @@ using log4net.Appender;
 using log4net.Core;
 using log4net.Filter;
 using log4net.Layout;
-using LanteVo.Common.Exception;
 using System.Linq;
 
 namespace LanteVo.Common.Log
@@ -30,7 +29,7 @@ namespace LanteVo.Common.Log
 				get
 				{
 					return JigConfigSetting.IsDriveInspection
-							   ? JigStoreCmdResponse.Common.TmpLogFolder.Data + "\\" + "JigLog"
+							   ? JigStoreCmdResponse.Common.TmpLogFolder.Data + "/" + "JigLog"
 							   : JigStoreCmdResponse.Common.TmpLogFolder.Data;
 				}
 			}
@@ -40,7 +39,7 @@ namespace LanteVo.Common.Log
 				get
 				{
 					return JigConfigSetting.IsDriveInspection
-							   ? JigStoreCmdResponse.Common.LogFileOpenPath.Data + "\\" + "JigLog"
+							   ? JigStoreCmdResponse.Common.LogFileOpenPath.Data + "/" + "JigLog"
 							   : JigStoreCmdResponse.Common.LogFileOpenPath.Data;
 				}
 			}

@@ -10,7 +10,6 @@ using log4net.Filter;
 using log4net.Layout;
 using Newtonsoft.Json;
 using LanteVo.Common.Log.Base;
-using LanteVo.Common.Exception;
 
 namespace LanteVo.Common.Log
 {
@@ -50,7 +49,7 @@ namespace LanteVo.Common.Log
 		{
 			public override string Directory
 			{
-				get { return Properties.Settings.Default.LogPath + "\\" + "Common" + "\\" + "TactLog"; }
+				get { return Properties.Settings.Default.LogPath + "/" + "Common" + "/" + "TactLog"; }
 			}
 
 			public override string Name

@@ -1,5 +1,4 @@
-using JigController;
-using JigLogControl;
+using static LanteVo.JigController;
 using LanteVo.Common.Log.Base;
 using Newtonsoft.Json;
 using System;
@@ -45,7 +44,7 @@ namespace LanteVo.Common.Log
                 // The file's local last-write time is used, not the current time.
                 string head = DateTime(File.GetLastWriteTime(path));
                 // Only passed results get the configured path prefix; failed results get none.
-                string tail = State == JigController.Status.STATE.PASSED ? Properties.Settings.Default.JsonPicsyDataFilePath + "\\" : string.Empty;
+                string tail = State == JigController.Status.STATE.PASSED ? Properties.Settings.Default.JsonPicsyDataFilePath + "/" : string.Empty;
 
                 CreateJson(category, target, head, dataFile, Path.GetFileNameWithoutExtension(path), tail);
             }

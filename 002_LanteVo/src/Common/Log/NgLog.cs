@@ -1,7 +1,6 @@
-using JigController;
-using JigLogControl;
+using static LanteVo.JigController;
 using LanteVo.Common.Log.Base;
-using JigStoreCmdResponse;
+using static LanteVo.Common.JigStoreCmdResponse;
 using log4net.Appender;
 using System;
 using System.IO;
@@ -180,7 +179,7 @@ namespace LanteVo.Common.Log
         {
             public override string Directory =>
             Properties.Settings.Default.LogPath +
-            "\\Common\\NgLog";
+            "/Common/NgLog";
 
             public override string Name =>
             "NgLog_" +

@@ -5,7 +5,6 @@ using Newtonsoft.Json;
 using log4net.Appender;
 
 using LanteVo.Common.Log.Base;
-using LanteVo.Common.Config.Settings;
 
 namespace LanteVo.Common.Log
 {

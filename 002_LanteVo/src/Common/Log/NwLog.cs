@@ -1,4 +1,3 @@
-using JigLogControl;
 using LanteVo.Common.Log.Base;
 using log4net.Appender;
 using System;
@@ -7,7 +6,6 @@ using System.Diagnostics;
 using System.IO;
 using System.Threading.Tasks;
 using System.Linq;
-using JigController;
 
 namespace LanteVo.Common.Log
 {
@@ -17,7 +15,7 @@ namespace LanteVo.Common.Log
         protected override LogFileNameBase LogName { get; } = new LogFileName();
 
         private readonly object locker = new object();
-        private readonly string pidFilePath = Path.Combine(Path.GetDirectoryName(typeof(LanteVo.JigMain).Assembly.Location), "tmp\\NwLog-pid.txt");
+        private readonly string pidFilePath = Path.Combine(Path.GetDirectoryName(typeof(LanteVo.JigMain).Assembly.Location), "tmp/NwLog-pid.txt");
         private readonly Dictionary<string, Process> nwLogProcessDic = new Dictionary<string, Process>();
         private List<string> DeleteFileList { get; set; } = new List<string>();
 
@@ -184,7 +182,7 @@ namespace LanteVo.Common.Log
 
                     foreach (var item in pcapFiles)
                     {
-                        File.Move(item, $@"{dir}\{Path.GetFileName(item)}");
+                        File.Move(item, $@"{dir}/{Path.GetFileName(item)}");
                     }
                 }
             }
@@ -308,7 +306,7 @@ namespace LanteVo.Common.Log
                     // Drive inspection puts the capture files in an NwLog subfolder.
                     if (JigConfigSetting.IsDriveInspection)
                     {
-                        return $"{JigStoreCmdResponse.Common.TmpLogFolder.Data}\\{"NwLog"}";
+                        return $"{JigStoreCmdResponse.Common.TmpLogFolder.Data}/{"NwLog"}";
                     }
                     else
                     {
@@ -334,7 +332,7 @@ namespace LanteVo.Common.Log
             DateTime.Now.ToString("yyyyMMdd_HHmmss");
 
             // 実際に退避したファイルパスフォルダ + ファイル名
-            public string SavedTempPath => "tmp\\" + SavedName + Extension;
+            public string SavedTempPath => "tmp/" + SavedName + Extension;
 
             public string HostName { get; set; }
 

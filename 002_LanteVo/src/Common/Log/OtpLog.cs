@@ -4,7 +4,6 @@ using System.Linq;
 using log4net.Appender;
 using System.Collections.Generic;
 
-using LanteVo.Common.Config.Settings;
 using LanteVo.Common.Log.Base;
 
 namespace LanteVo.Common.Log
@@ -30,7 +29,7 @@ namespace LanteVo.Common.Log
                     // temporary location and the open location.
                     if (JigConfigSetting.IsDriveInspection)
                     {
-                        return JigStoreCmdResponse.Common.TmpLogFolder.Data + @"\Otp";
+                        return JigStoreCmdResponse.Common.TmpLogFolder.Data + @"/Otp";
                     }
                     return JigStoreCmdResponse.Common.TmpLogFolder.Data;
                 }
@@ -41,7 +40,7 @@ namespace LanteVo.Common.Log
                 {
                     if (JigConfigSetting.IsDriveInspection)
                     {
-                        return JigStoreCmdResponse.Common.LogFileOpenPath.Data + @"\Otp";
+                        return JigStoreCmdResponse.Common.LogFileOpenPath.Data + @"/Otp";
                     }
                     return JigStoreCmdResponse.Common.LogFileOpenPath.Data;
                 }

@@ -30,7 +30,7 @@ namespace LanteVo.Common.Log
                     // away from the saved file.
                     if (JigConfigSetting.IsDriveInspection)
                     {
-                        return JigStoreCmdResponse.Common.TmpLogFolder.Data + @"\PlcLog";
+                        return JigStoreCmdResponse.Common.TmpLogFolder.Data + @"/PlcLog";
                     }
                     else
                     {
@@ -45,7 +45,7 @@ namespace LanteVo.Common.Log
                 {
                     if (JigConfigSetting.IsDriveInspection)
                     {
-                        return JigStoreCmdResponse.Common.LogFileOpenPath.Data + @"\PlcLog";
+                        return JigStoreCmdResponse.Common.LogFileOpenPath.Data + @"/PlcLog";
                     }
                     else
                     {
@@ -77,9 +77,9 @@ namespace LanteVo.Common.Log
         /// The buffer is capped at 2048 records. The constructor binds a file before starting the
         /// buffer, so the first queued message already has a target.
         /// </summary>
-        public PlcLog() : base(maxRecord: 2048)
+        public PlcLog() : base(2048)
         {
-            DetachFile(alwaysSaveAsNewFile: false);
+            DetachFile(false);
 
             OutputBufferStart();
         }
@@ -94,7 +94,7 @@ namespace LanteVo.Common.Log
             await OutputBufferIsEmptyAsync();
             await OutputBufferEndAsync();
 
-            DetachFile(alwaysSaveAsNewFile: false);
+            DetachFile(false);
 
             // Restart output only after the new file is bound, so later messages land in it.
             OutputBufferStart();

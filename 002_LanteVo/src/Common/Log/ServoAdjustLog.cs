@@ -23,7 +23,7 @@ namespace LanteVo.Common.Log
             public string MediaName { get; set; }
 
             // Log save directory
-            public override string Directory => (Properties.Settings.Default.LogPath + @"\Common\" + MediaName);
+            public override string Directory => (Properties.Settings.Default.LogPath + @"/Common/" + MediaName);
 
             // Log save file name
             public override string Name => (MediaName + "_" + InspectionFileName + LineCodeFileName + JigNumberFileName + DateTime.Now.ToString("yyyyMMdd"));

@@ -4,7 +4,6 @@ using log4net.Appender;
 using System.Text.RegularExpressions;
 
 using LanteVo.Common.Log.Base;
-using LanteVo.Common.Config.Settings;
 
 namespace LanteVo.Common.Log
 {

@@ -3,7 +3,6 @@ using System.Threading.Tasks;
 using LanteVo.Common.Log.Base;
 using log4net.Appender;
 using log4net.Layout;
-using LanteVo.Common.Exception;
 using System.Linq;
 
 namespace LanteVo.Common.Log

@@ -6,7 +6,6 @@ using log4net.Appender;
 using System.Collections.Generic;
 
 using LanteVo.Common.Log.Base;
-using LanteVo.Common.Config.Settings;
 
 namespace LanteVo.Common.Log
 {

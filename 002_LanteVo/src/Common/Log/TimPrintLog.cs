@@ -1,4 +1,3 @@
-using JigController;
 using LanteVo.Properties;
 using log4net;
 using log4net.Appender;
@@ -23,7 +22,7 @@ namespace LanteVo.Common.Log
         /// <summary>
         /// Constructor
         /// </summary>
-        public TimPrintLog() : base(switchIndex: 0) { }
+        public TimPrintLog() : base(0) { }
 
         /// <summary>
         /// The single instance is built when the type is first touched, so every caller shares one

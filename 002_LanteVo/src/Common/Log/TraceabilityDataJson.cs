@@ -1,7 +1,7 @@
 using System.IO;
 using System;
-using JigController;
-using JigStoreCmdResponse;
+using static LanteVo.JigController;
+using static LanteVo.Common.JigStoreCmdResponse;
 using LanteVo.Properties;
 using Newtonsoft.Json;
 

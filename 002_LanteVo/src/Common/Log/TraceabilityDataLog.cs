@@ -1,7 +1,7 @@
 using System.IO;
 using System;
-using JigController;
-using JigStoreCmdResponse;
+using static LanteVo.JigController;
+using static LanteVo.Common.JigStoreCmdResponse;
 using System.Collections.Generic;
 using LanteVo.Properties;
 using System.Linq;
@@ -59,7 +59,7 @@ namespace LanteVo.Common.Log
         /// <summary>
         /// Constructor
         /// </summary>
-        public TraceabilityDataLog() : base(switchIndex: 0) { }
+        public TraceabilityDataLog() : base(0) { }
 
         static TraceabilityDataLog()
         {
@@ -469,7 +469,7 @@ namespace LanteVo.Common.Log
         /// </summary>
         private class LogFileName : Base.LogFile.LogFileNameBase
         {
-            public override string Directory => Settings.Default.LogPath + @"\Common\TraceabilityDataLog";
+            public override string Directory => Settings.Default.LogPath + @"/Common/TraceabilityDataLog";
 
             public string Date { get; set; }
 

@@ -54,7 +54,7 @@ namespace LanteVo.Common.Log
             try
             {
                 //日付ごとにディレクトリを作成する
-                DateTime saveTime = DateTime.Now;
+                DateTime saveTime = System.DateTime.Now;
                 // The folder is named by the local date as yyyyMMdd. The file name adds the time
                 // to the second, so two saves for the same ID within one second hit the same path
                 // and the later one replaces the earlier.

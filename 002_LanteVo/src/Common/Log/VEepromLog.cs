@@ -1,5 +1,4 @@
-using JigController;
-using JigStoreCmdResponse;
+using static LanteVo.Common.JigStoreCmdResponse;
 using LanteVo.Properties;
 using log4net;
 using log4net.Appender;
@@ -29,7 +28,7 @@ namespace LanteVo.Common.Log
         /// <summary>
         /// Constructor
         /// </summary>
-        public VEepromLog() : base(switchIndex: 0)
+        public VEepromLog() : base(0)
         {
         }
 
@@ -128,9 +127,9 @@ namespace LanteVo.Common.Log
         /// </summary>
         private class LogFileName : Base.LogFile.LogFileNameBase
         {
-            public override string Directory => JigStoreCmdResponse.Common.TmpLogFolder.Data + @"\VEepromLog";
+            public override string Directory => JigStoreCmdResponse.Common.TmpLogFolder.Data + @"/VEepromLog";
 
-            public override string LogOpenDirectory => JigStoreCmdResponse.Common.LogFileOpenPath.Data + @"\VEepromLog";
+            public override string LogOpenDirectory => JigStoreCmdResponse.Common.LogFileOpenPath.Data + @"/VEepromLog";
 
             public string OpuSerial { get; set; }
 

@@ -41,7 +41,7 @@ namespace LanteVo.Common.Log
         private class LogFileName : LogFileNameBase
         {
             public string Date { get; set; }
-            public override string Directory => LanteVo.Properties.Settings.Default.LogPath + @"\Common\DataLog";
+            public override string Directory => LanteVo.Properties.Settings.Default.LogPath + @"/Common/DataLog";
             public override string Name => "DataLog_WLAN_" + LineCodeFileName + JigNumberFileName + DateTime.Now.ToString("yyyyMMdd");
             public override string TempName => "DataLog";
             public override string Extension => ".dat";

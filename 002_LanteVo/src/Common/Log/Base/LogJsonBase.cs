@@ -1,4 +1,3 @@
-using JigController;
 using Newtonsoft.Json;
 using System;
 using System.IO;
@@ -104,7 +103,7 @@ namespace LanteVo.Common.Log.Base
             // backslash, because file names are joined to it without a separator.
             if (string.IsNullOrEmpty(outputDir))
             {
-                outputDir = LanteVo.Properties.Settings.Default.JsonDataFilePath + "\\";
+                outputDir = LanteVo.Properties.Settings.Default.JsonDataFilePath + "/";
             }
 
             try
@@ -125,7 +124,7 @@ namespace LanteVo.Common.Log.Base
                         // The temporary file sits under "tmp" relative to the working directory
                         // and is opened for append, so a file left behind by a failed move gets
                         // the next record added to it.
-                        var tmpFilePath = "tmp\\" + fileName + ".json";
+                        var tmpFilePath = "tmp/" + fileName + ".json";
                         // Writing to a temporary file first and then moving it means the output
                         // folder only ever receives complete files.
                         using (var sw = new StreamWriter(tmpFilePath, true, Encoding.GetEncoding("utf-8")))

@@ -158,13 +158,13 @@ namespace LanteVo.Common.Log.Base
             /// <summary>保存フォルダ名</summary>
             public override string Directory
             {
-                get { return JigStoreCmdResponse.Common.TmpLogFolder.Data + "\\" + this.Inspection + "Data"; }
+                get { return JigStoreCmdResponse.Common.TmpLogFolder.Data + "/" + this.Inspection + "Data"; }
             }
 
             /// <summary>「ログ参照」ボタンを押下した際に開くフォルダ名</summary>
             public override string LogOpenDirectory
             {
-                get { return JigStoreCmdResponse.Common.LogFileOpenPath.Data + "\\" + this.Inspection + "Data"; }
+                get { return JigStoreCmdResponse.Common.LogFileOpenPath.Data + "/" + this.Inspection + "Data"; }
             }
 
             /// <summary>保存ファイル名</summary>

@@ -1,0 +1,196 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Security.Cryptography;
+using System.Text;
+using System.Text.RegularExpressions;
+
+namespace LanteVo.Common
+{
+    /// <summary>
+    /// 共通の拡張メソッド、変換処理
+    /// </summary>
+    public static class JigExtensions
+    {
+        #region 文字列・バイト変換
+
+        /// <summary>
+        /// バイト配列を区切りなしの16進文字列にする。(例: {0x50, 0x00} -> "5000")
+        /// </summary>
+        public static string ToByteString(this byte[] data)
+        {
+            return BitConverter.ToString(data).Replace("-", string.Empty);
+        }
+
+        /// <summary>
+        /// 区切りなしの16進文字列をバイト配列にする。(例: "5000" -> {0x50, 0x00})
+        /// </summary>
+        public static byte[] HexChange2Byte(this string hex)
+        {
+            return Enumerable.Range(0, hex.Length / 2).Select(i => Convert.ToByte(hex.Substring(i * 2, 2), 16)).ToArray();
+        }
+
+        /// <summary>
+        /// 空白区切りの16進文字列をバイト配列にする。(例: "50 00 0A" -> {0x50, 0x00, 0x0A})
+        /// </summary>
+        public static byte[] HexChange(this string cmd)
+        {
+            return cmd.Split((char[])null, StringSplitOptions.RemoveEmptyEntries).Select(token => Convert.ToByte(token, 16)).ToArray();
+        }
+
+        /// <summary>
+        /// 文字列をそのままバイト配列にする。
+        /// </summary>
+        public static byte[] BinaryChange(this string cmd)
+        {
+            return Encoding.UTF8.GetBytes(cmd);
+        }
+
+        /// <summary>
+        /// Base64文字列を指定のエンコードで復号する。
+        /// </summary>
+        public static string Base64Decode(this string base64, Encoding encoding)
+        {
+            return encoding.GetString(Convert.FromBase64String(base64));
+        }
+
+        /// <summary>
+        /// SHA-256ハッシュ値を取得する。
+        /// </summary>
+        public static byte[] ToSHA256ComputeHash(this byte[] data)
+        {
+            using (var sha256 = SHA256.Create())
+            {
+                return sha256.ComputeHash(data);
+            }
+        }
+
+        /// <summary>
+        /// 文字列(UTF-8)のSHA-256ハッシュ値を16進文字列で取得する。
+        /// </summary>
+        public static string ToSHA256ComputeHash(this string text)
+        {
+            return Encoding.UTF8.GetBytes(text).ToSHA256ComputeHash().ToByteString();
+        }
+
+        /// <summary>
+        /// 文字列を指定文字数ごとに分割する。(例: "0011AABB", 4 -> {"0011", "AABB"})
+        /// </summary>
+        public static string[] SubstringAtCount(this string text, int count)
+        {
+            return Enumerable.Range(0, (text.Length + count - 1) / count)
+                .Select(i => text.Substring(i * count, Math.Min(count, text.Length - i * count)))
+                .ToArray();
+        }
+
+        #endregion
+
+        #region チェックサム
+
+        /// <summary>
+        /// チェックサムの区切り文字 (コマンド + ':' + 文字コード合計の下位1バイトの16進2桁)
+        /// </summary>
+        private const char CheckSumSeparator = ':';
+
+        private static string CheckSum(string text)
+        {
+            return (Encoding.ASCII.GetBytes(text).Sum(b => b) & 0xFF).ToString("X2");
+        }
+
+        /// <summary>
+        /// コマンドにチェックサムを付加する。(例: "ver" -> "ver:3D")
+        /// </summary>
+        public static string AppendCheckSum(this string cmd)
+        {
+            return cmd + CheckSumSeparator + CheckSum(cmd);
+        }
+
+        /// <summary>
+        /// チェックサム付きの応答を判定し、チェックサムを除いた応答を返す。
+        /// </summary>
+        public static (bool isOk, string data) JudgeCheckSum(this string res)
+        {
+            var index = res.LastIndexOf(CheckSumSeparator);
+            if (index < 0)
+            {
+                return (false, res);
+            }
+            var data = res.Substring(0, index);
+            return (string.Equals(res.Substring(index + 1), CheckSum(data), StringComparison.OrdinalIgnoreCase), data);
+        }
+
+        #endregion
+
+        #region 同名ファイル
+
+        /// <summary>
+        /// 同名ファイルがある場合、"名前(n).拡張子"の空いている名前を返す。ない場合はそのまま返す。
+        /// </summary>
+        public static string SameFileNameReplace(this string path)
+        {
+            return File.Exists(path) ? path.SameFileNameReplaceRotate() : path;
+        }
+
+        /// <summary>
+        /// "名前(n).拡張子"のうち、空いている最小番号の名前を返す。
+        /// </summary>
+        public static string SameFileNameReplaceRotate(this string path)
+        {
+            for (int i = 1; ; i++)
+            {
+                var newPath = SameFileName(path, i.ToString());
+                if (!File.Exists(newPath))
+                {
+                    return newPath;
+                }
+            }
+        }
+
+        /// <summary>
+        /// "名前(n).拡張子"の既存ファイルの一覧を返す。(元のファイルは含まない)
+        /// </summary>
+        public static IEnumerable<string> SameFileList(this string path)
+        {
+            var directory = Path.GetDirectoryName(path);
+            var pattern = new Regex("^" + Regex.Escape(Path.GetFileName(SameFileName(path, "#"))).Replace("\\#", "[0-9]+") + "$");
+
+            if (!Directory.Exists(string.IsNullOrEmpty(directory) ? "." : directory))
+            {
+                return Enumerable.Empty<string>();
+            }
+            return Directory.GetFiles(string.IsNullOrEmpty(directory) ? "." : directory)
+                .Where(file => pattern.IsMatch(Path.GetFileName(file)))
+                .ToList();
+        }
+
+        private static string SameFileName(string path, string number)
+        {
+            return Path.Combine(Path.GetDirectoryName(path), Path.GetFileNameWithoutExtension(path) + "(" + number + ")" + Path.GetExtension(path));
+        }
+
+        #endregion
+
+        #region NG情報
+
+        /// <summary>
+        /// NG時の検査工程名と時間を保持する。
+        /// </summary>
+        public static void SetErrorPrintInfo(this string inspection, string time)
+        {
+            JigStoreCmdResponse.Error.ErrorInspection.Data = inspection;
+            JigStoreCmdResponse.Error.ErrorTime.Data = time;
+        }
+
+        /// <summary>
+        /// NG時のエラーコードと詳細メッセージを保持する。
+        /// </summary>
+        public static void SetErrorPrintDetail(this string errorNo, string detail)
+        {
+            JigStoreCmdResponse.Error.ErrorNo.Data = errorNo;
+            JigStoreCmdResponse.Error.DetailMessage.Data = detail;
+        }
+
+        #endregion
+    }
+}
