@@ -2944,9 +2944,11 @@ namespace DualSense_Checker
                     m_InputReportList.Clear();
                 }
 
-                // An empty queue loops straight back without sleeping.
+                // An empty queue yields and loops straight back. Without the yield the loop has no point
+                // where Mono can deliver HidDeviceClose's Thread.Abort safely, and the runtime crashes.
                 if (tempList.Count == 0)
                 {
+                    Thread.Sleep(0);
                     continue;
                 }
 
