@@ -615,7 +615,9 @@ namespace LanteVo
            
 
             // The manager runs and the UI loop starts only after both setup steps have succeeded.
-            jigManager.Run();
+            // Mono raises Load while the window handle is still being created, when Invoke from
+            // another thread does not marshal yet, so Run is posted to start after it.
+            BeginInvoke((Action)jigManager.Run);
             _ = MainUpdate();
         }
 
@@ -2200,7 +2202,7 @@ namespace LanteVo
             {
                 if (fileDialog.ShowDialog() == DialogResult.OK)
                 {
-                    Process.Start(fileDialog.FileName);
+                    JigCommon.OpenFile(fileDialog.FileName);
                 }
             }
             catch (Exception ex)
@@ -2280,7 +2282,7 @@ namespace LanteVo
                     String filePath = "data/sequence/" + fileName;
                     if (File.Exists(filePath))
                     {
-                        Process.Start(filePath);
+                        JigCommon.OpenFile(filePath);
                     }
                 }
             }
@@ -2294,7 +2296,7 @@ namespace LanteVo
         {
             try
             {
-                InspectionFileOpen(Path.Combine(JigFactoryIni.LineSettings.Inspection, "sequence.json"));
+                InspectionFileOpen(Path.Combine(JigFactoryIni.LineSettings.Inspection, "Sequence.json"));
             }
             catch (Exception ex)
             {
@@ -2306,7 +2308,7 @@ namespace LanteVo
         {
             try
             {
-                InspectionFileOpen(Path.Combine(JigFactoryIni.LineSettings.Inspection, "inspection.json"));
+                InspectionFileOpen(Path.Combine(JigFactoryIni.LineSettings.Inspection, "Inspection.json"));
             }
             catch (Exception ex)
             {

@@ -50,6 +50,21 @@ namespace LanteVo.Common
             }
         }
 
+        /// <summary>
+        /// ファイルを既定のアプリケーションで開く。
+        /// Mono on Linux does not hand a document to the desktop opener itself, so xdg-open is
+        /// started with it there.
+        /// </summary>
+        public static void OpenFile(string path)
+        {
+            if (Environment.OSVersion.Platform == PlatformID.Unix)
+            {
+                Process.Start("xdg-open", "\"" + path + "\"");
+                return;
+            }
+            Process.Start(path);
+        }
+
         public static string DataPathBase
         {
             // Paths are rooted at the folder holding the JigMain assembly, not the current working

@@ -15,17 +15,19 @@ namespace LanteVo.Common
         /// <summary>
         /// タスクタイプのスタック情報を取得する場合の正規化パターンです。
         /// </summary>
-        private const string TaskStackPattern = @"LanteVo\.([0-9a-zA-Z.]*)\.[a-zA-Z0-9_.<>]*<([0-9a-zA-Z].*?)>.*";
+        // Mono writes nested types with '+' and puts a space before the parameter list, so the
+        // patterns take both forms.
+        private const string TaskStackPattern = @"LanteVo\.([0-9a-zA-Z.]*)[.+][a-zA-Z0-9_.<>+]*<([0-9a-zA-Z].*?)>.*";
 
         /// <summary>
         /// ボイドタイプのスタック情報を取得する場合の正規化パターンです。
         /// </summary>
-        private const string VoidStackPattern = @"LanteVo\.(.*)\.(.*)\((.*)\)";
+        private const string VoidStackPattern = @"LanteVo\.(.*)\.(.*?) ?\((.*)\)";
 
         /// <summary>
         /// デリゲートタイプのスタック情報を取得する場合の正規化パターンです。
         /// </summary>
-        private const string DelegateStackPattern = @"LanteVo\.([0-9a-zA-Z.]*)\.[a-zA-Z0-9_.<>]*<get_([0-9a-zA-Z].*?)>.*";
+        private const string DelegateStackPattern = @"LanteVo\.([0-9a-zA-Z.]*)[.+][a-zA-Z0-9_.<>+]*<get_([0-9a-zA-Z].*?)>.*";
 
         private Exception departureException;
         private List<string> message = new List<string>();

@@ -390,7 +390,7 @@ namespace LanteVo.Common.Log.Base
                 // program still raises an error from Process.Start.
                 if (File.Exists(path))
                 {
-                    Process.Start(path);
+                    JigCommon.OpenFile(path);
                     return true;
                 }
 
