@@ -153,13 +153,17 @@ namespace LanteVo.Common
         public static IEnumerable<string> SameFileList(this string path)
         {
             var directory = Path.GetDirectoryName(path);
+            if (string.IsNullOrEmpty(directory))
+            {
+                directory = ".";
+            }
             var pattern = new Regex("^" + Regex.Escape(Path.GetFileName(SameFileName(path, "#"))).Replace("\\#", "[0-9]+") + "$");
 
-            if (!Directory.Exists(string.IsNullOrEmpty(directory) ? "." : directory))
+            if (!Directory.Exists(directory))
             {
                 return Enumerable.Empty<string>();
             }
-            return Directory.GetFiles(string.IsNullOrEmpty(directory) ? "." : directory)
+            return Directory.GetFiles(directory)
                 .Where(file => pattern.IsMatch(Path.GetFileName(file)))
                 .ToList();
         }

@@ -91,29 +91,20 @@ namespace LanteVo.Common.XMODEM_FullDotNET
         /// </summary>
         private async Task WaitStart(byte start)
         {
-            var timer = Stopwatch.StartNew();
-            while (true)
+            var res = await ReadUntil(StartTimeoutMs, start, CAN);
+            if (res == null)
             {
-                var remain = StartTimeoutMs - (int)timer.ElapsedMilliseconds;
-                var res = await ReadByte(remain);
-                if (res == null)
-                {
-                    var msg = $"XMODEM start request timeout. / Wait : 0x{start:X2}";
-                    JigLogManager.Instance.SetErrorAsync(msg);
-                    throw new TimeoutException(msg);
-                }
-
-                if (res == start)
-                {
-                    JigLogManager.Instance.SetDebugAsync($"XMODEM start request received. / 0x{start:X2}");
-                    return;
-                }
-
-                if (res == CAN)
-                {
-                    ThrowCanceled("start");
-                }
+                var msg = $"XMODEM start request timeout. / Wait : 0x{start:X2}";
+                JigLogManager.Instance.SetErrorAsync(msg);
+                throw new TimeoutException(msg);
             }
+
+            if (res == CAN)
+            {
+                ThrowCanceled("start");
+            }
+
+            JigLogManager.Instance.SetDebugAsync($"XMODEM start request received. / 0x{start:X2}");
         }
 
         /// <summary>
@@ -125,7 +116,7 @@ namespace LanteVo.Common.XMODEM_FullDotNET
             {
                 serialPort.Write(packet, 0, packet.Length);
 
-                var res = await ReadResponse();
+                var res = await ReadUntil(ResponseTimeoutMs, ACK, NAK, CAN);
                 if (res == ACK)
                 {
                     return;
@@ -155,16 +146,16 @@ namespace LanteVo.Common.XMODEM_FullDotNET
         }
 
         /// <summary>
-        /// ACK/NAK/CANを待つ(それ以外は読み捨て)。タイムアウトならnull
+        /// 指定のバイトのどれかを待つ(それ以外は読み捨て)。タイムアウトならnull
         /// </summary>
-        private async Task<byte?> ReadResponse()
+        private async Task<byte?> ReadUntil(int timeoutMs, params byte[] wanted)
         {
             var timer = Stopwatch.StartNew();
             while (true)
             {
-                var remain = ResponseTimeoutMs - (int)timer.ElapsedMilliseconds;
+                var remain = timeoutMs - (int)timer.ElapsedMilliseconds;
                 var res = await ReadByte(remain);
-                if (res == null || res == ACK || res == NAK || res == CAN)
+                if (res == null || Array.IndexOf(wanted, res.Value) >= 0)
                 {
                     return res;
                 }
