@@ -196,5 +196,16 @@ namespace LanteVo.Common
         }
 
         #endregion
+
+        // PLC / Robo family
+        /// <summary>
+        /// 値をビッグエンディアンのバイト配列にする。(例: 0x00010002 -> {0x00, 0x01, 0x00, 0x02})
+        /// </summary>
+        public static byte[] ToBytes(this uint value) => BitConverter.GetBytes(value).Reverse().ToArray();
+
+        /// <summary>
+        /// 16進文字列のバイト順を逆にする。(例: "41424344" -> "44434241")
+        /// </summary>
+        public static string EndianChange(this string hex) => string.Concat(hex.SubstringAtCount(2).Reverse());
     }
 }

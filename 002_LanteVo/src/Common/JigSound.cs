@@ -333,7 +333,11 @@ namespace LanteVo.Common
             /// <summary>
             /// Info
             /// </summary>
-            INFO
+            INFO,
+            /// <summary>
+            /// Attention (PLC confirm request)
+            /// </summary>
+            ATTENTION_07
         }
 
         /// <summary>
@@ -345,6 +349,7 @@ namespace LanteVo.Common
                 { SE.PASS, "pass.wav" }
                 , { SE.FAIL, "fail.wav" }
                 , { SE.INFO, "se_info.wav" }
+                , { SE.ATTENTION_07, "se_attention_07.wav" }
             };
 
         /// <summary>

@@ -56,10 +56,10 @@ namespace LanteVo.Command.Plc
                 bool writeLog = true;
 
                 await JigRetryExecutor.RetryTimeDesignationErrorAsync(
-                    method: async () => await this.PlcCommand.Connect(host, port, writeLog),
-                    throwException: (ex) => throw ex,
-                    retryException: (ex) => { writeLog = false; return true; },
-                    timeoutMilliseconds: retryMax
+                    onAction: async () => await this.PlcCommand.Connect(host, port, writeLog),
+                    onError: (ex) => throw ex,
+                    exception: (ex) => { writeLog = false; return true; },
+                    retryTime: retryMax
                 );
             }
             catch(JigCustomException)

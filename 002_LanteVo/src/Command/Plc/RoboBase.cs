@@ -5,8 +5,8 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using LanteVo.Common;
-using LanteVo.Common.JigJsonPlc;
-using LanteVo.Common.JigSound;
+using static LanteVo.Common.JigJsonPlc;
+using static LanteVo.Common.JigSound;
 
 namespace LanteVo.Command.Plc
 {
@@ -1027,7 +1027,7 @@ namespace LanteVo.Command.Plc
 				var text = !string.IsNullOrEmpty(message) ? "\n" + message : string.Empty;
 				JigLogManager.Instance.SetInfoAsync(title);
 
-				JigForm.Instance.OpenAutoDialog($"{title}{text}", "", MessageBoxIcon.None, attention: SE.ATTENTION_07);
+				JigForm.Instance.OpenAutoDialog($"{title}{text}", "", MessageBoxIcon.None, se: SE.ATTENTION_07);
 				// The default AddressOs stride is applied to confirm whatever its Offset flag
 				// says.
 				await WriteOffset(confirm, 1);
@@ -1065,7 +1065,7 @@ namespace LanteVo.Command.Plc
 				var text = !string.IsNullOrEmpty(message) ? "\n" + message : string.Empty;
 				JigLogManager.Instance.SetInfoAsync(title);
 
-				JigForm.Instance.OpenAutoDialog($"{title}{text}", "", MessageBoxIcon.None, attention: SE.ATTENTION_07);
+				JigForm.Instance.OpenAutoDialog($"{title}{text}", "", MessageBoxIcon.None, se: SE.ATTENTION_07);
 				await WriteOffset(confirm, 1);
 
 				var cancelTokenSource = new CancellationTokenSource();    //トークンソースの作成

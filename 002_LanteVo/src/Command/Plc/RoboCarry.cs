@@ -80,7 +80,7 @@ namespace LanteVo.Command.Plc {
                 Action<Exception> action = (ex) => {
                     throw ex;
                 };
-                await LanteVo.Common.JigRetryExecutor.RetryCountDesignationErrorAsync (func, action);
+                await LanteVo.Common.JigRetryExecutor.RetryCountDesignationErrorAsync (func, action, null, null);
                 // The raw registers are echoed back unchanged to SetProductSerial before the
                 // request flag is dropped. This happens before the length check, so even a serial
                 // that is later rejected is written back.
@@ -128,8 +128,8 @@ namespace LanteVo.Command.Plc {
         public async Task PassProcess (LanteVo.Common.JigJsonPlc.NonRequestData req, LanteVo.Common.JigJsonPlc.NonResponseData res) {
             try {
                 userRetryMax = null;
-                await WriteOffset ((ControlName.QStartOk + SignalOs).ToString (), 0, 4, 0);
-                await WriteOffset ((ControlName.QStartOkEnd + SignalOs).ToString (), 1, 4, 0);
+                await WriteOffset ((ControlName.Ack + SignalOs).ToString (), 0, 4, 0);
+                await WriteOffset ((ControlName.Pass + SignalOs).ToString (), 1, 4, 0);
                 retryMax = null;
                 retryCount = null;
             } catch (Exception e) {
@@ -139,14 +139,14 @@ namespace LanteVo.Command.Plc {
 
         public async Task FailProcess (LanteVo.Common.JigJsonPlc.NonRequestData req, LanteVo.Common.JigJsonPlc.NonResponseData res) {
             try {
-                await WriteOffset ((ControlName.QStartOk + SignalOs).ToString (), 0, 4, 0);
+                await WriteOffset ((ControlName.Ack + SignalOs).ToString (), 0, 4, 0);
                 // The count-clear retry only runs when the shifted enum member is defined.
                 // Otherwise a failure goes straight to QStartNg.
-                if (Enum.IsDefined (typeof (ControlName), ControlName.QGoodNgCountClear + SignalOs)) {
+                if (Enum.IsDefined (typeof (ControlName), ControlName.RetryInspection + SignalOs)) {
                     // retryMax is read from the PLC once per retry sequence. It stays cached until
                     // a final NG, a pass or a restart clears it.
                     if (retryMax == null) {
-                        var retryMaxArray = await Read ((ControlName.QGoodNgCountClear + SignalOs).ToString (), 1);
+                        var retryMaxArray = await Read ((ControlName.RetryInspection + SignalOs).ToString (), 1);
                         retryMax = retryMaxArray.First ();
                         retryCount = 0;
                         LanteVo.Common.JigLogManager.Instance.SetInfoAsync (string.Format ("Retry start. Max : {0}.", retryMax));
@@ -156,12 +156,12 @@ namespace LanteVo.Command.Plc {
                     // When retryMax is 0, the first failure already exceeds it and falls through
                     // to NG. A retryMax of N gives N retries before NG is signalled.
                     if (retryCount <= retryMax) {
-                        await WriteOffset ((ControlName.QGoodNgCountClearEnd + SignalOs).ToString (), 1, 4, 0);
+                        await WriteOffset ((ControlName.Retry + SignalOs).ToString (), 1, 4, 0);
                         LanteVo.Common.JigLogManager.Instance.SetInfoAsync (string.Format ("{0} Retry Execute now. Max retry is : {1}", retryCount, retryMax));
                         return;
                     }
                 }
-                await WriteOffset ((ControlName.QStartNg + SignalOs).ToString (), 1, 4, 0);
+                await WriteOffset ((ControlName.Fail + SignalOs).ToString (), 1, 4, 0);
                 retryMax = null;
                 // retryCount is reset to 0 here but to null on pass and restart. Either value is
                 // overwritten when retryMax is next read.
@@ -173,7 +173,7 @@ namespace LanteVo.Command.Plc {
 
         public async Task RetryProcess (LanteVo.Common.JigJsonPlc.RequestRetry req, LanteVo.Common.JigJsonPlc.NonResponseData res) {
             try {
-                var control = ControlName.QStartOk + SignalOs;
+                var control = ControlName.Ack + SignalOs;
                 await WriteOffset (control.ToString (), 0, 4, 0);
 
                 // Without RetryMax, every call just signals another retry with no limit.
@@ -185,7 +185,7 @@ namespace LanteVo.Command.Plc {
                         LanteVo.Common.JigLogManager.Instance.SetInfoAsync (string.Format ("Set Retry Max: {0}", userRetryMax));
                     } else if (userRetryMax <= 0) {
                         userRetryMax = null;
-                        control = ControlName.QStartNg + SignalOs;
+                        control = ControlName.Fail + SignalOs;
                         await WriteOffset (control.ToString (), 1, 4, 0);
                         return;
                     }
@@ -196,7 +196,7 @@ namespace LanteVo.Command.Plc {
                     LanteVo.Common.JigLogManager.Instance.SetInfoAsync (string.Format ("execute retry count: {0}", req.RetryMax - userRetryMax));
                 }
 
-                control = ControlName.QGoodNgCountClearEnd + SignalOs;
+                control = ControlName.Retry + SignalOs;
                 await WriteOffset (control.ToString (), 1, 4, 0);
             } catch (Exception e) {
                 throw new LanteVo.Common.JigCustomException (e);
@@ -208,14 +208,14 @@ namespace LanteVo.Command.Plc {
                 // The order of the handshake matters. Raise MeasureStart, wait for the PLC's
                 // acknowledgment, then drop it and raise StartOk. After that, raise Handshake and
                 // wait up to 15000 for the acknowledgment to clear.
-                await WriteOffset ((ControlName.QPcReset + SignalOs).ToString (), 0, 4, 0);
-                await WriteOffset ((ControlName.QMeasureStart + SignalOs).ToString (), 1, 4, 0);
-                await WaitOffset ((ControlName.QMeasureStartOk + SignalOs).ToString (), 1, 0, 4, 0);
-                await WriteOffset ((ControlName.QMeasureStart + SignalOs).ToString (), 0, 4, 0);
-                await WriteOffset ((ControlName.QStartOk + SignalOs).ToString (), 1, 4, 0);                
-                await WriteOffset ((ControlName.QHandshake + SignalOs).ToString (), 1, 4, 0);
-                await WaitOffset ((ControlName.QMeasureStartOk + SignalOs).ToString (), 0, 15000, 4, 0);
-                await WriteOffset ((ControlName.QHandshake + SignalOs).ToString (), 0, 4, 0);
+                await WriteOffset ((ControlName.Standby + SignalOs).ToString (), 0, 4, 0);
+                await WriteOffset ((ControlName.Chk + SignalOs).ToString (), 1, 4, 0);
+                await WaitOffset ((ControlName.SetIn + SignalOs).ToString (), 1, 0, 4, 0);
+                await WriteOffset ((ControlName.Chk + SignalOs).ToString (), 0, 4, 0);
+                await WriteOffset ((ControlName.Ack + SignalOs).ToString (), 1, 4, 0);                
+                await WriteOffset ((ControlName.PcConfirmRequest + SignalOs).ToString (), 1, 4, 0);
+                await WaitOffset ((ControlName.SetIn + SignalOs).ToString (), 0, 15000, 4, 0);
+                await WriteOffset ((ControlName.PcConfirmRequest + SignalOs).ToString (), 0, 4, 0);
                 // SetOutProcess checks this flag, so a set-out only runs after a completed set-in.
                 LanteVo.Common.JigStoreCmdResponse.Plc.HasSetIn.Data = true;
             } catch (Exception e) {
@@ -231,13 +231,13 @@ namespace LanteVo.Command.Plc {
                     // The code waits for QCenter, clears the pass, NG and retry result bits, and
                     // then does the same Handshake pulse as set-in, with a 15000 wait for QCenter
                     // to drop.
-                    await WaitOffset ((ControlName.QCenter + SignalOs).ToString (), 1, 0, 4, 0);
-                    await WriteOffset ((ControlName.QStartOkEnd + SignalOs).ToString (), 0, 4, 0);
-                    await WriteOffset ((ControlName.QStartNg + SignalOs).ToString (), 0, 4, 0);
-                    await WriteOffset ((ControlName.QGoodNgCountClearEnd + SignalOs).ToString (), 0, 4, 0);
-                    await WriteOffset ((ControlName.QHandshake + SignalOs).ToString (), 1, 4, 0);
-                    await WaitOffset ((ControlName.QCenter + SignalOs).ToString (), 0, 15000, 4, 0);
-                    await WriteOffset ((ControlName.QHandshake + SignalOs).ToString (), 0, 4, 0);
+                    await WaitOffset ((ControlName.SetOut + SignalOs).ToString (), 1, 0, 4, 0);
+                    await WriteOffset ((ControlName.Pass + SignalOs).ToString (), 0, 4, 0);
+                    await WriteOffset ((ControlName.Fail + SignalOs).ToString (), 0, 4, 0);
+                    await WriteOffset ((ControlName.Retry + SignalOs).ToString (), 0, 4, 0);
+                    await WriteOffset ((ControlName.PcConfirmRequest + SignalOs).ToString (), 1, 4, 0);
+                    await WaitOffset ((ControlName.SetOut + SignalOs).ToString (), 0, 15000, 4, 0);
+                    await WriteOffset ((ControlName.PcConfirmRequest + SignalOs).ToString (), 0, 4, 0);
                     await plc.Disconnect (new LanteVo.Common.JigJsonPlc.NonRequestData (), res);
                 } else {
                     LanteVo.Common.JigLogManager.Instance.SetInfoAsync ("Since \"SetIn\" has not been executed, \"SetOut\" processing is skipped.");
@@ -255,8 +255,8 @@ namespace LanteVo.Command.Plc {
 
         public async Task RestartProcess (LanteVo.Common.JigJsonPlc.NonRequestData req, LanteVo.Common.JigJsonPlc.NonResponseData res) {
             try {
-                await WriteOffset ((ControlName.QStartOk + SignalOs).ToString (), 0, 4, 0);
-                await WriteOffset ((ControlName.QStartNgEnd + SignalOs).ToString (), 1, 4, 0);
+                await WriteOffset ((ControlName.Ack + SignalOs).ToString (), 0, 4, 0);
+                await WriteOffset ((ControlName.RestartForUpdate + SignalOs).ToString (), 1, 4, 0);
             } catch (Exception e) {
                 throw new LanteVo.Common.JigCustomException (e);
             } finally {

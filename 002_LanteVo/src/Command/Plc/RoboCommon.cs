@@ -1,5 +1,5 @@
 using LanteVo.Common;
-using LanteVo.Common.JigJsonPlc;
+using static LanteVo.Common.JigJsonPlc;
 using System.Threading.Tasks;
 
 namespace LanteVo.Command.Plc

@@ -7,7 +7,7 @@ using System.Threading;
 using System.Windows.Forms;
 
 using LanteVo.Common;
-using LanteVo.Common.JigJsonPlc;
+using static LanteVo.Common.JigJsonPlc;
 using LanteVo.Common.Log;
 
 namespace LanteVo.Command.Plc

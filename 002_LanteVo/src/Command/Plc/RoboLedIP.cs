@@ -1,6 +1,6 @@
 using LanteVo.Common;
-using LanteVo.Common.JigJsonPlc;
-using LanteVo.Common.JigStoreCmdResponse;
+using static LanteVo.Common.JigJsonPlc;
+using static LanteVo.Common.JigStoreCmdResponse;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -6,8 +6,7 @@ using System.Threading.Tasks;
 
 using LanteVo.Common;
 using LanteVo.Common.Log;
-using LanteVo.Common.JigEnum;
-using LanteVo.Common.JigJsonPlc;
+using static LanteVo.Common.JigJsonPlc;
 using LanteVo.Forms;
 using LanteVo.Forms.Traceability;
 

@@ -1,5 +1,5 @@
 using LanteVo.Common;
-using LanteVo.Common.JigJsonPlc;
+using static LanteVo.Common.JigJsonPlc;
 using LanteVo.Common.Log;
 using System;
 using System.Threading;

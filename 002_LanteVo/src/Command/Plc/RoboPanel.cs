@@ -1,7 +1,7 @@
 using System;
 using System.Threading.Tasks;
 using LanteVo.Common;
-using LanteVo.Common.JigJsonPlc;
+using static LanteVo.Common.JigJsonPlc;
 
 namespace LanteVo.Command.Plc
 {

@@ -1,5 +1,5 @@
 using LanteVo.Common;
-using LanteVo.Common.JigJsonPlc;
+using static LanteVo.Common.JigJsonPlc;
 using System;
 using System.Threading;
 using System.Threading.Tasks;
@@ -37,9 +37,9 @@ namespace LanteVo.Command.Plc
             {
                 //Kibana等に入力されたモデル情報を取得
                 var model = StoreCmdResponse.Common.ModelInfo.Data;
-                // Model.None means no model was entered, so the test stops before the request
+                // Model.Unknown means no model was entered, so the test stops before the request
                 // signal is raised.
-                if (model == StoreCmdResponse.Common.Model.None)
+                if (model == StoreCmdResponse.Common.Model.Unknown)
                 {
                     JigLogManager.Instance.SetErrorAsync("Model information is not set from Kibana ID.");
                     throw new ArgumentNullException("Model information is not set from Kibana ID.");
@@ -92,7 +92,7 @@ namespace LanteVo.Command.Plc
                 {
                     //リトライしない設計
                     throw ex;
-                });
+                }, null);
 
                 // A model mismatch is rejected and shown in the print detail without an error
                 // code.

@@ -6,7 +6,7 @@ using System.Threading.Tasks;
 
 using LanteVo.Common;
 using LanteVo.Common.Log;
-using LanteVo.Common.JigJsonPlc;
+using static LanteVo.Common.JigJsonPlc;
 
 namespace LanteVo.Command.Plc
 {
