@@ -54,8 +54,6 @@ namespace LanteVo.Command.Plc
                 {
                     // Bit
                     bool result = await this.CheckBitDevice(req.Device, req.Address, judge);
-                    // Only the bit-device path checks the result here; the word-bit path is left
-                    // to CheckWordDeviceBitData to report a mismatch.
                     if (!result)
                     {
                         ThrowException(judge, result);
@@ -64,7 +62,10 @@ namespace LanteVo.Command.Plc
                 else
                 {
                     // Word Bit
-                    await this.CheckWordDeviceBitData(req.Device, req.Address, req.Bit.Value, judge);
+                    if (!await this.CheckWordDeviceBitData(req.Device, req.Address, req.Bit.Value, judge))
+                    {
+                        ThrowException(judge, false);
+                    }
                 }
             }
             catch(Exception e)

@@ -13,7 +13,7 @@ namespace LanteVo.Command.Plc {
         private readonly int maintenancePassCode = 2;
 
         public RoboCarry (PlcCommand plc) : base (plc) {
-            // With testkit IP inspection on, every Q-signal name is shifted by 0x1000 within
+            // With testkit IP inspection on, every checker signal name is shifted by 0x1000 within
             // ControlName. The shifted enum value must exist for ToString to give a name rather
             // than a number.
             SignalOs = LanteVo.Common.JigConfigSetting.IsTestkitIpInspection
@@ -128,7 +128,7 @@ namespace LanteVo.Command.Plc {
         public async Task PassProcess (LanteVo.Common.JigJsonPlc.NonRequestData req, LanteVo.Common.JigJsonPlc.NonResponseData res) {
             try {
                 userRetryMax = null;
-                await WriteOffset ((ControlName.Ack + SignalOs).ToString (), 0, 4, 0);
+                await WriteOffset ((ControlName.Chk + SignalOs).ToString (), 0, 4, 0);
                 await WriteOffset ((ControlName.Pass + SignalOs).ToString (), 1, 4, 0);
                 retryMax = null;
                 retryCount = null;
@@ -139,9 +139,9 @@ namespace LanteVo.Command.Plc {
 
         public async Task FailProcess (LanteVo.Common.JigJsonPlc.NonRequestData req, LanteVo.Common.JigJsonPlc.NonResponseData res) {
             try {
-                await WriteOffset ((ControlName.Ack + SignalOs).ToString (), 0, 4, 0);
+                await WriteOffset ((ControlName.Chk + SignalOs).ToString (), 0, 4, 0);
                 // The count-clear retry only runs when the shifted enum member is defined.
-                // Otherwise a failure goes straight to QStartNg.
+                // Otherwise a failure goes straight to Fail.
                 if (Enum.IsDefined (typeof (ControlName), ControlName.RetryInspection + SignalOs)) {
                     // retryMax is read from the PLC once per retry sequence. It stays cached until
                     // a final NG, a pass or a restart clears it.
@@ -173,7 +173,7 @@ namespace LanteVo.Command.Plc {
 
         public async Task RetryProcess (LanteVo.Common.JigJsonPlc.RequestRetry req, LanteVo.Common.JigJsonPlc.NonResponseData res) {
             try {
-                var control = ControlName.Ack + SignalOs;
+                var control = ControlName.Chk + SignalOs;
                 await WriteOffset (control.ToString (), 0, 4, 0);
 
                 // Without RetryMax, every call just signals another retry with no limit.
@@ -205,17 +205,17 @@ namespace LanteVo.Command.Plc {
 
         public async Task WaitSetIn (LanteVo.Common.JigJsonPlc.NonRequestData req, LanteVo.Common.JigJsonPlc.NonResponseData res) {
             try {
-                // The order of the handshake matters. Raise MeasureStart, wait for the PLC's
-                // acknowledgment, then drop it and raise StartOk. After that, raise Handshake and
+                // The order of the handshake matters. Raise Standby, wait for the PLC's SetIn
+                // acknowledgment, then drop it and raise Chk. After that, raise Ack and
                 // wait up to 15000 for the acknowledgment to clear.
-                await WriteOffset ((ControlName.Standby + SignalOs).ToString (), 0, 4, 0);
-                await WriteOffset ((ControlName.Chk + SignalOs).ToString (), 1, 4, 0);
+                await WriteOffset ((ControlName.Status + SignalOs).ToString (), 0, 4, 0);
+                await WriteOffset ((ControlName.Standby + SignalOs).ToString (), 1, 4, 0);
                 await WaitOffset ((ControlName.SetIn + SignalOs).ToString (), 1, 0, 4, 0);
-                await WriteOffset ((ControlName.Chk + SignalOs).ToString (), 0, 4, 0);
-                await WriteOffset ((ControlName.Ack + SignalOs).ToString (), 1, 4, 0);                
-                await WriteOffset ((ControlName.PcConfirmRequest + SignalOs).ToString (), 1, 4, 0);
+                await WriteOffset ((ControlName.Standby + SignalOs).ToString (), 0, 4, 0);
+                await WriteOffset ((ControlName.Chk + SignalOs).ToString (), 1, 4, 0);                
+                await WriteOffset ((ControlName.Ack + SignalOs).ToString (), 1, 4, 0);
                 await WaitOffset ((ControlName.SetIn + SignalOs).ToString (), 0, 15000, 4, 0);
-                await WriteOffset ((ControlName.PcConfirmRequest + SignalOs).ToString (), 0, 4, 0);
+                await WriteOffset ((ControlName.Ack + SignalOs).ToString (), 0, 4, 0);
                 // SetOutProcess checks this flag, so a set-out only runs after a completed set-in.
                 LanteVo.Common.JigStoreCmdResponse.Plc.HasSetIn.Data = true;
             } catch (Exception e) {
@@ -228,16 +228,16 @@ namespace LanteVo.Command.Plc {
             try {
                 if (LanteVo.Common.JigStoreCmdResponse.Plc.HasSetIn.Data) {
                     await plc.LoopConnect (req, res);
-                    // The code waits for QCenter, clears the pass, NG and retry result bits, and
-                    // then does the same Handshake pulse as set-in, with a 15000 wait for QCenter
+                    // The code waits for SetOut, clears the pass, NG and retry result bits, and
+                    // then does the same Ack pulse as set-in, with a 15000 wait for SetOut
                     // to drop.
                     await WaitOffset ((ControlName.SetOut + SignalOs).ToString (), 1, 0, 4, 0);
                     await WriteOffset ((ControlName.Pass + SignalOs).ToString (), 0, 4, 0);
                     await WriteOffset ((ControlName.Fail + SignalOs).ToString (), 0, 4, 0);
                     await WriteOffset ((ControlName.Retry + SignalOs).ToString (), 0, 4, 0);
-                    await WriteOffset ((ControlName.PcConfirmRequest + SignalOs).ToString (), 1, 4, 0);
+                    await WriteOffset ((ControlName.Ack + SignalOs).ToString (), 1, 4, 0);
                     await WaitOffset ((ControlName.SetOut + SignalOs).ToString (), 0, 15000, 4, 0);
-                    await WriteOffset ((ControlName.PcConfirmRequest + SignalOs).ToString (), 0, 4, 0);
+                    await WriteOffset ((ControlName.Ack + SignalOs).ToString (), 0, 4, 0);
                     await plc.Disconnect (new LanteVo.Common.JigJsonPlc.NonRequestData (), res);
                 } else {
                     LanteVo.Common.JigLogManager.Instance.SetInfoAsync ("Since \"SetIn\" has not been executed, \"SetOut\" processing is skipped.");
@@ -255,7 +255,7 @@ namespace LanteVo.Command.Plc {
 
         public async Task RestartProcess (LanteVo.Common.JigJsonPlc.NonRequestData req, LanteVo.Common.JigJsonPlc.NonResponseData res) {
             try {
-                await WriteOffset ((ControlName.Ack + SignalOs).ToString (), 0, 4, 0);
+                await WriteOffset ((ControlName.Chk + SignalOs).ToString (), 0, 4, 0);
                 await WriteOffset ((ControlName.RestartForUpdate + SignalOs).ToString (), 1, 4, 0);
             } catch (Exception e) {
                 throw new LanteVo.Common.JigCustomException (e);
