@@ -25,7 +25,7 @@ namespace PlcStub
         };
 
         private readonly Dictionary<(byte code, int no), ushort> memory = new Dictionary<(byte, int), ushort>();
-        private readonly List<(Cell when, ushort value, List<(Cell cell, ushort value)> then, bool held)> rules = new List<(Cell, ushort, List<(Cell, ushort)>, bool)>();
+        private readonly List<(Cell when, ushort value, List<(Cell cell, ushort[] values)> then, bool held)> rules = new List<(Cell, ushort, List<(Cell, ushort[])>, bool)>();
         private readonly TcpListener listener;
 
         public McServer(int port)
@@ -60,7 +60,8 @@ namespace PlcStub
         /// Script lines, '#' starts a comment. "SW300.0=1 D7000=0x12" sets cells now;
         /// "when SW100.1=1: SW300.0=1 SW300.1=0" sets cells each time a write (of the jig or a
         /// script line) makes the condition true (again). A cell is a device, an address (hex for B, W, SW, else decimal;
-        /// "0x" forces hex) and, for a word, ".bit" (0-15) for one of its bits.
+        /// "0x" forces hex) and, for a word, ".bit" (0-15) for one of its bits. A value may be a list
+        /// for consecutive words ("D100=1,0x12") or "text" (see Values).
         /// </summary>
         public void Apply(string script)
         {
@@ -78,7 +79,7 @@ namespace PlcStub
                     }
                     else
                     {
-                        Pairs(line).ForEach(p => Write(p.cell, p.value));
+                        Pairs(line).ForEach(p => Write(p.cell, p.values));
                     }
                 }
                 RunRules();
@@ -97,8 +98,16 @@ namespace PlcStub
 
         public void Dispose() => listener.Stop();
 
-        private static List<(Cell cell, ushort value)> Pairs(string text) =>
-            Regex.Matches(text, @"(\S+?)\s*=\s*(\S+)").Cast<Match>().Select(m => (Cell.Parse(m.Groups[1].Value), Number(m.Groups[2].Value))).ToList();
+        private static List<(Cell cell, ushort[] values)> Pairs(string text) =>
+            Regex.Matches(text, "(\\S+?)\\s*=\\s*(\"[^\"]*\"|\\S+)").Cast<Match>().Select(m => (Cell.Parse(m.Groups[1].Value), Values(m.Groups[2].Value))).ToList();
+
+        /// <summary>
+        /// "1,0x12" gives words for consecutive addresses; "text" gives its ASCII, two characters a
+        /// word, the first in the low byte, ending in a 0 byte when the length is odd.
+        /// </summary>
+        private static ushort[] Values(string text) => text.StartsWith("\"")
+            ? Enumerable.Range(0, (text.Length - 1) / 2).Select(i => (ushort)(text[2 * i + 1] | (2 * i + 2 < text.Length - 1 ? text[2 * i + 2] << 8 : 0))).ToArray()
+            : text.Split(',').Select(Number).ToArray();
 
         private static ushort Number(string text) =>
             (ushort)(text.StartsWith("0x") ? Convert.ToInt32(text.Substring(2), 16) : int.Parse(text));
@@ -107,9 +116,12 @@ namespace PlcStub
 
         private ushort Read(Cell c) => c.Bit < 0 ? Word(c.Code, c.No) : (ushort)((Word(c.Code, c.No) >> c.Bit) & 1);
 
-        private void Write(Cell c, ushort value)
+        private void Write(Cell c, ushort[] values)
         {
-            memory[(c.Code, c.No)] = c.Bit < 0 ? value : (ushort)(Word(c.Code, c.No) & ~(1 << c.Bit) | (value != 0 ? 1 << c.Bit : 0));
+            for (var i = 0; i < values.Length; i++)
+            {
+                memory[(c.Code, c.No + i)] = c.Bit < 0 ? values[i] : (ushort)(Word(c.Code, c.No) & ~(1 << c.Bit) | (values[i] != 0 ? 1 << c.Bit : 0));
+            }
         }
 
         /// <summary>
@@ -126,7 +138,7 @@ namespace PlcStub
                     var now = Read(r.when) == r.value;
                     if (now && !r.held)
                     {
-                        r.then.ForEach(p => Write(p.cell, p.value));
+                        r.then.ForEach(p => Write(p.cell, p.values));
                         fired = true;
                     }
                     rules[i] = (r.when, r.value, r.then, now);
