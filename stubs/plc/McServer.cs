@@ -28,6 +28,11 @@ namespace PlcStub
         private readonly List<(Cell when, ushort value, List<(Cell cell, ushort[] values)> then, bool held)> rules = new List<(Cell, ushort, List<(Cell, ushort[])>, bool)>();
         private readonly TcpListener listener;
 
+        /// <summary>
+        /// Every request frame received, header and body, in order.
+        /// </summary>
+        public List<byte[]> Frames { get; } = new List<byte[]>();
+
         public McServer(int port)
         {
             listener = new TcpListener(IPAddress.Loopback, port);
@@ -177,6 +182,10 @@ namespace PlcStub
                     {
                         var header = ReadExactly(stream, 9);
                         var body = ReadExactly(stream, header[7] | header[8] << 8);
+                        lock (Frames)
+                        {
+                            Frames.Add(header.Concat(body).ToArray());
+                        }
                         var reply = Answer(header, body);
                         stream.Write(reply, 0, reply.Length);
                     }
