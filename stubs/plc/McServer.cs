@@ -42,16 +42,14 @@ namespace PlcStub
 
         public static int Main(string[] args)
         {
-            // PlcStub.exe <factoryIni.json> [script]: the port is networkSettings.plc.port.
-            var ini = File.ReadAllText(args[0]);
-            var port = int.Parse(Regex.Match(ini, "\"plc\"\\s*:\\s*\\{[^}]*\"port\"\\s*:\\s*(\\d+)").Groups[1].Value);
-            using (var server = new McServer(port))
+            // PlcStub.exe <factoryIni.json> [script]
+            using (var server = ForSettings(args[0]))
             {
                 if (args.Length > 1)
                 {
                     server.Apply(File.ReadAllText(args[1]));
                 }
-                Console.WriteLine("PLC stand-in on 127.0.0.1:" + port);
+                Console.WriteLine("PLC stand-in on " + server.listener.LocalEndpoint);
                 string line;
                 while ((line = Console.ReadLine()) != null)
                 {
@@ -60,6 +58,12 @@ namespace PlcStub
             }
             return 0;
         }
+
+        /// <summary>
+        /// A stand-in on the port networkSettings.plc.port of the program's factoryIni.json.
+        /// </summary>
+        public static McServer ForSettings(string factoryIni) => new McServer(int.Parse(
+            Regex.Match(File.ReadAllText(factoryIni), "\"plc\"\\s*:\\s*\\{[^}]*\"port\"\\s*:\\s*(\\d+)").Groups[1].Value));
 
         /// <summary>
         /// Script lines, '#' starts a comment. "SW300.0=1 D7000=0x12" sets cells now;

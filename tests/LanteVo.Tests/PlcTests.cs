@@ -26,6 +26,68 @@ SW29F=1";
 
         private static Exception Departure(Action step) => Assert.Throws<JigCustomException>(step).DepartureException;
 
+        /// <summary>
+        /// factoryIni.json naming the inspection data/sequence/PLC for one test.
+        /// </summary>
+        private static DataFile PlcInspection() => new DataFile("data/config/factoryIni.json",
+            File.ReadAllText(Path.Combine(JigSession.Folder, "data/config/factoryIni.json")).Replace("\"inspection\": \"PI\"", "\"inspection\": \"PLC\""));
+
+        private static PlcStub.McServer StandIn() => PlcStub.McServer.ForSettings(Path.Combine(JigSession.Folder, "data/config/factoryIni.json"));
+
+        /// <summary>
+        /// The shipped inspection from the program's start, against the stand-in playing
+        /// stubs/plc/PLC.txt: every step of every PLC job passes, the cycle ends PASS and set-out
+        /// leaves the cell handshake clear.
+        /// </summary>
+        [Fact]
+        public void Inspection_PlcFromTheStart_EndsPass()
+        {
+            using (PlcInspection())
+            {
+                Isolated.Run(() =>
+                {
+                    using (var plc = StandIn())
+                    {
+                        plc.Apply(File.ReadAllText(Path.Combine(JigSession.Folder, "PLC.txt")));
+                        using (var jig = new JigSession())
+                        {
+                            jig.WaitDialog("Do next inspection");
+                            JigSession.Until(() => jig.Text("PassCountLabel") == "1", "PASS count 1");
+                            Assert.Equal("PASS", jig.Text("StatusDisplay"));
+                            Assert.Equal(new[] { 0, 0, 0 }, new[] { "SW100", "SW300.0", "SW300.1" }.Select(plc.Get).ToArray());
+                        }
+                    }
+                });
+            }
+        }
+
+        /// <summary>
+        /// A register that never reaches its value ends its step FAIL when the step's timeout runs
+        /// out, and the cycle ends FAIL.
+        /// </summary>
+        [Fact]
+        public void Inspection_RegisterNeverReached_StepFailsOnItsTimeout()
+        {
+            using (PlcInspection())
+            using (new DataFile("data/sequence/PLC/Inspection.json", "{\"Wait\": [\"Plc.Connect\", \"Plc.WaitM101On\"], \"End\": [\"Plc.Disconnect\"]}"))
+            using (new DataFile("data/sequence/PLC/Sequence.json",
+                "{\"Setup\": [], \"Main\": [\"Wait\"], \"PassFinalize\": [\"End\"], \"FailFinalize\": [\"End\"], \"RetryFinalize\": [], \"NextPreparate\": []}"))
+            {
+                Isolated.Run(() =>
+                {
+                    using (StandIn())
+                    using (var jig = new JigSession())
+                    {
+                        var dialog = jig.WaitDialog("Do next inspection");
+                        Assert.Contains("ErrorCode : 0x000008000001", JigSession.MessageOf(dialog));
+                        Assert.Contains("Plc data check timeout: \"M0065\" \"On\".", JigSession.MessageOf(dialog));
+                        JigSession.Until(() => jig.Text("FailCountLabel") == "1", "FAIL count 1");
+                        Assert.Equal("FAIL", jig.Text("StatusDisplay"));
+                    }
+                });
+            }
+        }
+
         [Fact]
         public void Registers_WrittenReadWaitedAndCompared()
         {
