@@ -55,6 +55,8 @@ namespace PlcStub
                 {
                     server.Apply(line);
                 }
+                // With no more input (e.g. started with < /dev/null) it serves until stopped.
+                Thread.Sleep(Timeout.Infinite);
             }
             return 0;
         }

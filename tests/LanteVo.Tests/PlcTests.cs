@@ -272,6 +272,25 @@ D7001=1", outTime.Year / 100, outTime.Year % 100, outTime.Month, outTime.Day, ou
             });
         }
 
+        [Fact]
+        public void TestkitIp_EnteredModelMatchedWithWhatThePlcDetects()
+        {
+            Isolated.Run(() =>
+            {
+                using (var jig = new PlcJig("when W200.12=1: W300.3=1"))
+                {
+                    Assert.IsType<ArgumentNullException>(Departure(() => jig.Run("StartTestkitIP")));
+                    JigStoreCmdResponse.Common.ModelInfo.Data = JigStoreCmdResponse.Common.Model.Eiger;
+                    jig.Run("StartTestkitIP");
+                    Assert.Equal(0, jig.Plc.Get("W200.12"));
+
+                    // The PLC detects a console where a test kit was entered.
+                    JigStoreCmdResponse.Common.ModelInfo.Data = JigStoreCmdResponse.Common.Model.EigerTestKit;
+                    Assert.IsType<FormatException>(Departure(() => jig.Run("StartTestkitIP")));
+                }
+            });
+        }
+
         /// <summary>
         /// The 3E binary requests as the PLC receives them, and a PLC that answers an error end
         /// code or a device the code does not know.
