@@ -196,5 +196,76 @@ namespace LanteVo.Common
         }
 
         #endregion
+
+        // EAP / EapSoc / Emc : ファームウェアフォルダのファイル、zip展開、SFTP転送
+        #region ファームウェアファイル
+
+        /// <summary>
+        /// ファームウェアフォルダ (FirmPath/イメージパッケージID/)
+        /// </summary>
+        private static string FirmFolder => Path.Combine(Properties.Settings.Default.FirmPath, JigStoreCmdResponse.Common.ImagePackageId.Data ?? string.Empty);
+
+        /// <summary>
+        /// ファームウェアフォルダのzip(拡張子なしの名前)を archive/名前/ に展開する。(既存のファイルは上書き)
+        /// </summary>
+        public static void ExtractFileFromZip(string zipName)
+        {
+            var dest = Path.Combine(FirmFolder, "archive", zipName);
+            using (var zip = System.IO.Compression.ZipFile.OpenRead(Path.Combine(FirmFolder, zipName)))
+            {
+                foreach (var entry in zip.Entries.Where(e => e.Name.Length > 0))
+                {
+                    var path = Path.Combine(dest, entry.FullName);
+                    Directory.CreateDirectory(Path.GetDirectoryName(path));
+                    System.IO.Compression.ZipFileExtensions.ExtractToFile(entry, path, true);
+                }
+            }
+            JigLogManager.Instance.SetInfoAsync($"Extract {zipName} -> {dest}");
+        }
+
+        /// <summary>
+        /// ファームウェアフォルダにzip(拡張子なしの名前)があるか
+        /// </summary>
+        public static bool ZipFileJudge(string zipName)
+        {
+            return File.Exists(Path.Combine(FirmFolder, zipName));
+        }
+
+        /// <summary>
+        /// ファイルのフルパスを返す: そのままのパス、ファームウェアフォルダ内のパス、
+        /// ファームウェアフォルダ以下で名前が name で始まる最初のファイルの順に探す。ない場合は例外。
+        /// </summary>
+        public static string FileExistenceCheck(string name)
+        {
+            var inFirm = Path.Combine(FirmFolder, name);
+            var found = File.Exists(name) ? name
+                : File.Exists(inFirm) ? inFirm
+                : Directory.Exists(FirmFolder) ? Directory.GetFiles(FirmFolder, Path.GetFileName(name) + "*", SearchOption.AllDirectories).OrderBy(f => f).FirstOrDefault()
+                : null;
+            if (found == null)
+            {
+                var msg = $"File is not found. / {name} / Folder : {FirmFolder}";
+                JigLogManager.Instance.SetErrorAsync(msg);
+                throw new FileNotFoundException(msg);
+            }
+            return Path.GetFullPath(found);
+        }
+
+        /// <summary>
+        /// ファイルを鍵認証のSFTP(ポート22)でホストの指定パスへ転送する。
+        /// </summary>
+        public static void SftpFileUpload(string file, string host, string targetPath, string keyFile, string account)
+        {
+            var auth = new Renci.SshNet.PrivateKeyAuthenticationMethod(account, new Renci.SshNet.PrivateKeyFile(keyFile));
+            using (var sftp = new Renci.SshNet.SftpClient(new Renci.SshNet.ConnectionInfo(host, 22, account, auth)))
+            using (var fs = File.OpenRead(file))
+            {
+                sftp.Connect();
+                sftp.UploadFile(fs, targetPath + "/" + Path.GetFileName(file), true);
+                JigLogManager.Instance.SetInfoAsync($"SFTP upload : {file} -> {host}:{targetPath}");
+            }
+        }
+
+        #endregion
     }
 }

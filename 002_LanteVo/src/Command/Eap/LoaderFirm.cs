@@ -4,8 +4,8 @@ using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
 using LanteVo.Common;
-using LanteVo.Common.JigJsonEap;
-using LanteVo.Common.JigStoreCmdResponse;
+using static LanteVo.Common.JigJsonEap;
+using static LanteVo.Common.JigStoreCmdResponse;
 
 namespace LanteVo.Command.Eap
 {

@@ -155,7 +155,7 @@ namespace LanteVo.Command.EapSoc
             {
                 string outputFileImage = JigExtensions.FileExistenceCheck(req.FileName);
                 // Transfers always use the 1K XMODEM variant.
-                await this.EapSocCommand.XmodemTransfer(outputFileImage, XMODEM_FullDotNET.Variants.XModem1K);
+                await this.EapSocCommand.XmodemTransfer(outputFileImage, Common.XMODEM_FullDotNET.Variants.XModem1K);
 
             }
             catch (Exception e)

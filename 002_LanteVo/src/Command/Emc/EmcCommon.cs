@@ -1,6 +1,6 @@
 using System;
 using LanteVo.Common;
-using LanteVo.Common.JigJsonEmc;
+using static LanteVo.Common.JigJsonEmc;
 using System.Threading.Tasks;
 using System.IO;
 using LanteVo.Properties;
@@ -188,7 +188,7 @@ namespace LanteVo.Command.Emc
                 var info = "# No Code     Rtc      PowState UpCause  SeqNo    DevPm    T(SoC)   T(Env)";
                 JigLogManager.Instance.SetInfoAsync(info);
                 var viewerCfg = "C:\\EmcLogTool\\viewer.cfg";
-                var dirpath = $"{Settings.Default.LogPath}\\Common\\EmcLog\\";
+                var dirpath = $"{Settings.Default.LogPath}/Common/EmcLog/";
                 if (!Directory.Exists(dirpath))
                 {
                     Directory.CreateDirectory(dirpath);
