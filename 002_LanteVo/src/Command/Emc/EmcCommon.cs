@@ -319,14 +319,14 @@ namespace LanteVo.Command.Emc
                                 JigLogManager.Instance.SetInfoAsync("viewerExe is not found.");
                                 // Falls back to opening the dump file with its associated program
                                 // through the shell.
-                                System.Diagnostics.Process.Start(fname);
+                                JigCommon.OpenFile(fname);
                             }
                         }
                     }
                     else
                     {
                         JigLogManager.Instance.SetInfoAsync("viewerCfg is not found.");
-                        System.Diagnostics.Process.Start(fname);
+                        JigCommon.OpenFile(fname);
                     }
                 }
                 else
