@@ -17,6 +17,7 @@ namespace UartStub
     {
         private const byte SOH = 0x01, STX = 0x02, EOT = 0x04, ACK = 0x06, NAK = 0x15, CAN = 0x18;
 
+        private readonly string link;
         private readonly Process socat;
         private readonly FileStream dev;
         // Held open so the program's end never counts as closed: socat would end at its close.
@@ -26,11 +27,22 @@ namespace UartStub
 
         protected UartConsole(string link)
         {
+            this.link = link;
+            // Links left by an earlier socat that was killed would be taken for the new ones.
+            RemoveLinks();
             socat = Process.Start(new ProcessStartInfo("socat", $"pty,raw,echo=0,link={link} pty,raw,echo=0,link={link}.dev") { UseShellExecute = false });
             var sw = Stopwatch.StartNew();
             while (!(File.Exists(link) && File.Exists(link + ".dev")) && sw.ElapsedMilliseconds < 5000) Thread.Sleep(20);
-            keep = new FileStream(link, FileMode.Open, FileAccess.Read, FileShare.ReadWrite, 1);
-            dev = new FileStream(link + ".dev", FileMode.Open, FileAccess.ReadWrite, FileShare.ReadWrite, 1);
+            try
+            {
+                keep = new FileStream(link, FileMode.Open, FileAccess.Read, FileShare.ReadWrite, 1);
+                dev = new FileStream(link + ".dev", FileMode.Open, FileAccess.ReadWrite, FileShare.ReadWrite, 1);
+            }
+            catch (Exception)
+            {
+                Dispose();
+                throw;
+            }
             new Thread(ReadLoop) { IsBackground = true }.Start();
             new Thread(CommandLoop) { IsBackground = true }.Start();
         }
@@ -157,9 +169,16 @@ namespace UartStub
         public void Dispose()
         {
             running = false;
-            try { socat.Kill(); } catch (Exception) { }
-            dev.Dispose();
-            keep.Dispose();
+            try { socat.Kill(); socat.WaitForExit(5000); } catch (Exception) { }
+            dev?.Dispose();
+            keep?.Dispose();
+            RemoveLinks();
+        }
+
+        private void RemoveLinks()
+        {
+            File.Delete(link);
+            File.Delete(link + ".dev");
         }
     }
 }

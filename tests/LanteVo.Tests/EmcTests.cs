@@ -1,0 +1,73 @@
+using System.IO;
+using System.Linq;
+using LanteVo.Common;
+using Xunit;
+
+namespace LanteVo.Tests
+{
+    /// <summary>
+    /// The EMC console rules the Emc commands rest on, against the stand-in (stubs/uart).
+    /// </summary>
+    [Collection("LanteVo")]
+    public class EmcTests
+    {
+        /// <summary>
+        /// In checksum mode the command goes out as "cmd:XX" and replies are judged without their
+        /// ":XX"; a line without a valid sum that matches the judge (the prompt) fails the step.
+        /// </summary>
+        [Fact]
+        public void EmcSession_ChecksumMode_StripsSumsAndFailsALineWithoutOne()
+        {
+            Isolated.Run(() =>
+            {
+                using (new UartStub.EmcConsole("/tmp/ttyEmc"))
+                {
+                    var emc = CommandSteps.Load<JigJsonEmc>();
+                    CommandSteps.Run(emc, "Connect", "CheckSumModeOn");
+                    var version = (JigJsonEmc.ResponseData)emc.CmdList["Version"].Item3;
+                    version.Judge = "^OK ver fw 0 00000000$";
+                    CommandSteps.Run(emc, "Version");
+
+                    version.Judge = "^>$";
+                    var error = Assert.Throws<JigCustomException>(() => CommandSteps.Run(emc, "Version"));
+                    Assert.Equal("OK Judge match. But CheckSum error : > / judge string : ^>$", error.DepartureException.Message);
+                    CommandSteps.Run(emc, "Disconnect");
+                }
+            });
+        }
+
+        /// <summary>
+        /// Firmware of several 128-byte XMODEM blocks (last one padded) arrives whole; an unknown
+        /// command's NG reply and a reply that never matches (no-response timeout) fail the step.
+        /// </summary>
+        [Fact]
+        public void EmcSession_XmodemBlocksNgJudgeAndTimeout()
+        {
+            Isolated.Run(() =>
+            {
+                using (var console = new UartStub.EmcConsole("/tmp/ttyEmc"))
+                {
+                    var emc = CommandSteps.Load<JigJsonEmc>();
+                    var file = Path.Combine(JigSession.Folder, "tmp", "fw.bin");
+                    File.WriteAllBytes(file, Enumerable.Range(0, 300).Select(i => (byte)(i % 251)).ToArray());
+                    ((JigJsonEmc.FileRequestData)emc.CmdList["XmodemTransferForLocal"].Item2).FileName = file;
+                    CommandSteps.Run(emc, "Connect", "FwLoadRequest", "XmodemTransferForLocal", "FwLoadResult");
+                    Assert.True(console.Received.Single().SequenceEqual(File.ReadAllBytes(file)));
+
+                    var request = (JigJsonEmc.RequestData)emc.CmdList["Version"].Item2;
+                    request.Command = "bogus";
+                    var error = Assert.Throws<JigCustomException>(() => CommandSteps.Run(emc, "Version"));
+                    Assert.StartsWith("NG Judge match : NG bogus unknown", error.DepartureException.Message);
+
+                    request.Command = "ver";
+                    var response = (JigJsonEmc.ResponseData)emc.CmdList["Version"].Item3;
+                    response.Judge = "^OK ver fw 9";
+                    response.NonResTimeoutMs = 300;
+                    error = Assert.Throws<JigCustomException>(() => CommandSteps.Run(emc, "Version"));
+                    Assert.Equal("EMC non response timeout.", error.DepartureException.Message);
+                    CommandSteps.Run(emc, "Disconnect");
+                }
+            });
+        }
+    }
+}
