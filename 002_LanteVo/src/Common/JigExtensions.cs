@@ -196,5 +196,47 @@ namespace LanteVo.Common
         }
 
         #endregion
+        // StarChart / Arbitrary (issue 10)
+        public static string ToLowerFirstChar(this string text) =>
+            string.IsNullOrEmpty(text) ? text : char.ToLowerInvariant(text[0]) + text.Substring(1);
+
+        /// <summary>The first line matching the pattern; none throws.</summary>
+        public static string SearchOneLine(this List<string> lines, string pattern) =>
+            lines[lines.SearchOneLineIndex(pattern)];
+
+        /// <summary>The index of the first line matching the pattern; none throws.</summary>
+        public static int SearchOneLineIndex(this List<string> lines, string pattern)
+        {
+            var index = lines.FindIndex(l => Regex.IsMatch(l, pattern));
+            if (index < 0) throw new ArgumentException("Can not found log. pattern: " + pattern);
+            return index;
+        }
+
+        /// <summary>Every line matching the pattern; none throws when isThrow, else an empty array.</summary>
+        public static string[] SearchMultiLine(this List<string> lines, string pattern, bool isThrow = true)
+        {
+            var found = lines.Where(l => Regex.IsMatch(l, pattern)).ToArray();
+            if (found.Length == 0 && isThrow) throw new ArgumentException("Can not found log. pattern: " + pattern);
+            return found;
+        }
+
+        /// <summary>The group of the pattern's match in the text; no match throws.</summary>
+        public static string Extract(this string text, string pattern, int groupNo)
+        {
+            var match = Regex.Match(text, pattern);
+            if (!match.Success) throw new ArgumentException("Can not extract. pattern: " + pattern);
+            return match.Groups[groupNo].Value;
+        }
+
+        /// <summary>count lines from start.</summary>
+        public static string[] Extract(this List<string> lines, int start, int count) =>
+            lines.GetRange(start, count).ToArray();
+
+        /// <summary>Whether the image package folder holds preinstall path files (the preinstall runs).</summary>
+        public static bool CheckPreinstall()
+        {
+            var path = Path.Combine(Properties.Settings.Default.FirmPath, JigStoreCmdResponse.Common.ImagePackageId.Data ?? string.Empty);
+            return Directory.Exists(path) && Directory.GetFiles(path, "preinstall_path*.txt").Length > 0;
+        }
     }
 }

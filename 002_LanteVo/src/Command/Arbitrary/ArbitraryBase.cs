@@ -1,5 +1,5 @@
 using LanteVo.Common;
-using LanteVo.Common.JigStoreCmdResponse;
+using static LanteVo.Common.JigStoreCmdResponse;
 using System;
 using System.Text.RegularExpressions;
 

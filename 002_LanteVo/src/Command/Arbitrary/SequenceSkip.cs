@@ -144,9 +144,9 @@ namespace LanteVo.Command.Arbitrary
             {
                 // ModelTypeを取得(ドライブ結果のレスポンスから)
                 var dataType = Common.JigStoreCmdResponse.Diag.ModelType.Data;
-                // None means Diag has not reported a model yet, so matching is refused instead of
+                // Unknown means Diag has not reported a model yet, so matching is refused instead of
                 // treated as no match.
-                if (dataType == Common.JigStoreCmdResponse.Diag.ModelTypeEnum.None)
+                if (dataType == Common.JigStoreCmdResponse.Diag.ModelTypeEnum.Unknown)
                 {
                     JigLogManager.Instance.SetErrorAsync("There is no modelType.");
                     throw new ArgumentException("There is no modelType.");
@@ -317,7 +317,7 @@ namespace LanteVo.Command.Arbitrary
                 }
 
                 string modelDiag;
-                if (Common.JigStoreCmdResponse.Diag.ModelType.Data == Common.JigStoreCmdResponse.Diag.ModelTypeEnum.None)
+                if (Common.JigStoreCmdResponse.Diag.ModelType.Data == Common.JigStoreCmdResponse.Diag.ModelTypeEnum.Unknown)
                 {
                     var error = "Model Type from Diag is not set.";
 
@@ -373,9 +373,9 @@ namespace LanteVo.Command.Arbitrary
             {
                 var model = Common.JigStoreCmdResponse.Common.ModelInfoFromTrayId.Data;
 
-                // None means Tray ID discrimination has not run yet. The error is raised as
+                // Unknown means Tray ID discrimination has not run yet. The error is raised as
                 // KeyNotFoundException but is still wrapped below.
-                if (model == Common.JigStoreCmdResponse.Common.Model.None)
+                if (model == Common.JigStoreCmdResponse.Common.Model.Unknown)
                 {
                     JigLogManager.Instance.SetErrorAsync("Model discrimination from Tray ID is not performed.");
                     throw new KeyNotFoundException("Model discrimination from Tray ID is not performed.");

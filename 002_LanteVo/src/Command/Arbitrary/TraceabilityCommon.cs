@@ -1,5 +1,5 @@
 using LanteVo.Common;
-using LanteVo.Common.JigJsonArbitrary;
+using static LanteVo.Common.JigJsonArbitrary;
 using LanteVo.Common.Log;
 using System;
 using System.Collections.Generic;

@@ -1,6 +1,6 @@
 using LanteVo.Common;
-using LanteVo.Common.JigJsonStarChart;
-using LanteVo.Common.JigStoreCmdResponse;
+using static LanteVo.Common.JigJsonStarChart;
+using static LanteVo.Common.JigStoreCmdResponse;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;

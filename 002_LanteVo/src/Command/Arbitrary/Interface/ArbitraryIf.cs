@@ -1,5 +1,5 @@
 using LanteVo.Common;
-using LanteVo.Common.JigJsonArbitrary;
+using static LanteVo.Common.JigJsonArbitrary;
 using System;
 using System.Drawing.Imaging;
 using System.Threading.Tasks;

@@ -1,6 +1,6 @@
 using System.Threading.Tasks;
 using LanteVo.Common;
-using LanteVo.Common.JigJsonStarChart;
+using static LanteVo.Common.JigJsonStarChart;
 using LanteVo.Command.StarChart;
 
 /// <summary>LanteVo.Command.StarChart.Interface</summary>
