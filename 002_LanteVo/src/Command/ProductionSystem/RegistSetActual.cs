@@ -74,9 +74,9 @@ namespace LanteVo.Command.ProductionSystem
                             throw new ArgumentException(msg);
                         }
 
-                        // InitializeValue means the model type was never read. Without this check
+                        // Unknown means the model type was never read. Without this check
                         // the category below would silently take the non-CEX value.
-                        if (JigStoreCmdResponse.Diag.ModelType.Data == JigStoreCmdResponse.Diag.ModelTypeEnum.InitializeValue)
+                        if (JigStoreCmdResponse.Diag.ModelType.Data == JigStoreCmdResponse.Diag.ModelTypeEnum.Unknown)
                         {
                             string msg = "Data is not set in model type.";
                             JigLogManager.Instance.SetErrorAsync(msg);

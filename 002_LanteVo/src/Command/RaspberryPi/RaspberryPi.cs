@@ -93,7 +93,7 @@ namespace LanteVo.Command.RaspberryPi
                 var nonResTimeoutMs = res.NonResTimeoutMs ?? 60000;           // Default 60 sec
                 // Falls back to a 60 s idle timeout when the response does not give one; the total
                 // response wait is fixed at 260 s.
-                var result = await RaspberryPiCommand.ReadCommandExecute(res.Judge, res.NgJudge, nonResTimeoutMs: nonResTimeoutMs, resTimeoutMs: 260000);
+                var result = await RaspberryPiCommand.ReadCommandExecute(res.Judge, res.NgJudge, nonResTimeoutMs: nonResTimeoutMs, sysTimeoutMs: 260000);
                 
                 JigLogManager.Instance.SetInfoAsync("Result:" + result);
             }
@@ -136,7 +136,7 @@ namespace LanteVo.Command.RaspberryPi
             {
                 // Response wait
                 var nonResTimeoutMs = res.NonResTimeoutMs ?? 60000;           // Default 60 sec
-                var result = await RaspberryPiCommand.ReadCommandExecute(res.Judge, res.NgJudge, nonResTimeoutMs: nonResTimeoutMs, resTimeoutMs: 260000);
+                var result = await RaspberryPiCommand.ReadCommandExecute(res.Judge, res.NgJudge, nonResTimeoutMs: nonResTimeoutMs, sysTimeoutMs: 260000);
 
                 JigLogManager.Instance.SetInfoAsync("Result:" + result);
             }
@@ -247,7 +247,7 @@ namespace LanteVo.Command.RaspberryPi
                 // Shorter 20 s default idle timeout than the 60 s used elsewhere, for the device
                 // listing.
                 var nonResTimeoutMs = resData.NonResTimeoutMs ?? 20000;
-                var result = await RaspberryPiCommand.ReadCommandExecute(resData.Judge, resData.NgJudge, nonResTimeoutMs: nonResTimeoutMs, resTimeoutMs: 260000);
+                var result = await RaspberryPiCommand.ReadCommandExecute(resData.Judge, resData.NgJudge, nonResTimeoutMs: nonResTimeoutMs, sysTimeoutMs: 260000);
                 JigLogManager.Instance.SetInfoAsync("Result:" + result);
 
                 if (Regex.IsMatch(result, judgeRealtek))

@@ -1,5 +1,5 @@
 using LanteVo.Common;
-using LanteVo.Common.JigJsonSftpSoundPlayer;
+using static LanteVo.Common.JigJsonSftpSoundPlayer;
 using System.Threading.Tasks;
 using System.IO;
 using System;
