@@ -19,7 +19,30 @@ id jig >/dev/null 2>&1 || $SUDO useradd -m -p "*" -s /bin/bash jig
 [ -f "$state/id_rsa" ] || $SUDO ssh-keygen -q -t rsa -b 2048 -m PEM -N '' -f "$state/id_rsa"
 [ -f "$state/host_key" ] || $SUDO ssh-keygen -q -t rsa -b 2048 -N '' -f "$state/host_key"
 $SUDO install -d -o jig -g jig -m 700 ~jig/.ssh
+# The sound player's folder (factoryIni soundPlayer.targetPath).
+$SUDO install -d -o jig -g jig "$(sed -n '/"soundPlayer"/,/}/s/.*"targetPath": *"\([^"]*\)".*/\1/p' "$ini")"
 $SUDO install -o jig -g jig -m 600 "$state/id_rsa.pub" ~jig/.ssh/authorized_keys
+# The Pi's own tools as the jig calls them: sudo (runs the command), the NIC eFuse writer
+# rtunicpg (/efuse /barmac <mac> stores the MAC, /efuse /show prints it as aa:bb:..), lsusb
+# (lists the USB-Ethernet adapter the box holds: ~/.usbether, Realtek by default).
+$SUDO install -d -o pi -g pi ~pi/bin ~pi/rtunicpg
+printf '#!/bin/sh\nexec "$@"\n' | $SUDO tee ~pi/bin/sudo >/dev/null
+$SUDO tee ~pi/rtunicpg/rtunicpg-arm-cortex >/dev/null <<'TOOL'
+#!/bin/sh
+case "$1 $2" in
+"/efuse /barmac") echo "$3" | grep -Eq '^[0-9A-Fa-f]{12}$' || { echo "barmac write NG: $3"; exit 1; }
+    echo "$3" > "$HOME/.efuse_mac"; echo "barmac write OK";;
+"/efuse /show") sed 's/../&:/g; s/:$//' "$HOME/.efuse_mac";;
+*) echo "usage: $0 /efuse /barmac <mac> | /efuse /show"; exit 1;;
+esac
+TOOL
+$SUDO tee ~pi/bin/lsusb >/dev/null <<'TOOL'
+#!/bin/sh
+echo "Bus 001 Device 001: ID 1d6b:0002 Linux Foundation 2.0 root hub"
+echo "Bus 001 Device 002: ID $(cat "$HOME/.usbether" 2>/dev/null || echo 0bda:8153) USB-Ethernet adapter"
+TOOL
+$SUDO chown pi:pi ~pi/bin/* ~pi/rtunicpg/*
+$SUDO chmod 755 ~pi/bin/* ~pi/rtunicpg/*
 $SUDO tee "$state/sshd_config" >/dev/null <<CONF
 ListenAddress 127.0.0.1
 Port $port

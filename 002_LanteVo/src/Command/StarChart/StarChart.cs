@@ -388,7 +388,7 @@ namespace LanteVo.Command.StarChart
                     KibanIdUvLastTime.Data = response.Body.Parameter[key];
                     JigLogManager.Instance.SetInfoAsync($"response / {key} : {response.Body.Parameter[key]}");
                 }
-                else if (Plc.IsUvKibanId.Data)
+                else if (JigStoreCmdResponse.Plc.IsUvKibanId.Data)
                 {
                     string error = "Kiban ID is not read.";
                     JigLogManager.Instance.SetErrorAsync(error);
@@ -398,14 +398,14 @@ namespace LanteVo.Command.StarChart
                 // The heat sink ID is queried whenever present. It is required only when
                 // IsUvKibanId is false, so exactly one of the two IDs is mandatory, chosen by the
                 // PLC flag. Both may be fetched in one call.
-                if (!string.IsNullOrEmpty(Barcode.HeatSinkId.Data))
+                if (!string.IsNullOrEmpty(JigStoreCmdResponse.Barcode.HeatSinkId.Data))
                 {
-                    JigLogManager.Instance.SetInfoAsync($"Heat Sink SoC ID:{Barcode.HeatSinkId.Data}");
+                    JigLogManager.Instance.SetInfoAsync($"Heat Sink SoC ID:{JigStoreCmdResponse.Barcode.HeatSinkId.Data}");
                     BodyData bodyData = new BodyData
                     {
                         Command = Command.GetUvTime.ToString()
                     };
-                    bodyData.AddParameter(ParameterKey.Id, Barcode.HeatSinkId.Data);
+                    bodyData.AddParameter(ParameterKey.Id, JigStoreCmdResponse.Barcode.HeatSinkId.Data);
 
                     StarChartJsonResponse response = await JsonPostAndResponse(bodyData);
 
@@ -417,7 +417,7 @@ namespace LanteVo.Command.StarChart
                     HeatSinkIdUvLastTime.Data = response.Body.Parameter[key];
                     JigLogManager.Instance.SetInfoAsync($"response / {key} : {response.Body.Parameter[key]}");
                 }
-                else if (!Plc.IsUvKibanId.Data)
+                else if (!JigStoreCmdResponse.Plc.IsUvKibanId.Data)
                 {
                     string error = "Heat Sink SoC ID is not read.";
                     JigLogManager.Instance.SetErrorAsync(error);
@@ -446,7 +446,7 @@ namespace LanteVo.Command.StarChart
                 // Only one ID is sent per call, chosen by the PLC flag. Its LastTime must already
                 // be set, normally by GetUvTime. The total time is a uint and is always non-empty,
                 // so AddParameter cannot reject it.
-                if (Plc.IsUvKibanId.Data)
+                if (JigStoreCmdResponse.Plc.IsUvKibanId.Data)
                 {
                     if (string.IsNullOrEmpty(KibanId.Data))
                     {
@@ -472,15 +472,15 @@ namespace LanteVo.Command.StarChart
                 }
                 else
                 {
-                    if (string.IsNullOrEmpty(Barcode.HeatSinkId.Data))
+                    if (string.IsNullOrEmpty(JigStoreCmdResponse.Barcode.HeatSinkId.Data))
                     {
                         string error = "Heat Sink SoC ID is not read.";
                         JigLogManager.Instance.SetErrorAsync(error);
                         throw new ArgumentException(error);
                     }
 
-                    JigLogManager.Instance.SetInfoAsync($"Heat Sink SoC ID:{Barcode.HeatSinkId.Data}");
-                    bodyData.AddParameter(ParameterKey.Id, Barcode.HeatSinkId.Data);
+                    JigLogManager.Instance.SetInfoAsync($"Heat Sink SoC ID:{JigStoreCmdResponse.Barcode.HeatSinkId.Data}");
+                    bodyData.AddParameter(ParameterKey.Id, JigStoreCmdResponse.Barcode.HeatSinkId.Data);
 
                     if (string.IsNullOrEmpty(HeatSinkIdUvLastTime.Data))
                     {
