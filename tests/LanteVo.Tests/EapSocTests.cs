@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.IO.Compression;
 using System.Linq;
 using LanteVo.Common;
 using Xunit;
@@ -15,7 +16,7 @@ namespace LanteVo.Tests
     {
         /// <summary>
         /// EAP challenge, the SoC session (loader by XMODEM-1K, boot, baud changes, commands,
-        /// temperature, NAND info, diag run) and the EMC session (checksummed command, firmware by
+        /// temperature, NAND info, diag run, LSI diag image by SFTP and its run) and the EMC session (checksummed command, firmware by
         /// XMODEM, NVS write and read-back, error-log dump handed to the opener) end in PASS.
         /// </summary>
         [Fact]
@@ -26,6 +27,8 @@ namespace LanteVo.Tests
             {
                 Isolated.Run(() =>
                 {
+                    Dispatch.StartSshd();
+                    File.Delete("/tmp/lsi_diag.bin");
                     using (new EapStub.EapLoader(50010))
                     using (var soc = new UartStub.SocConsole("/tmp/ttyEapSoc"))
                     using (var emc = new UartStub.EmcConsole("/tmp/ttyEmc"))
@@ -46,6 +49,46 @@ namespace LanteVo.Tests
         }
 
         /// <summary>
+        /// The LSI diag SFTP jobs: an image from the firmware folder uploaded and run, the FW1
+        /// image and the token chosen by the NAND ID in NANDINFO.txt of the EFC_FW1_DATA archive.
+        /// </summary>
+        [Fact]
+        public void LsiDiag_UploadsByNandIdAndRuns()
+        {
+            Isolated.Run(() =>
+            {
+                Dispatch.StartSshd();
+                var firm = Path.Combine(JigSession.Folder, "Firm");
+                Directory.CreateDirectory(firm);
+                File.WriteAllText(Path.Combine(firm, "lsi_diag.bin"), "image");
+                File.Delete(Path.Combine(firm, "EFC_FW1_DATA"));
+                using (var zip = ZipFile.Open(Path.Combine(firm, "EFC_FW1_DATA"), ZipArchiveMode.Create))
+                {
+                    AddEntry(zip, "NANDINFO.txt", "other\t111111111111\tl.bin\tg.bin\tt.bin\nnand_odp\t98DE98927250XX\tlinux.bin\tgameos.bin\ttoken.bin\n");
+                    AddEntry(zip, "gameos.bin", "fw1");
+                    AddEntry(zip, "token.bin", "token");
+                }
+                using (new UartStub.SocConsole("/tmp/ttyEapSoc"))
+                {
+                    var eapSoc = Dispatch.Load("EapSoc");
+                    foreach (var step in new[] { "Connect", "EapMode", "EapXmodemRequest", "XmodemTransfer", "EapXmodemResult", "EapBoot", "SocMode", "GetNandInfoJudge" }) Dispatch.Run(eapSoc, step);
+                    Assert.True(JigStoreCmdResponse.Soc.IsODP.Data);
+                    foreach (var step in new[] { "LsiDiagImageWriterAndRun", "LsiDiagFw1WriterAndRun", "LsiDiagTokenWriter", "Disconnect" }) Dispatch.Run(eapSoc, step);
+                    Assert.Equal("fw1", File.ReadAllText("/tmp/gameos.bin"));
+                    Assert.Equal("token", File.ReadAllText("/tmp/token.bin"));
+                }
+            });
+        }
+
+        private static void AddEntry(ZipArchive zip, string name, string text)
+        {
+            using (var writer = new StreamWriter(zip.CreateEntry(name).Open()))
+            {
+                writer.Write(text);
+            }
+        }
+
+        /// <summary>
         /// A reply matching ngJudge ends the step FAIL, as does a temperature over the limit, and a
         /// reply that never comes ends it by the no-response timeout.
         /// </summary>
@@ -56,21 +99,22 @@ namespace LanteVo.Tests
             {
                 using (new UartStub.SocConsole("/tmp/ttyEapSoc"))
                 {
-                    var eapSoc = CommandSteps.Load<JigJsonEapSoc>();
-                    CommandSteps.Run(eapSoc, "Connect", "EapMode", "EapXmodemRequest", "XmodemTransfer", "EapXmodemResult", "EapBoot", "SocMode");
+                    var eapSoc = Dispatch.Load("EapSoc");
+                    foreach (var step in new[] { "Connect", "EapMode", "EapXmodemRequest", "XmodemTransfer", "EapXmodemResult", "EapBoot", "SocMode" }) Dispatch.Run(eapSoc, step);
 
                     var diag = (JigJsonEapSoc.RequestData)eapSoc.CmdList["DiagAllRun"].Item2;
                     diag.Command = "diag cpu ng";
-                    var error = Assert.Throws<JigCustomException>(() => CommandSteps.Run(eapSoc, "DiagAllRun"));
+                    var error = Dispatch.Fails(eapSoc, "DiagAllRun");
                     Assert.StartsWith("NG Judge match : diag ng: FAIL", error.DepartureException.Message);
 
                     ((JigJsonEapSoc.SocTempResponseData)eapSoc.CmdList["JudgeSocTemp"].Item3).Max = 41.0f;
-                    error = Assert.Throws<JigCustomException>(() => CommandSteps.Run(eapSoc, "SocTempRequest", "JudgeSocTemp"));
+                    Dispatch.Run(eapSoc, "SocTempRequest");
+                    error = Dispatch.Fails(eapSoc, "JudgeSocTemp");
                     Assert.Equal("The maximum temperature of SoC has been exceeded. Spec: 41 Max Temp: 42.5", error.DepartureException.Message);
 
-                    error = Assert.Throws<JigCustomException>(() => CommandSteps.Run(eapSoc, "JudgeSocTemp"));
+                    error = Dispatch.Fails(eapSoc, "JudgeSocTemp");
                     Assert.IsType<TimeoutException>(error.DepartureException);
-                    CommandSteps.Run(eapSoc, "Disconnect");
+                    Dispatch.Run(eapSoc, "Disconnect");
                 }
             });
         }

@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Linq;
-using LanteVo.Command.Eap;
 using LanteVo.Common;
 using Xunit;
 
@@ -24,17 +23,16 @@ namespace LanteVo.Tests
             {
                 using (var loader = new EapStub.EapLoader(50010))
                 {
-                    var eap = CommandSteps.Load<JigJsonEap>();
-                    CommandSteps.Run(eap, "Connect", "Auth1Request");
+                    var eap = Dispatch.Load("Eap");
+                    foreach (var step in new[] { "Connect", "Auth1Request" }) Dispatch.Run(eap, step);
                     Assert.Equal(0x48, JigStoreCmdResponse.Eap.ChallengeData.Data.Length);
                     JigStoreCmdResponse.Picsy.EapLoaderFwAuth.Data = "A1B2C3D4";
-                    CommandSteps.Run(eap, "Auth2Request");
+                    Dispatch.Run(eap, "Auth2Request");
 
                     var file = Path.Combine(JigSession.Folder, "tmp", "image.bin");
                     File.WriteAllBytes(file, Enumerable.Range(0, 20000).Select(i => (byte)(i * 7)).ToArray());
-                    var firm = (LoaderFirm)eap.ClsInstances["LoaderFirm"];
-                    firm.WrMemRequestByFile(new JigJsonEap.WrMemRequestData { Address = "80001000", FileName = file }, new JigJsonEap.ResponseData()).GetAwaiter().GetResult();
-                    CommandSteps.Run(eap, "DiagRun");
+                    Dispatch.Run(eap, "WrMemRequestByFile", new JigJsonEap.WrMemRequestData { Address = "80001000", FileName = file });
+                    Dispatch.Run(eap, "DiagRun");
 
                     Assert.Equal(new[] { "14 0", "16 0", "12 0", "12 0", "12 0", "18 0", "1A 0" }, loader.Log);
                     Assert.True(loader.DiagStarted);
@@ -53,9 +51,9 @@ namespace LanteVo.Tests
             {
                 using (new EapStub.EapLoader(50010))
                 {
-                    var eap = CommandSteps.Load<JigJsonEap>();
-                    CommandSteps.Run(eap, "Connect", "Auth1Request");
-                    var error = Assert.Throws<JigCustomException>(() => CommandSteps.Run(eap, "WrMemRequestByFile"));
+                    var eap = Dispatch.Load("Eap");
+                    foreach (var step in new[] { "Connect", "Auth1Request" }) Dispatch.Run(eap, step);
+                    var error = Dispatch.Fails(eap, "WrMemRequestByFile");
                     Assert.Equal("Command (0x13) Error. result: 00000003", error.DepartureException.Message);
                 }
             });

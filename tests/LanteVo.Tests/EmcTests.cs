@@ -22,16 +22,16 @@ namespace LanteVo.Tests
             {
                 using (new UartStub.EmcConsole("/tmp/ttyEmc"))
                 {
-                    var emc = CommandSteps.Load<JigJsonEmc>();
-                    CommandSteps.Run(emc, "Connect", "CheckSumModeOn");
+                    var emc = Dispatch.Load("Emc");
+                    foreach (var step in new[] { "Connect", "CheckSumModeOn" }) Dispatch.Run(emc, step);
                     var version = (JigJsonEmc.ResponseData)emc.CmdList["Version"].Item3;
                     version.Judge = "^OK ver fw 0 00000000$";
-                    CommandSteps.Run(emc, "Version");
+                    Dispatch.Run(emc, "Version");
 
                     version.Judge = "^>$";
-                    var error = Assert.Throws<JigCustomException>(() => CommandSteps.Run(emc, "Version"));
+                    var error = Dispatch.Fails(emc, "Version");
                     Assert.Equal("OK Judge match. But CheckSum error : > / judge string : ^>$", error.DepartureException.Message);
-                    CommandSteps.Run(emc, "Disconnect");
+                    Dispatch.Run(emc, "Disconnect");
                 }
             });
         }
@@ -47,25 +47,25 @@ namespace LanteVo.Tests
             {
                 using (var console = new UartStub.EmcConsole("/tmp/ttyEmc"))
                 {
-                    var emc = CommandSteps.Load<JigJsonEmc>();
+                    var emc = Dispatch.Load("Emc");
                     var file = Path.Combine(JigSession.Folder, "tmp", "fw.bin");
                     File.WriteAllBytes(file, Enumerable.Range(0, 300).Select(i => (byte)(i % 251)).ToArray());
                     ((JigJsonEmc.FileRequestData)emc.CmdList["XmodemTransferForLocal"].Item2).FileName = file;
-                    CommandSteps.Run(emc, "Connect", "FwLoadRequest", "XmodemTransferForLocal", "FwLoadResult");
+                    foreach (var step in new[] { "Connect", "FwLoadRequest", "XmodemTransferForLocal", "FwLoadResult" }) Dispatch.Run(emc, step);
                     Assert.True(console.Received.Single().SequenceEqual(File.ReadAllBytes(file)));
 
                     var request = (JigJsonEmc.RequestData)emc.CmdList["Version"].Item2;
                     request.Command = "bogus";
-                    var error = Assert.Throws<JigCustomException>(() => CommandSteps.Run(emc, "Version"));
+                    var error = Dispatch.Fails(emc, "Version");
                     Assert.StartsWith("NG Judge match : NG bogus unknown", error.DepartureException.Message);
 
                     request.Command = "ver";
                     var response = (JigJsonEmc.ResponseData)emc.CmdList["Version"].Item3;
                     response.Judge = "^OK ver fw 9";
                     response.NonResTimeoutMs = 300;
-                    error = Assert.Throws<JigCustomException>(() => CommandSteps.Run(emc, "Version"));
+                    error = Dispatch.Fails(emc, "Version");
                     Assert.Equal("EMC non response timeout.", error.DepartureException.Message);
-                    CommandSteps.Run(emc, "Disconnect");
+                    Dispatch.Run(emc, "Disconnect");
                 }
             });
         }
