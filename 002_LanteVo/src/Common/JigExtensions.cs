@@ -207,5 +207,119 @@ namespace LanteVo.Common
         /// 16進文字列のバイト順を逆にする。(例: "41424344" -> "44434241")
         /// </summary>
         public static string EndianChange(this string hex) => string.Concat(hex.SubstringAtCount(2).Reverse());
+
+        // EAP / EapSoc / Emc : ファームウェアフォルダのファイル、zip展開、SFTP転送
+        #region ファームウェアファイル
+
+        /// <summary>
+        /// ファームウェアフォルダ (FirmPath/イメージパッケージID/)
+        /// </summary>
+        private static string FirmFolder => Path.Combine(Properties.Settings.Default.FirmPath, JigStoreCmdResponse.Common.ImagePackageId.Data ?? string.Empty);
+
+        /// <summary>
+        /// ファームウェアフォルダのzip(拡張子なしの名前)を archive/名前/ に展開する。(既存のファイルは上書き)
+        /// </summary>
+        public static void ExtractFileFromZip(string zipName)
+        {
+            var dest = Path.Combine(FirmFolder, "archive", zipName);
+            using (var zip = System.IO.Compression.ZipFile.OpenRead(Path.Combine(FirmFolder, zipName)))
+            {
+                foreach (var entry in zip.Entries.Where(e => e.Name.Length > 0))
+                {
+                    var path = Path.Combine(dest, entry.FullName);
+                    Directory.CreateDirectory(Path.GetDirectoryName(path));
+                    System.IO.Compression.ZipFileExtensions.ExtractToFile(entry, path, true);
+                }
+            }
+            JigLogManager.Instance.SetInfoAsync($"Extract {zipName} -> {dest}");
+        }
+
+        /// <summary>
+        /// ファームウェアフォルダにzip(拡張子なしの名前)があるか
+        /// </summary>
+        public static bool ZipFileJudge(string zipName)
+        {
+            return File.Exists(Path.Combine(FirmFolder, zipName));
+        }
+
+        /// <summary>
+        /// ファイルのフルパスを返す: そのままのパス、ファームウェアフォルダ内のパス、
+        /// ファームウェアフォルダ以下で名前が name で始まる最初のファイルの順に探す。ない場合は例外。
+        /// </summary>
+        public static string FileExistenceCheck(string name)
+        {
+            var inFirm = Path.Combine(FirmFolder, name);
+            var found = File.Exists(name) ? name
+                : File.Exists(inFirm) ? inFirm
+                : Directory.Exists(FirmFolder) ? Directory.GetFiles(FirmFolder, Path.GetFileName(name) + "*", SearchOption.AllDirectories).OrderBy(f => f).FirstOrDefault()
+                : null;
+            if (found == null)
+            {
+                var msg = $"File is not found. / {name} / Folder : {FirmFolder}";
+                JigLogManager.Instance.SetErrorAsync(msg);
+                throw new FileNotFoundException(msg);
+            }
+            return Path.GetFullPath(found);
+        }
+
+        /// <summary>
+        /// ファイルを鍵認証のSFTP(ポート22)でホストの指定パスへ転送する。
+        /// </summary>
+        public static void SftpFileUpload(string file, string host, string targetPath, string keyFile, string account)
+        {
+            var auth = new Renci.SshNet.PrivateKeyAuthenticationMethod(account, new Renci.SshNet.PrivateKeyFile(keyFile));
+            using (var sftp = new Renci.SshNet.SftpClient(new Renci.SshNet.ConnectionInfo(host, 22, account, auth)))
+            using (var fs = File.OpenRead(file))
+            {
+                sftp.Connect();
+                sftp.UploadFile(fs, targetPath + "/" + Path.GetFileName(file), true);
+                JigLogManager.Instance.SetInfoAsync($"SFTP upload : {file} -> {host}:{targetPath}");
+            }
+        }
+
+        #endregion
+
+        // StarChart / Arbitrary (issue 10)
+        public static string ToLowerFirstChar(this string text) =>
+            string.IsNullOrEmpty(text) ? text : char.ToLowerInvariant(text[0]) + text.Substring(1);
+
+        /// <summary>The first line matching the pattern; none throws.</summary>
+        public static string SearchOneLine(this List<string> lines, string pattern) =>
+            lines[lines.SearchOneLineIndex(pattern)];
+
+        /// <summary>The index of the first line matching the pattern; none throws.</summary>
+        public static int SearchOneLineIndex(this List<string> lines, string pattern)
+        {
+            var index = lines.FindIndex(l => Regex.IsMatch(l, pattern));
+            if (index < 0) throw new ArgumentException("Can not found log. pattern: " + pattern);
+            return index;
+        }
+
+        /// <summary>Every line matching the pattern; none throws when isThrow, else an empty array.</summary>
+        public static string[] SearchMultiLine(this List<string> lines, string pattern, bool isThrow = true)
+        {
+            var found = lines.Where(l => Regex.IsMatch(l, pattern)).ToArray();
+            if (found.Length == 0 && isThrow) throw new ArgumentException("Can not found log. pattern: " + pattern);
+            return found;
+        }
+
+        /// <summary>The group of the pattern's match in the text; no match throws.</summary>
+        public static string Extract(this string text, string pattern, int groupNo)
+        {
+            var match = Regex.Match(text, pattern);
+            if (!match.Success) throw new ArgumentException("Can not extract. pattern: " + pattern);
+            return match.Groups[groupNo].Value;
+        }
+
+        /// <summary>count lines from start.</summary>
+        public static string[] Extract(this List<string> lines, int start, int count) =>
+            lines.GetRange(start, count).ToArray();
+
+        /// <summary>Whether the image package folder holds preinstall path files (the preinstall runs).</summary>
+        public static bool CheckPreinstall()
+        {
+            var path = Path.Combine(Properties.Settings.Default.FirmPath, JigStoreCmdResponse.Common.ImagePackageId.Data ?? string.Empty);
+            return Directory.Exists(path) && Directory.GetFiles(path, "preinstall_path*.txt").Length > 0;
+        }
     }
 }
