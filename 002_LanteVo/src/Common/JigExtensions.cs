@@ -196,5 +196,15 @@ namespace LanteVo.Common
         }
 
         #endregion
+
+        // Picsy
+        /// <summary>ファイルサイズ(バイト)を返す。</summary>
+        public static long FileSize(this string path) => new FileInfo(path).Length;
+
+        /// <summary>一時ファイルがあれば削除する。</summary>
+        public static void DeleteTmpFile(string path)
+        {
+            if (File.Exists(path)) File.Delete(path);
+        }
     }
 }

@@ -1,8 +1,8 @@
 using System;
 using System.Threading.Tasks;
 using LanteVo.Common;
-using LanteVo.Common.JigJsonPicsy;
-using LanteVo.Common.JigStoreCmdResponse;
+using static LanteVo.Common.JigJsonPicsy;
+using static LanteVo.Common.JigStoreCmdResponse;
 
 namespace LanteVo.Command.Picsy
 {

@@ -3,8 +3,8 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text.RegularExpressions;
 using LanteVo.Common;
-using LanteVo.Common.JigJsonPicsy;
-using LanteVo.Common.JigStoreCmdResponse;
+using static LanteVo.Common.JigJsonPicsy;
+using static LanteVo.Common.JigStoreCmdResponse;
 using Newtonsoft.Json;
 
 namespace LanteVo.Command.Picsy

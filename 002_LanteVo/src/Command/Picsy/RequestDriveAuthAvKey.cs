@@ -1,7 +1,7 @@
 using System;
 using LanteVo.Common;
-using LanteVo.Common.JigJsonPicsy;
-using LanteVo.Common.JigStoreCmdResponse;
+using static LanteVo.Common.JigJsonPicsy;
+using static LanteVo.Common.JigStoreCmdResponse;
 using Newtonsoft.Json;
 
 namespace LanteVo.Command.Picsy

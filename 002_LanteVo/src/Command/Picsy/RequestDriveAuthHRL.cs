@@ -4,7 +4,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using LanteVo.Common;
 using Newtonsoft.Json;
-using LanteVo.Common.JigJsonPicsy;
+using static LanteVo.Common.JigJsonPicsy;
 
 namespace LanteVo.Command.Picsy
 {

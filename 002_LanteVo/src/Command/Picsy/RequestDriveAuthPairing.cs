@@ -1,4 +1,5 @@
 using System;
+using LanteVo.Common;
 using Newtonsoft.Json;
 
 namespace LanteVo.Command.Picsy

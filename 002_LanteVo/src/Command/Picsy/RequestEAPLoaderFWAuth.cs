@@ -1,7 +1,7 @@
 using System;
 using System.Threading.Tasks;
 using LanteVo.Common;
-using LanteVo.Common.JigJsonPicsy;
+using static LanteVo.Common.JigJsonPicsy;
 using Newtonsoft.Json;
 
 namespace LanteVo.Command.Picsy
@@ -18,6 +18,9 @@ namespace LanteVo.Command.Picsy
         public RequestEAPLoaderFWAuth(PicsyCommand picsy) : base(picsy)
         {
         }
+        // This class sends and reads its request itself, not through the base delegates.
+        protected override RequestDataSetDelegate RequestDataSet { get { return null; } }
+        protected override ResponseDataSetDelegate ResponseDataSet { get { return null; } }
         #endregion ~Constructor region
 
         #region Public method region

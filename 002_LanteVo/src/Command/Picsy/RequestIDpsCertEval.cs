@@ -1,6 +1,6 @@
 using LanteVo.Common;
-using LanteVo.Common.JigJsonPicsy;
-using LanteVo.Common.JigStoreCmdResponse;
+using static LanteVo.Common.JigJsonPicsy;
+using static LanteVo.Common.JigStoreCmdResponse;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;
@@ -22,6 +22,9 @@ namespace LanteVo.Command.Picsy
             : base(picsy)
         {
         }
+        // This class sends and reads its request itself, not through the base delegates.
+        protected override RequestDataSetDelegate RequestDataSet { get { return null; } }
+        protected override ResponseDataSetDelegate ResponseDataSet { get { return null; } }
 
         /// <summary>
         /// Performs one write followed by one read on the Picsy connection. The reply is matched to

@@ -8,8 +8,8 @@ using System.Threading.Tasks;
 using System.Collections.Generic;
 using Newtonsoft.Json;
 using LanteVo.Common;
-using LanteVo.Common.JigJsonPicsy;
-using LanteVo.Common.JigStoreCmdResponse;
+using static LanteVo.Common.JigJsonPicsy;
+using static LanteVo.Common.JigStoreCmdResponse;
 
 namespace LanteVo.Command.Picsy
 {
@@ -45,7 +45,7 @@ namespace LanteVo.Command.Picsy
 		/// RequestFlag "0" fetches and unpacks the image unless a matching file already exists; "1"
 		/// only asks for and checks the checksum; any other flag does nothing.
 		/// </summary>
-		public async Task ImageDataRequestAndResponse(ImageDataRequestData requestData, ResponseData responseData)
+		public async Task ImageDataRequestAndResponse(ImageDataRequestData requestData, JigJsonPicsy.ResponseData responseData)
 		{
 			string className = GetType().Name;
 			string funcName = nameof(ImageDataRequestAndResponse);

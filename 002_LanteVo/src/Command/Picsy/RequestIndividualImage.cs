@@ -1,7 +1,7 @@
 using Newtonsoft.Json;
 using LanteVo.Common;
-using LanteVo.Common.JigJsonPicsy;
-using LanteVo.Common.JigStoreCmdResponse;
+using static LanteVo.Common.JigJsonPicsy;
+using static LanteVo.Common.JigStoreCmdResponse;
 
 namespace LanteVo.Command.Picsy
 {

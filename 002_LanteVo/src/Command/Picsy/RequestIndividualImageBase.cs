@@ -5,7 +5,7 @@ using System.Threading.Tasks;
 using LanteVo.Common;
 using Newtonsoft.Json;
 using System.IO;
-using LanteVo.Common.JigJsonPicsy;
+using static LanteVo.Common.JigJsonPicsy;
 
 namespace LanteVo.Command.Picsy
 {
@@ -17,7 +17,7 @@ namespace LanteVo.Command.Picsy
     internal abstract class RequestIndividualImageBase : PicsyBase
     {
         /// <summary>define basePath for file path.</summary>
-        private string basePath = @"tmp\";
+        private string basePath = "tmp/";
         /// <summary>define datatype string but It is judged in manufacturing image.</summary>
         private string manuJudge = "ManufacturingImage";
         /// <summary>define datatype string but It is judged in kerneltype.</summary>

@@ -1,6 +1,6 @@
 using LanteVo.Common;
-using LanteVo.Common.JigJsonPicsy;
-using LanteVo.Common.JigStoreCmdResponse;
+using static LanteVo.Common.JigJsonPicsy;
+using static LanteVo.Common.JigStoreCmdResponse;
 using LanteVo.Library;
 using Newtonsoft.Json;
 using System;
@@ -21,11 +21,14 @@ namespace LanteVo.Command.Picsy
     /// </summary>
     internal class RequestIndividualImageEval : PicsyBase
     {
-        private string basePath = @"tmp\";
+        private string basePath = "tmp/";
         public RequestIndividualImageEval(PicsyCommand picsy)
             : base(picsy)
         {
         }
+        // This class sends and reads its request itself, not through the base delegates.
+        protected override RequestDataSetDelegate RequestDataSet { get { return null; } }
+        protected override ResponseDataSetDelegate ResponseDataSet { get { return null; } }
 
         /// <summary>
         /// Performs one write followed by one read, and the reply is paired with the request only
@@ -223,7 +226,7 @@ namespace LanteVo.Command.Picsy
                 // caller asked for.
                 if (!individualImageData.Equals(request.DataName))
                 {
-                    JigExtensions.DeleteTmpFile(individualFile);
+                    JigExtensions.DeleteTmpFile(basePath + individualFile);
                     JigLogManager.Instance.SetInfoAsync("Delete Individual Image:" + basePath + individualFile);
                 }
             }

@@ -1,7 +1,7 @@
 using Newtonsoft.Json;
 using LanteVo.Common;
-using LanteVo.Common.JigJsonPicsy;
-using LanteVo.Common.JigStoreCmdResponse;
+using static LanteVo.Common.JigJsonPicsy;
+using static LanteVo.Common.JigStoreCmdResponse;
 
 namespace LanteVo.Command.Picsy
 {
@@ -25,7 +25,7 @@ namespace LanteVo.Command.Picsy
 		}
 
 		#region 要求データセット
-		private string CreateRequestData(RequestData request)
+		private string CreateRequestData(LanteVo.Common.JigJsonPicsy.RequestData request)
 		{
 			try
 			{

@@ -1,6 +1,6 @@
 using LanteVo.Common;
-using LanteVo.Common.JigJsonPicsy;
-using LanteVo.Common.JigStoreCmdResponse;
+using static LanteVo.Common.JigJsonPicsy;
+using static LanteVo.Common.JigStoreCmdResponse;
 using Newtonsoft.Json;
 
 namespace LanteVo.Command.Picsy

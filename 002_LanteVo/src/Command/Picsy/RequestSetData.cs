@@ -1,8 +1,8 @@
 using System.Collections.Generic;
 using Newtonsoft.Json;
 using LanteVo.Common;
-using LanteVo.Common.JigJsonPicsy;
-using LanteVo.Common.JigStoreCmdResponse;
+using static LanteVo.Common.JigJsonPicsy;
+using static LanteVo.Common.JigStoreCmdResponse;
 
 namespace LanteVo.Command.Picsy
 {
@@ -27,7 +27,7 @@ namespace LanteVo.Command.Picsy
 		}
 
 		#region 要求データセット
-		private string CreateRequestData(RequestData request)
+		private string CreateRequestData(LanteVo.Common.JigJsonPicsy.RequestData request)
 		{
 			try
 			{

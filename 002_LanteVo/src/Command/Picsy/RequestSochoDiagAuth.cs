@@ -1,7 +1,5 @@
 using LanteVo.Common;
-using LanteVo.Common.JigInitializeSetting;
-using LanteVo.Common.JigJsonPicsy;
-using LanteVo.Common.JigUtility;
+using static LanteVo.Common.JigJsonPicsy;
 using Newtonsoft.Json;
 using System;
 using System.Linq;
