@@ -321,9 +321,8 @@ namespace LanteVo.Command.Picsy
 
                 JigLogManager.Instance.SetInfoAsync("Image File Path:" + imageDir + @"\\" + dataIndexName);
 
-                // The path returned is the directory plus the data index name, with no extension;
-                // the log line above writes a doubled backslash, but this path has only one.
-                return imageDir +  @"\" + dataIndexName;
+                // The path returned is the directory plus the data index name, with no extension.
+                return imageDir +  "/" + dataIndexName;
             }
             catch (JigCustomException)
             {

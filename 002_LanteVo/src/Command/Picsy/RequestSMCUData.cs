@@ -20,7 +20,7 @@ namespace LanteVo.Command.Picsy
         /// The path is relative, so the file lands under tmp in the working directory, and that
         /// folder has to exist before FileStream is opened.
         /// </summary>
-        private string basePath = @"tmp\";
+        private string basePath = "tmp/";
         /// <summary>
         /// Vendor, device and revision are sent as these fixed values with every request made by
         /// this class.
