@@ -42,9 +42,9 @@ namespace PicsyStub
         private long nextMac = 0x0200_0000_0000;
 
         /// <summary>
-        /// Makes (once) a CA, a server certificate for localhost and the client certificate at the
-        /// ini's certificatePath (PKCS#12, as the client loads it with its key) with openssl, has
-        /// Mono trust the CA (cert-sync --user), writes the ticket ../Cert/picsy_ticket.zip and listens.
+        /// Makes (once) with openssl a CA that Mono's user store trusts, a server certificate for
+        /// localhost and the client certificate at the ini's certificatePath (PKCS#12, as the client
+        /// loads it with its key), writes the ticket ../Cert/picsy_ticket.zip and listens.
         /// </summary>
         public PicsyServer(string jigFolder, int port = 0)
         {
@@ -54,22 +54,33 @@ namespace PicsyStub
             var dir = Path.Combine(jigFolder, "../Cert/picsy-stand-in");
             if (!File.Exists(Path.Combine(dir, "server.pfx")) || !File.Exists(clientPath))
             {
+                // One CA for the user, kept beside Mono's store; Mono trusts it as <subject hash>.0.
+                var config = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
+                var ca = Path.Combine(config, "picsy-stand-in");
+                if (!File.Exists(Path.Combine(ca, "ca.crt")))
+                {
+                    Directory.CreateDirectory(ca);
+                    Run(ca, "openssl", "req -x509 -newkey rsa:2048 -nodes -keyout ca.key -out ca.crt -days 3650 -subj /CN=Picsy-stand-in-CA -addext basicConstraints=critical,CA:TRUE -addext keyUsage=critical,keyCertSign,cRLSign");
+                }
+                var trust = Path.Combine(config, ".mono/new-certs/Trust");
+                Directory.CreateDirectory(trust);
+                File.Copy(Path.Combine(ca, "ca.crt"), Path.Combine(trust, Run(ca, "openssl", "x509 -hash -noout -in ca.crt").Trim() + ".0"), true);
+
                 Directory.CreateDirectory(dir);
                 Directory.CreateDirectory(Path.GetDirectoryName(clientPath));
                 File.WriteAllText(Path.Combine(dir, "server.ext"), "subjectAltName=DNS:localhost,IP:127.0.0.1,DNS:127.0.0.1\nextendedKeyUsage=serverAuth\n");
+                var signed = $" -CA \"{ca}/ca.crt\" -CAkey \"{ca}/ca.key\" -set_serial {DateTime.Now.Ticks} -days 30";
                 const string pbe = " -passout pass: -certpbe PBE-SHA1-3DES -keypbe PBE-SHA1-3DES -macalg sha1";
                 foreach (var cmd in new[] {
-                    "req -x509 -newkey rsa:2048 -nodes -keyout ca.key -out ca.crt -days 30 -subj /CN=Picsy-stand-in-CA -addext basicConstraints=critical,CA:TRUE -addext keyUsage=critical,keyCertSign,cRLSign",
                     "req -newkey rsa:2048 -nodes -keyout server.key -out server.csr -subj /CN=localhost",
-                    "x509 -req -in server.csr -CA ca.crt -CAkey ca.key -CAcreateserial -out server.crt -days 30 -extfile server.ext",
+                    "x509 -req -in server.csr -out server.crt -extfile server.ext" + signed,
                     "pkcs12 -export -in server.crt -inkey server.key -out server.pfx" + pbe,
                     "req -newkey rsa:2048 -nodes -keyout client.key -out client.csr -subj /CN=jig",
-                    "x509 -req -in client.csr -CA ca.crt -CAkey ca.key -CAcreateserial -out client.crt -days 30",
+                    "x509 -req -in client.csr -out client.crt" + signed,
                     "pkcs12 -export -in client.crt -inkey client.key -out client.pfx" + pbe })
                 {
                     Run(dir, "openssl", cmd);
                 }
-                Run(dir, "cert-sync", "--user ca.crt");
                 File.Copy(Path.Combine(dir, "client.pfx"), clientPath, true);
             }
             serverCert = new X509Certificate2(Path.Combine(dir, "server.pfx"), "");
@@ -89,12 +100,14 @@ namespace PicsyStub
             Task.Run(Accept);
         }
 
-        private static void Run(string dir, string file, string args)
+        private static string Run(string dir, string file, string args)
         {
             var p = Process.Start(new ProcessStartInfo(file, args) { WorkingDirectory = dir, UseShellExecute = false, RedirectStandardError = true, RedirectStandardOutput = true });
-            var err = p.StandardError.ReadToEnd() + p.StandardOutput.ReadToEnd();
+            var err = p.StandardError.ReadToEndAsync();
+            var output = p.StandardOutput.ReadToEnd();
             p.WaitForExit();
-            if (p.ExitCode != 0) throw new InvalidOperationException(file + " " + args + ": " + err);
+            if (p.ExitCode != 0) throw new InvalidOperationException(file + " " + args + ": " + err.Result);
+            return output;
         }
 
         private async Task Accept()
@@ -267,10 +280,8 @@ namespace PicsyStub
                     Keep(cpBox, d, "serial");
                     break;
                 case "RequestActual":
-                    r = new XElement(Find(actual, V(d, "product-serial")));
-                    break;
-                case "RequestActualCS":
-                    r = new XElement(Find(actual, V(d, "kiban-id").ToUpper()));
+                    // RequestActual and RequestActualCS both send RequestActualCS: by serial or by board.
+                    r = new XElement(Find(actual, V(d, "product-serial") + V(d, "kiban-id")));
                     break;
                 case "RequestKibanActual":
                     var k = Find(kiban, V(d, "kiban-id").ToUpper());
