@@ -38,7 +38,6 @@ namespace PicsyStub
         private readonly string clientHash;
         // Records kept from commits: command family -> key -> data element.
         private readonly Dictionary<string, XElement> actual = new Dictionary<string, XElement>(), kiban = new Dictionary<string, XElement>(), cpBox = new Dictionary<string, XElement>();
-        private readonly HashSet<string> issuedSmcu = new HashSet<string>();
         private long nextMac = 0x0200_0000_0000;
 
         /// <summary>
@@ -52,24 +51,23 @@ namespace PicsyStub
             Port = port != 0 ? port : (int)ini["networkSettings"]["picsy"]["port"];
             var clientPath = Path.Combine(jigFolder, (string)ini["networkSettings"]["picsy"]["certificatePath"]);
             var dir = Path.Combine(jigFolder, "../Cert/picsy-stand-in");
-            if (!File.Exists(Path.Combine(dir, "server.pfx")) || !File.Exists(clientPath))
+            // One CA for the user; Mono's store trusts it as <subject hash>.0.
+            var config = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
+            var ca = Path.Combine(config, "picsy-stand-in");
+            if (!File.Exists(Path.Combine(ca, "ca.crt")))
             {
-                // One CA for the user, kept beside Mono's store; Mono trusts it as <subject hash>.0.
-                var config = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
-                var ca = Path.Combine(config, "picsy-stand-in");
-                if (!File.Exists(Path.Combine(ca, "ca.crt")))
-                {
-                    Directory.CreateDirectory(ca);
-                    Run(ca, "openssl", "req -x509 -newkey rsa:2048 -nodes -keyout ca.key -out ca.crt -days 3650 -subj /CN=Picsy-stand-in-CA -addext basicConstraints=critical,CA:TRUE -addext keyUsage=critical,keyCertSign,cRLSign");
-                }
-                var trust = Path.Combine(config, ".mono/new-certs/Trust");
-                Directory.CreateDirectory(trust);
-                File.Copy(Path.Combine(ca, "ca.crt"), Path.Combine(trust, Run(ca, "openssl", "x509 -hash -noout -in ca.crt").Trim() + ".0"), true);
-
+                Directory.CreateDirectory(ca);
+                Run(ca, "openssl", "req -x509 -newkey rsa:2048 -nodes -keyout ca.key -out ca.crt -days 3650 -subj /CN=Picsy-stand-in-CA -addext basicConstraints=critical,CA:TRUE -addext keyUsage=critical,keyCertSign,cRLSign");
+            }
+            var trust = Path.Combine(config, ".mono/new-certs/Trust");
+            Directory.CreateDirectory(trust);
+            File.Copy(Path.Combine(ca, "ca.crt"), Path.Combine(trust, Run(ca, "openssl", "x509 -hash -noout -in ca.crt").Trim() + ".0"), true);
+            if (!File.Exists(clientPath) || !File.Exists(Path.Combine(dir, "server.pfx")) || File.GetLastWriteTimeUtc(Path.Combine(dir, "server.pfx")) < File.GetLastWriteTimeUtc(Path.Combine(ca, "ca.crt")))
+            {
                 Directory.CreateDirectory(dir);
                 Directory.CreateDirectory(Path.GetDirectoryName(clientPath));
                 File.WriteAllText(Path.Combine(dir, "server.ext"), "subjectAltName=DNS:localhost,IP:127.0.0.1,DNS:127.0.0.1\nextendedKeyUsage=serverAuth\n");
-                var signed = $" -CA \"{ca}/ca.crt\" -CAkey \"{ca}/ca.key\" -set_serial {DateTime.Now.Ticks} -days 30";
+                var signed = $" -CA \"{ca}/ca.crt\" -CAkey \"{ca}/ca.key\" -set_serial {DateTime.Now.Ticks} -days 3650";
                 const string pbe = " -passout pass: -certpbe PBE-SHA1-3DES -keypbe PBE-SHA1-3DES -macalg sha1";
                 foreach (var cmd in new[] {
                     "req -newkey rsa:2048 -nodes -keyout server.key -out server.csr -subj /CN=localhost",
@@ -219,7 +217,6 @@ namespace PicsyStub
                     break;
                 case "RequestSMCUData":
                     var smcu = Bytes("smcu" + V(d, "vendor-id") + V(d, "device-id") + V(d, "revision") + V(d, "image-package-id"), 64);
-                    lock (issuedSmcu) issuedSmcu.Add(Hex(smcu.Take(8).ToArray()));
                     Sized(r, "smcu-data", smcu);
                     r.Add(new XElement("mac", Hex(BitConverter.GetBytes(Interlocked.Increment(ref nextMac)).Take(6).Reverse().ToArray())));
                     break;
