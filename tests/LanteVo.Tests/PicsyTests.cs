@@ -157,7 +157,7 @@ namespace LanteVo.Tests
         }
 
         /// <summary>
-        /// Challenge-responses: EMC-UART, M-mode or Socho diag by the unit's auth type, Kicho diag,
+        /// Challenge-responses: EMC-UART, M-mode (with or without dongle) or Socho diag by the unit's auth type, Kicho diag,
         /// EAP loader FW, EMC writer FW; each answer depends on its challenge.
         /// </summary>
         [Fact]
@@ -175,6 +175,9 @@ namespace LanteVo.Tests
                 PicsyJobs.Run("RequestMModeSochoDiagAuth");
                 Assert.NotEqual(first, Store.Picsy.EmcUartAuth.Data);
                 Assert.Matches("^[0-9A-F]{64}$", Store.Picsy.MModeAuth.Data);
+                Store.Diag.AuthType.Data = "00000002";
+                PicsyJobs.Run("RequestMModeSochoDiagAuth");
+                Assert.Matches("^[0-9A-F]{64}$", Store.Picsy.MModeAuthDongle.Data);
                 Store.Diag.AuthType.Data = "00000009";
                 Assert.Contains("Type is not unknown", Assert.Throws<JigCustomException>(() => PicsyJobs.Run("RequestMModeSochoDiagAuth")).AppendMessage);
                 PicsyJobs.Run("Disconnect");
