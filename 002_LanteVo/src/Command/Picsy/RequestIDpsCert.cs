@@ -39,7 +39,7 @@ namespace LanteVo.Command.Picsy
 					throw new System.ArgumentException("Data is not set ChipUniqueID.");
 				}
 
-				if (string.IsNullOrEmpty(Barcode.ProductCode.Data))
+				if (string.IsNullOrEmpty(JigStoreCmdResponse.Barcode.ProductCode.Data))
 				{
 					JigLogManager.Instance.SetErrorAsync("Data is not set ProductCode.");
 					throw new System.ArgumentException("Data is not set ProductCode.");
@@ -71,7 +71,7 @@ namespace LanteVo.Command.Picsy
 				RequestData data = new RequestData()
 				{
 					ChipUniqId = Common.SocCuid.Data,
-					ProductCode = Barcode.ProductCode.Data,
+					ProductCode = JigStoreCmdResponse.Barcode.ProductCode.Data,
 					ProductCodeBranch = Properties.Settings.Default.ProductBranchCode,
 					KibanId = kibanId.ToUpper(),
 					ImagePackageId = Common.ImagePackageId.Data

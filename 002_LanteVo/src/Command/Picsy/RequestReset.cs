@@ -42,9 +42,9 @@ namespace LanteVo.Command.Picsy
 				// identifier is sent.
 				if (string.IsNullOrEmpty(kibanId))
 				{
-					if (!string.IsNullOrEmpty(Barcode.ProductSerial.Data))
+					if (!string.IsNullOrEmpty(JigStoreCmdResponse.Barcode.ProductSerial.Data))
 					{
-						productSerial = Barcode.ProductSerial.Data;
+						productSerial = JigStoreCmdResponse.Barcode.ProductSerial.Data;
 					}
 					else
 					{

@@ -40,9 +40,9 @@ namespace LanteVo.Command.Picsy
 				string productCode = string.Empty;
 				// A product code only counts when a branch code is also configured, so a product
 				// code without a branch falls through to the product-code-only request below.
-				if (!string.IsNullOrEmpty(Barcode.ProductCode.Data) && !string.IsNullOrEmpty(Properties.Settings.Default.ProductBranchCode))
+				if (!string.IsNullOrEmpty(JigStoreCmdResponse.Barcode.ProductCode.Data) && !string.IsNullOrEmpty(Properties.Settings.Default.ProductBranchCode))
 				{
-					productCode = Barcode.ProductCode.Data;
+					productCode = JigStoreCmdResponse.Barcode.ProductCode.Data;
 				}
 
 				// ProductCodeとKibanIdの両方での要求
@@ -54,18 +54,18 @@ namespace LanteVo.Command.Picsy
 					// The kiban id is upper-cased in every request shape that carries it.
 					RequestData data = new RequestData()
 					{
-						ProductCode = Barcode.ProductCode.Data,
+						ProductCode = JigStoreCmdResponse.Barcode.ProductCode.Data,
 						ProductCodeBranch = Properties.Settings.Default.ProductBranchCode,
 						KibanId = kibanId.ToUpper()
 					};
 					requestData = CreateXmlData(request.FactoryCodeNumber, data);
 				}
 				// ProductCodeのみの要求
-				else if (!string.IsNullOrEmpty(Barcode.ProductCode.Data))
+				else if (!string.IsNullOrEmpty(JigStoreCmdResponse.Barcode.ProductCode.Data))
 				{
 					ProductCodeRequestData data = new ProductCodeRequestData()
 					{
-						ProductCode = Barcode.ProductCode.Data,
+						ProductCode = JigStoreCmdResponse.Barcode.ProductCode.Data,
 						ProductCodeBranch = Properties.Settings.Default.ProductBranchCode
 					};
 					requestData = CreateXmlData(request.FactoryCodeNumber, data);
