@@ -215,7 +215,7 @@ namespace LanteVo.Command.Picsy
                 }
 
                 // The file is named after the board ID, e.g. board ID "AB12" gives
-                // tmp\AB12_individual.bin.
+                // tmp/AB12_individual.bin.
                 imagechipDataName = imagesmallchipDataName + "_individual.bin";
                 string fileString = basePath + imagechipDataName;
                 // The image arrives as a hex string with two characters per byte, so a size of 256
