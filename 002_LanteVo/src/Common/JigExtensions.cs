@@ -321,5 +321,15 @@ namespace LanteVo.Common
             var path = Path.Combine(Properties.Settings.Default.FirmPath, JigStoreCmdResponse.Common.ImagePackageId.Data ?? string.Empty);
             return Directory.Exists(path) && Directory.GetFiles(path, "preinstall_path*.txt").Length > 0;
         }
+
+        // Picsy
+        /// <summary>ファイルサイズ(バイト)を返す。</summary>
+        public static long FileSize(this string path) => new FileInfo(path).Length;
+
+        /// <summary>一時ファイルがあれば削除する。</summary>
+        public static void DeleteTmpFile(string path)
+        {
+            if (File.Exists(path)) File.Delete(path);
+        }
     }
 }

@@ -5,7 +5,7 @@ using System.Threading.Tasks;
 using LanteVo.Common;
 using Newtonsoft.Json;
 using System.IO;
-using LanteVo.Common.JigJsonPicsy;
+using static LanteVo.Common.JigJsonPicsy;
 
 namespace LanteVo.Command.Picsy
 {
@@ -17,7 +17,7 @@ namespace LanteVo.Command.Picsy
     internal abstract class RequestIndividualImageBase : PicsyBase
     {
         /// <summary>define basePath for file path.</summary>
-        private string basePath = @"tmp\";
+        private string basePath = "tmp/";
         /// <summary>define datatype string but It is judged in manufacturing image.</summary>
         private string manuJudge = "ManufacturingImage";
         /// <summary>define datatype string but It is judged in kerneltype.</summary>
@@ -215,7 +215,7 @@ namespace LanteVo.Command.Picsy
                 }
 
                 // The file is named after the board ID, e.g. board ID "AB12" gives
-                // tmp\AB12_individual.bin.
+                // tmp/AB12_individual.bin.
                 imagechipDataName = imagesmallchipDataName + "_individual.bin";
                 string fileString = basePath + imagechipDataName;
                 // The image arrives as a hex string with two characters per byte, so a size of 256

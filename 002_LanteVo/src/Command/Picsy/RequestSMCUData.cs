@@ -1,6 +1,6 @@
 using LanteVo.Common;
-using LanteVo.Common.JigJsonPicsy;
-using LanteVo.Common.JigStoreCmdResponse;
+using static LanteVo.Common.JigJsonPicsy;
+using static LanteVo.Common.JigStoreCmdResponse;
 using Newtonsoft.Json;
 
 namespace LanteVo.Command.Picsy
@@ -20,7 +20,7 @@ namespace LanteVo.Command.Picsy
         /// The path is relative, so the file lands under tmp in the working directory, and that
         /// folder has to exist before FileStream is opened.
         /// </summary>
-        private string basePath = @"tmp\";
+        private string basePath = "tmp/";
         /// <summary>
         /// Vendor, device and revision are sent as these fixed values with every request made by
         /// this class.
