@@ -1,0 +1,59 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using LanteVo.Common;
+using LanteVo.Common.Log;
+using Xunit;
+using static LanteVo.Common.JigStoreCmdResponse.Common;
+
+namespace LanteVo.Tests
+{
+    /// <summary>
+    /// NgPrinter.json: the FAIL label printed on the jig (CUPS print-to-file queue, stubs/printer)
+    /// or sent by SFTP to the print box (stubs/sshd), which prints what it receives.
+    /// </summary>
+    [Collection("LanteVo")]
+    public class NgPrinterTests
+    {
+        [Fact]
+        public void NgLabel_PrintedHereOrSentAndPrintedOnBox()
+        {
+            Dispatch.StartSshd();
+            var script = Path.GetFullPath(Path.Combine(JigSession.Folder, "../../../../../stubs/printer/start.sh"));
+            Process.Start("bash", "\"" + script + "\"").WaitForExit();
+            Isolated.Run(() =>
+            {
+                var pdfs = Path.Combine(Environment.GetEnvironmentVariable("HOME"), "PDF");
+                int Printed() => Directory.Exists(pdfs) ? Directory.GetFiles(pdfs, "*.pdf").Length : 0;
+                var before = Printed();
+
+                var ng = Dispatch.Load("NgPrinter");
+                TmpLogFolder.Data = Path.Combine(JigSession.Folder, "tmp", "ng" + DateTime.Now.Ticks);
+                Directory.CreateDirectory(TmpLogFolder.Data);
+                KibanId.Data = "K77";
+                NgPrinterLog.Instance.StoreSequence("Main", "RaspberryPi");
+                NgPrinterLog.Instance.StoreErrorMapps("0x0101", "Pi answer NG");
+                Dispatch.Run(ng, "NgPrintTransfer");
+                JigSession.Until(() => Printed() == before + 1, "label PDF");
+
+                // SFTP printing: the label file goes to the print box's folder, not to the printer here.
+                Properties.Settings.Default["NgSftpPrint"] = true;
+                System.Threading.Thread.Sleep(1000);
+                NgPrinterLog.Instance.StoreErrorMapps("0x0101", "Pi answer NG");
+                Dispatch.Run(ng, "NgPrintTransfer");
+                var sent = Directory.GetFiles("/home/jig/NgPrint", "NgPrinter_K77_*.json").OrderBy(File.GetLastWriteTimeUtc).Last();
+                Assert.Contains("Pi answer NG", File.ReadAllText(sent));
+                Assert.Equal(before + 1, Printed());
+
+                // The print box prints what it received and moves it to old/.
+                Directory.CreateDirectory("NgPrint");
+                File.Copy(sent, Path.Combine("NgPrint", Path.GetFileName(sent)), true);
+                Dispatch.Run(ng, "NgPrintReceived");
+                JigSession.Until(() => Printed() == before + 2, "received label PDF");
+                Assert.Empty(Directory.GetFiles("NgPrint", "*.json"));
+                Assert.True(File.Exists(Path.Combine("NgPrint", "old", Path.GetFileName(sent))));
+            });
+        }
+    }
+}
