@@ -121,6 +121,18 @@ namespace LanteVo.Tests
                 Dispatch.Run(arb, "IfModelType");
                 Assert.True(IsSeqSkip.Data);
 
+                // The preinstall is skipped when the image package brings no preinstall path file.
+                IsSeqSkip.Data = false;
+                ImagePackageId.Data = "IMG" + DateTime.Now.Ticks;
+                var firm = Path.Combine(Properties.Settings.Default.FirmPath, ImagePackageId.Data);
+                Directory.CreateDirectory(firm);
+                File.WriteAllText(Path.Combine(firm, "preinstall_path1.txt"), "pkg");
+                Dispatch.Run(arb, "IfPreinstallNonExecute");
+                Assert.False(IsSeqSkip.Data);
+                File.Delete(Path.Combine(firm, "preinstall_path1.txt"));
+                Dispatch.Run(arb, "IfPreinstallNonExecute");
+                Assert.True(IsSeqSkip.Data);
+
                 // The EAP log as the EAP loader's lines reach it.
                 EapLog.Instance.Write("boot\nEFUSE: REV_ID=3 (20240101), CHIP_ID=0123456789abcdef\nRCx1 Lane0 EOM w=12 h=34\n");
                 JigSession.Until(() =>

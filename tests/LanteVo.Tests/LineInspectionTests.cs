@@ -38,7 +38,29 @@ namespace LanteVo.Tests
         }
 
         [Fact]
-        public void Message_WaitsForOperatorOk()
+        public void RebootAskedByStep_EndsCycleHidesStartAndAsksLineToReboot()
+        {
+            Isolated.Run(() =>
+            {
+                var factoryIni = File.ReadAllText(Path.Combine(JigSession.Folder, "data/config/factoryIni.json"));
+                using (new DataFile("data/config/factoryIni.json", factoryIni.Replace("\"inspection\": \"PI\"", "\"inspection\": \"LINE\"")))
+                using (new DataFile("data/sequence/LINE/Inspection.json", "{\"Sub\": [\"StarChart.StartUp\", \"StarChart.ForceReboot\"]}"))
+                using (new DataFile("data/sequence/LINE/Sequence.json", "{\"Setup\": [], \"Main\": [\"Sub\"], \"PassFinalize\": [], \"FailFinalize\": [], \"RetryFinalize\": [], \"NextPreparate\": []}"))
+                using (var server = new StarChartServer(50300))
+                using (var jig = new JigSession())
+                {
+                    // The cycle ends first (the operator is asked as after any failure), then the line is told.
+                    jig.Answer(jig.WaitDialog("Do next inspection"), "Yes");
+                    JigSession.Until(() => server.Commands.Contains("Reboot"), "Reboot to the line");
+                    Assert.Equal(new[] { "StartUp", "Reboot" }, server.Commands);
+                    // Start and Stop stay hidden until the PC restarts.
+                    Assert.False(jig.Ui(() => jig.Control<System.Windows.Forms.Button>("StartButton").Visible || jig.Control<System.Windows.Forms.Button>("StopButton").Visible));
+                }
+            });
+        }
+
+        [Fact]
+        public void MessageAndTimeWait_WaitForOperatorOkAndCountDown()
         {
             Isolated.Run(() =>
             {
@@ -51,6 +73,12 @@ namespace LanteVo.Tests
                     Assert.False(step.IsCompleted);
                     jig.Answer(dialog, "OK");
                     Assert.True(step.Wait(5000));
+
+                    // The count-down shows while it waits and closes at the end.
+                    step = Task.Run(() => Dispatch.Run(arb, "TimeWait3s"));
+                    jig.WaitDialog("Wait ");
+                    Assert.True(step.Wait(6000));
+                    Assert.False(jig.IsOpen<JigDialogMessage>());
                 }
             });
         }
