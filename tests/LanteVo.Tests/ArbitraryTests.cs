@@ -107,7 +107,7 @@ namespace LanteVo.Tests
         }
 
         [Fact]
-        public void SkipAndTraceability_ModelTypeDecidesSkip_EapLogValuesStored()
+        public void SkipAndTraceability_ModelTypeAndPreinstallDecideSkip_LogValuesStored()
         {
             Isolated.Run(() =>
             {
@@ -144,6 +144,23 @@ namespace LanteVo.Tests
                 Assert.Equal("20240101", TraceabilityDataJson.Instance.Load("efc_revision"));
                 Assert.Equal("0123456789abcdef", TraceabilityDataJson.Instance.Load("efc_uniquid"));
                 Assert.Equal("RCx1 Lane0 EOM w=12 h=34", TraceabilityDataJson.Instance.Load("efc_rcx1"));
+
+                // The SoC log needs the NAND ID log beside it; without it the step fails.
+                SocLog.Instance.Write("SerialNum: 0x0123456789ABCDEF\nG6 Memory Vendor: 0x1, RevisionID: 0x3\n");
+                JigSession.Until(() =>
+                {
+                    using (var r = new StreamReader(new FileStream(SocLog.Instance.TempFilePath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
+                        return r.ReadToEnd().Contains("RevisionID");
+                }, "SoC log written");
+                JigStoreCmdResponse.Soc.NandFilePath.Data = Path.Combine(JigSession.Folder, "tmp", "nand" + DateTime.Now.Ticks + ".log");
+                Dispatch.Fails(arb, "TraceabilityFromSocLog");
+                File.WriteAllText(JigStoreCmdResponse.Soc.NandFilePath.Data, "no ids\n");
+                Dispatch.Run(arb, "TraceabilityFromSocLog");
+                Assert.Equal("0x0123456789ABCDEF", TraceabilityDataJson.Instance.Load("main_soc_fuseid"));
+                Assert.Equal("0x1", TraceabilityDataJson.Instance.Load("g6_vendor"));
+                Assert.Equal("0x3", TraceabilityDataJson.Instance.Load("g6_revision"));
+                // What the logs do not hold is stored empty.
+                Assert.Equal("", TraceabilityDataJson.Instance.Load("nand_uid_0"));
             });
         }
     }
