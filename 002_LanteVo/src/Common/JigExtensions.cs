@@ -196,5 +196,23 @@ namespace LanteVo.Common
         }
 
         #endregion
+
+        // Diag family (Diag, NetworkLoader): big-endian numbers, file bytes, Picsy time, preinstall.
+
+        /// <summary>Big-endian bytes of the value, as the console's packets carry numbers.</summary>
+        public static byte[] ToBytes(this int value) => BitConverter.GetBytes(value).Reverse().ToArray();
+
+        public static byte[] ToBytes(this uint value) => BitConverter.GetBytes(value).Reverse().ToArray();
+
+        /// <summary>The big-endian number of up to 4 bytes.</summary>
+        public static int ToInt32(this byte[] data) => data.Aggregate(0, (n, b) => (n << 8) | b);
+
+        public static byte[] GetFileDataBinary(this string path) => File.ReadAllBytes(path);
+
+        /// <summary>Picsy's server time in LanteVo's "yyyy/MM/dd HH:mm:ss".</summary>
+        public static string ChangePicsyTime(this string picsyTime) => DateTime.Parse(picsyTime, System.Globalization.CultureInfo.InvariantCulture).ToString("yyyy/MM/dd HH:mm:ss", System.Globalization.CultureInfo.InvariantCulture);
+
+        /// <summary>Whether the image package in use carries a preinstall image.</summary>
+        public static bool CheckPreinstall() => File.Exists(Path.Combine(Properties.Settings.Default.FirmPath, JigStoreCmdResponse.Common.ImagePackageId.Data ?? string.Empty, "preinstall_image.pkg"));
     }
 }

@@ -4,7 +4,7 @@ using System.Threading.Tasks;
 using LanteVo.Common;
 using log4net;
 using MessagePack;
-using LanteVo.Common.JigJsonDiag;
+using static LanteVo.Common.JigJsonDiag;
 
 namespace LanteVo.Command.Diag
 {

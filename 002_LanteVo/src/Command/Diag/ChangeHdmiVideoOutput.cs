@@ -4,7 +4,7 @@ using System.Linq;
 using MessagePack;
 using MessagePack.Resolvers;
 using LanteVo.Common;
-using LanteVo.Common.JigJsonDiag;
+using static LanteVo.Common.JigJsonDiag;
 
 namespace LanteVo.Command.Diag
 {
@@ -23,6 +23,10 @@ namespace LanteVo.Command.Diag
         public ChangeHdmiVideoOutput(DiagCommand diagCommand) : base(diagCommand)
         {
         }
+
+        protected override RequestDataSetDelegate RequestDataSet => throw new NotSupportedException();
+
+        protected override ResponseDataSetDelegate ResponseDataSet => throw new NotSupportedException();
         #endregion
 
         /// <summary>

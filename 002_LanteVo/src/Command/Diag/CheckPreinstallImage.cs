@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using LanteVo.Common;
-using LanteVo.Common.JigJsonDiag;
+using static LanteVo.Common.JigJsonDiag;
 using MessagePack;
 using LanteVo.Properties;
 

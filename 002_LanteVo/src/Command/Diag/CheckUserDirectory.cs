@@ -1,7 +1,6 @@
 using System;
 using LanteVo.Common;
-using LanteVo.Common.JigGlobalObject;
-using LanteVo.Common.JigJsonDiag;
+using static LanteVo.Common.JigJsonDiag;
 using MessagePack;
 using MessagePack.Resolvers;
 

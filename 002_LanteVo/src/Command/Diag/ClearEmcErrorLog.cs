@@ -2,7 +2,7 @@ namespace LanteVo.Command.Diag
 {
     using System;
     using LanteVo.Common;
-    using LanteVo.Common.JigJsonDiag;
+    using static LanteVo.Common.JigJsonDiag;
     using MessagePack;
     using MessagePack.Resolvers;
 

@@ -1,5 +1,5 @@
 using System;
-using LanteVo.Common.JigJsonDiag;
+using static LanteVo.Common.JigJsonDiag;
 using LanteVo.Common;
 using MessagePack;
 using System.Text;

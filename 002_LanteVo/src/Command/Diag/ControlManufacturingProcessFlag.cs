@@ -1,7 +1,7 @@
 using System;
 using LanteVo.Common;
-using LanteVo.Common.JigJsonDiag;
-using LanteVo.Common.JigStoreCmdResponse;
+using static LanteVo.Common.JigJsonDiag;
+using static LanteVo.Common.JigStoreCmdResponse;
 using log4net;
 using MessagePack;
 

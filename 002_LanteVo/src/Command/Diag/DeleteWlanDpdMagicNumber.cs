@@ -1,7 +1,7 @@
 using System;
 using MessagePack;
 using LanteVo.Common;
-using LanteVo.Common.JigJsonDiag;
+using static LanteVo.Common.JigJsonDiag;
 
 namespace LanteVo.Command.Diag
 {

@@ -492,7 +492,7 @@ namespace LanteVo.Command.Diag
                     customException.AddCommandName(JigNgDialogMsgMaker.Diag.GetCommandName(GetType()));
                     // The dialog text is built from the version, status and error code of the
                     // reply that failed.
-                    customException.AddNgDialogIndividualMessage(ngCollection: JigNgDialogMsgMaker.Diag.GetDiagCommandResponse(resCmdBlock.CommandVersion, resCmdBlock.Status, resCmdBlock.ErrorCode), isExecFlag: true);
+                    customException.AddNgDialogIndividualMessage(listData: JigNgDialogMsgMaker.Diag.GetDiagCommandResponse(resCmdBlock.CommandVersion, resCmdBlock.Status, resCmdBlock.ErrorCode), lineFeed: true);
                     throw customException;
                 }
             }

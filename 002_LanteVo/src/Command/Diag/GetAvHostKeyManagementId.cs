@@ -2,7 +2,6 @@ using System;
 using System.Linq;
 using System.Threading.Tasks;
 using LanteVo.Common;
-using LanteVo.Common.Diag;
 using LanteVo.Common.Log;
 using MessagePack;
 using MessagePack.Resolvers;

@@ -1,8 +1,8 @@
 namespace LanteVo.Command.Diag
 {
     using LanteVo.Common;
-    using LanteVo.Common.JigJsonDiag;
-    using LanteVo.Common.JigStoreCmdResponse;
+    using static LanteVo.Common.JigJsonDiag;
+    using static LanteVo.Common.JigStoreCmdResponse;
     using LanteVo.Common.Log;
     using MessagePack;
     using MessagePack.Resolvers;

@@ -1,3 +1,4 @@
+using LanteVo.Common;
 using log4net;
 using MessagePack;
 using System;
@@ -134,7 +135,7 @@ namespace LanteVo.Command.Diag
                 Array.Copy(parsedResult.CommandBlock.Parameter.Data, 0x18, bufSymptom, 0, bufSymptom.Length);
                 // The raw byte is stored even when it is 0xFF, so later steps see 255 rather than
                 // an empty value.
-                LanteVo.Common.JigStoreCmdResponse.Diag.SymptomCode.Data = (int)bufSymptom[0x00];
+                LanteVo.Common.JigStoreCmdResponse.Diag.SymptomCode.Data = bufSymptom[0x00];
 
                 if (bufSymptom[0x00] == 0xff)
                 {
@@ -172,7 +173,7 @@ namespace LanteVo.Command.Diag
                 byte commitCount = bufCommitCount[0x00];
                 // The stored count is the raw byte. The logged "Commit Count" is one higher and
                 // wraps at the byte size, so 255 is logged as 0.
-                LanteVo.Common.JigStoreCmdResponse.Diag.CmtCount.Data = (int)commitCount;
+                LanteVo.Common.JigStoreCmdResponse.Diag.CmtCount.Data = commitCount;
                 LanteVo.Common.JigLogManager.Instance.SetInfoAsync($"JigStoreCmdResponse.Diag.CmtCount.Data(NVS): {commitCount}");
                 LanteVo.Common.JigLogManager.Instance.SetInfoAsync($"Commit Count: {(byte)(commitCount + 1)}");
                 #endregion

@@ -2,8 +2,8 @@ namespace LanteVo.Command.Diag
 {
     using System;
     using LanteVo.Common;
-    using LanteVo.Common.JigJsonDiag;
-    using LanteVo.Common.JigStoreCmdResponse;
+    using static LanteVo.Common.JigJsonDiag;
+    using static LanteVo.Common.JigStoreCmdResponse;
     using MessagePack;
     using MessagePack.Resolvers;
 

@@ -1,3 +1,4 @@
+using LanteVo.Common;
 using log4net;
 using MessagePack;
 using System;

@@ -1,12 +1,11 @@
 using LanteVo.Common;
-using LanteVo.Common.JigJsonDiag;
+using static LanteVo.Common.JigJsonDiag;
 using System;
 using System.Linq;
 using System.Runtime.CompilerServices;
 using System.Threading.Tasks;
 using static LanteVo.Common.JigExtensions;
 using static LanteVo.Common.JigLogManager;
-using static LanteVo.Common.JigMessages;
 using static LanteVo.Common.JigStoreCmdResponse;
 
 namespace LanteVo.Command.Diag
@@ -232,7 +231,7 @@ namespace LanteVo.Command.Diag
                 errorCode = "0x" + resultMsgPack.CommandBlock.ErrorCode.Value.ToString("x8");//hex
                 JigLogManager.Instance.SetErrorAsync("Diag Error Code:0x" + resultMsgPack.CommandBlock.ErrorCode.Value.ToString("x8"));
             }
-            SetErrorPrintDetail(errorCode, errorDetail);
+            JigExtensions.SetErrorPrintDetail(errorCode, errorDetail);
         }
         #endregion
     }

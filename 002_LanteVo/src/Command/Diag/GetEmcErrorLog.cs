@@ -2,8 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using LanteVo.Common;
-using LanteVo.Common.JigGlobalObject;
-using LanteVo.Common.JigJsonDiag;
+using static LanteVo.Common.JigJsonDiag;
 using MessagePack;
 using MessagePack.Resolvers;
 

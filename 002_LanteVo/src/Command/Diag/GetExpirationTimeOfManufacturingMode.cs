@@ -4,7 +4,7 @@ namespace LanteVo.Command.Diag
     using System.Linq;
     using System.Threading.Tasks;
     using LanteVo.Common;
-    using LanteVo.Common.JigJsonDiag;
+    using static LanteVo.Common.JigJsonDiag;
     using MessagePack;
     using MessagePack.Resolvers;
 

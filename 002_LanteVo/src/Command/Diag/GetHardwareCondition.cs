@@ -1,12 +1,11 @@
 using LanteVo.Common;
-using LanteVo.Common.JigJsonDiag;
+using static LanteVo.Common.JigJsonDiag;
 using System;
 using System.Linq;
 using System.Runtime.CompilerServices;
 using System.Threading.Tasks;
 using static LanteVo.Common.JigExtensions;
 using static LanteVo.Common.JigLogManager;
-using static LanteVo.Common.JigMessages;
 using static LanteVo.Common.JigNgDialogMsgMaker.Diag;
 using static LanteVo.Common.JigStoreCmdResponse;
 
@@ -383,7 +382,7 @@ namespace LanteVo.Command.Diag
             }
             // Here errorDetail holds one line per detail code that is present, each ending in
             // "\n".
-            SetErrorPrintDetail(errorCode, errorDetail);
+            JigExtensions.SetErrorPrintDetail(errorCode, errorDetail);
         }
 
         /// <summary>

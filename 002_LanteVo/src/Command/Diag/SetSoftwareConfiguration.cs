@@ -3,7 +3,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using LanteVo.Command.Picsy.Interface;
 using LanteVo.Common;
-using LanteVo.Common.JigJsonDiag;
+using static LanteVo.Common.JigJsonDiag;
 using MessagePack;
 using MessagePack.Resolvers;
 

@@ -3,9 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using LanteVo.Common;
-using LanteVo.Common.JigGlobalObject;
-using LanteVo.Common.JigJsonDiag;
-using static LanteVo.Common.JigConstants;
+using static LanteVo.Common.JigJsonDiag;
 using MessagePack;
 using MessagePack.Resolvers;
 

@@ -1,5 +1,5 @@
 using LanteVo.Common;
-using LanteVo.Common.JigJsonDiag;
+using static LanteVo.Common.JigJsonDiag;
 using MessagePack;
 using MessagePack.Resolvers;
 using System;

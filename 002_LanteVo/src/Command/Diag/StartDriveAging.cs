@@ -5,8 +5,8 @@ using System.Linq;
 using System.Threading.Tasks;
 
 using LanteVo.Common;
-using LanteVo.Common.JigJsonDiag;
-using LanteVo.Common.JigStoreCmdResponse;
+using static LanteVo.Common.JigJsonDiag;
+using static LanteVo.Common.JigStoreCmdResponse;
 
 namespace LanteVo.Command.Diag
 {

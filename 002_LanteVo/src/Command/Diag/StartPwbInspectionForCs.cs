@@ -3,8 +3,8 @@ using System;
 using System.Linq;
 using System.Threading.Tasks;
 using LanteVo.Common;
-using LanteVo.Common.JigJsonDiag;
-using LanteVo.Common.JigStoreCmdResponse;
+using static LanteVo.Common.JigJsonDiag;
+using static LanteVo.Common.JigStoreCmdResponse;
 
 namespace LanteVo.Command.Diag
 {
@@ -20,6 +20,10 @@ namespace LanteVo.Command.Diag
         public StartPwbInspectionForCs(DiagCommand diagCommand) : base(diagCommand)
         {
         }
+
+        protected override RequestDataSetDelegate RequestDataSet => throw new NotSupportedException();
+
+        protected override ResponseDataSetDelegate ResponseDataSet => throw new NotSupportedException();
 
         /// <summary>
         /// 温度検査を開始するのリクエストを行い、レスポンスの受信と解析を行います。

@@ -531,6 +531,10 @@ namespace LanteVo.Command.Diag
 
         }
 
+        protected override RequestDataSetDelegate RequestDataSet => throw new NotSupportedException();
+
+        protected override ResponseDataSetDelegate ResponseDataSet => throw new NotSupportedException();
+
         /// <summary>
         /// 最終調整設定検査(StartSetInspection)メソッド
         /// </summary>

@@ -5,7 +5,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using LanteVo.Command.Picsy.Interface;
 using LanteVo.Common;
-using LanteVo.Common.JigJsonDiag;
+using static LanteVo.Common.JigJsonDiag;
 using LanteVo.Common.VersionUpdate;
 
 namespace LanteVo.Command.Diag

@@ -7,7 +7,7 @@ using System.Windows.Forms;
 using MessagePack;
 using MessagePack.Resolvers;
 using LanteVo.Common;
-using LanteVo.Common.JigJsonDiag;
+using static LanteVo.Common.JigJsonDiag;
 
 namespace LanteVo.Command.Diag
 {
@@ -32,6 +32,10 @@ namespace LanteVo.Command.Diag
         public StartUsbTypeCInspection(DiagCommand diagCommand) : base(diagCommand)
         {
         }
+
+        protected override RequestDataSetDelegate RequestDataSet => throw new NotSupportedException();
+
+        protected override ResponseDataSetDelegate ResponseDataSet => throw new NotSupportedException();
         #endregion
 
         /// <summary>

@@ -1,10 +1,8 @@
 using System;
 using LanteVo.Common;
-using LanteVo.Common.JigGlobalObject;
-using LanteVo.Common.JigJsonDiag;
+using static LanteVo.Common.JigJsonDiag;
 using MessagePack;
 using MessagePack.Resolvers;
-using static LanteVo.Common.JigConstants;
 using static LanteVo.Common.JigStoreCmdResponse;
 
 namespace LanteVo.Command.Diag

@@ -1,12 +1,9 @@
 using MessagePack;
 using LanteVo.Common;
-using LanteVo.Common.JigJsonDiag;
+using static LanteVo.Common.JigJsonDiag;
 using LanteVo.Common.Log;
-using LanteVo.Common.Log.Log4netEx;
-using LanteVo.Common.Memory;
 using System;
 using System.Linq;
-using LanteVo.Common.Socket.SocketUtility;
 using System.Threading.Tasks;
 
 namespace LanteVo.Command.Diag
@@ -28,6 +25,10 @@ namespace LanteVo.Command.Diag
         public TransportDriveAtapiCommand(DiagCommand diagCommand) : base(diagCommand)
         {
         }
+
+        protected override RequestDataSetDelegate RequestDataSet => throw new NotSupportedException();
+
+        protected override ResponseDataSetDelegate ResponseDataSet => throw new NotSupportedException();
 
         /// <inheritdoc />
         public async Task TransportDriveAtapiCommandRequestAndResponse(TransportDriveAtapiCommandRequestData reqData, ResponseData resData)
@@ -52,7 +53,7 @@ namespace LanteVo.Command.Diag
         private async Task RequestAndResponse(TransportDriveAtapiCommandRequestData reqData, ResponseData resData)
         {
             string className = GetType().Name;
-            string funcName = Extension.GetFuncName();
+            string funcName = nameof(RequestAndResponse);
             JigLogManager.Instance.SetInfoAsync(className + "." + funcName + " Start");
 
             try
@@ -214,9 +215,9 @@ namespace LanteVo.Command.Diag
                 catch (JigCustomException ngEx)
                 {
                     // NGダイアログ表示内容の設定
-                    ngEx.AddNgDialogIndividualMessage(JigNgDialogMsgMaker.Drive.CdbCommandName.Item1, JigNgDialogMsgMaker.Drive.CdbCommandName.Item2, addToLast:true);
+                    ngEx.AddNgDialogIndividualMessage(JigNgDialogMsgMaker.Drive.CdbCommandName.Item1, JigNgDialogMsgMaker.Drive.CdbCommandName.Item2, lineFeed: true);
                     var message = JigNgDialogMsgMaker.Drive.SenseCode((driveAtapiResponseData.SenseKey, driveAtapiResponseData.Asc, driveAtapiResponseData.Ascq));
-                    ngEx.AddNgDialogIndividualMessage(message.Item1, message.Item2, addToLast: true);
+                    ngEx.AddNgDialogIndividualMessage(message.Item1, message.Item2, lineFeed: true);
                     throw ngEx;
                 }
                 

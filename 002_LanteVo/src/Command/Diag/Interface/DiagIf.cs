@@ -3,10 +3,10 @@ using System.Collections.Generic;
 using System.Threading.Tasks;
 
 using LanteVo.Common;
-using LanteVo.Common.JigJsonDiag;
-using LanteVo.Common.JigJsonDrive;
-using LanteVo.Common.JigStoreCmdResponse.Diag;
-using LanteVo.Common.JigStoreCmdResponse.Drive;
+using static LanteVo.Common.JigJsonDiag;
+using RequestFanDuty = LanteVo.Common.JigJsonDrive.RequestFanDuty;
+using static LanteVo.Common.JigStoreCmdResponse.Diag;
+using static LanteVo.Common.JigStoreCmdResponse.Drive;
 using LanteVo.Common.Log;
 
 namespace LanteVo.Command.Diag.Interface
