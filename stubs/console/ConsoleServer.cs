@@ -78,6 +78,7 @@ namespace ConsoleStub
         private readonly ConcurrentDictionary<string, (Reply reply, int left)> pending = new ConcurrentDictionary<string, (Reply, int)>();
         private readonly ConcurrentDictionary<string, (int code, bool detail)> failures = new ConcurrentDictionary<string, (int, bool)>();
         private volatile bool stopping;
+        private AuthClient auth;
 
         /// <param name="folder">The console's own files (logs it hands out, files it receives).</param>
         public ConsoleServer(string folder)
@@ -108,6 +109,7 @@ namespace ConsoleStub
                 listeners.Add(listener);
                 Task.Run(() => Accept(listener, service));
             }
+            auth = new AuthClient().Start();
             return this;
         }
 
@@ -115,6 +117,7 @@ namespace ConsoleStub
         {
             stopping = true;
             listeners.ForEach(l => l.Stop());
+            auth?.Dispose();
         }
 
         private static Dictionary<string, Func<Request, Reply>> Discover()
