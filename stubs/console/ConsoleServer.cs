@@ -95,16 +95,21 @@ namespace ConsoleStub
         /// <summary>Every request in the order it came.</summary>
         public ConcurrentQueue<Request> Received { get; } = new ConcurrentQueue<Request>();
 
+        /// <summary>Every error the console answered: when, command, code (its error log).</summary>
+        public ConcurrentQueue<(DateTime time, string command, int code)> Errors { get; } = new ConcurrentQueue<(DateTime, string, int)>();
+
         /// <summary>The next request of the command on the service ends with status "error" and the code;
         /// with detail, detailErrorCode carries the code for each parameter key of the normal answer.</summary>
         public void FailNext(string service, string command, int errorCode, bool detail = false) => failures[service + "." + command] = (errorCode, detail);
+
+        /// <summary>Ends a job that answers "running": its result is dropped.</summary>
+        public void Abort(string service, string command) => pending.TryRemove(service + "." + command, out _);
 
         public ConsoleServer Start(IEnumerable<string> services = null)
         {
             foreach (var service in services ?? Ports.Keys)
             {
                 var listener = new TcpListener(IPAddress.Loopback, Ports[service]);
-                listener.Server.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
                 listener.Start();
                 listeners.Add(listener);
                 Task.Run(() => Accept(listener, service));
@@ -222,7 +227,8 @@ namespace ConsoleStub
             }
             else
             {
-                reply = Handlers.TryGetValue(service + "." + command, out var handler) ? handler(r) : Reply.Error(Unsupported);
+                if (!Handlers.TryGetValue(service + "." + command, out var handler)) System.Console.Error.WriteLine($"{service}: no handler for {command}");
+                reply = handler != null ? handler(r) : Reply.Error(Unsupported);
                 if (failures.TryRemove(service + "." + command, out var fail))
                 {
                     reply.Status = "error";
@@ -245,6 +251,7 @@ namespace ConsoleStub
                 ["status"] = reply.Status,
             };
             if (reply.ErrorCode.HasValue) commandBlock["errorCode"] = reply.ErrorCode.Value;
+            if (reply.Status == "error") Errors.Enqueue((DateTime.Now, command, reply.ErrorCode ?? 0));
             if (reply.Parameter != null) commandBlock["parameter"] = reply.Parameter;
             var header = (IDictionary<object, object>)map["header"];
             return MessagePackSerializer.Serialize(new Dictionary<string, object>
