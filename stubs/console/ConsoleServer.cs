@@ -107,6 +107,7 @@ namespace ConsoleStub
 
         public ConsoleServer Start(IEnumerable<string> services = null)
         {
+            stopping = false;
             foreach (var service in services ?? Ports.Keys)
             {
                 var listener = new TcpListener(IPAddress.Loopback, Ports[service]);
@@ -122,6 +123,7 @@ namespace ConsoleStub
         {
             stopping = true;
             listeners.ForEach(l => l.Stop());
+            listeners.Clear();
             auth?.Dispose();
         }
 

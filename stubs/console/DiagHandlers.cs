@@ -189,7 +189,7 @@ namespace ConsoleStub
             return Reply.Done().Run(2);
         }
 
-        /// <summary>63 records of 32 bytes: number, error code, RTC (seconds since 2012), then zeros; one record per error answered.</summary>
+        /// <summary>63 records of 32 bytes: error code, RTC (seconds since 2012), then zeros (little-endian); one record per error answered.</summary>
         [Handles("Diag", "GetEmcErrorLog")]
         [Handles("Diag", "GetEmcErrorLogCS")]
         private static Reply GetEmcErrorLog(Request r)
@@ -199,9 +199,8 @@ namespace ConsoleStub
             int i = 0;
             foreach (var e in r.Server.Errors.Where(e => e.time > cleared).Take(63))
             {
-                log[i * 32] = (byte)i;
-                BitConverter.GetBytes(e.code).CopyTo(log, i * 32 + 1);
-                BitConverter.GetBytes((uint)(e.time - new DateTime(2012, 1, 1)).TotalSeconds).CopyTo(log, i * 32 + 5);
+                BitConverter.GetBytes(e.code).CopyTo(log, i * 32);
+                BitConverter.GetBytes((uint)(e.time - new DateTime(2012, 1, 1)).TotalSeconds).CopyTo(log, i * 32 + 4);
                 i++;
             }
             return Reply.Done(P("emcErrorLog", log));
