@@ -81,6 +81,28 @@ namespace ConsoleStub
             return (limit == null || limit > reached ? Reply.Done() : Reply.Error(0x0EA10001).With("detailErrorCode", P("temperature", 0x0EA10001))).Run(2);
         }
 
+        /// <summary>
+        /// RSSI of each antenna falls with the channel; each is judged against the spec the request
+        /// brings, and one outside fails with its detail code.
+        /// </summary>
+        [Handles("Diag", "StartSetInspection")]
+        [Handles("Diag", "StartSetInspectionForCs")]
+        private static Reply StartSetInspection(Request r)
+        {
+            var result = new Dictionary<string, object>();
+            var detail = new Dictionary<string, object>();
+            foreach (var (band, channel, at0) in new[] { ("wlan2.4ga", "wlan2.4gChannel", -40), ("wlan2.4gb", "wlan2.4gChannel", -43), ("wlan5ga", "wlan5gChannel", -45), ("wlan5gb", "wlan5gChannel", -48), ("bt", null, -50) })
+            {
+                var ch = channel == null ? 0 : r.Num(channel) ?? 0;
+                var rssi = (int)(at0 - ch / 20);
+                result[band + "Rssi"] = rssi;
+                if (channel != null) result[band + "Channel"] = (uint)ch;
+                if (rssi < (r.Num(band + "RssiSpecMin") ?? int.MinValue) || rssi > (r.Num(band + "RssiSpecMax") ?? int.MaxValue)) detail[band] = 0x0EA50001;
+            }
+            var reply = detail.Count == 0 ? Reply.Done(result) : Reply.Error(0x0EA50001, result).With("detailErrorCode", detail);
+            return reply.Run(2);
+        }
+
         [Handles("Diag", "SetUsbTypeCJigBoard")]
         private static Reply SetUsbTypeCJigBoard(Request r)
         {

@@ -6,7 +6,6 @@ using System.Threading.Tasks;
 using LanteVo.Command.Picsy.Interface;
 using LanteVo.Common;
 using static LanteVo.Common.JigJsonDiag;
-using LanteVo.Common.VersionUpdate;
 
 namespace LanteVo.Command.Diag
 {
@@ -33,6 +32,12 @@ namespace LanteVo.Command.Diag
         {
             
         }
+
+
+        protected override RequestDataSetDelegate RequestDataSet => throw new NotSupportedException();
+
+
+        protected override ResponseDataSetDelegate ResponseDataSet => throw new NotSupportedException();
 
         /// <summary>
         /// The Key strings are the wire names the device expects, dots included. Renaming a
