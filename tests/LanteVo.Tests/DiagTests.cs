@@ -48,8 +48,9 @@ namespace LanteVo.Tests
                 {
                     using (var jig = new JigSession())
                     {
-                        JigSession.Until(() => jig.Whole.PassCount + jig.Whole.FailCount == 1, "end of the cycle", 60000);
-                        Assert.True(jig.Whole.PassCount == 1, string.Join("\n", System.Windows.Forms.Application.OpenForms.OfType<JigDialogMessage>().Select(JigSession.MessageOf)));
+                        var end = JigSession.MessageOf(jig.WaitDialog("Do next inspection", 60000));
+                        JigSession.Until(() => jig.Whole.PassCount + jig.Whole.FailCount == 1, "end of the cycle");
+                        Assert.True(jig.Whole.PassCount == 1, end);
                         Assert.Equal("KIBAN00000000001A", Store.Common.KibanId.Data);
                     }
                 });
