@@ -181,6 +181,16 @@ namespace LanteVo.Tests
             }
             try
             {
+                // A cycle still running when the domain unloads can take Mono's timer thread down
+                // with the test host, so the program is first left to come to rest at a dialog.
+                try
+                {
+                    Until(() => Ui(() => Application.OpenForms.OfType<Form>().Any(f => f != Form && f.Visible)), "a dialog", 10000);
+                }
+                catch (TimeoutException)
+                {
+                }
+
                 // Answers whatever dialog is left, then exits as a user would.
                 foreach (var dialog in Ui(() => Application.OpenForms.OfType<JigDialogMessage>().Where(d => d.Visible).ToArray()))
                 {

@@ -48,6 +48,7 @@ namespace LanteVo.Tests
 
                 // The print box prints what it received and moves it to old/.
                 Directory.CreateDirectory("NgPrint");
+                foreach (var other in Directory.GetFiles("NgPrint", "*.json")) File.Delete(other); // e.g. the PLC tests' facility NG files
                 File.Copy(sent, Path.Combine("NgPrint", Path.GetFileName(sent)), true);
                 Dispatch.Run(ng, "NgPrintReceived");
                 JigSession.Until(() => Printed() == before + 2, "received label PDF");

@@ -5,8 +5,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using LanteVo.Command.Picsy.Interface;
 using LanteVo.Common;
-using LanteVo.Common.JigJsonDiag;
-using LanteVo.Common.VersionUpdate;
+using static LanteVo.Common.JigJsonDiag;
 
 namespace LanteVo.Command.Diag
 {
@@ -33,6 +32,12 @@ namespace LanteVo.Command.Diag
         {
             
         }
+
+
+        protected override RequestDataSetDelegate RequestDataSet => throw new NotSupportedException();
+
+
+        protected override ResponseDataSetDelegate ResponseDataSet => throw new NotSupportedException();
 
         /// <summary>
         /// The Key strings are the wire names the device expects, dots included. Renaming a
