@@ -91,7 +91,7 @@ namespace LanteVo
         /// <summary>
         ///  送られてきた情報チェック
         /// </summary>
-        public async Task<string> Read(string okJudge, string ngJudge, int nonResTimeoutMs = 1000, int sysTimeoutMs = 3000)
+        public async Task<string> Read(string okJudge, string ngJudge = null, int nonResTimeoutMs = 1000, int sysTimeoutMs = 3000)
         {
             try
             {

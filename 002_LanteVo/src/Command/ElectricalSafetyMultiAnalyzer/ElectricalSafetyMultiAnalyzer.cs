@@ -107,7 +107,7 @@ namespace LanteVo.Command.ElectricalSafetyMultiAnalyzer
                 await ElectricalSafetyMultiAnalyzerCommand.Write(request);
 
                 // CommandRead
-                var result = await ElectricalSafetyMultiAnalyzerCommand.Read(res.Judge, res.NgJudge, nonResTimeoutMs: 45000, resTimeoutMs: 60000);
+                var result = await ElectricalSafetyMultiAnalyzerCommand.Read(res.Judge, res.NgJudge, nonResTimeoutMs: 45000, sysTimeoutMs: 60000);
 
                 JigLogManager.Instance.SetInfoAsync("Result:" + result);
             }
@@ -187,7 +187,7 @@ namespace LanteVo.Command.ElectricalSafetyMultiAnalyzer
                     // レスポンス読み込み
                     // ※ Remote切替時は、ステータス表示がフルスクリーン表示になる為一文字ずつしか受け取れない応答となる。
                     // 応答データの中にREMが含まれている事を確認出来るまでリトライ
-                    remReplyResponse = await ElectricalSafetyMultiAnalyzerCommand.Read(".*", null, nonResTimeoutMs: 45000, resTimeoutMs: 60000);
+                    remReplyResponse = await ElectricalSafetyMultiAnalyzerCommand.Read(".*", null, nonResTimeoutMs: 45000, sysTimeoutMs: 60000);
                     // Allows exactly one retry: the first reply without "REM" sends the request
                     // again, the second reply ends the loop whatever it holds.
                     if (retryflg == false || Regex.IsMatch(remReplyResponse, @".*REM.*")) break;
@@ -286,7 +286,7 @@ namespace LanteVo.Command.ElectricalSafetyMultiAnalyzer
                             }
                             await ElectricalSafetyMultiAnalyzerCommand.Write(stateCondPacket);
                             await Task.Delay(300);
-                            stateCondResult = await ElectricalSafetyMultiAnalyzerCommand.Read(".*", null, nonResTimeoutMs: 45000, resTimeoutMs: 60000);
+                            stateCondResult = await ElectricalSafetyMultiAnalyzerCommand.Read(".*", null, nonResTimeoutMs: 45000, sysTimeoutMs: 60000);
                             JigLogManager.Instance.SetInfoAsync("Result :" + stateCondResult);                            
                             await Task.Delay(300);
                         }
@@ -381,7 +381,7 @@ namespace LanteVo.Command.ElectricalSafetyMultiAnalyzer
                 await ElectricalSafetyMultiAnalyzerCommand.Write(resPacket);
 
                 // Read
-                var measResult = await ElectricalSafetyMultiAnalyzerCommand.Read(".*", null, nonResTimeoutMs: 45000, resTimeoutMs: 60000);
+                var measResult = await ElectricalSafetyMultiAnalyzerCommand.Read(".*", null, nonResTimeoutMs: 45000, sysTimeoutMs: 60000);
 
                 var logHeaderList = resultMeasItems.Split(',');
                 // Assumes the reply has at least as many comma-separated fields as the header

@@ -3,7 +3,7 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using LanteVo.Common;
-using LanteVo.Common.JigJsonFanTester;
+using static LanteVo.Common.JigJsonFanTester;
 
 namespace LanteVo.Command.FanTester
 {

@@ -86,7 +86,7 @@ namespace LanteVo.Command.GroundBondTester
                 await GroundBondTesterCommand.Write(request);
 
                 // CommandRead
-                var result = await GroundBondTesterCommand.Read(res.Judge, res.NgJudge, nonResTimeoutMs: 45000, resTimeoutMs: 60000);
+                var result = await GroundBondTesterCommand.Read(res.Judge, res.NgJudge, nonResTimeoutMs: 45000, sysTimeoutMs: 60000);
 
                 JigLogManager.Instance.SetInfoAsync("Result:" + result);
             }

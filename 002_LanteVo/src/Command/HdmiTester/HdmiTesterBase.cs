@@ -5,7 +5,7 @@ using System.Net.Sockets;
 
 using LanteVo.Common;
 using System.Threading;
-using LanteVo.Common.JigJsonHdmiTester;
+using static LanteVo.Common.JigJsonHdmiTester;
 
 namespace LanteVo.Command.HdmiTester
 {
@@ -144,7 +144,7 @@ namespace LanteVo.Command.HdmiTester
 						}
 					},
 					ex => { throw ex; },
-					Timeout: req.Timeout);
+					null, req.Timeout);
 			}
 			catch(Exception ex)
 			{
@@ -302,7 +302,7 @@ namespace LanteVo.Command.HdmiTester
 						}
 					},
 					ex => { },
-					RetryCount: RetryCnt);
+					null, RetryCnt);
 				// Holds the data from the last attempt that got as far as parsing.
 				return recieveParam;
 			}
@@ -512,7 +512,7 @@ namespace LanteVo.Command.HdmiTester
 						}
 					},
 					ex => { },
-					RetryCount: RecoveryRetryCnt);
+					null, RecoveryRetryCnt);
 				// This comparison decides whether recovery failed, using the value from the last
 				// poll that was parsed.
 				if(recieveParam != resetStatusResult)

@@ -1,5 +1,5 @@
 using LanteVo.Common;
-using LanteVo.Common.JigJsonPic;
+using static LanteVo.Common.JigJsonPic;
 using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;

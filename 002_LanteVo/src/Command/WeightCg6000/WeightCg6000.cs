@@ -98,8 +98,8 @@ namespace LanteVo.Command.WeightCg6000
                     JigLogManager.Instance.SetDebugAsync($"ReadData : {receiveData.ReadData}");
 
                     //ストア
-                    if (receiveData.Header == WeightCg6000Command.ReadFormat.HeaderType.U &&
-                        receiveData.Unit == WeightCg6000Command.ReadFormat.UnitType.G &&
+                    if (receiveData.Header == WeightCg6000Command.ReadFormat.HeaderType.S &&
+                        receiveData.Unit == WeightCg6000Command.ReadFormat.UnitType.Gram &&
                         receiveData.Data.HasValue)
                     {
 
@@ -199,7 +199,7 @@ namespace LanteVo.Command.WeightCg6000
                     }
                     //リトライ
                     else if ((receiveData.Header == WeightCg6000Command.ReadFormat.HeaderType.U) &&
-                        (receiveData.Unit == WeightCg6000Command.ReadFormat.UnitType.G) &&
+                        (receiveData.Unit == WeightCg6000Command.ReadFormat.UnitType.Gram) &&
                         receiveData.Data.HasValue)
                     {
                         retryCount++;
