@@ -199,7 +199,7 @@ namespace LanteVo.Common
             //Add TaskMoniter
             var cancelTokenSource = new CancellationTokenSource();
             cancelTokenSource.Token.ThrowIfCancellationRequested();
-            var sourceClass = onAction.Target.GetType().ReflectedType.Name;
+            var sourceClass = (onAction.Target.GetType().ReflectedType ?? onAction.Target.GetType()).Name;
             var sourceMethod = Regex.Match(onAction.Method.Name, @"(?<=\<).*?(?=\>)").Value; //リフレクションで元メソッド名を取得
 
             var task = Task.Run(async () =>
