@@ -24,6 +24,9 @@ namespace Instruments
 
         public byte[] Uid { get; } = { 0x12, 0x34, 0x56, 0x78 };
 
+        /// <summary>Key A of every sector.</summary>
+        public byte[] Key { get; set; } = { 0xFF, 0xFF, 0xFF, 0xFF, 0xFF, 0xFF };
+
         public byte[] Block(int address) => memory.Skip(address * 16).Take(16).ToArray();
 
         protected override void Receive(byte b)
@@ -52,7 +55,7 @@ namespace Instruments
             {
                 case 0x23:
                     block = c[4];
-                    authSector = c.Skip(5).Take(6).Count(x => x == 0xFF) == 6 ? block / 4 : -1;
+                    authSector = c.Skip(5).Take(6).SequenceEqual(Key) ? block / 4 : -1;
                     return authSector < 0 ? null : new byte[] { 0x83, 0x23 };
                 case 0x21:
                     if (block / 4 != authSector) return null;
