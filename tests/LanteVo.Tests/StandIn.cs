@@ -15,7 +15,7 @@ namespace LanteVo.Tests
     {
         private readonly Process socat;
 
-        public StandIn(string device, bool answering = true)
+        public StandIn(string device, bool answering = true, params string[] labels)
         {
             Assert.True((Environment.GetEnvironmentVariable("LD_PRELOAD") ?? "").Contains("libptymodem.so"), "Run the tests with LD_PRELOAD=<repo>/stubs/ptymodem/libptymodem.so (see README).");
             var link = "/tmp/tty" + device;
@@ -23,7 +23,7 @@ namespace LanteVo.Tests
             File.Delete(link + "Dev");
             socat = Process.Start(new ProcessStartInfo("socat", $"pty,raw,echo=0,link={link} pty,raw,echo=0,link={link}Dev") { UseShellExecute = false });
             JigSession.Until(() => new FileInfo(link).Exists && new FileInfo(link + "Dev").Exists, "pseudo-terminal pair " + link, 5000);
-            Device = answering ? Instruments.Program.Start(device, link + "Dev") : null;
+            Device = answering ? Instruments.Program.Start(device, link + "Dev", labels) : null;
         }
 
         public IDisposable Device { get; }
