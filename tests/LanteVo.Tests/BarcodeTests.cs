@@ -104,6 +104,40 @@ namespace LanteVo.Tests
         }
 
         /// <summary>
+        /// With traceability on, a board ID of the right length but not of the digits the model's
+        /// "target" key asks for is marked and scanned again; the traceability data scan checks
+        /// its key's digits and pattern the same way.
+        /// </summary>
+        [Fact]
+        public void Traceability_ScansCheckedAgainstTheModelSetting()
+        {
+            const string data = "{\"M1\":{\"modelName\":\"Model 1\",\"setting\":[{\"key\":\"target\",\"resetCode\":\"TARGET RESET\",\"safety\":[{\"digits\":16,\"pattern\":\"^[0-9A-Z]+$\"}]},{\"key\":\"serial_label\",\"resetCode\":\"SERIAL RESET\",\"safety\":[{\"digits\":17,\"pattern\":\"^F\"}]}]}}";
+            var setting = "{\"header\":{\"version\":\"1.0\",\"sha256\":\"" + Common.JigExtensions.ToSHA256ComputeHash(data) + "\"},\"data\":" + data + "}";
+            var ini = File.ReadAllText(Path.Combine(JigSession.Folder, "data/config/factoryIni.json")).Replace("\"traceability\": false", "\"traceability\": true");
+            using (new DataFile("data/config/factoryIni.json", ini))
+            using (new DataFile("data/setting/TraceabilitySafetySetting.json", setting))
+            using (new DataFile("data/sequence/PI/Inspection.json", "{\"Sub\": [\"Barcode.Target\", \"Barcode.SerialLabel\"]}"))
+            {
+                Isolated.Run(() =>
+                {
+                    using (var jig = new JigSession())
+                    {
+                        Type(jig, "ABCDEFGHIJKLMN", "ABCDEFGHIJKLMN00", "G1A1BK00101234567", "F1A1BK00101234567");
+                        jig.WaitDialog("Do next inspection");
+                        JigSession.Until(() => jig.Text("PassCountLabel") == "1", "PASS count 1");
+                        var log = Log("Pass");
+                        var at = 0;
+                        foreach (var part in new[] { "Digits is not match.", "Traceability data digits check & anki check error", "KibanID: ABCDEFGHIJKLMN00", "Request traceability key : serial_label", "Digits check OK. But anki check string is not match.", "Digits Check OK. And Anki check OK." })
+                        {
+                            at = log.IndexOf(part, at, StringComparison.Ordinal);
+                            Assert.True(at >= 0, "Not in the log in order: " + part);
+                        }
+                    }
+                });
+            }
+        }
+
+        /// <summary>
         /// The Keyence reader answers LON with the label in front of it, or ERROR when there is
         /// none, which fails the length check.
         /// </summary>
