@@ -196,5 +196,38 @@ namespace LanteVo.Common
         }
 
         #endregion
+
+        // SmallDiag / KernelDiag / NetworkLoader family
+        /// <summary>int を4バイトのビッグエンディアンにする。(例: 300 -> {00, 00, 01, 2C})</summary>
+        public static byte[] ToBytes(this int value) => BitConverter.GetBytes(value).Reverse().ToArray();
+
+        /// <summary>4バイトのビッグエンディアンを int にする。</summary>
+        public static int ToInt32(this byte[] data) => BitConverter.ToInt32(data.Take(4).Reverse().ToArray(), 0);
+
+        /// <summary>ファイルサイズ(byte)を返す。</summary>
+        public static uint FileSizeUInt32(string path) => (uint)new FileInfo(path).Length;
+
+        /// <summary>ファイル内の正規表現に合う部分を置き換える。</summary>
+        public static void ReplaceInFile(string path, string pattern, string replacement)
+            => File.WriteAllText(path, Regex.Replace(File.ReadAllText(path), pattern, replacement));
+
+        private static string ImagePackageDir
+            => Path.Combine(Properties.Settings.Default.FirmPath, JigStoreCmdResponse.Common.ImagePackageId.Data ?? string.Empty);
+
+        /// <summary>イメージパッケージ内の zip "name" を "archive/name/" に展開する。</summary>
+        public static void ExtractFileFromZip(string name)
+        {
+            string dest = Path.Combine(ImagePackageDir, "archive", name);
+            if (Directory.Exists(dest)) Directory.Delete(dest, true);
+            System.IO.Compression.ZipFile.ExtractToDirectory(Path.Combine(ImagePackageDir, name), dest);
+        }
+
+        /// <summary>イメージパッケージ内で名前に "name" を含むファイルを探し、そのフルパスを返す。ない場合は例外。</summary>
+        public static string FileExistenceCheck(string name)
+        {
+            string file = Directory.GetFiles(ImagePackageDir, "*" + Path.GetFileName(name) + "*", SearchOption.AllDirectories).FirstOrDefault();
+            if (file == null) throw new FileNotFoundException("File(" + name + ") does not exist.");
+            return Path.GetFullPath(file);
+        }
     }
 }

@@ -2,11 +2,11 @@ using MessagePack;
 using System;
 
 using LanteVo.Common;
-using LanteVo.Common.JigJsonKernelDiag;
+using static LanteVo.Common.JigJsonKernelDiag;
 
 namespace LanteVo.Command.KernelDiag
 {
-    using LanteVo.Common.JigStoreCmdResponse;
+    using static LanteVo.Common.JigStoreCmdResponse;
 
     /// <summary>
     /// Get Information in Advance
@@ -258,7 +258,7 @@ namespace LanteVo.Command.KernelDiag
                 var strErrorCode = "0x" + detailErrorCode.Value.ToString("x8");
                 JigLogManager.Instance.SetErrorAsync("Detail Error(" + detailErrorCodeKey + "):" + strErrorCode);
                 var (title, msg) = JigNgDialogMsgMaker.Diag.DetailErrorCode(detailErrorCodeKey, strErrorCode);
-                ex.AddNgDialogIndividualMessage(title, msg, isCriticalError: true);
+                ex.AddNgDialogIndividualMessage(title, msg, true);
             }
         }
 

@@ -4,7 +4,7 @@ using System.Diagnostics;
 using System.Threading.Tasks;
 
 using LanteVo.Common;
-using LanteVo.Common.JigJsonKernelDiag;
+using static LanteVo.Common.JigJsonKernelDiag;
 using LanteVo.Common.Log;
 using System.Threading;
 

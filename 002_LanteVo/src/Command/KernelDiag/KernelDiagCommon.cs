@@ -3,7 +3,7 @@ using System;
 using System.Threading.Tasks;
 
 using LanteVo.Common;
-using LanteVo.Common.JigJsonKernelDiag;
+using static LanteVo.Common.JigJsonKernelDiag;
 
 namespace LanteVo.Command.KernelDiag
 {

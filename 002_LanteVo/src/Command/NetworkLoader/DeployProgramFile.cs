@@ -2,7 +2,7 @@ namespace LanteVo.Command.NetworkLoader
 {
     #region using
     using LanteVo.Common;
-    using LanteVo.Common.JigJsonNetworkLoader;
+    using static LanteVo.Common.JigJsonNetworkLoader;
     using MessagePack;
     using MessagePack.Resolvers;
     using System;
@@ -13,10 +13,9 @@ namespace LanteVo.Command.NetworkLoader
     using LanteVo.Command.NetworkLoader;
     using LanteVo.Command;
     using System.Text.RegularExpressions;
-    using LanteVo.Common.JigStoreCmdResponse;
+    using static LanteVo.Common.JigStoreCmdResponse;
     using System.IO;
     using Force.Crc32;
-    using LanteVo.Command.Util;
     using LanteVo.Properties;
     #endregion using
 
@@ -25,6 +24,8 @@ namespace LanteVo.Command.NetworkLoader
     /// </summary>
     class DeployProgramFile : NetworkLoaderBase
     {
+        protected override RequestDataSetDelegate RequestDataSet => throw new NotSupportedException();
+        protected override ResponseDataSetDelegate ResponseDataSet => throw new NotSupportedException();
         private const string Diag1st = "GAME_OS_DIAG_1ST";
         private const string Diag2nd = "GAME_OS_DIAG_2ND";
         private const string Diag1stFolder = @"archive\" + Diag1st;

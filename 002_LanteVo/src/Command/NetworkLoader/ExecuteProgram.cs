@@ -2,7 +2,7 @@ namespace LanteVo.Command.NetworkLoader
 {
     #region using
     using LanteVo.Common;
-    using LanteVo.Common.JigJsonNetworkLoader;
+    using static LanteVo.Common.JigJsonNetworkLoader;
     using MessagePack;
     using MessagePack.Resolvers;
     using System;
@@ -18,6 +18,8 @@ namespace LanteVo.Command.NetworkLoader
     /// </summary>
     class ExecuteProgram : NetworkLoaderBase
     {
+        protected override RequestDataSetDelegate RequestDataSet => throw new NotSupportedException();
+        protected override ResponseDataSetDelegate ResponseDataSet => throw new NotSupportedException();
         #region Constructor/Destructor
         /// <summary>
         /// コンストラクタ

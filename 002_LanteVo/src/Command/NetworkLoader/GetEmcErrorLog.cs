@@ -114,7 +114,7 @@ namespace LanteVo.Command.NetworkLoader
                         Common.JigCustomException ex = new Common.JigCustomException(e, Common.JigCustomException.CommandType.NetworkLoaderDiag, Common.JigCustomException.NgTypeIndex.SpecNg);
                         ex.AddCommandName(Common.JigNgDialogMsgMaker.Diag.GetCommandName(typeof(GetEmcErrorLog)));
                         var judge = Common.JigNgDialogMsgMaker.Common.SpecJudge("Data size", logGetSize.ToString(), logSize.ToString());
-                        ex.AddNgDialogIndividualMessage(judge.target, judge.standard, true);
+                        ex.AddNgDialogIndividualMessage(judge.key, judge.value, true);
                         throw ex;
                     }
                 }
@@ -145,7 +145,7 @@ namespace LanteVo.Command.NetworkLoader
                 errorCode = "0x" + resultMsgPack.CommandBlock.ErrorCode.Value.ToString("x8");
                 Common.JigLogManager.Instance.SetErrorAsync("Diag Error Code:" + resultMsgPack.CommandBlock.ErrorCode.Value.ToString("x8"));
             }
-            JigExtensions.SetErrorPrintDetail(errorCode, detail);
+            Common.JigExtensions.SetErrorPrintDetail(errorCode, detail);
         }
         /// <summary>
         /// レスポンス受信用のパラメータクラス

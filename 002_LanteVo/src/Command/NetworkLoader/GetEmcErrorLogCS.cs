@@ -241,7 +241,7 @@ namespace LanteVo.Command.NetworkLoader
                         Common.JigCustomException customException = new Common.JigCustomException(e, Common.JigCustomException.CommandType.NetworkLoaderDiag, Common.JigCustomException.NgTypeIndex.SpecNg);
                         customException.AddCommandName(Common.JigNgDialogMsgMaker.Diag.GetCommandName(typeof(GetEmcErrorLogCS)));
                         var judge = Common.JigNgDialogMsgMaker.Common.SpecJudge("Data size", logGetSize.ToString(), logSize.ToString());
-                        customException.AddNgDialogIndividualMessage(judge.target, judge.standard, true);
+                        customException.AddNgDialogIndividualMessage(judge.key, judge.value, true);
                         throw customException;
                     }
                 }
@@ -291,7 +291,7 @@ namespace LanteVo.Command.NetworkLoader
                 errorCode = "0x" + resultMsgPack.CommandBlock.ErrorCode.Value.ToString("x8");
                 Common.JigLogManager.Instance.SetErrorAsync("Diag Error Code:" + resultMsgPack.CommandBlock.ErrorCode.Value.ToString("x8"));
             }
-            JigExtensions.SetErrorPrintDetail(errorCode, detail);
+            Common.JigExtensions.SetErrorPrintDetail(errorCode, detail);
         }
         /// <summary>
         /// レスポンス受信用のパラメータクラス

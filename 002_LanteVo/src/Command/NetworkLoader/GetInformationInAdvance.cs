@@ -1,11 +1,10 @@
 using System;
 using LanteVo.Common;
-using LanteVo.Common.JigJsonNetworkLoader;
-using LanteVo.Common.JigStoreCmdResponse.Common;
-using LanteVo.Common.JigStoreCmdResponse.Nvs;
-using LanteVo.Common.JigStoreCmdResponse.Diag;
-using LanteVo.Common.JigStoreCmdResponse.NetworkLoader;
-using LanteVo.Common.Util;
+using static LanteVo.Common.JigJsonNetworkLoader;
+using static LanteVo.Common.JigStoreCmdResponse.Common;
+using static LanteVo.Common.JigStoreCmdResponse.Nvs;
+using static LanteVo.Common.JigStoreCmdResponse.Diag;
+using static LanteVo.Common.JigStoreCmdResponse.NetworkLoader;
 using MessagePack;
 using MessagePack.Resolvers;
 

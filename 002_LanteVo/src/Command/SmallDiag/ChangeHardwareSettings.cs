@@ -5,9 +5,7 @@ using MessagePack.Resolvers;
 using LanteVo.Common;
 using LanteVo.Common.Log;
 using System.Threading.Tasks;
-using LanteVo.Common.Exceptions;
-using LanteVo.Common.JigJson;
-using LanteVo.Common.JigJsonSmallDiag;
+using static LanteVo.Common.JigJsonSmallDiag;
 
 namespace LanteVo.Command.SmallDiag
 {

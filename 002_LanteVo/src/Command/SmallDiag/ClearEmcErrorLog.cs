@@ -1,8 +1,9 @@
 using System;
 
 using LanteVo.Common;
-using LanteVo.Common.JigJsonSmallDiag;
+using static LanteVo.Common.JigJsonSmallDiag;
 using MessagePack;
+using Resolvers = MessagePack.Resolvers;
 
 namespace LanteVo.Command.SmallDiag
 {

@@ -1,7 +1,8 @@
 using LanteVo.Common;
-using LanteVo.Common.JigJsonSmallDiag;
+using static LanteVo.Common.JigJsonSmallDiag;
 using LanteVo.Common.Log;
 using MessagePack;
+using Resolvers = MessagePack.Resolvers;
 using System;
 
 namespace LanteVo.Command.SmallDiag

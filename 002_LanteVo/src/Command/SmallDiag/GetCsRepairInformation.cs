@@ -1,6 +1,6 @@
 using LanteVo.Common;
-using LanteVo.Common.JigJsonSmallDiag;
-using LanteVo.Common.JigStoreCmdResponse;
+using static LanteVo.Common.JigJsonSmallDiag;
+using static LanteVo.Common.JigStoreCmdResponse;
 using MessagePack;
 using System;
 using System.Data;

@@ -2,10 +2,8 @@ using MessagePack;
 using MessagePack.Resolvers;
 using LanteVo.Common;
 using LanteVo.Common.Log;
-using LanteVo.Common.Exceptions;
-using LanteVo.Common.JigJson;
 using System;
-using LanteVo.Common.JigJsonSmallDiag;
+using static LanteVo.Common.JigJsonSmallDiag;
 
 namespace LanteVo.Command.SmallDiag
 {

@@ -4,9 +4,7 @@ using MessagePack.Resolvers;
 using LanteVo.Common;
 using LanteVo.Common.Log;
 using System.Collections.Generic;
-using LanteVo.Common.Exceptions;
-using LanteVo.Common.JigJson;
-using LanteVo.Common.JigJsonSmallDiag;
+using static LanteVo.Common.JigJsonSmallDiag;
 
 namespace LanteVo.Command.SmallDiag
 {
@@ -138,7 +136,7 @@ namespace LanteVo.Command.SmallDiag
                         var errorMessage = JigNgDialogMsgMaker.Common.SpecJudge("Data size", getSize.ToString(), dataSize.ToString());
 
                         // エラーメッセージを格納
-                        cex.AddNgDialogIndividualMessage(errorMessage.logMessage, errorMessage.logDialogMessage);
+                        cex.AddNgDialogIndividualMessage(errorMessage.key, errorMessage.value);
                         // This is caught by the outer JigCustomException handler, which prints the
                         // error code and rethrows it unchanged.
                         throw cex;

@@ -5,8 +5,9 @@ using System.IO;
 using System.Text;
 
 using LanteVo.Common;
-using LanteVo.Common.JigJsonSmallDiag;
+using static LanteVo.Common.JigJsonSmallDiag;
 using MessagePack;
+using Resolvers = MessagePack.Resolvers;
 using System.Windows.Forms;
 using LanteVo.Properties;
 

@@ -4,7 +4,7 @@ using System.Threading;
 using System.Threading.Tasks;
 
 using LanteVo.Common;
-using LanteVo.Common.JigJsonSmallDiag;
+using static LanteVo.Common.JigJsonSmallDiag;
 using LanteVo.Common.Log;
 
 namespace LanteVo.Command.SmallDiag

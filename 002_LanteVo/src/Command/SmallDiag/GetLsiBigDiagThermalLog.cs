@@ -1,9 +1,10 @@
 using System;
 
 using LanteVo.Common;
-using LanteVo.Common.JigJsonSmallDiag;
+using static LanteVo.Common.JigJsonSmallDiag;
 using LanteVo.Common.Log;
 using MessagePack;
+using Resolvers = MessagePack.Resolvers;
 
 namespace LanteVo.Command.SmallDiag
 {

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 
 using LanteVo.Common;
-using LanteVo.Common.JigJsonSmallDiag;
+using static LanteVo.Common.JigJsonSmallDiag;
 using LanteVo.Common.Log;
 
 namespace LanteVo.Command.SmallDiag

@@ -6,14 +6,12 @@ using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 
 using LanteVo.Common;
-using LanteVo.Command.LanDiagnosisFCV;
 using System.Threading;
 using Newtonsoft.Json;
-using LanteVo.Common.PC;
 using Newtonsoft.Json.Linq;
 using MessagePack;
 using MessagePack.Resolvers;
-using LanteVo.Common.JigJsonSmallDiag;
+using static LanteVo.Common.JigJsonSmallDiag;
 
 namespace LanteVo.Command.SmallDiag
 {
@@ -511,7 +509,8 @@ namespace LanteVo.Command.SmallDiag
                 await JigRetryExecutor.RetryTimeDesignationErrorAsync(
                     async () => await SmallDiagCommand.Connect(host, port, true),
                     ex => { throw new JigCustomException(ex, JigCustomException.CommandType.SmallDiag, JigCustomException.NgTypeIndex.LanConnectNg); },
-                    maxTimeMs: 90 * 1000
+                    null,
+                    90 * 1000
                 );
             }
             catch (JigCustomException)

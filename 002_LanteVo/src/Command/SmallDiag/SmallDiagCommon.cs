@@ -3,12 +3,10 @@ using System.Net.Sockets;
 using System.Threading.Tasks;
 
 using LanteVo.Common;
-using LanteVo.Command.LanDiagnosisFCV;
 
 using Newtonsoft.Json;
-using LanteVo.Common.PC;
 using Newtonsoft.Json.Linq;
-using LanteVo.Common.JigJsonSmallDiag;
+using static LanteVo.Common.JigJsonSmallDiag;
 
 namespace LanteVo.Command.SmallDiag
 {

@@ -3,15 +3,13 @@ using System.Net.Sockets;
 using System.Threading.Tasks;
 
 using LanteVo.Common;
-using LanteVo.Command.LanDiagnosisFCV;
 using System.Threading;
 
 using Newtonsoft.Json;
-using LanteVo.Common.PC;
 using Newtonsoft.Json.Linq;
 using MessagePack;
 using MessagePack.Resolvers;
-using LanteVo.Common.JigJsonSmallDiag;
+using static LanteVo.Common.JigJsonSmallDiag;
 
 namespace LanteVo.Command.SmallDiag
 {

@@ -2,7 +2,7 @@ using System;
 using System.Linq;
 using System.Threading.Tasks;
 using LanteVo.Common;
-using LanteVo.Common.JigJsonSmallDiag;
+using static LanteVo.Common.JigJsonSmallDiag;
 using LanteVo.Properties;
 using MessagePack;
 using MessagePack.Resolvers;
@@ -203,8 +203,8 @@ namespace LanteVo.Command.SmallDiag
                     JigLogManager.Instance.SetInfoAsync("End Loop GetDiagLogMessage.");
                 }, cts.Token);
                 // Registering with the monitor lets this loop be cancelled from outside through
-                // cts; throwOnCanceled makes that cancellation surface as an exception.
-                await JigTaskMonitor.AddTaskCancelToken(getDiagLogTask, cts, className, funcName, throwOnCanceled: true);
+                // cts; isTimeout lets it also be cancelled after the monitor's time limit.
+                await JigTaskMonitor.AddTaskCancelToken(getDiagLogTask, cts, className, funcName, isTimeout: true);
                 // Awaited last so a failure in the inspection run is rethrown here after the log
                 // loop has already started.
                 await bigDiagTask;
@@ -450,7 +450,7 @@ namespace LanteVo.Command.SmallDiag
                     }
                     return;
                 }, cancelTokenSource.Token);
-                await JigTaskMonitor.AddTaskCancelToken(task, cancelTokenSource, GetType().FullName, "ResponseGetResult", throwOnCanceled: true);
+                await JigTaskMonitor.AddTaskCancelToken(task, cancelTokenSource, GetType().FullName, "ResponseGetResult", isTimeout: true);
                 await task;
 
                 // Only the last reply, the one whose status was no longer running, is returned.
