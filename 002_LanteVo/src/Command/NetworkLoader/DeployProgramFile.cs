@@ -28,13 +28,13 @@ namespace LanteVo.Command.NetworkLoader
         protected override ResponseDataSetDelegate ResponseDataSet => throw new NotSupportedException();
         private const string Diag1st = "GAME_OS_DIAG_1ST";
         private const string Diag2nd = "GAME_OS_DIAG_2ND";
-        private const string Diag1stFolder = @"archive\" + Diag1st;
-        private const string Diag2ndFolder = @"archive\" + Diag2nd;
+        private const string Diag1stFolder = "archive/" + Diag1st;
+        private const string Diag2ndFolder = "archive/" + Diag2nd;
         private const string IniExtension = ".ini";
         private const string KernelMessageIniFile = @"kernel_message_diag.ini";
         private const string FileTypeSingle = "0"; //通常のファイル
         private const string FileTypeArchive = "1"; //アーカイブファイル
-        private const string Config = "\\config\\";
+        private const string Config = "/config/";
         #region Constructor/Destructor
         /// <summary>
         /// コンストラクタ
@@ -482,7 +482,7 @@ namespace LanteVo.Command.NetworkLoader
                     fileInformations.Add(files, new string[] { Path.GetFileName(files), FileTypeArchive });
                 }
             }
-            // Only .ini files under a "\config\" directory are picked. Each has its target IP
+            // Only .ini files under a "/config/" directory are picked. Each has its target IP
             // rewritten before it is added as a single-type file.
             var iniFiles = Directory.GetFiles(fileDiagPath, "*.ini", SearchOption.AllDirectories)
                 .Where((files) => files.Contains(Config)).ToArray();

@@ -89,7 +89,7 @@ namespace LanteVo.Command.NetworkLoader
                 // ファイル出力の準備
                 Common.JigLogManager.Instance.SetInfoAsync(logHeader);
 
-                var LogFolder = Properties.Settings.Default.LogPath + @"\Common\EmcLog\";
+                var LogFolder = Properties.Settings.Default.LogPath + "/Common/EmcLog/";
 
                 var statFolder = @"C:\EmcLogTool\viewer.cfg";
 
@@ -209,14 +209,14 @@ namespace LanteVo.Command.NetworkLoader
                                 Common.JigLogManager.Instance.SetInfoAsync(@"viewerExe is not found.");
                                 // Without a usable viewer, the shell opens the text file with its
                                 // default association.
-                                Process.Start(LogPath);
+                                Common.JigCommon.OpenFile(LogPath);
                             }
                         }
                     }
                     else
                     {
                         Common.JigLogManager.Instance.SetInfoAsync(@"viewerCfg is not found.");
-                        Process.Start(LogPath);
+                        Common.JigCommon.OpenFile(LogPath);
                     }
                 }
                 else

@@ -93,7 +93,7 @@ namespace LanteVo.Command.SmallDiag
                 JigLogManager.Instance.SetInfoAsync(ErrorLogheader);
 
                 /* make file path for save EmcErrorLog */
-                string cs_outFromPath = Settings.Default.LogPath + "\\Common\\EmcLog\\";
+                string cs_outFromPath = Settings.Default.LogPath + "/Common/EmcLog/";
                 string cs_viewCfg = "C:\\EmcLogTool\\viewer.cfg";
 
                 if (!Directory.Exists(cs_outFromPath))
@@ -182,14 +182,14 @@ namespace LanteVo.Command.SmallDiag
                             else
                             {
                                 JigLogManager.Instance.SetInfoAsync("viewerExe is not found.");
-                                System.Diagnostics.Process.Start(outFname);
+                                JigCommon.OpenFile(outFname);
                             }
                         }
                     }
                     else
                     {
                         JigLogManager.Instance.SetInfoAsync("viewerCfg is not found.");
-                        System.Diagnostics.Process.Start(outFname);
+                        JigCommon.OpenFile(outFname);
                     }
                 }
                 else
