@@ -220,7 +220,7 @@ namespace LanteVo.Tests
         public void InspectionSdiag_FromStart_Passes()
         {
             var ini = "data/config/factoryIni.json";
-            using (new DataFile(ini, File.ReadAllText(Path.Combine(JigSession.Folder, ini)).Replace("\"inspection\": \"PI\"", "\"inspection\": \"SDIAG\"")))
+            using (new DataFile(ini, System.Text.RegularExpressions.Regex.Replace(File.ReadAllText(Path.Combine(JigSession.Folder, ini)), "\"inspection\": \"\\w+\"", "\"inspection\": \"SDIAG\"")))
             {
                 Isolated.Run(() =>
                 {
