@@ -344,5 +344,13 @@ namespace LanteVo.Common
 
         /// <summary>Picsy's server time in LanteVo's "yyyy/MM/dd HH:mm:ss".</summary>
         public static string ChangePicsyTime(this string picsyTime) => DateTime.Parse(picsyTime, System.Globalization.CultureInfo.InvariantCulture).ToString("yyyy/MM/dd HH:mm:ss", System.Globalization.CultureInfo.InvariantCulture);
+
+        // SmallDiag / KernelDiag / NetworkLoader family
+        /// <summary>ファイルサイズ(byte)を返す。</summary>
+        public static uint FileSizeUInt32(string path) => (uint)new FileInfo(path).Length;
+
+        /// <summary>ファイル内の正規表現に合う部分を置き換える。</summary>
+        public static void ReplaceInFile(string path, string pattern, string replacement)
+            => File.WriteAllText(path, Regex.Replace(File.ReadAllText(path), pattern, replacement));
     }
 }

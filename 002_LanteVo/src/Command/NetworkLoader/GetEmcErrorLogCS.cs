@@ -89,7 +89,7 @@ namespace LanteVo.Command.NetworkLoader
                 // ファイル出力の準備
                 Common.JigLogManager.Instance.SetInfoAsync(logHeader);
 
-                var LogFolder = Properties.Settings.Default.LogPath + @"\Common\EmcLog\";
+                var LogFolder = Properties.Settings.Default.LogPath + "/Common/EmcLog/";
 
                 var statFolder = @"C:\EmcLogTool\viewer.cfg";
 
@@ -209,14 +209,14 @@ namespace LanteVo.Command.NetworkLoader
                                 Common.JigLogManager.Instance.SetInfoAsync(@"viewerExe is not found.");
                                 // Without a usable viewer, the shell opens the text file with its
                                 // default association.
-                                Process.Start(LogPath);
+                                Common.JigCommon.OpenFile(LogPath);
                             }
                         }
                     }
                     else
                     {
                         Common.JigLogManager.Instance.SetInfoAsync(@"viewerCfg is not found.");
-                        Process.Start(LogPath);
+                        Common.JigCommon.OpenFile(LogPath);
                     }
                 }
                 else
@@ -241,7 +241,7 @@ namespace LanteVo.Command.NetworkLoader
                         Common.JigCustomException customException = new Common.JigCustomException(e, Common.JigCustomException.CommandType.NetworkLoaderDiag, Common.JigCustomException.NgTypeIndex.SpecNg);
                         customException.AddCommandName(Common.JigNgDialogMsgMaker.Diag.GetCommandName(typeof(GetEmcErrorLogCS)));
                         var judge = Common.JigNgDialogMsgMaker.Common.SpecJudge("Data size", logGetSize.ToString(), logSize.ToString());
-                        customException.AddNgDialogIndividualMessage(judge.target, judge.standard, true);
+                        customException.AddNgDialogIndividualMessage(judge.key, judge.value, true);
                         throw customException;
                     }
                 }
@@ -291,7 +291,7 @@ namespace LanteVo.Command.NetworkLoader
                 errorCode = "0x" + resultMsgPack.CommandBlock.ErrorCode.Value.ToString("x8");
                 Common.JigLogManager.Instance.SetErrorAsync("Diag Error Code:" + resultMsgPack.CommandBlock.ErrorCode.Value.ToString("x8"));
             }
-            JigExtensions.SetErrorPrintDetail(errorCode, detail);
+            Common.JigExtensions.SetErrorPrintDetail(errorCode, detail);
         }
         /// <summary>
         /// レスポンス受信用のパラメータクラス
