@@ -37,15 +37,24 @@ namespace LanteVo.Tests
         private string[] Commands => stub.Received.Select(r => r.Command).ToArray();
 
         /// <summary>
-        /// From the start: identity, auth exchange, hardware, USB, flags, software, logs, shutdown; PASS.
+        /// From the start: identity, auth exchange, image package ID from Picsy, hardware, USB, flags,
+        /// preinstall and other software checks, logs, shutdown; PASS.
         /// </summary>
         [Fact]
         public void Start_DiagInspection_Passes()
         {
+            // The preinstall list of the image package Picsy gives for the console's kiban ID.
+            var firm = Path.Combine(JigSession.Folder, "Firm", "IPK71273997");
+            Directory.CreateDirectory(firm);
+            File.WriteAllText(Path.Combine(firm, "preinstall_crc.txt"), "A\tCUSA00001\n");
+            File.WriteAllText(Path.Combine(firm, "preinstall_path1.txt"), "");
+            Directory.CreateDirectory(Path.Combine(stub.Folder, "preinstall"));
+            File.WriteAllText(Path.Combine(stub.Folder, "preinstall", "CUSA00001"), "");
             using (new DataFile("data/config/factoryIni.json", File.ReadAllText(Path.Combine(JigSession.Folder, "data/config/factoryIni.json")).Replace("\"inspection\": \"PI\"", "\"inspection\": \"DIAG\"")))
             {
                 Isolated.Run(() =>
                 {
+                    using (new PicsyStub.PicsyServer(JigSession.Folder))
                     using (var jig = new JigSession())
                     {
                         var end = JigSession.MessageOf(jig.WaitDialog("Do next inspection", 60000));
@@ -57,6 +66,7 @@ namespace LanteVo.Tests
             }
             Assert.Equal("ShutdownSystem", Commands.Last());
             Assert.Contains("GetLog", Commands);
+            Assert.Equal("CUSA00001", stub.Received.Single(r => r.Command == "CheckPreinstallImage").Str("contentIdList"));
         }
 
         /// <summary>

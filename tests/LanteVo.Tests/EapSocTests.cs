@@ -9,14 +9,14 @@ namespace LanteVo.Tests
 {
     /// <summary>
     /// The inspection data/sequence/EAP from the program's start against the stand-ins (stubs/eap,
-    /// stubs/uart), and the SoC console rules the EapSoc commands rest on.
+    /// stubs/uart, stubs/picsy), and the SoC console rules the EapSoc commands rest on.
     /// </summary>
     [Collection("LanteVo")]
     public class EapSocTests
     {
         /// <summary>
-        /// EAP challenge, the SoC session (loader by XMODEM-1K, boot, baud changes, commands,
-        /// temperature, NAND info, diag run, LSI diag image by SFTP and its run) and the EMC session (checksummed command, firmware by
+        /// EAP challenge answered by Picsy, kernel written and checked by SHA-1, diag started; the
+        /// SoC session (loader by XMODEM-1K, boot, baud changes, commands, temperature, NAND info, diag run, LSI diag image by SFTP and its run) and the EMC session (checksummed command, firmware by
         /// XMODEM, NVS write and read-back, error-log dump handed to the opener) end in PASS.
         /// </summary>
         [Fact]
@@ -29,7 +29,8 @@ namespace LanteVo.Tests
                 {
                     Dispatch.StartSshd();
                     File.Delete("/tmp/lsi_diag.bin");
-                    using (new EapStub.EapLoader(50010))
+                    using (new PicsyStub.PicsyServer(JigSession.Folder))
+                    using (var loader = new EapStub.EapLoader(50010))
                     using (var soc = new UartStub.SocConsole("/tmp/ttyEapSoc"))
                     using (var emc = new UartStub.EmcConsole("/tmp/ttyEmc"))
                     using (var opener = new Opener())
@@ -37,6 +38,7 @@ namespace LanteVo.Tests
                     {
                         jig.WaitDialog("Do next inspection");
                         JigSession.Until(() => jig.Text("PassCountLabel") == "1", "PASS count 1");
+                        Assert.Equal(new[] { "14 0", "16 0", "12 0", "18 0", "1A 0" }, loader.Log);
                         var firm = Path.Combine(JigSession.Folder, "data/sequence/EAP/firm/");
                         Assert.True(soc.Received.Single().SequenceEqual(File.ReadAllBytes(firm + "eap_loader.bin")));
                         Assert.True(emc.Received.Single().SequenceEqual(File.ReadAllBytes(firm + "emc_main.bin")));
