@@ -22,7 +22,7 @@ namespace LanteVo.Tests
             return new DataFile("data/config/factoryIni.json", ini);
         }
 
-        private static void Type(JigSession jig, params string[] labels)
+        internal static void Type(JigSession jig, params string[] labels)
         {
             foreach (var label in labels)
             {

@@ -4,6 +4,7 @@ using System.IO.Compression;
 using System.Linq;
 using System.Threading.Tasks;
 using LanteVo.Common;
+using ConsoleStub;
 using PicsyStub;
 using Xunit;
 using Store = LanteVo.Common.JigStoreCmdResponse;
@@ -38,25 +39,40 @@ namespace LanteVo.Tests
             File.ReadAllText(Path.Combine(JigSession.Folder, "data/config/factoryIni.json")).Replace("\"inspection\": \"PI\"", "\"inspection\": \"PICSY\""));
 
         /// <summary>
-        /// From the start: the ticket is read from ../Cert, the TLS connection with the client
-        /// certificate is made, server time and model name come back, the cycle passes.
+        /// From the start: server time, then the unit's board and SoC IDs from the console (Diag),
+        /// its product code and serial scanned by the HID reader (typed into the keyboard form);
+        /// with them model name, product code, image package ID, set data, MAC allocation, SMCU data, the IDPS certificates, the
+        /// host and AV-host keys, the image download and checksum, the evaluation kernel image
+        /// merged with the common firmware placed in Firm/, and the lookups of a board not yet
+        /// recorded; the cycle passes.
         /// </summary>
         [Fact]
         public void Start_PicsyInspection_Passes()
         {
+            Directory.CreateDirectory(Path.Combine(JigSession.Folder, "Firm"));
+            File.WriteAllBytes(Path.Combine(JigSession.Folder, "Firm/EVAL_COMMON2"), new byte[] { 1, 2, 3 });
+            using (new ConsoleServer(ConsoleJobs.ConsoleFolder).Start(new[] { "Diag" }))
             using (PicsyInspection())
             {
                 Isolated.Run(() =>
                 {
                     using (var jig = new JigSession())
                     {
+                        BarcodeTests.Type(jig, "CUH12345", "F1A1BK00101234567");
                         JigSession.Until(() => jig.Whole.PassCount == 1, "PASS");
-                        Assert.Equal("CUH-00", Store.Common.ModelName.Data);
+                        Assert.Equal("CUH-CUH12345" + Properties.Settings.Default.ProductBranchCode, Store.Common.ModelName.Data);
                         Assert.True(DateTime.Now - DateTime.Parse(Store.Picsy.ServerTime.Data) < TimeSpan.FromMinutes(1));
+                        Assert.Equal("F1A1BK", Store.Picsy.ProductCode.Data);
+                        Assert.Equal(2, Store.Picsy.MacAddressList.Data.Length);
+                        Assert.Matches("^[0-9A-F]{256}$", Store.Picsy.Idps.Data);
+                        Assert.Matches("^[0-9A-F]{128}$", Store.Picsy.AuthAvHostKey.Data);
+                        Assert.False(Store.Common.IsBoardExist.Data);
                     }
                 });
             }
             Assert.Contains(stub.Requests, r => r.Contains("<command>RequestModelNameCS</command>") && r.Contains("<user-id>" + stub.UserId + "</user-id><ticket>" + stub.Ticket + "</ticket>"));
+            Assert.Contains(stub.Requests, r => r.Contains("<command>RequestMACCS</command>") && r.Contains("<kiban-id>KIBAN00000000001A</kiban-id>"));
+            Assert.Contains(stub.Requests, r => r.Contains("<command>RequestActualCS</command>") && r.Contains("<product-serial>F1A1BK00101234567</product-serial>"));
         }
 
         /// <summary>
