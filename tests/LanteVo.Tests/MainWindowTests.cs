@@ -27,7 +27,7 @@ namespace LanteVo.Tests
                 {
                     jig.WaitDialog("Do next inspection");
                     JigSession.Until(() => jig.Text("PassCountLabel") == "1", "PASS count 1");
-                    Assert.Equal("PASS", jig.Text("StatusDisplay"));
+                    JigSession.Until(() => jig.Text("StatusDisplay") == "PASS", "PASS shown");
                     Assert.Equal("0", jig.Text("FailCountLabel"));
 
                     // The cycle's folder leaves Log/Tmp for Log/Pass/<date>/ with the jig log in it.

@@ -53,7 +53,7 @@ SW29F=1";
                         {
                             jig.WaitDialog("Do next inspection");
                             JigSession.Until(() => jig.Text("PassCountLabel") == "1", "PASS count 1");
-                            Assert.Equal("PASS", jig.Text("StatusDisplay"));
+                            JigSession.Until(() => jig.Text("StatusDisplay") == "PASS", "PASS shown");
                             Assert.Equal(new[] { 0, 0, 0 }, new[] { "SW100", "SW300.0", "SW300.1" }.Select(plc.Get).ToArray());
                         }
                     }
@@ -82,7 +82,7 @@ SW29F=1";
                         Assert.Contains("ErrorCode : 0x000008000001", JigSession.MessageOf(dialog));
                         Assert.Contains("Plc data check timeout: \"M0065\" \"On\".", JigSession.MessageOf(dialog));
                         JigSession.Until(() => jig.Text("FailCountLabel") == "1", "FAIL count 1");
-                        Assert.Equal("FAIL", jig.Text("StatusDisplay"));
+                        JigSession.Until(() => jig.Text("StatusDisplay") == "FAIL", "FAIL shown");
                     }
                 });
             }

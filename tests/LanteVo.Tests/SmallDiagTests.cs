@@ -229,7 +229,7 @@ namespace LanteVo.Tests
                     {
                         jig.WaitDialog("Do next inspection", 60000);
                         JigSession.Until(() => jig.Text("PassCountLabel") == "1", "PASS count 1");
-                        Assert.Equal("PASS", jig.Text("StatusDisplay"));
+                        JigSession.Until(() => jig.Text("StatusDisplay") == "PASS", "PASS shown");
                         Assert.Equal(1, console.State["executed.netload_test.sh"]);
                         Assert.Equal("http://127.0.0.1:8080/", console.State["installs"]);
                         var folder = Directory.GetDirectories(Path.Combine(JigSession.Folder, "Log", "Pass", DateTime.Now.ToString("yyyyMMdd")), "KB1A2B3C4D_SDIAG_*").Single();

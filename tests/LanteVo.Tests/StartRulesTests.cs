@@ -34,7 +34,7 @@ namespace LanteVo.Tests
                         Assert.Contains("ErrorCode : 0x000000010009", JigSession.MessageOf(dialog));
                         Assert.Contains("The given key 'Nope' was not present in the dictionary.", JigSession.MessageOf(dialog));
                         JigSession.Until(() => jig.Text("FailCountLabel") == "1", "FAIL count 1");
-                        Assert.Equal("FAIL", jig.Text("StatusDisplay"));
+                        JigSession.Until(() => jig.Text("StatusDisplay") == "FAIL", "FAIL shown");
                         Assert.Equal("0", jig.Text("PassCountLabel"));
 
                         var folder = Directory.GetDirectories(Path.Combine(JigSession.Folder, "Log", "Fail", DateTime.Now.ToString("yyyyMMdd")), "PI_L01_1_*").Single();
