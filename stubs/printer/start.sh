@@ -6,7 +6,8 @@ set -euo pipefail
 SUDO=""; [ "$(id -u)" -eq 0 ] || SUDO="sudo"
 # Each job gets its own file (job ID in the name) instead of replacing the last one.
 grep -q '^Label 1' /etc/cups/cups-pdf.conf || echo 'Label 1' | $SUDO tee -a /etc/cups/cups-pdf.conf >/dev/null
-lpstat -r >/dev/null 2>&1 || $SUDO /usr/sbin/cupsd
-for i in $(seq 50); do lpstat -r >/dev/null 2>&1 && break; sleep 0.1; done
+running() { lpstat -r 2>/dev/null | grep -q 'scheduler is running'; } # lpstat -r exits 0 either way
+running || $SUDO /usr/sbin/cupsd
+for i in $(seq 50); do running && break; sleep 0.1; done
 lpstat -v NgPrinter >/dev/null 2>&1 || $SUDO lpadmin -p NgPrinter -E -v cups-pdf:/ -m lsb/usr/cups-pdf/CUPS-PDF_noopt.ppd 2>/dev/null
 $SUDO lpadmin -d NgPrinter
