@@ -11,7 +11,7 @@ namespace LanteVo.Common
     /// <summary>
     /// 共通の拡張メソッド、変換処理
     /// </summary>
-    public static class JigExtensions
+    public static partial class JigExtensions
     {
         #region 文字列・バイト変換
 

@@ -4,11 +4,11 @@ using System.Linq;
 
 using LanteVo.Common;
 using LanteVo.Common.Log;
-using LanteVo.Common.JigJsonDrive;
+using static LanteVo.Common.JigJsonDrive;
 using LanteVo.Command.Diag;
 using LanteVo.Command.Diag.Interface;
 using LanteVo.Command.Cdb;
-using LanteVo.Command.Diag.Interface.DiagIf;
+using static LanteVo.Command.Diag.Interface.DiagIf;
 
 namespace LanteVo.Command.Drive
 {

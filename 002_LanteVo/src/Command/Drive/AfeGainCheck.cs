@@ -6,7 +6,7 @@ using System.Threading.Tasks;
 using LanteVo.Command.Diag;
 using LanteVo.Command.Diag.Interface;
 using LanteVo.Common;
-using LanteVo.Common.JigJsonDrive;
+using static LanteVo.Common.JigJsonDrive;
 using LanteVo.Common.Log;
 using ReadCdb	= LanteVo.Command.Cdb.Read;
 using GetAfeGainCdb = LanteVo.Command.Cdb.GetAfeGain;

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
 using LanteVo.Common;
-using LanteVo.Common.JigJsonDrive;
+using static LanteVo.Common.JigJsonDrive;
 using LanteVo.Common.Log;
 
 namespace LanteVo.Command.Drive

@@ -5,7 +5,7 @@ using System.Threading.Tasks;
 using LanteVo.Command.Diag;
 using LanteVo.Command.Diag.Interface;
 using LanteVo.Common;
-using LanteVo.Common.JigJsonDrive;
+using static LanteVo.Common.JigJsonDrive;
 using LanteVo.Common.Log;
 using GetBcaReadStatusCdb = LanteVo.Command.Cdb.GetBcaReadStatus;
 

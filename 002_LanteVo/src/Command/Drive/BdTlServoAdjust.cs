@@ -9,7 +9,7 @@ using LanteVo.Command.Cdb;
 using LanteVo.Command.Diag;
 using LanteVo.Command.Diag.Interface;
 using LanteVo.Common;
-using LanteVo.Common.JigJsonDrive;
+using static LanteVo.Common.JigJsonDrive;
 using LanteVo.Common.Log;
 using static LanteVo.Common.Log.DriveDataLog;
 

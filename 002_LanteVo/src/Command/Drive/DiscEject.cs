@@ -1,7 +1,6 @@
 using LanteVo.Common;
-using LanteVo.Common.JigJsonDrive;
+using static LanteVo.Common.JigJsonDrive;
 using LanteVo.Common.Log;
-using LanteVo.Common.Serialize;
 using LanteVo.Command.Cdb;
 using System;
 using System.Collections.Generic;

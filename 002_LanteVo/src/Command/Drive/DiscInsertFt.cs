@@ -14,7 +14,7 @@ namespace LanteVo.Command.Drive
     using System.Threading;
     using System.Threading.Tasks;
     using System.Windows.Forms;
-    using LanteVo.Common.JigJsonDrive;
+    using static LanteVo.Common.JigJsonDrive;
     using static LanteVo.Common.JigStoreCmdResponse.Drive;
     using DiagResponseData = LanteVo.Common.JigJsonDiag.ResponseData;
 

@@ -1,5 +1,5 @@
 using LanteVo.Command.Cdb;
-using LanteVo.Command.Cdb.CdbBase;
+using static LanteVo.Command.Cdb.CdbBase;
 using LanteVo.Command.Diag.Interface;
 using LanteVo.Command.Plc.Interface;
 using LanteVo.Common;

@@ -3,12 +3,11 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using LanteVo.Common;
-using LanteVo.Common.JigJsonDrive;
+using static LanteVo.Common.JigJsonDrive;
 using LanteVo.Common.Log;
 using LanteVo.Command.Diag;
 using LanteVo.Command.Cdb;
 using LanteVo.Command.Diag.Interface;
-using LanteVo.Command.Primitive.Types;
 
 namespace LanteVo.Command.Drive
 {

@@ -6,10 +6,8 @@ using System.Threading.Tasks;
 using LanteVo.Command.Diag;
 using LanteVo.Command.Diag.Interface;
 using LanteVo.Command.Cdb;
-using LanteVo.Command.Cdb.Common;
 using LanteVo.Common;
 using LanteVo.Common.Log;
-using LanteVo.Command.Utility;
 
 namespace LanteVo.Command.Drive
 {

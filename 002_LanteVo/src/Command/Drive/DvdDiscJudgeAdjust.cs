@@ -1,5 +1,5 @@
 using LanteVo.Common;
-using LanteVo.Common.JigJsonDrive;
+using static LanteVo.Common.JigJsonDrive;
 using LanteVo.Common.Log;
 using LanteVo.Command.Cdb;
 using LanteVo.Command.Diag;

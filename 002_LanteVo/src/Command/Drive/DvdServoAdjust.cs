@@ -6,7 +6,7 @@ using System.Windows.Forms;
 using LanteVo.Command.Cdb;
 using LanteVo.Command.Diag;
 using LanteVo.Common;
-using LanteVo.Common.JigJsonDrive;
+using static LanteVo.Common.JigJsonDrive;
 using LanteVo.Common.Log;
 using static LanteVo.Common.Log.DriveDataLog;
 using static LanteVo.Common.Log.ServoAdjustLog;

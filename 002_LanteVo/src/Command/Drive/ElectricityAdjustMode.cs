@@ -1,6 +1,6 @@
 using LanteVo.Command.Cdb;
 using LanteVo.Common;
-using LanteVo.Common.JigJsonDrive;
+using static LanteVo.Common.JigJsonDrive;
 using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;

@@ -1,7 +1,7 @@
 using LanteVo.Command.Cdb;
 using LanteVo.Command.Diag;
 using LanteVo.Common;
-using LanteVo.Common.JigJsonDrive;
+using static LanteVo.Common.JigJsonDrive;
 using LanteVo.Common.Log;
 using System;
 using System.Collections.Generic;

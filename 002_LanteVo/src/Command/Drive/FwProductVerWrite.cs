@@ -7,7 +7,7 @@ using System.Linq;
 using static LanteVo.Command.Diag.Interface.DiagIf;
 using LanteVo.Command.Cdb;
 using LanteVo.Common;
-using LanteVo.Common.JigJsonDrive;
+using static LanteVo.Common.JigJsonDrive;
 using LanteVo.Common.Log;
 using LanteVo.Command.Diag;
 

@@ -2,10 +2,10 @@ using System;
 using System.Collections.Generic;
 
 using LanteVo.Common;
-using LanteVo.Common.JigJsonDrive;
+using static LanteVo.Common.JigJsonDrive;
 using LanteVo.Command.Diag.Interface;
 using LanteVo.Command.Cdb;
-using LanteVo.Command.Diag.Interface.DiagIf;
+using static LanteVo.Command.Diag.Interface.DiagIf;
 
 using System.Text;
 

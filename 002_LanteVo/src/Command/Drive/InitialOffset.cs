@@ -5,7 +5,7 @@ using System.Threading.Tasks;
 using System.Text;
 
 using LanteVo.Common;
-using LanteVo.Common.JigJsonDrive;
+using static LanteVo.Common.JigJsonDrive;
 using LanteVo.Command.Cdb;
 using LanteVo.Command.Diag;
 using static LanteVo.Command.Diag.Interface.DiagIf;

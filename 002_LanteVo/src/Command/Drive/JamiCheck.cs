@@ -7,8 +7,8 @@ using LanteVo.Command.Cdb;
 using LanteVo.Command.Diag;
 using LanteVo.Command.Diag.Interface;
 using LanteVo.Common;
-using LanteVo.Common.JigJsonDrive;
-using LanteVo.Common.JigStoreCmdResponse.Drive;
+using static LanteVo.Common.JigJsonDrive;
+using static LanteVo.Common.JigStoreCmdResponse.Drive;
 using LanteVo.Common.Log;
 
 namespace LanteVo.Command.Drive

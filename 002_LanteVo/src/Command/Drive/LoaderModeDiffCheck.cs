@@ -3,7 +3,7 @@ using LanteVo.Common.Log;
 using LanteVo.Command.Diag;
 using LanteVo.Command.Diag.Interface;
 using LanteVo.Command.Cdb;
-using LanteVo.Common.JigJsonDrive;
+using static LanteVo.Common.JigJsonDrive;
 using LanteVo.Properties;
 using System;
 using System.Collections.Generic;

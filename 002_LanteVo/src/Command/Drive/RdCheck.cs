@@ -6,8 +6,7 @@ using LanteVo.Command.Cdb;
 using LanteVo.Command.Diag;
 using LanteVo.Command.Diag.Interface;
 using LanteVo.Common;
-using LanteVo.Common.JigJsonDrive;
-using LanteVo.Common.JigMessageData;
+using static LanteVo.Common.JigJsonDrive;
 using LanteVo.Common.Log;
 
 namespace LanteVo.Command.Drive

@@ -3,9 +3,9 @@ using System.Collections.Generic;
 using System.Linq;
 
 using LanteVo.Common;
-using LanteVo.Common.JigJsonDrive;
+using static LanteVo.Common.JigJsonDrive;
 using LanteVo.Command.Cdb;
-using LanteVo.Command.Diag.Interface.DiagIf;
+using static LanteVo.Command.Diag.Interface.DiagIf;
 
 
 namespace LanteVo.Command.Drive

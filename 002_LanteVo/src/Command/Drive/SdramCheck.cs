@@ -7,8 +7,7 @@ using LanteVo.Command.Diag;
 using LanteVo.Command.Diag.Interface;
 using LanteVo.Command.Cdb;
 using LanteVo.Common;
-using LanteVo.Common.Dao;
-using LanteVo.Common.JigJsonDrive;
+using static LanteVo.Common.JigJsonDrive;
 using LanteVo.Common.Log;
 
 namespace LanteVo.Command.Drive

@@ -8,8 +8,7 @@ using LanteVo.Common.Log;
 using LanteVo.Command.Diag;
 using LanteVo.Command.Diag.Interface;
 using LanteVo.Command.Cdb;
-using LanteVo.Common.Dao;
-using LanteVo.Common.JigJsonDrive;
+using static LanteVo.Common.JigJsonDrive;
 
 namespace LanteVo.Command.Drive
 {

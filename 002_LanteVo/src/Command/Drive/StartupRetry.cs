@@ -4,8 +4,7 @@ using System.Linq;
 using System.Threading.Tasks;
 
 using LanteVo.Common;
-using LanteVo.Common.Dao;
-using LanteVo.Common.JigJsonDrive;
+using static LanteVo.Common.JigJsonDrive;
 
 namespace LanteVo.Command.Drive
 {

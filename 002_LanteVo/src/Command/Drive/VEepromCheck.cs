@@ -3,12 +3,11 @@ using System.Collections.Generic;
 using System.Threading.Tasks;
 using LanteVo.Command.Diag;
 using LanteVo.Command.Diag.Interface;
-using LanteVo.Command.Diag.MessagePack;
 using LanteVo.Command.Drive;
 using LanteVo.Common;
 using LanteVo.Common.Log;
 using MessagePack;
-using LanteVo.Common.JigJsonDrive;
+using static LanteVo.Common.JigJsonDrive;
 using LanteVo.Command.Cdb;
 using static LanteVo.Command.Diag.Interface.DiagIf;
 
