@@ -7,6 +7,7 @@ using static LanteVo.Common.JigStoreCmdResponse;
 
 namespace LanteVo.Command.Diag
 {
+    using Drive = LanteVo.Common.JigStoreCmdResponse.Drive;
     /// <summary>
     /// Sends drive calibration values taken from the global Drive object, not from the request
     /// data, apart from the version.

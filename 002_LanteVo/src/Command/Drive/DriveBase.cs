@@ -161,7 +161,7 @@ namespace LanteVo.Command.Drive
                     case JigStoreCmdResponse.Diag.ModelTypeEnum.CEX:
                         isCex = true;
                         break;
-                    case JigStoreCmdResponse.Diag.ModelTypeEnum.DEX:
+                    case JigStoreCmdResponse.Diag.ModelTypeEnum.Testkit:
                     case JigStoreCmdResponse.Diag.ModelTypeEnum.Devkit:
                         isCex = false;
                         break;
@@ -1035,7 +1035,7 @@ namespace LanteVo.Command.Drive
                 // CEX and DEX both use RC firmware mode, and Devkit uses RT. Any other model type
                 // throws.
                 case JigStoreCmdResponse.Diag.ModelTypeEnum.CEX:
-                case JigStoreCmdResponse.Diag.ModelTypeEnum.DEX:
+                case JigStoreCmdResponse.Diag.ModelTypeEnum.Testkit:
                     return FwModeRc;
                 case JigStoreCmdResponse.Diag.ModelTypeEnum.Devkit:
                     return FwModeRt;

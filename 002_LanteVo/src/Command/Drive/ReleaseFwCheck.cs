@@ -5,6 +5,7 @@ using System.Linq;
 using LanteVo.Common;
 using static LanteVo.Common.JigJsonDrive;
 using LanteVo.Command.Cdb;
+using LanteVo.Command.Diag.Interface;
 using static LanteVo.Command.Diag.Interface.DiagIf;
 
 

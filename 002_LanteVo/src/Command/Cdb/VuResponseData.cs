@@ -1,0 +1,20 @@
+namespace LanteVo.Command.Cdb
+{
+    /// <summary>
+    /// Bytes 0 to 1 of a vendor (0xFC) command's reply: the result, "OK" (0x4F 0x4B) on success.
+    /// </summary>
+    internal sealed class VuResultResponseData : CdbResultResponseBase
+    {
+        public override int Start { get { return (0); } }
+        public override int End { get { return (1); } }
+    }
+
+    /// <summary>
+    /// Bytes 2 to 3 of a vendor command's reply that reports an error code (0x0000 = no error).
+    /// </summary>
+    internal sealed class VuErrorCodeResponseData : CdbResultResponseBase
+    {
+        public override int Start { get { return (2); } }
+        public override int End { get { return (3); } }
+    }
+}
