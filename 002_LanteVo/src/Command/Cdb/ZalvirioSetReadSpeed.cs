@@ -1,0 +1,65 @@
+using System;
+
+namespace LanteVo.Command.Cdb
+{
+    /// <summary>
+    /// CDB（コマンド記述ブロック）のZALVIRIO読み込み速度設定を実施します。
+    /// </summary>
+    internal class ZalvirioSetReadSpeed : CdbBase
+    {
+        /// <summary>
+        /// CDBコマンドを表します。[2]以降はパラメータ設定による変動部分です。
+        /// </summary>
+        private byte[] command = new byte[] { 0xfc, 0x39, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00 };
+
+        /// <summary>
+        /// Vendor FC 39: byte 2 the speed type, bytes 3 and 4 the speed, high byte first (Speed
+        /// must hold two bytes). The drive returns the 2-byte result.
+        /// </summary>
+        public RequestData GetRequestCdbData(RequestData req)
+        {
+            try
+            {
+                this.command[2] = req.SpeedType;
+                this.command[3] = req.Speed[0];
+                this.command[4] = req.Speed[1];
+
+                RequestData requestData = this.CreateRequestCdbData<RequestData>(new RequestData(), this.command, DataIn);
+                requestData.AllocationLength = 2;
+                return requestData;
+            }
+            catch (Exception ex)
+            {
+                throw new LanteVo.Common.JigCustomException(ex);
+            }
+        }
+
+        /// <summary>
+        /// The callers read no field of the reply.
+        /// </summary>
+        public ResponseData ExtractResponseCdbData(byte[] resCdbData)
+        {
+            return new ResponseData();
+        }
+
+        /// <summary>
+        /// CDB（コマンド記述ブロック）を構成するParameter Listのサブクラスを定義します。
+        /// </summary>
+        public sealed class RequestData : CdbRequestBase
+        {
+            /// <summary>
+            /// 速度タイプ
+            /// </summary>
+            public byte SpeedType { get; set; }
+
+            /// <summary>
+            /// 速度（2バイト、ビッグエンディアン）
+            /// </summary>
+            public byte[] Speed { get; set; }
+        }
+
+        public sealed class ResponseData : CdbResponseData
+        {
+        }
+    }
+}
