@@ -208,12 +208,12 @@ namespace LanteVo.Command.Drive
                             customEx.AddNgDialogIndividualMessage(
                                 JigNgDialogMsgMaker.Drive.CdbCommandName.Item1,
                                 JigNgDialogMsgMaker.Drive.CdbCommandName.Item2,
-                                isFixedSize: true);
+                                true);
                             var result = JigNgDialogMsgMaker.Drive.CdbCommandResult(cdbRes1_4.ResultData.ResultData);
                             customEx.AddNgDialogIndividualMessage(
                                 result.Item1,
                                 result.Item2,
-                                isFixedSize: true);
+                                true);
                             throw customEx;
                         }
                     }
@@ -493,7 +493,7 @@ namespace LanteVo.Command.Drive
                                 customEx.AddNgDialogIndividualMessage(
                                     item.Item1,
                                     item.Item2,
-                                    isFixedSize: true);
+                                    true);
                             }
                             throw customEx;
                         }
@@ -544,12 +544,12 @@ namespace LanteVo.Command.Drive
                             customEx.AddNgDialogIndividualMessage(
                                 JigNgDialogMsgMaker.Drive.CdbCommandName.Item1,
                                 JigNgDialogMsgMaker.Drive.CdbCommandName.Item2,
-                                isFixedSize: true);
+                                true);
                             var result = JigNgDialogMsgMaker.Drive.CdbCommandResult(cdbRes1_4.ResultData.ResultData);
                             customEx.AddNgDialogIndividualMessage(
                                 result.Item1,
                                 result.Item2,
-                                isFixedSize: true);
+                                true);
                             throw customEx;
                         }
                     }
@@ -828,7 +828,7 @@ namespace LanteVo.Command.Drive
                                 customEx.AddNgDialogIndividualMessage(
                                     item.Item1,
                                     item.Item2,
-                                    isFixedSize: true);
+                                    true);
                             }
                             throw customEx;
                         }

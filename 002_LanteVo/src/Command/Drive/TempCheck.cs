@@ -169,7 +169,7 @@ namespace LanteVo.Command.Drive
                                 JigNgDialogMsgMaker.Diag.GetCommandName(typeof(TransportDriveAtapiCommand)));
 
                             jigCustomException.AddNgDialogIndividualMessage(
-                                JigNgDialogMsgMaker.Drive.CdbCommandName.title,
+                                JigNgDialogMsgMaker.Drive.CdbCommandName.key,
                                 JigNgDialogMsgMaker.Drive.CdbCommandName.value, true);
 
                             var (title, value) = JigNgDialogMsgMaker.Drive.CdbCommandResult(gteTempResultData);
