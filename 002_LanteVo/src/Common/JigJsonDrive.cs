@@ -767,6 +767,12 @@ namespace LanteVo.Common
 	/// <summary>Range</summary>
 	[JsonProperty("Range")]
 	public string DInfoRange { get; set; }
+
+            /// <summary>FUA bit of the drive aging reads</summary>
+            public enum FuaBit
+            {
+                Enabled = 1,
+            }
         }
 
         /// <summary>

@@ -5,6 +5,7 @@ using System.Threading.Tasks;
 using LanteVo.Command.Cdb;
 using LanteVo.Command.Diag;
 using LanteVo.Command.Diag.Interface;
+using Interface = LanteVo.Command.Diag.Interface;
 using LanteVo.Common;
 using static LanteVo.Common.JigJsonDrive;
 using LanteVo.Common.Log;

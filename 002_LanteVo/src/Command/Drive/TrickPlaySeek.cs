@@ -165,7 +165,7 @@ namespace LanteVo.Command.Drive
                         // and Len are parsed as decimal.
                         var requestData = new DiagIf.StartDriveAgingRequestData()
                         {
-                            AgingType = (int?)DiagIf.AgingTypeEnum.TrickPlaySeek,
+                            AgingType = (int?)DiagIf.AgingType.TrickPlaySeek,
                             MediaType = (int?)this.GetStartDriveAgingDiscMedia(mediaName),
                             SpeedType = Convert.ToInt32(mediaReq.SpeedType, 16),
                             Speed = Convert.ToUInt32(mediaReq.Speed, 16),
@@ -195,7 +195,7 @@ namespace LanteVo.Command.Drive
                         var responseData = await DiagIf.StartDriveAging(requestData, diagResponseData);
                         var senseCode = JigNgDialogMsgMaker.Drive.SenseCode((responseData.Parameter.SenseKey, responseData.Parameter.Asc, responseData.Parameter.Ascq));
 
-                        JigLogManager.Instance.SetInfoAsync("##### " + senseCode.split + ": " + senseCode.senseCode);
+                        JigLogManager.Instance.SetInfoAsync("##### " + senseCode.key + ": " + senseCode.value);
 
                         // The log is copied so the stored bytes do not depend on the response
                         // object.
@@ -238,7 +238,7 @@ namespace LanteVo.Command.Drive
                                     customException.AddCommandName(JigNgDialogMsgMaker.Diag.GetCommandName(typeof(StartDriveAging)));
 
                                     var specMsg = JigNgDialogMsgMaker.Common.SpecJudge("MaxSlowDownCount", $"{responseData.Parameter.MaxSlowDownCount}", mediaRes.MaxDecelerationNum ?? string.Empty);
-                                    customException.AddNgDialogIndividualMessage(specMsg.key, specMsg.meg, true);
+                                    customException.AddNgDialogIndividualMessage(specMsg.key, specMsg.value, true);
 
                                     throw customException;
                                 }
@@ -342,7 +342,7 @@ namespace LanteVo.Command.Drive
                                         foreach (var specDic in specNg)
                                         {
                                             var specMsg = JigNgDialogMsgMaker.Common.SpecJudge(specDic.Key, specDic.Value.Item1 ?? string.Empty, specDic.Value.Item2 ?? string.Empty);
-                                            customException.AddNgDialogIndividualMessage(specMsg.key, specMsg.meg, true);
+                                            customException.AddNgDialogIndividualMessage(specMsg.key, specMsg.value, true);
                                         }
 
                                         throw customException;
@@ -373,7 +373,7 @@ namespace LanteVo.Command.Drive
                                 // Ng dialog MSG
                                 customException.AddNgDialogIndividualMessage(messageList, true);
 
-                                customException.AddNgDialogIndividualMessage(senseCode.split, "  " + senseCode.senseCode, true);
+                                customException.AddNgDialogIndividualMessage(senseCode.key, "  " + senseCode.value, true);
                                 customException.AddNgDialogIndividualMessage("number of trials", "  " + mediaReq.N, true);
 
                                 if (responseData.Parameter.LastAccessLba.HasValue)

@@ -237,7 +237,7 @@ namespace LanteVo.Command.Drive
             ////////////////
             DiagIf.StartDriveAgingRequestData driveAgingReq = new DiagIf.StartDriveAgingRequestData()
             {
-              AgingType = (int)Common.JigJsonDrive.RootObject.DriveAgingType.TwoPointSeek,
+              AgingType = (int)DiagIf.AgingType.TwoPointRead,
               MediaType = (int)this.GetStartDriveAgingDiscMedia(mediaName),
               SpeedType = Convert.ToInt32(req0.SpeedType, 16),
               Speed = Convert.ToUInt32(req0.Speed, 16),
