@@ -11,7 +11,7 @@ namespace ConsoleStub
     public sealed partial class DriveModel
     {
         /// <summary>The last PSN a disc holds; a seek or measurement beyond it fails.</summary>
-        public int LastPsn { get; set; } = 0x04FFFFFF;
+        public int LastPsn { get; set; } = 0x00CA4FFF;
 
         /// <summary>Where the last VU SEEK went.</summary>
         public int SeekPsn { get; set; }
@@ -61,7 +61,7 @@ namespace ConsoleStub
         {
             if (Off(a, 4)) return null;
             a.Drive.SeekPsn = a.Int(4, 4);
-            return new byte[0];
+            return ResultOk;
         }
 
         /// <summary>Raw jitter as the jig converts it back: DC sqrt(raw * 0.038146973), P-Jitter

@@ -58,11 +58,11 @@ namespace LanteVo.Command.Cdb
         {
             public ResponseData()
             {
-                this.ResultData = new VuResultData();
+                this.ResultData = new VuResultResponseData();
                 this.FbalInitData = new VuWordData();
             }
 
-            public VuResultData ResultData { get; set; }
+            public VuResultResponseData ResultData { get; set; }
 
             public VuWordData FbalInitData { get; set; }
         }

@@ -86,23 +86,14 @@ namespace LanteVo.Command.Cdb
         {
             public ResponseData()
             {
-                this.ResultData = new VuResultData();
+                this.ResultData = new VuResultResponseData();
                 this.JitterValueData = new VuWordData();
             }
 
-            public VuResultData ResultData { get; set; }
+            public VuResultResponseData ResultData { get; set; }
 
             public VuWordData JitterValueData { get; set; }
         }
-    }
-
-    /// <summary>
-    /// Bytes 0 to 1 of a vendor command's reply: "OK" (0x4F 0x4B) or the drive's error result.
-    /// </summary>
-    internal sealed class VuResultData : CdbResultResponseBase
-    {
-        public override int Start { get { return (0); } }
-        public override int End { get { return (1); } }
     }
 
     /// <summary>

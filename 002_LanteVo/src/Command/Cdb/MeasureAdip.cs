@@ -78,12 +78,12 @@ namespace LanteVo.Command.Cdb
         {
             public ResponseData()
             {
-                this.ResultData = new VuResultData();
+                this.ResultData = new VuResultResponseData();
                 this.ErrorCount = new ErrorCountResponseData();
                 this.PaaCount = new PaaCountResponseData();
             }
 
-            public VuResultData ResultData { get; set; }
+            public VuResultResponseData ResultData { get; set; }
 
             public ErrorCountResponseData ErrorCount { get; set; }
 

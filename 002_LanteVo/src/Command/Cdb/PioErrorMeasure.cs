@@ -114,13 +114,13 @@ namespace LanteVo.Command.Cdb
         {
             public BdResponseData()
             {
-                this.ResultData = new VuResultData();
+                this.ResultData = new VuResultResponseData();
                 this.LdcErrorCorrectionCount = new LdcCountResponseData();
                 this.LdcErrorCorrectionFailCount = new LdcFailCountResponseData();
                 this.BisCount = new BisCountResponseData();
             }
 
-            public VuResultData ResultData { get; set; }
+            public VuResultResponseData ResultData { get; set; }
 
             public LdcCountResponseData LdcErrorCorrectionCount { get; set; }
 
@@ -133,12 +133,12 @@ namespace LanteVo.Command.Cdb
         {
             public DvdResponseData()
             {
-                this.ResultData = new VuResultData();
+                this.ResultData = new VuResultResponseData();
                 this.PioErrorData = new VuWordData();
                 this.PioNoSolutionErrorData = new PioNoSolutionResponseData();
             }
 
-            public VuResultData ResultData { get; set; }
+            public VuResultResponseData ResultData { get; set; }
 
             public VuWordData PioErrorData { get; set; }
 

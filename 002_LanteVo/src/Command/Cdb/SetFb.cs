@@ -59,10 +59,10 @@ namespace LanteVo.Command.Cdb
         {
             public ResponseData()
             {
-                this.ResultData = new VuResultData();
+                this.ResultData = new VuResultResponseData();
             }
 
-            public VuResultData ResultData { get; set; }
+            public VuResultResponseData ResultData { get; set; }
         }
     }
 }

@@ -26,7 +26,7 @@ namespace LanteVo.Command.Cdb
         }
 
         /// <summary>
-        /// Builds the seek: no data phase, a seek outside the disc ends with CHECK CONDITION.
+        /// Builds the seek: the drive answers the 2-byte result; a seek outside the disc ends with CHECK CONDITION.
         /// </summary>
         public RequestData GetRequestCdbData(RequestData req)
         {
@@ -36,8 +36,8 @@ namespace LanteVo.Command.Cdb
                 this.command[3] = req.Pause;
                 Buffer.BlockCopy(req.PsnMsf, 0, this.command, 4, 4);
 
-                RequestData requestData = this.CreateRequestCdbData<RequestData>(new RequestData(), this.command, NonData);
-                requestData.AllocationLength = 0;
+                RequestData requestData = this.CreateRequestCdbData<RequestData>(new RequestData(), this.command, DataIn);
+                requestData.AllocationLength = 2;
                 return requestData;
             }
             catch (Exception ex)
@@ -47,7 +47,7 @@ namespace LanteVo.Command.Cdb
         }
 
         /// <summary>
-        /// The seek returns no data: an empty response.
+        /// No caller reads the result of the seek: an empty response.
         /// </summary>
         public ResponseData ExtractResponseCdbData(byte[] resCdbData)
         {

@@ -174,7 +174,7 @@ namespace LanteVo.Command.Drive
             {
                 GetFb getFb = new GetFb();
                 GetFb.RequestData reqData = new GetFb.RequestData();
-                DriveAtapiCommand.RequestData cdbReqData = getFb.GetRequestCdbData();
+                CdbRequestBase cdbReqData = getFb.GetRequestCdbData();
                 DiagIf.DriveAtapiCommandRequestData diagReqData = CdbRequestToDiagRequest(cdbReqData);
                 DiagIf.DriveAtapiCommandResponseData diagResData = await diagIf.TransportDriveAtapiCommand(diagReqData);
                 GetFb.ResponseData cdbResData = getFb.ExtractResponseCdbData(diagResData.TransferData);
@@ -232,7 +232,7 @@ namespace LanteVo.Command.Drive
                     Pause = vuSeek.PauseOff,
                     PsnMsf = psnMsf
                 };
-                DriveAtapiCommand.RequestData cdbReqData = vuSeek.GetRequestCdbData(reqData);
+                CdbRequestBase cdbReqData = vuSeek.GetRequestCdbData(reqData);
                 DiagIf.DriveAtapiCommandRequestData diagReqData = CdbRequestToDiagRequest(cdbReqData);
                 DiagIf.DriveAtapiCommandResponseData diagResData = await diagIf.TransportDriveAtapiCommand(diagReqData);
                 // The response is parsed but no result bytes are checked here, so the seek fails
@@ -266,7 +266,7 @@ namespace LanteVo.Command.Drive
                 {
                     FBal = fb
                 };
-                DriveAtapiCommand.RequestData cdbReqData = setFb.GetRequestCdbData(reqData);
+                CdbRequestBase cdbReqData = setFb.GetRequestCdbData(reqData);
                 DiagIf.DriveAtapiCommandRequestData diagReqData = CdbRequestToDiagRequest(cdbReqData);
                 DiagIf.DriveAtapiCommandResponseData diagResData = await diagIf.TransportDriveAtapiCommand(diagReqData);
 
@@ -319,7 +319,7 @@ namespace LanteVo.Command.Drive
                     Address = address,
                     Mode = (byte)(jitterMeasure.SieMode + jitterMeasure.OnlyMeasureOneRevolution)
                 };
-                DriveAtapiCommand.RequestData cdbReqData = jitterMeasure.GetRequestCdbData(reqData);
+                CdbRequestBase cdbReqData = jitterMeasure.GetRequestCdbData(reqData);
                 DiagIf.DriveAtapiCommandRequestData diagReqData = CdbRequestToDiagRequest(cdbReqData);
                 DiagIf.DriveAtapiCommandResponseData diagResData = await diagIf.TransportDriveAtapiCommand(diagReqData);
                 JitterMeasure.ResponseData cdbResData = jitterMeasure.ExtractResponseCdbData(diagResData.TransferData);

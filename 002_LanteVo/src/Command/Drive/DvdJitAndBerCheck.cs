@@ -88,7 +88,7 @@ namespace LanteVo.Command.Drive
                     item.Value[2] = "-";
 
                 int retryCount = 0;
-                bool isAutoRetry = reqData[nameof(JigJsonDrive.RequestDvdJitAndBerCheck.AutoRetry)].IsAutoRetry;
+                bool isAutoRetry = reqData["AutoRetry"].IsAutoRetry;
 
                 // One seek and measurement address for each attempt. retryCount selects the entry.
                 byte[][] psn = { new byte[] { 0x00, 0x03, 0x00, 0x00 }, new byte[] { 0x00, 0x04, 0x00, 0x00 }, new byte[] { 0x00, 0x05, 0x00, 0x00 } };
