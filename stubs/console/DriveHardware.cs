@@ -28,7 +28,7 @@ namespace ConsoleStub
         /// <summary>Faulty SDRAM words: address -> (bits stuck at 1, bits stuck at 0).</summary>
         public Dictionary<uint, (uint high, uint low)> SdramFaults { get; } = new Dictionary<uint, (uint high, uint low)>();
 
-        private static byte[] Be(params long[] words) => words.SelectMany(w => new[] { (byte)(w >> 8), (byte)w }).ToArray();
+        private static byte[] Words(params long[] words) => words.SelectMany(w => new[] { (byte)(w >> 8), (byte)w }).ToArray();
 
         /// <summary>
         /// CDB: mode (1 IOP, 2 VOP), media bits (1 BD EX2, 2 DVD, 4 BD SL), the wait of each. The laser warms by
@@ -51,7 +51,7 @@ namespace ConsoleStub
                 values[m] = (long)Math.Round(At(m, heated));
                 deltas[m] = values[m] - (long)Math.Round(At(m, d.OpTemp));
             }
-            return ResultOk.Concat(Be(d.OpTemp)).Concat(Be(values)).Concat(Be(deltas)).ToArray();
+            return ResultOk.Concat(Words(d.OpTemp)).Concat(Words(values)).Concat(Words(deltas)).ToArray();
         }
 
         [Cdb(0xFC, 0x61)]
@@ -70,10 +70,10 @@ namespace ConsoleStub
                           where read != pattern
                           select (address: f.Key, read)).ToList();
             var first = errors.FirstOrDefault();
-            return new[] { (byte)(errors.Count == 0 ? 0 : 1) }.Concat(Be(errors.Count >> 16, errors.Count, first.address >> 16, first.address, first.read >> 16, first.read)).ToArray();
+            return new[] { (byte)(errors.Count == 0 ? 0 : 1) }.Concat(Words(errors.Count >> 16, errors.Count, first.address >> 16, first.address, first.read >> 16, first.read)).ToArray();
         }
 
         [Cdb(0xFC, 0x63)]
-        private static byte[] GetTemp(Atapi a) => ResultOk.Concat(Be(a.Drive.OpTemp)).ToArray();
+        private static byte[] GetTemp(Atapi a) => ResultOk.Concat(Words(a.Drive.OpTemp)).ToArray();
     }
 }
