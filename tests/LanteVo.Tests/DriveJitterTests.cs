@@ -26,6 +26,8 @@ namespace LanteVo.Tests
             drive.JitterPercent = 6.0;
             drive.LdcFails = drive.PiUncorrectable = 0;
             drive.AdipUncorrectable = 0.01;
+            // The jig's log goes to the run's temporary folder, which only the program's start names.
+            JigStoreCmdResponse.Common.TmpLogFolder.Data = JigStoreCmdResponse.Common.TmpLogFolder.Data ?? "Log/Tmp/Drive";
             json = Dispatch.Load("Drive");
         }
 
@@ -36,10 +38,10 @@ namespace LanteVo.Tests
         [Fact]
         public void Jitter_PJitterJudged()
         {
-            Dispatch.Run(json, "JitterSetup");
-            Dispatch.Run(json, "Jitter");
+            Dispatch.Run(json, "M_Jitter_Setup");
+            Dispatch.Run(json, "M_Jitter");
             drive.JitterPercent = 9.0;
-            var error = Dispatch.Fails(json, "Jitter", NoRetry("BD-ROM_SL_L0"));
+            var error = Dispatch.Fails(json, "M_Jitter", NoRetry("BD-ROM_SL_L0"));
             Assert.Contains("AutoRetry Error", error.DepartureException.Message);
         }
 
@@ -50,15 +52,15 @@ namespace LanteVo.Tests
         [Fact]
         public void DefocusMargins_PassAtBestBalance_FailOffIt()
         {
-            Dispatch.Run(json, "BdDefocusMarginCheck");
-            Dispatch.Run(json, "BdTlDefocusMarginCheck");
+            Dispatch.Run(json, "M_BD_Defocus_Margin_Check");
+            Dispatch.Run(json, "M_BD_TL_Defocus_Margin_Check");
             drive.Media = "DVD";
-            Dispatch.Run(json, "DvdDefocusMarginCheck");
+            Dispatch.Run(json, "M_DVD_Defocus_Margin_Check");
             Assert.Equal(0x0100, drive.FocusBalance);
 
             drive.Media = "BD";
             drive.FocusBalance = 0x0700; // +0x800 lands 0xE00 off the best: 9.5 % > 9.0 %
-            Assert.Contains("Retry Over", Dispatch.Fails(json, "BdDefocusMarginCheck").DepartureException.Message);
+            Assert.Contains("Retry Over", Dispatch.Fails(json, "M_BD_Defocus_Margin_Check").DepartureException.Message);
             Assert.Equal(0x0700, drive.FocusBalance);
         }
 
@@ -69,42 +71,42 @@ namespace LanteVo.Tests
         [Fact]
         public void JitAndErrorRates_PassAndFailOnUncorrectable()
         {
-            Dispatch.Run(json, "BdJitAndSerCheckInner");
-            Dispatch.Run(json, "BdJitAndSerCheckOuter");
+            Dispatch.Run(json, "M_Jit_And_Ser_Check_Inner");
+            Dispatch.Run(json, "M_Jit_And_Ser_Check_Outer");
             drive.LdcFails = 1;
-            Assert.Contains("Auto retry Error", Dispatch.Fails(json, "BdJitAndSerCheckInner").DepartureException.Message);
+            Assert.Contains("Auto retry Error", Dispatch.Fails(json, "M_Jit_And_Ser_Check_Inner").DepartureException.Message);
 
             drive.Media = "DVD";
-            Dispatch.Run(json, "DvdJitAndBerCheck");
+            Dispatch.Run(json, "M_DVD_Jit_And_Ber_Check");
             drive.PiUncorrectable = 1;
-            Assert.Contains("Auto Retry Error", Dispatch.Fails(json, "DvdJitAndBerCheck").DepartureException.Message);
+            Assert.Contains("Auto Retry Error", Dispatch.Fails(json, "M_DVD_Jit_And_Ber_Check").DepartureException.Message);
         }
 
         /// <summary>The STW address error rate (corrected + 15 x uncorrectable) / (45 x samples) is judged.</summary>
         [Fact]
         public void AddressErrorRate_StwRateJudged()
         {
-            Dispatch.Run(json, "AddressErrorRateSetup");
-            Dispatch.Run(json, "AddressErrorRate");
+            Dispatch.Run(json, "M_Address_ErrorRate_Setup");
+            Dispatch.Run(json, "M_Address_ErrorRate");
             drive.AdipUncorrectable = 1;
-            Assert.Contains("Auto Retry Error", Dispatch.Fails(json, "AddressErrorRate", NoRetry("BD-R_SL_L0")).DepartureException.Message);
+            Assert.Contains("Auto Retry Error", Dispatch.Fails(json, "M_Address_ErrorRate", NoRetry("BD-R_SL_L0")).DepartureException.Message);
         }
 
         /// <summary>A seek beyond the disc or without one ends with CHECK CONDITION: the step FAILs.</summary>
         [Fact]
         public void Seek_BeyondDiscOrNoDisc_Fails()
         {
-            drive.LastPsn = 0x001FFFFF;
+            drive.LastPsn = 0x000FFFFF;
             try
             {
-                Dispatch.Fails(json, "BdDefocusMarginCheck"); // seeks 0x00200000 at its last position
+                Dispatch.Fails(json, "M_BD_Defocus_Margin_Check"); // seeks 0x00100000 first
             }
             finally
             {
                 drive.LastPsn = 0x00CA4FFF;
             }
             drive.DiscPresent = false;
-            Dispatch.Fails(json, "DvdJitAndBerCheck");
+            Dispatch.Fails(json, "M_DVD_Jit_And_Ber_Check");
         }
 
         /// <summary>Request fields go to CDB bytes 2 on, big-endian; reply fields come from their offsets.</summary>
