@@ -276,7 +276,7 @@ namespace LanteVo.Command.Drive
                                 {
                                     var customEx = new JigCustomException(e, JigCustomException.CommandType.CDB, JigCustomException.NgTypeIndex.CommandResponseDataNg);
                                     customEx.AddCommandName(JigNgDialogMsgMaker.Diag.GetCommandName(typeof(TransportDriveAtapiCommand)));
-                                    customEx.AddNgDialogIndividualMessage(JigNgDialogMsgMaker.Drive.CdbCommandName.Item1, JigNgDialogMsgMaker.Drive.CdbCommandName.Item2, isDialog: true);
+                                    customEx.AddNgDialogIndividualMessage(JigNgDialogMsgMaker.Drive.CdbCommandName.Item1, JigNgDialogMsgMaker.Drive.CdbCommandName.Item2, lineFeed: true);
 
                                     (string cdbResultName, string cdbResultCommand) = JigNgDialogMsgMaker.Drive.CdbCommandResult(response.ResultData.ResultData);
                                     customEx.AddNgDialogIndividualMessage(cdbResultName, cdbResultCommand, true);
@@ -312,7 +312,7 @@ namespace LanteVo.Command.Drive
                                 {
                                     var customEx = new JigCustomException(e, JigCustomException.CommandType.CDB, JigCustomException.NgTypeIndex.CommandResponseDataNg);
                                     customEx.AddCommandName(JigNgDialogMsgMaker.Diag.GetCommandName(typeof(TransportDriveAtapiCommand)));
-                                    customEx.AddNgDialogIndividualMessage(JigNgDialogMsgMaker.Drive.CdbCommandName.Item1, JigNgDialogMsgMaker.Drive.CdbCommandName.Item2, isDialog: true);
+                                    customEx.AddNgDialogIndividualMessage(JigNgDialogMsgMaker.Drive.CdbCommandName.Item1, JigNgDialogMsgMaker.Drive.CdbCommandName.Item2, lineFeed: true);
 
                                     (string cdbResultName, string cdbResultCommand) = JigNgDialogMsgMaker.Drive.CdbCommandResult(response.ResultData.ResultData);
                                     customEx.AddNgDialogIndividualMessage(cdbResultName, cdbResultCommand, true);
@@ -321,7 +321,7 @@ namespace LanteVo.Command.Drive
                                     customEx.AddNgDialogIndividualMessage(servoName, servoCommand, true);
 
                                     (string indivName, string indiveCommand) = JigNgDialogMsgMaker.Common.SpecJudge("Error Code", "0x" + JigExtensions.ToByteString(response.ErrorCodeData.ResultData), "0x" + SaError.ToString("X2") + "**(SA Error)");
-                                    customEx.AddNgDialogIndividualMessage(indivName, indiveCommand, isDialog: true);
+                                    customEx.AddNgDialogIndividualMessage(indivName, indiveCommand, lineFeed: true);
                                     throw customEx;
                                 }
                             }
@@ -402,7 +402,7 @@ namespace LanteVo.Command.Drive
                                         {
                                             var customEx = new JigCustomException(e, JigCustomException.CommandType.CDB, JigCustomException.NgTypeIndex.CommandResponseDataNg);
                                             customEx.AddCommandName(JigNgDialogMsgMaker.Diag.GetCommandName(typeof(TransportDriveAtapiCommand)));
-                                            customEx.AddNgDialogIndividualMessage(JigNgDialogMsgMaker.Drive.CdbCommandName.Item1, JigNgDialogMsgMaker.Drive.CdbCommandName.Item2, isDialog: true);
+                                            customEx.AddNgDialogIndividualMessage(JigNgDialogMsgMaker.Drive.CdbCommandName.Item1, JigNgDialogMsgMaker.Drive.CdbCommandName.Item2, lineFeed: true);
 
                                             (string cdbResultName, string cdbResultCommand) = JigNgDialogMsgMaker.Drive.CdbCommandResult(response.ResultData.ResultData);
                                             customEx.AddNgDialogIndividualMessage(cdbResultName, cdbResultCommand, true);
@@ -414,7 +414,7 @@ namespace LanteVo.Command.Drive
                                                              "0x" + JigExtensions.ToByteString(response.ErrorCodeData.ResultData);
                                             string specText = "(0x" + resData["DiscInsertMissJudge1"].AdjustNo + ", 0x" + resData["DiscInsertMissJudge1"].ErrorCode + ")";
                                             (string indivName, string indiveCommand) = JigNgDialogMsgMaker.Common.SpecJudge("Adjust No., Error Code", resultText, specText);
-                                            customEx.AddNgDialogIndividualMessage(indivName, indiveCommand, isDialog: true);
+                                            customEx.AddNgDialogIndividualMessage(indivName, indiveCommand, lineFeed: true);
                                             throw customEx;
                                         }
                                     }
@@ -1372,7 +1372,7 @@ namespace LanteVo.Command.Drive
                 {
                     // Casting to short before formatting gives four hex digits for negative
                     // values. For example, -1 gives "ffff", while the byte-cast items give "ff".
-                    var min = this.LowerCompare<sbyte>(Convert.ToString((short)kbMpp, 16), resData["KB_MPP"].Min); this.OutputLogResultMin("KB_MPP", min);
+                    var min = this.LowerCompare<sbyte>(Convert.ToString((byte)kbMpp, 16), resData["KB_MPP"].Min); this.OutputLogResultMin("KB_MPP", min);
                     if (!min)
                     {
                         errmsg.Add(JigNgDialogMsgMaker.Common.SpecJudge("KB_MPP", kbMppdec, "Min " + resData["KB_MPP"].Min));
@@ -1381,7 +1381,7 @@ namespace LanteVo.Command.Drive
 
                 if (!string.IsNullOrEmpty(resData["KB_MPP"].Max))
                 {
-                    var max = this.UpperCompare<sbyte>(Convert.ToString((short)kbMpp, 16), resData["KB_MPP"].Max); this.OutputLogResultMax("KB_MPP", max);
+                    var max = this.UpperCompare<sbyte>(Convert.ToString((byte)kbMpp, 16), resData["KB_MPP"].Max); this.OutputLogResultMax("KB_MPP", max);
                     if (!max)
                     {
                         errmsg.Add(JigNgDialogMsgMaker.Common.SpecJudge("KB_MPP", kbMppdec, "Max " + resData["KB_MPP"].Max));
@@ -1393,7 +1393,7 @@ namespace LanteVo.Command.Drive
                 JigLogManager.Instance.SetInfoAsync("KB_SPP:" + kbSppdec + " SPEC:[Min " + resData["KB_SPP"].Min + " Max " + resData["KB_SPP"].Max + "]");
                 if (!string.IsNullOrEmpty(resData["KB_SPP"].Min))
                 {
-                    var min = this.LowerCompare<sbyte>(Convert.ToString((short)kbSpp, 16), resData["KB_SPP"].Min); this.OutputLogResultMin("KB_SPP", min);
+                    var min = this.LowerCompare<sbyte>(Convert.ToString((byte)kbSpp, 16), resData["KB_SPP"].Min); this.OutputLogResultMin("KB_SPP", min);
                     if (!min)
                     {
                         errmsg.Add(JigNgDialogMsgMaker.Common.SpecJudge("KB_SPP", kbSppdec, "Min " + resData["KB_SPP"].Min));
@@ -1402,7 +1402,7 @@ namespace LanteVo.Command.Drive
 
                 if (!string.IsNullOrEmpty(resData["KB_SPP"].Max))
                 {
-                    var max = this.UpperCompare<sbyte>(Convert.ToString((short)kbSpp, 16), resData["KB_SPP"].Max); this.OutputLogResultMax("KB_SPP", max);
+                    var max = this.UpperCompare<sbyte>(Convert.ToString((byte)kbSpp, 16), resData["KB_SPP"].Max); this.OutputLogResultMax("KB_SPP", max);
                     if (!max)
                     {
                         errmsg.Add(JigNgDialogMsgMaker.Common.SpecJudge("KB_SPP", kbSppdec, "Max " + resData["KB_SPP"].Max));
@@ -1414,7 +1414,7 @@ namespace LanteVo.Command.Drive
                 JigLogManager.Instance.SetInfoAsync("KSPP_NORM:" + ksppNormdec + " SPEC:[Min " + resData["KSPP_NORM"].Min + " Max " + resData["KSPP_NORM"].Max + "]");
                 if (!string.IsNullOrEmpty(resData["KSPP_NORM"].Min))
                 {
-                    var min = this.LowerCompare<sbyte>(Convert.ToString((short)ksppNorm, 16), resData["KSPP_NORM"].Min); this.OutputLogResultMin("KSPP_NORM", min);
+                    var min = this.LowerCompare<sbyte>(Convert.ToString((byte)ksppNorm, 16), resData["KSPP_NORM"].Min); this.OutputLogResultMin("KSPP_NORM", min);
                     if (!min)
                     {
                         errmsg.Add(JigNgDialogMsgMaker.Common.SpecJudge("KSPP_NORM", ksppNormdec, "Min " + resData["KSPP_NORM"].Min));
@@ -1423,7 +1423,7 @@ namespace LanteVo.Command.Drive
 
                 if (!string.IsNullOrEmpty(resData["KSPP_NORM"].Max))
                 {
-                    var max = this.UpperCompare<sbyte>(Convert.ToString((short)ksppNorm, 16), resData["KSPP_NORM"].Max); this.OutputLogResultMax("KSPP_NORM", max);
+                    var max = this.UpperCompare<sbyte>(Convert.ToString((byte)ksppNorm, 16), resData["KSPP_NORM"].Max); this.OutputLogResultMax("KSPP_NORM", max);
                     if (!max)
                     {
                         errmsg.Add(JigNgDialogMsgMaker.Common.SpecJudge("KSPP_NORM", ksppNormdec, "Max " + resData["KSPP_NORM"].Max));

@@ -105,8 +105,8 @@ namespace LanteVo.Command.Drive
             var className = GetType().Name;
             var funcName = nameof(RequestAndResponse);
             JigLogManager.Instance.SetInfoAsync($@"{className}.{funcName} Start");
-            var dvdServoAdjustDataLog = new StoreProcess { KeyName = "DVD_ServoAdjust", KeyType = "[N/A]", Value = "OK"};
-            var count2100RetryDataLog = new StoreProcess { KeyName = "DVD_2100_retry", KeyType = "[N/A]", Value = "0" };
+            var dvdServoAdjustDataLog = new DriveDataLog.StoreProcess { KeyName = "DVD_ServoAdjust", KeyType = "[N/A]", Value = "OK"};
+            var count2100RetryDataLog = new DriveDataLog.StoreProcess { KeyName = "DVD_2100_retry", KeyType = "[N/A]", Value = "0" };
 
             try
             {
