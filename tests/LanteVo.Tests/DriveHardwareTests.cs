@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Linq;
 using ConsoleStub;
 using LanteVo.Command.Cdb;
@@ -14,20 +15,22 @@ namespace LanteVo.Tests
     /// (stubs/console/DriveHardware.cs), and the CDB layouts they rest on.
     /// </summary>
     [Collection("LanteVo")]
-    public class DriveHardwareTests : IClassFixture<DriveConsole>
+    public class DriveHardwareTests
     {
+        private static ConsoleServer console;
+
         private static JigJsonBase json;
 
-        private readonly DriveConsole console;
-
-        private DriveModel Drive => console.Drive;
-
-        public DriveHardwareTests(DriveConsole console)
+        /// <summary>Inside an Isolated body: the console stand-in on the Diag port (dispose it) and Drive.json loaded.</summary>
+        private static ConsoleServer Start()
         {
-            this.console = console;
-            json = json ?? Dispatch.Load("Drive");
+            console = new ConsoleServer(Path.Combine(JigSession.Folder, "console")).Start(new[] { "Diag" });
+            json = Dispatch.Load("Drive");
             Store.Diag.HwType.Data = Store.Diag.HwTypeEnum.PS5;
+            return console;
         }
+
+        private static DriveModel Drive => DriveModel.Of(console);
 
         private static string Text(JigCustomException e) => e.AppendMessage + "\n" + e.AppendNgDialogMessage;
 
@@ -35,78 +38,72 @@ namespace LanteVo.Tests
         [Fact]
         public void IopCheck_ElAndFt_JudgeEachLaser()
         {
-            Drive.OpTemp = 40;
-            Dispatch.Run(json, "M_Iop_Check_El");
-            Dispatch.Run(json, "M_Iop_Check_Ft");
-            Assert.Equal(50u, Store.Drive.IopBdEx2.Data);
-            Assert.Equal(41u, Store.Drive.IopDvd.Data);
-            Assert.Equal((short)2, Store.Drive.DiopBdEx2.Data);
+            Isolated.Run(() =>
+            {
+                using (Start())
+                {
+                    Dispatch.Run(json, "M_Iop_Check_El");
+                    Dispatch.Run(json, "M_Iop_Check_Ft");
+                    Assert.Equal(50u, Store.Drive.IopBdEx2.Data);
+                    Assert.Equal(41u, Store.Drive.IopDvd.Data);
+                    Assert.Equal((short)2, Store.Drive.DiopBdEx2.Data);
 
-            Drive.LaserIop[1] = 70;
-            try
-            {
-                Assert.Contains("DVD IOP 73mA", Text(Dispatch.Fails(json, "M_Iop_Check_El")));
-            }
-            finally
-            {
-                Drive.LaserIop[1] = 38;
-            }
+                    Drive.LaserIop[1] = 70;
+                    Assert.Contains("DVD IOP 73mA", Text(Dispatch.Fails(json, "M_Iop_Check_El")));
+                }
+            });
         }
 
         /// <summary>VOP waits for the unit to be ready, then judges the three lasers' voltage.</summary>
         [Fact]
         public void VopCheck_JudgesEachLaser()
         {
-            Drive.OpTemp = 40;
-            Dispatch.Run(json, "M_Vop_Check");
-            Assert.Equal(5169u, Store.Drive.VopBdEx2.Data);
-            Assert.Equal(2270u, Store.Drive.VopDvd.Data);
+            Isolated.Run(() =>
+            {
+                using (Start())
+                {
+                    Dispatch.Run(json, "M_Vop_Check");
+                    Assert.Equal(5169u, Store.Drive.VopBdEx2.Data);
+                    Assert.Equal(2270u, Store.Drive.VopDvd.Data);
 
-            Drive.LaserVop[2] = 6500;
-            try
-            {
-                Assert.Contains("BD SL VOP 6469mV", Text(Dispatch.Fails(json, "M_Vop_Check")));
-            }
-            finally
-            {
-                Drive.LaserVop[2] = 5100;
-            }
+                    Drive.LaserVop[2] = 6500;
+                    Assert.Contains("BD SL VOP 6469mV", Text(Dispatch.Fails(json, "M_Vop_Check")));
+                }
+            });
         }
 
         /// <summary>The driver's version bit (bit 1 of the register the request names) must equal TiBit.</summary>
         [Fact]
         public void DriverBitCheck_JudgesRegisterBit()
         {
-            Dispatch.Run(json, "M_Ti_Driver_Bit_Check");
-            Drive.TiRegisters[0] = 0x50;
-            try
+            Isolated.Run(() =>
             {
-                Dispatch.Fails(json, "M_Ti_Driver_Bit_Check");
-            }
-            finally
-            {
-                Drive.TiRegisters[0] = 0x52;
-            }
+                using (Start())
+                {
+                    Dispatch.Run(json, "M_Ti_Driver_Bit_Check");
+                    Drive.TiRegisters[0] = 0x50;
+                    Dispatch.Fails(json, "M_Ti_Driver_Bit_Check");
+                }
+            });
         }
 
         /// <summary>A clean SDRAM passes; stuck bits fail with the count, first address and data read there.</summary>
         [Fact]
         public void SdramCheck_StuckBitsFail()
         {
-            Dispatch.Run(json, "M_Sdram_Check");
-            Drive.SdramFaults[0x100] = (0x10, 0);
-            Drive.SdramFaults[0x40] = (0, 1);
-            try
+            Isolated.Run(() =>
             {
-                var text = Text(Dispatch.Fails(json, "M_Sdram_Check"));
-                Assert.Contains("00000004", text);
-                Assert.Contains("00000100", text);
-                Assert.Contains("00000010", text);
-            }
-            finally
-            {
-                Drive.SdramFaults.Clear();
-            }
+                using (Start())
+                {
+                    Dispatch.Run(json, "M_Sdram_Check");
+                    Drive.SdramFaults[0x100] = (0x10, 0);
+                    Drive.SdramFaults[0x40] = (0, 1);
+                    var text = Text(Dispatch.Fails(json, "M_Sdram_Check"));
+                    Assert.Contains("00000004", text);
+                    Assert.Contains("00000100", text);
+                    Assert.Contains("00000010", text);
+                }
+            });
         }
 
         /// <summary>
@@ -116,50 +113,47 @@ namespace LanteVo.Tests
         [Fact]
         public void FanDutyThenTempCheck_JudgesSensorsAndOpTemp()
         {
-            Dispatch.Run(json, "M_Fan_Duty");
-            Assert.Equal(80L, Convert.ToInt64(console.Stub.State["fanDuty"]));
+            Isolated.Run(() =>
+            {
+                using (Start())
+                {
+                    Dispatch.Run(json, "M_Fan_Duty");
+                    Assert.Equal(80L, Convert.ToInt64(console.State["fanDuty"]));
 
-            Drive.OpTemp = 65;
-            try
-            {
-                Store.Drive.IsDoneDriveConnectCheck.Data = false;
-                Dispatch.Run(json, "M_Temp_Check");
-                Store.Drive.IsDoneDriveConnectCheck.Data = true;
-                Assert.Contains("OP Temp exceeds the maximum value", Text(Dispatch.Fails(json, "M_Temp_Check")));
-                Drive.OpTemp = 45;
-                Dispatch.Run(json, "M_Temp_Check");
-            }
-            finally
-            {
-                Drive.OpTemp = 40;
-            }
+                    Drive.OpTemp = 65;
+                    Store.Drive.IsDoneDriveConnectCheck.Data = false;
+                    Dispatch.Run(json, "M_Temp_Check");
+                    Store.Drive.IsDoneDriveConnectCheck.Data = true;
+                    Assert.Contains("OP Temp exceeds the maximum value", Text(Dispatch.Fails(json, "M_Temp_Check")));
+                    Drive.OpTemp = 45;
+                    Dispatch.Run(json, "M_Temp_Check");
+                }
+            });
         }
 
         /// <summary>The drive's BU code must be one of its BU model's codes, from the N- or T-drive table.</summary>
         [Fact]
         public void AnkiCheck_BuCodeOfModel()
         {
-            var model = JigFactoryIni.DriveSettings.BuModelName;
-            try
+            Isolated.Run(() =>
             {
-                Dispatch.Run(json, "M_Anki_Setup_N");
-                Dispatch.Run(json, "M_Anki_Setup_T");
-                JigFactoryIni.DriveSettings.BuModelName = "BU1";
-                Store.Drive.BuModelCode.Data = "A02";
-                Dispatch.Run(json, "M_Anki_Check");
-                Store.Drive.BuModelCode.Data = "B01";
-                Assert.Contains("BU Code is not match", Text(Dispatch.Fails(json, "M_Anki_Check")));
+                using (Start())
+                {
+                    Dispatch.Run(json, "M_Anki_Setup_N");
+                    Dispatch.Run(json, "M_Anki_Setup_T");
+                    JigFactoryIni.DriveSettings.BuModelName = "BU1";
+                    Store.Drive.BuModelCode.Data = "A02";
+                    Dispatch.Run(json, "M_Anki_Check");
+                    Store.Drive.BuModelCode.Data = "B01";
+                    Assert.Contains("BU Code is not match", Text(Dispatch.Fails(json, "M_Anki_Check")));
 
-                Store.Diag.HwType.Data = Store.Diag.HwTypeEnum.Devkit;
-                Store.Drive.BuModelCode.Data = "T01";
-                Dispatch.Run(json, "M_Anki_Check");
-                JigFactoryIni.DriveSettings.BuModelName = "BU9";
-                Assert.Contains("is not found", Text(Dispatch.Fails(json, "M_Anki_Check")));
-            }
-            finally
-            {
-                JigFactoryIni.DriveSettings.BuModelName = model;
-            }
+                    Store.Diag.HwType.Data = Store.Diag.HwTypeEnum.Devkit;
+                    Store.Drive.BuModelCode.Data = "T01";
+                    Dispatch.Run(json, "M_Anki_Check");
+                    JigFactoryIni.DriveSettings.BuModelName = "BU9";
+                    Assert.Contains("is not found", Text(Dispatch.Fails(json, "M_Anki_Check")));
+                }
+            });
         }
 
         /// <summary>Vendor FC 60-63: the request fields in CDB bytes 2 on; replies parsed at their offsets.</summary>
@@ -169,7 +163,8 @@ namespace LanteVo.Tests
             var viop = new GetViop();
             var request = viop.GetRequestCdbData(new GetViop.RequestData { Mode = GetViop.ModeType.MEASURE_VOP, Media = GetViop.MediaType.BDEX2_DVD_BDSL, WaitBd = 200, WaitDvd = 5, WaitBd2 = 9 });
             Assert.Equal(new byte[] { 0xFC, 0x60, 0x02, 0x07, 200, 5, 9, 0, 0, 0, 0, 0 }, request.CdbData);
-            Assert.Equal((CdbBase.DataIn, 16u), (request.AttapiProtocol, request.AllocationLength));
+            Assert.Equal(CdbBase.DataIn, request.AttapiProtocol);
+            Assert.Equal(16u, request.AllocationLength);
             var reply = viop.ExtractResponseCdbData(Enumerable.Range(0, 16).Select(i => (byte)i).ToArray());
             Assert.Equal(new byte[] { 0, 1 }, reply.ResultData.ResultData);
             Assert.Equal(new byte[] { 2, 3 }, reply.OpTempData.ResultData);

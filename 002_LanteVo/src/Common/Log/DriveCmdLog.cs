@@ -142,14 +142,12 @@ namespace LanteVo.Common.Log
                     Write(Temp + $"SenseKey/ASC/ASCQ = { sensekey.Value:X2}/{asc.Value:X2}/{ascq.Value:X2}");
                 }
 
-                if (receiveData != null)
+                if (receiveData != null && receiveData.Length > 0)
                 {
                     // At most 255 bytes are shown. Each byte takes 3 characters, "XX" plus a
                     // space, and the last space is cut off. For 4 bytes that gives 12 - 1 = 11
                     // characters.
                     var len = ((receiveData.Length > 255) ? 255 : receiveData.Length) * 3;
-                    // An empty receiveData gives len 0, so Substring(0, -1) throws. That error is
-                    // rethrown as a JigCustomException.
                     Write(Temp + BitConverter.ToString(receiveData).Replace("-", " ").Substring(0, len - 1));
                 }
             }
