@@ -134,6 +134,29 @@ namespace LanteVo.Tests
             });
         }
 
+        /// <summary>From the start with the DRIVE inspection: every drive job against the console's drive, PASS.</summary>
+        [Fact]
+        public void Start_DriveInspection_Passes()
+        {
+            using (new DataFile("data/config/factoryIni.json", File.ReadAllText(Path.Combine(JigSession.Folder, "data/config/factoryIni.json")).Replace("\"inspection\": \"PI\"", "\"inspection\": \"DRIVE\"")))
+            {
+                Isolated.Run(() =>
+                {
+                    using (var console = new ConsoleStub.ConsoleServer(Path.Combine(JigSession.Folder, "console")).Start(new[] { "Diag" }))
+                    {
+                        console.State["hwType"] = "PS5";
+                        using (var jig = new JigSession())
+                        {
+                            var end = JigSession.MessageOf(jig.WaitForm<JigDialogMessage>(null, 110000));
+                            JigSession.Until(() => jig.Whole.PassCount + jig.Whole.FailCount == 1, "end of the cycle");
+                            Assert.True(jig.Whole.PassCount == 1, end);
+                            Assert.Contains("Do next inspection", end);
+                        }
+                    }
+                });
+            }
+        }
+
         /// <summary>CDB bytes of the standard commands and the reply offsets of the vendor ones.</summary>
         [Fact]
         public void Cdb_LayoutsOfRequestsAndReplies()
