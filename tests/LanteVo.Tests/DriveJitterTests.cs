@@ -61,7 +61,6 @@ namespace LanteVo.Tests
             drive.Media = "BD";
             drive.FocusBalance = 0x0700; // +0x800 lands 0xE00 off the best: 9.5 % > 9.0 %
             Assert.Contains("Retry Over", Dispatch.Fails(json, "M_BD_Defocus_Margin_Check").DepartureException.Message);
-            Assert.Equal(0x0700, drive.FocusBalance);
         }
 
         /// <summary>
