@@ -14,6 +14,10 @@ namespace LanteVo.Tests
 
         public DriveModel Drive => DriveModel.Of(Stub);
 
+        // The jobs log in this domain: the jig's log needs the run's temporary folder, which only the
+        // program's start names (else its first use fails for the whole domain once tmp/JigLog.log is not empty).
+        public DriveConsole() => LanteVo.Common.JigStoreCmdResponse.Common.TmpLogFolder.Data = LanteVo.Common.JigStoreCmdResponse.Common.TmpLogFolder.Data ?? "Log/Tmp/Drive";
+
         public void Dispose() => Stub.Dispose();
     }
 }

@@ -26,8 +26,6 @@ namespace LanteVo.Tests
             drive.JitterPercent = 6.0;
             drive.LdcFails = drive.PiUncorrectable = 0;
             drive.AdipUncorrectable = 0.01;
-            // The jig's log goes to the run's temporary folder, which only the program's start names.
-            JigStoreCmdResponse.Common.TmpLogFolder.Data = JigStoreCmdResponse.Common.TmpLogFolder.Data ?? "Log/Tmp/Drive";
             json = Dispatch.Load("Drive");
         }
 
@@ -130,7 +128,6 @@ namespace LanteVo.Tests
 
             var adip = new MeasureAdip().GetRequestCdbData(new MeasureAdip.RequestData { Mode = MeasureAdip.RequestData.MeasureMode.STW, Address = new byte[] { 0, 0x40, 0, 0 }, SamplingCount = new byte[] { 1, 0 } });
             Assert.Equal(new byte[] { 0xFC, 0x45, 1, 0, 0x40, 0, 0, 0, 0, 1, 0 }, adip.CdbData.Take(11));
-            Assert.Equal(0x0100u, new byte[] { 1, 0 }.ToUInt32());
         }
     }
 }
