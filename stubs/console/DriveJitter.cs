@@ -14,7 +14,7 @@ namespace ConsoleStub
         public int LastPsn { get; set; } = 0x00CA4FFF;
 
         /// <summary>Where the last VU SEEK went.</summary>
-        public int SeekPsn { get; set; }
+        public int SeekPsn { get; internal set; }
 
         /// <summary>Focus balance (signed 16-bit) now set, and the one where the jitter is least.</summary>
         public short FocusBalance { get; set; } = 0x0100;
@@ -42,15 +42,19 @@ namespace ConsoleStub
 
         /// <summary>The jitter now, as the balance's offset from the best sets it.</summary>
         public double JitterNow => JitterPercent + DefocusSlope * Math.Abs(FocusBalance - BestFocusBalance) / 4096.0;
+    }
 
+    /// <summary>The drive's answers to the read-quality commands.</summary>
+    internal static class DriveJitter
+    {
         private static byte[] Be(long value, int width) => Enumerable.Range(0, width).Select(i => (byte)(value >> (8 * (width - 1 - i)))).ToArray();
 
-        private static byte[] Ok(params byte[][] fields) => ResultOk.Concat(fields.SelectMany(f => f)).ToArray();
+        private static byte[] Ok(params byte[][] fields) => DriveModel.ResultOk.Concat(fields.SelectMany(f => f)).ToArray();
 
         /// <summary>True (the command failed with sense) when no disc is in or the CDB's PSN at offset is beyond it.</summary>
         private static bool Off(Atapi a, int offset)
         {
-            if (!a.Drive.DiscPresent) a.Fail(NoDisc.Item1, NoDisc.Item2, NoDisc.Item3);
+            if (!a.Drive.DiscPresent) a.Fail(DriveModel.NoDisc.Item1, DriveModel.NoDisc.Item2, DriveModel.NoDisc.Item3);
             else if (a.Int(offset, 4) > a.Drive.LastPsn) a.Fail(0x05, 0x21); // LOGICAL BLOCK ADDRESS OUT OF RANGE
             else return false;
             return true;
@@ -61,7 +65,7 @@ namespace ConsoleStub
         {
             if (Off(a, 4)) return null;
             a.Drive.SeekPsn = a.Int(4, 4);
-            return ResultOk;
+            return DriveModel.ResultOk;
         }
 
         /// <summary>Raw jitter as the jig converts it back: DC sqrt(raw * 0.038146973), P-Jitter
@@ -82,7 +86,7 @@ namespace ConsoleStub
         private static byte[] SetFb(Atapi a)
         {
             a.Drive.FocusBalance = (short)a.Int(2, 2);
-            return ResultOk;
+            return DriveModel.ResultOk;
         }
 
         [Cdb(0xFC, 0x44)]
