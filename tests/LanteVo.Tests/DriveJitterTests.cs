@@ -120,7 +120,7 @@ namespace LanteVo.Tests
             Assert.Equal(new byte[] { 0x03, 0xE8 }, jm.ExtractResponseCdbData(new byte[] { 0x4F, 0x4B, 0x03, 0xE8 }).JitterValueData.ResultData);
 
             var pio = new PioErrorMeasure();
-            var dvd = pio.GetRequestCdbData(new PioErrorMeasure.RequestData { Address = new byte[] { 0, 3, 0, 0 }, SamplingCount = 1, BisSelect = 1, PioSelect = pio.Po }, PioErrorMeasure.Media.Dvd);
+            var dvd = pio.GetRequestCdbData(new PioErrorMeasure.RequestData { Address = new byte[] { 0, 3, 0, 0 }, SamplingCount = 1, BisSelect = 0, PioSelect = pio.Po }, PioErrorMeasure.Media.Dvd);
             Assert.Equal(new byte[] { 0xFC, 0x44, 1, 0, 3, 0, 0, 1, 1 }, dvd.CdbData.Take(9));
             var bd = pio.ExtractBdResponseCdbData(new byte[] { 0x4F, 0x4B, 0, 0, 0, 8, 0, 0, 0, 2, 0, 5 });
             Assert.Equal(new byte[] { 0, 0, 0, 2 }, bd.LdcErrorCorrectionFailCount.ResultData);
