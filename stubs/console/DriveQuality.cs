@@ -79,7 +79,7 @@ namespace ConsoleStub
         {
             if (NoDisc(a)) return null;
             a.Drive.ReadSpeed = (a.Cdb[2], a.Int(3, 2));
-            return new byte[0];
+            return DriveModel.ResultOk;
         }
 
         [Cdb(0xFC, 0x51)]
@@ -102,7 +102,7 @@ namespace ConsoleStub
         {
             if (NoDisc(a)) return null;
             a.Drive.SpindleRpm = a.Cdb[2] == 1 ? a.Int(3, 2) : 0;
-            return new byte[0];
+            return DriveModel.ResultOk;
         }
 
         /// <summary>Track servo ON needs a disc and answers "NG" while TrackOnFailures lasts; OFF always succeeds.</summary>

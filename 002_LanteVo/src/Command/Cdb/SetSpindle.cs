@@ -14,7 +14,7 @@ namespace LanteVo.Command.Cdb
 
         /// <summary>
         /// Vendor FC 53: byte 2 the switch (1 fixed CAV rotation, 4 back to the drive's own
-        /// rotation), bytes 3 and 4 the rotation count in rpm, big-endian. No data phase.
+        /// rotation), bytes 3 and 4 the rotation count in rpm, big-endian. The drive answers the 2-byte result.
         /// </summary>
         public RequestData GetRequestCdbData(RequestData req)
         {
@@ -24,7 +24,9 @@ namespace LanteVo.Command.Cdb
                 this.command[3] = req.Rpm[0];
                 this.command[4] = req.Rpm[1];
 
-                return this.CreateRequestCdbData<RequestData>(new RequestData(), this.command, NonData);
+                RequestData requestData = this.CreateRequestCdbData<RequestData>(new RequestData(), this.command, DataIn);
+                requestData.AllocationLength = ResultOnlyResponseData.Length;
+                return requestData;
             }
             catch (Exception ex)
             {

@@ -22,7 +22,7 @@ namespace LanteVo.Command.Cdb
 
         /// <summary>
         /// Vendor FC 50: byte 2 the speed type (rotation control), bytes 3 and 4 the speed,
-        /// big-endian. No data phase.
+        /// big-endian. The drive answers the 2-byte result.
         /// </summary>
         public RequestData GetRequestCdbData(RequestData req)
         {
@@ -32,7 +32,9 @@ namespace LanteVo.Command.Cdb
                 this.command[3] = req.Speed[0];
                 this.command[4] = req.Speed[1];
 
-                return this.CreateRequestCdbData<RequestData>(new RequestData(), this.command, NonData);
+                RequestData requestData = this.CreateRequestCdbData<RequestData>(new RequestData(), this.command, DataIn);
+                requestData.AllocationLength = ResultOnlyResponseData.Length;
+                return requestData;
             }
             catch (Exception ex)
             {
@@ -41,7 +43,7 @@ namespace LanteVo.Command.Cdb
         }
 
         /// <summary>
-        /// The command has no data phase: an empty response is returned.
+        /// The result is not looked at: an empty response is returned.
         /// </summary>
         public ResponseData ExtractResponseCdbData(byte[] resCdbData)
         {
