@@ -80,8 +80,7 @@ namespace ConsoleStub
                 return Reply.Error(0x00000002, new Dictionary<string, object> { ["allocationLength"] = 0u, ["senseKey"] = k, ["asc"] = asc, ["ascq"] = ascq });
             }
             data = (data ?? new byte[0]).Take((int)Math.Min(a.AllocationLength, int.MaxValue)).ToArray();
-            // A command without a data phase answers no transferData (the jig's CDB log takes a present one as non-empty).
-            return Reply.Done(new Dictionary<string, object> { ["allocationLength"] = (uint)data.Length, ["transferData"] = data.Length > 0 ? data : null, ["senseKey"] = 0u, ["asc"] = 0u, ["ascq"] = 0u });
+            return Reply.Done(new Dictionary<string, object> { ["allocationLength"] = (uint)data.Length, ["transferData"] = data, ["senseKey"] = 0u, ["asc"] = 0u, ["ascq"] = 0u });
         }
     }
 }
