@@ -1,7 +1,6 @@
 // Stands in for the drive's V-EEPROM and LDD memory as the jig reaches them: READ BUFFER (0x3C)
-// and WRITE BUFFER (0x3B) on buffer 0x80 (mode 2) read and write the V-EEPROM; WRITE BUFFER mode 5
-// on buffer 0x0F is the hot reset; vendor FC 10 (V-EEPROM initialize), FC 11 (OP data internal
-// expansion), FC 12 (read LDD memory).
+// and WRITE BUFFER (0x3B) on buffer 0x80 (mode 2) read and write the V-EEPROM; vendor FC 10
+// (V-EEPROM initialize), FC 11 (OP data internal expansion), FC 12 (read LDD memory).
 using System;
 using System.Linq;
 
@@ -14,9 +13,6 @@ namespace ConsoleStub
 
         /// <summary>Error code V-EEPROM initialize answers (0: done).</summary>
         public ushort EepromInitError { get; set; }
-
-        /// <summary>Set by the hot reset (WRITE BUFFER mode 5): the next TEST UNIT READY reports the reset.</summary>
-        public bool ResetDone { get; set; }
 
         /// <summary>LDD memory: write count and the 64-byte OP data block (serial u64, OPID, ..., checksum in the last two bytes).</summary>
         public byte LddWriteCount { get; set; } = 1;
@@ -47,7 +43,6 @@ namespace ConsoleStub
         {
             int offset = a.Int(3, 3), length = a.Int(6, 3);
             var eeprom = a.Drive.Eeprom;
-            if ((a.Cdb[1] & 0x1F) == 5 && a.Cdb[2] == 0x0F) { a.Drive.ResetDone = true; return null; }
             if ((a.Cdb[1] & 0x1F) != 2 || a.Cdb[2] != 0x80 || offset + length > eeprom.Length) return a.Fail(0x05, 0x24);
             if (a.Data == null || a.Data.Length != length) return a.Fail(0x05, 0x1A); // PARAMETER LIST LENGTH ERROR
             Buffer.BlockCopy(a.Data, 0, eeprom, offset, length);
