@@ -160,13 +160,14 @@ namespace ConsoleStub
             return ResultOk.Concat(Be(a.Drive.TiltOptimum[a.Drive.servoLayer], 4)).ToArray();
         }
 
+        /// <summary>GET SPECIFIC VARIABLE: 18 bytes of the variable type's data (FBSA results, or the SIF flag and zeros).</summary>
         [Cdb(0xFC, 0x33)]
         private static byte[] GetSpecificVariable(Atapi a)
         {
             switch (a.Cdb[2])
             {
                 case 0x01: return ResultOk.Concat(a.Drive.FbsaMemory()).ToArray();
-                case 0x02: return ResultOk.Concat(Be(a.Drive.DriverSifCheckFlag, 2)).ToArray();
+                case 0x02: return ResultOk.Concat(Be(a.Drive.DriverSifCheckFlag, 2)).Concat(new byte[16]).ToArray();
                 default: return a.Fail(0x05, 0x24); // INVALID FIELD IN CDB
             }
         }
