@@ -31,7 +31,7 @@ namespace ConsoleStub
         public bool SledJammed { get; set; }
 
         public bool DiscSpinning { get; internal set; } = true;
-        public int VoltageRate { get; internal set; } = 100;
+        public int VoltageRate { get; set; } = 100;
         public bool SpindleFtMode { get; internal set; }
 
         // The last measured times (ms) and whether the media changed since the last event poll.
@@ -55,6 +55,9 @@ namespace ConsoleStub
                 DiscPresent = mediaChanged = true;
                 loadTime = Scaled(LoadMs);
                 startupTime = Scaled(StartupMs);
+                // Not ready (02/04/01) until started up; then the media change is reported once.
+                ReadyAt = DateTime.Now.AddMilliseconds(startupTime);
+                UnitAttention = (0x06, 0x28, 0x00);
             }
             DiscSpinning = true;
         }
