@@ -84,6 +84,52 @@ namespace LanteVo.Tests
             Assert.False(Drive.DiscPresent || Drive.DiscInSlot);
         }
 
+        /// <summary>
+        /// Loader mode from the start: EL insert ejects at full voltage, waits on the media event until
+        /// the operator's disc is in and judges its load time at the reduced voltage; EL eject judges the
+        /// eject time; FT insert sets the FT spindle mode and waits until the drive is ready; PASS.
+        /// </summary>
+        [Fact]
+        public void Start_LoaderMode_InsertEjectInsert_Pass()
+        {
+            var done = false;
+            // The operator puts a disc into the slot once the ejected one is taken.
+            var hand = System.Threading.Tasks.Task.Run(() =>
+            {
+                while (!done)
+                {
+                    lock (Drive) if (!Drive.DiscPresent && !Drive.DiscInSlot) Drive.Insert();
+                    System.Threading.Thread.Sleep(50);
+                }
+            });
+            try
+            {
+                using (Steps("M_Disc_Insert_El_Setup_N", "M_Disc_Insert_El", "M_Disc_Insert_El_Loader_Judge", "M_Disc_Eject_El", "M_Disc_Eject_El_Loader_Judge", "M_Disc_Insert_Ft_Setup_N", "M_Disc_Insert_Ft", "M_Disc_Insert_Ft_Loader_Judge"))
+                {
+                    Isolated.Run(() =>
+                    {
+                        Settings.Default["LoaderMode"] = true;
+                        using (var jig = new JigSession())
+                        {
+                            jig.WaitDialog("Do next inspection", 60000);
+                            JigSession.Until(() => jig.Whole.PassCount == 1, "PASS count 1");
+                            var log = Log("Pass");
+                            foreach (var part in new[] { "MediaPresent : 02 [SPEC 02]", "OK LoadingTime 1870ms", "OK EjectTime 1000ms", "FT Mode Setting.", "Retry 02/04/01" })
+                            {
+                                Assert.Contains(part, log);
+                            }
+                        }
+                    });
+                }
+            }
+            finally
+            {
+                done = true;
+                hand.Wait();
+            }
+            Assert.True(Drive.DiscPresent && Drive.SpindleFtMode && Drive.VoltageRate == 80);
+        }
+
         /// <summary>A startup time over its maximum is retried once by eject and load, then fails the FT insert.</summary>
         [Fact]
         public void Start_StartupTimeOverMax_FailsAfterOneRetry()
