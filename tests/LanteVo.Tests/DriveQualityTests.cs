@@ -70,7 +70,7 @@ namespace LanteVo.Tests
         }
 
         /// <summary>Inner and outer areas read, adjust FB/SA and tilt, then measure JAMI; the middle seeks only.
-        /// Track servo ON is retried while the drive answers "NG"; a JAMI over Max fails and moves the PSN on.</summary>
+        /// Track servo ON is retried while the drive answers "NG"; a JAMI over Max fails and moves the PSN on; a read past the disc fails.</summary>
         [Fact]
         public void JamiCheck_ThreeAreas_TrackRetryAndMaxJudged()
         {
@@ -92,10 +92,14 @@ namespace LanteVo.Tests
             {
                 Assert.Contains("JamiValue", Text(Dispatch.Fails(json, "M_JAMI_Check_Middle", NoRetry("BD-ROM_SL_L0"))));
                 Assert.Equal(count + 1, Store.Drive.JamiCheckCounter.Data["BD-ROM_SL_L0"]);
+                // The outer area's READ(10) lies past the end of a smaller disc: CHECK CONDITION.
+                Drive.Capacity = 0x00100000;
+                Dispatch.Fails(json, "M_JAMI_Check_Outer", NoRetry("BD-ROM_SL_L0"));
             }
             finally
             {
                 Drive.JamiPercent = 8.0;
+                Drive.Capacity = 0x00BA5000;
             }
         }
 
@@ -135,7 +139,8 @@ namespace LanteVo.Tests
             }
         }
 
-        /// <summary>The trick-play aging passes; one that runs past the end of the disc fails with its sense.</summary>
+        /// <summary>The trick-play aging passes; one that runs past the end of the disc fails with its sense and
+        /// reports the last LBA it reached.</summary>
         [Fact]
         public void TrickPlaySeek_SeekBeyondDiscFails()
         {
@@ -145,6 +150,7 @@ namespace LanteVo.Tests
             try
             {
                 Assert.Contains("Drive Aging Read Error", Text(Dispatch.Fails(json, "M_Trick_Play_Seek")));
+                Assert.Equal(0x0017C000u, Store.Diag.LastAccessLba.Data);
             }
             finally
             {
