@@ -2,7 +2,7 @@
 // them (JamiCheck, DvdEccentricCheck, OrionRfdacCheck, TwoPointSeek, TrickPlaySeek, RdCheck):
 // READ(10), read speed, spindle, tracking servo, JAMI and its SHIYA offset, eccentricity, RFDAC,
 // TE mode and TE Vpp (vendor FC 50-58), and the Diag service's StartDriveAging (the seek aging whose
-// access times grow with the seek distance).
+// access times grow with the seek distance) and DInfoCheck (the disc information areas read).
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -197,6 +197,24 @@ namespace ConsoleStub
                 code = 0x0EA00752;
             }
             return (code == 0 ? Reply.Done(p) : Reply.Error(unchecked((int)0x90000000) | code, p)).Run(1);
+        }
+
+        /// <summary>
+        /// Reads the disc information areas of type A, B and C/D, each range blocks from its address:
+        /// dInfoResult holds per type the address (4 bytes), the speed (2) and 0 read / 1 past the disc;
+        /// a read past the disc ends in error with dInfoErrorCode DriveAgingReadError.
+        /// </summary>
+        [Handles("Diag", "DInfoCheck")]
+        private static Reply DInfoCheck(Request r)
+        {
+            var d = DriveModel.Of(r.Server);
+            long range = r.Num("range") ?? 0;
+            var areas = new[] { "typeA", "typeB", "typeCandD" }.Select(t => (at: r.Num(t + "Address") ?? 0, speed: r.Num(t + "Speed") ?? 0)).ToArray();
+            var bad = areas.Select(t => !d.DiscPresent || t.at + range > d.Capacity).ToArray();
+            var p = new Dictionary<string, object> { ["dInfoResult"] = areas.SelectMany((t, i) => Be(t.at, 4).Concat(Be(t.speed, 2)).Concat(new[] { (byte)(bad[i] ? 1 : 0) })).ToArray() };
+            if (!bad.Any(b => b)) return Reply.Done(p).Run(1);
+            p["dInfoErrorCode"] = 0x0EA00751u;
+            return Reply.Error(unchecked((int)0x9EA00751), p).Run(1);
         }
     }
 }

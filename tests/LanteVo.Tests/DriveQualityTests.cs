@@ -121,21 +121,28 @@ namespace LanteVo.Tests
             }
         }
 
-        /// <summary>The A/B seek aging passes within its access-time spec; slow seeks fail, also after the retry at shifted LBAs.</summary>
+        /// <summary>The A/B seek aging passes within its access-time spec; slow seeks fail, also after the retry at shifted LBAs.
+        /// A BD-ROM TL disc then has its D-Info areas read for the model its time stamp names; an area past the disc fails.</summary>
         [Fact]
-        public void TwoPointSeek_JudgesAccessTimes()
+        public void TwoPointSeek_JudgesAccessTimesAndDInfo()
         {
             Dispatch.Run(json, "M_Two_Point_Seek_Setup");
+            Dispatch.Run(json, "M_Two_Point_Seek_Setup_DInfo");
             Dispatch.Run(json, "M_Two_Point_Seek");
             Assert.InRange(Store.Diag.MaxAccessTimeA.Data, 100u, 200u);
+            Dispatch.Run(json, "M_Two_Point_Seek_TL");
             Drive.SeekSpanMs = 300;
             try
             {
                 Assert.Contains("MaxAccessTimeA", Text(Dispatch.Fails(json, "M_Two_Point_Seek")));
+                Drive.SeekSpanMs = 80;
+                Drive.Capacity = 0x00A80000;
+                Assert.Contains("DInfo Error Code", Text(Dispatch.Fails(json, "M_Two_Point_Seek_TL")));
             }
             finally
             {
                 Drive.SeekSpanMs = 80;
+                Drive.Capacity = 0x00BA5000;
             }
         }
 
