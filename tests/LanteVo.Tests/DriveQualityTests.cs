@@ -70,7 +70,7 @@ namespace LanteVo.Tests
         }
 
         /// <summary>Inner and outer areas read, adjust FB/SA and tilt, then measure JAMI; the middle seeks only.
-        /// Track servo ON is retried while the drive answers "NG"; a JAMI over Max fails and moves the PSN on.</summary>
+        /// Track servo ON is retried while the drive answers "NG"; a JAMI over Max fails and moves the PSN on; a read past the disc fails.</summary>
         [Fact]
         public void JamiCheck_ThreeAreas_TrackRetryAndMaxJudged()
         {
@@ -92,10 +92,14 @@ namespace LanteVo.Tests
             {
                 Assert.Contains("JamiValue", Text(Dispatch.Fails(json, "M_JAMI_Check_Middle", NoRetry("BD-ROM_SL_L0"))));
                 Assert.Equal(count + 1, Store.Drive.JamiCheckCounter.Data["BD-ROM_SL_L0"]);
+                // The outer area's READ(10) lies past the end of a smaller disc: CHECK CONDITION.
+                Drive.Capacity = 0x00100000;
+                Dispatch.Fails(json, "M_JAMI_Check_Outer", NoRetry("BD-ROM_SL_L0"));
             }
             finally
             {
                 Drive.JamiPercent = 8.0;
+                Drive.Capacity = 0x00BA5000;
             }
         }
 
@@ -117,25 +121,33 @@ namespace LanteVo.Tests
             }
         }
 
-        /// <summary>The A/B seek aging passes within its access-time spec; slow seeks fail, also after the retry at shifted LBAs.</summary>
+        /// <summary>The A/B seek aging passes within its access-time spec; slow seeks fail, also after the retry at shifted LBAs.
+        /// A BD-ROM TL disc then has its D-Info areas read for the model its time stamp names; an area past the disc fails.</summary>
         [Fact]
-        public void TwoPointSeek_JudgesAccessTimes()
+        public void TwoPointSeek_JudgesAccessTimesAndDInfo()
         {
             Dispatch.Run(json, "M_Two_Point_Seek_Setup");
+            Dispatch.Run(json, "M_Two_Point_Seek_Setup_DInfo");
             Dispatch.Run(json, "M_Two_Point_Seek");
             Assert.InRange(Store.Diag.MaxAccessTimeA.Data, 100u, 200u);
+            Dispatch.Run(json, "M_Two_Point_Seek_TL");
             Drive.SeekSpanMs = 300;
             try
             {
                 Assert.Contains("MaxAccessTimeA", Text(Dispatch.Fails(json, "M_Two_Point_Seek")));
+                Drive.SeekSpanMs = 80;
+                Drive.Capacity = 0x00A80000;
+                Assert.Contains("DInfo Error Code", Text(Dispatch.Fails(json, "M_Two_Point_Seek_TL")));
             }
             finally
             {
                 Drive.SeekSpanMs = 80;
+                Drive.Capacity = 0x00BA5000;
             }
         }
 
-        /// <summary>The trick-play aging passes; one that runs past the end of the disc fails with its sense.</summary>
+        /// <summary>The trick-play aging passes; one that runs past the end of the disc fails with its sense and
+        /// reports the last LBA it reached.</summary>
         [Fact]
         public void TrickPlaySeek_SeekBeyondDiscFails()
         {
@@ -145,6 +157,7 @@ namespace LanteVo.Tests
             try
             {
                 Assert.Contains("Drive Aging Read Error", Text(Dispatch.Fails(json, "M_Trick_Play_Seek")));
+                Assert.Equal(0x0017C000u, Store.Diag.LastAccessLba.Data);
             }
             finally
             {
