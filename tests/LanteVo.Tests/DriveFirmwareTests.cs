@@ -134,7 +134,8 @@ namespace LanteVo.Tests
             });
         }
 
-        /// <summary>From the start with the DRIVE inspection: every drive job against the console's drive, PASS.</summary>
+        /// <summary>From the start with the DRIVE inspection: every drive job against the console's drive (a console with a
+        /// drive: hwType PS5), the operator answering the disc prompts; PASS.</summary>
         [Fact]
         public void Start_DriveInspection_Passes()
         {
@@ -147,7 +148,13 @@ namespace LanteVo.Tests
                         console.State["hwType"] = "PS5";
                         using (var jig = new JigSession())
                         {
-                            var end = JigSession.MessageOf(jig.WaitForm<JigDialogMessage>(null, 110000));
+                            // The operator puts the disc in when the EL and FT inserts ask for it.
+                            JigDialogMessage dialog;
+                            while (JigSession.MessageOf(dialog = jig.WaitForm<JigDialogMessage>(null, 110000)).Contains("Insert Disc."))
+                            {
+                                jig.Answer(dialog, "OK");
+                            }
+                            var end = JigSession.MessageOf(dialog);
                             JigSession.Until(() => jig.Whole.PassCount + jig.Whole.FailCount == 1, "end of the cycle");
                             Assert.True(jig.Whole.PassCount == 1, end);
                             Assert.Contains("Do next inspection", end);
