@@ -72,9 +72,12 @@ namespace LanteVo.Tests
             });
         }
 
-        /// <summary>The driver's version bit (bit 1 of the register the request names) must equal TiBit.</summary>
+        /// <summary>
+        /// The driver's version bit (bit 1 of the register the request names) must equal TiBit; its
+        /// serial interface's write/read check flags must match the spec.
+        /// </summary>
         [Fact]
-        public void DriverBitCheck_JudgesRegisterBit()
+        public void DriverBitAndSifCheck_JudgeTheDriver()
         {
             Isolated.Run(() =>
             {
@@ -83,6 +86,10 @@ namespace LanteVo.Tests
                     Dispatch.Run(json, "M_Ti_Driver_Bit_Check");
                     Drive.TiRegisters[0] = 0x50;
                     Dispatch.Fails(json, "M_Ti_Driver_Bit_Check");
+
+                    Dispatch.Run(json, "M_Driver_Sif_Check");
+                    Drive.DriverSifCheckFlag = 0x0102;
+                    Assert.Contains("0102", Text(Dispatch.Fails(json, "M_Driver_Sif_Check")));
                 }
             });
         }
