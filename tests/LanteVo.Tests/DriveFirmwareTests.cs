@@ -148,9 +148,9 @@ namespace LanteVo.Tests
                         console.State["hwType"] = "PS5";
                         using (var jig = new JigSession())
                         {
-                            // The operator puts the disc in when the EL and FT inserts ask for it.
+                            // The operator puts the disc in when the EL and FT inserts ask for it (and takes it out at the end).
                             JigDialogMessage dialog;
-                            while (JigSession.MessageOf(dialog = jig.WaitForm<JigDialogMessage>(null, 110000)).Contains("Insert Disc."))
+                            while (JigSession.MessageOf(dialog = jig.WaitForm<JigDialogMessage>(d => !JigSession.MessageOf(d).Contains("remove disc"), 110000)).Contains("Insert Disc."))
                             {
                                 jig.Answer(dialog, "OK");
                             }
