@@ -56,14 +56,14 @@ namespace LanteVo.Tests
         /// <summary>
         /// From the start, the DRIVE inspection's DiscIn and DiscOut: EL insert ejects and prompts, FT
         /// insert loads the prompted disc and judges it as BD-ROM SL by its disc structure, startup
-        /// retry, sled home, stop, eject and the wait until the operator took the disc; PASS.
+        /// retry, sled home, stop, eject; then the wait until the operator took the disc; PASS.
         /// </summary>
         [Fact]
         public void Start_InsertStopEject_Pass()
         {
             var subs = File.ReadAllLines(Path.Combine(JigSession.Folder, "data/sequence/DRIVE/Inspection.json"))
                 .Where(l => l.Contains("\"DiscIn\"") || l.Contains("\"DiscOut\"")).Select(l => l.Substring(l.IndexOf('[') + 1).TrimEnd(']', ','));
-            using (new DataFile("data/sequence/PI/Inspection.json", "{\"Sub\": [\"Diag.GetInformationInAdvance\", " + string.Join(", ", subs) + "]}"))
+            using (new DataFile("data/sequence/PI/Inspection.json", "{\"Sub\": [\"Diag.GetInformationInAdvance\", " + string.Join(", ", subs) + ", \"Drive.M_Wait_Disc_Removal\"]}"))
             {
                 Isolated.Run(() =>
                 {
