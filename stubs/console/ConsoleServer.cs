@@ -263,12 +263,13 @@ namespace ConsoleStub
             }, ContractlessStandardResolver.Instance);
         }
 
-        /// <summary>mono ConsoleStub.exe [folder] [--fail Service.Command=code[:detail]]... : serves until killed.</summary>
+        /// <summary>mono ConsoleStub.exe [folder] [--fail Service.Command=code[:detail]]... [--state key=value]... : serves until killed.</summary>
         public static void Main(string[] args)
         {
             var server = new ConsoleServer(args.FirstOrDefault(a => !a.StartsWith("--") && !a.Contains("=")) ?? "console");
             for (int i = 0; i + 1 < args.Length; i++)
             {
+                if (args[i] == "--state") server.State[args[i + 1].Split('=')[0]] = args[i + 1].Split('=')[1];
                 if (args[i] != "--fail") continue;
                 var part = args[i + 1].Split('=', ':');
                 var name = part[0].Split('.');
