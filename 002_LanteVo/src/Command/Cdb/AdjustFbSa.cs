@@ -95,18 +95,13 @@ namespace LanteVo.Command.Cdb
 
         public sealed class ResponseData : CdbResponseData
         {
-            public ResultResponseData ResultData { get; set; } = new ResultResponseData();
+            public VuResultResponseData ResultData { get; set; } = new VuResultResponseData();
 
             public FbResponseData ResultFb { get; set; } = new FbResponseData();
 
             public SaResponseData ResultSa { get; set; } = new SaResponseData();
         }
 
-        internal sealed class ResultResponseData : CdbResultResponseBase
-        {
-            public override int Start { get { return (0); } }
-            public override int End { get { return (1); } }
-        }
         internal sealed class FbResponseData : CdbResultResponseBase
         {
             public override int Start { get { return (2); } }

@@ -59,7 +59,7 @@ namespace LanteVo.Command.Cdb
 
         public sealed class ResponseData : CdbResponseData
         {
-            public ResultResponseData ResultData { get; set; } = new ResultResponseData();
+            public VuResultResponseData ResultData { get; set; } = new VuResultResponseData();
 
             public V14TrimResponseData V14TrimData { get; set; } = new V14TrimResponseData();
 
@@ -68,11 +68,6 @@ namespace LanteVo.Command.Cdb
             public AdcOffsetErrorResponseData AdcOffsetErrorData { get; set; } = new AdcOffsetErrorResponseData();
         }
 
-        internal sealed class ResultResponseData : CdbResultResponseBase
-        {
-            public override int Start { get { return (0); } }
-            public override int End { get { return (1); } }
-        }
         internal sealed class V14TrimResponseData : CdbResultResponseBase
         {
             public override int Start { get { return (2); } }

@@ -56,16 +56,11 @@ namespace LanteVo.Command.Cdb
 
         public sealed class ResponseData : CdbResponseData
         {
-            public ResultResponseData ResultData { get; set; } = new ResultResponseData();
+            public VuResultResponseData ResultData { get; set; } = new VuResultResponseData();
 
             public AfeDataResponseData AfeDataData { get; set; } = new AfeDataResponseData();
         }
 
-        internal sealed class ResultResponseData : CdbResultResponseBase
-        {
-            public override int Start { get { return (0); } }
-            public override int End { get { return (1); } }
-        }
         internal sealed class AfeDataResponseData : CdbResultResponseBase
         {
             public override int Start { get { return (4); } }

@@ -49,16 +49,11 @@ namespace LanteVo.Command.Cdb
 
         public sealed class ResponseData : CdbResponseData
         {
-            public ResultResponseData ResultData { get; } = new ResultResponseData();
+            public VuResultResponseData ResultData { get; } = new VuResultResponseData();
 
             public OpTempResponseData OpTempData { get; } = new OpTempResponseData();
         }
 
-        internal sealed class ResultResponseData : CdbResultResponseBase
-        {
-            public override int Start { get { return (0); } }
-            public override int End { get { return (1); } }
-        }
         internal sealed class OpTempResponseData : CdbResultResponseBase
         {
             public override int Start { get { return (2); } }

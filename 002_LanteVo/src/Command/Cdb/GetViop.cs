@@ -96,7 +96,7 @@ namespace LanteVo.Command.Cdb
         /// </summary>
         public sealed class ResponseData : CdbResponseData
         {
-            public ResultResponseData ResultData { get; } = new ResultResponseData();
+            public VuResultResponseData ResultData { get; } = new VuResultResponseData();
             public Word OpTempData { get; } = new Word(2);
             public Word BdViopData { get; } = new Word(4);
             public Word DvdViopData { get; } = new Word(6);
@@ -106,11 +106,6 @@ namespace LanteVo.Command.Cdb
             public Word BdSldViopData { get; } = new Word(14);
         }
 
-        internal sealed class ResultResponseData : CdbResultResponseBase
-        {
-            public override int Start { get { return (0); } }
-            public override int End { get { return (1); } }
-        }
 
         /// <summary>A two-byte field at the given offset.</summary>
         internal sealed class Word : CdbResultResponseBase

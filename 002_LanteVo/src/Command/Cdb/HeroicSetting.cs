@@ -56,13 +56,7 @@ namespace LanteVo.Command.Cdb
 
         public sealed class ResponseData : CdbResponseData
         {
-            public ResultResponseData ResultData { get; set; } = new ResultResponseData();
-        }
-
-        internal sealed class ResultResponseData : CdbResultResponseBase
-        {
-            public override int Start { get { return (0); } }
-            public override int End { get { return (1); } }
+            public VuResultResponseData ResultData { get; set; } = new VuResultResponseData();
         }
     }
 }

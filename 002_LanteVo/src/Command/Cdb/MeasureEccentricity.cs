@@ -51,7 +51,7 @@ namespace LanteVo.Command.Cdb
 
         public sealed class ResponseData : CdbResponseData
         {
-            public ResultOnlyResponseData ResultData { get; } = new ResultOnlyResponseData();
+            public VuResultResponseData ResultData { get; } = new VuResultResponseData();
 
             public MesurementResultResponseData MesurementResultData { get; } = new MesurementResultResponseData();
         }

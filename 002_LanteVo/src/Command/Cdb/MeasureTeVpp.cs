@@ -87,7 +87,7 @@ namespace LanteVo.Command.Cdb
 
         public sealed class ResponseData : CdbResponseData
         {
-            public ResultOnlyResponseData Result { get; } = new ResultOnlyResponseData();
+            public VuResultResponseData Result { get; } = new VuResultResponseData();
 
             public DataLengthResponseData DataLength { get; } = new DataLengthResponseData();
 

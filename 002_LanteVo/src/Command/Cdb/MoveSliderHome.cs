@@ -58,16 +58,10 @@ namespace LanteVo.Command.Cdb
         {
             public ResponseData()
             {
-                this.ResultData = new ResultResponseData();
+                this.ResultData = new VuResultResponseData();
             }
 
-            public ResultResponseData ResultData { get; set; }
-        }
-
-        internal sealed class ResultResponseData : CdbResultResponseBase
-        {
-            public override int Start { get { return (0); } }
-            public override int End { get { return (1); } }
+            public VuResultResponseData ResultData { get; set; }
         }
     }
 }

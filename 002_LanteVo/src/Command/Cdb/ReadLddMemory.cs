@@ -53,13 +53,13 @@ namespace LanteVo.Command.Cdb
         {
             public ResponseData()
             {
-                this.ResultData = new ResultResponseData();
+                this.ResultData = new VuResultResponseData();
                 this.ErrorCodeData = new ErrorCodeResponseData();
                 this.LddMemoryWriteCountData = new LddMemoryWriteCountResponseData();
                 this.OpDataData = new OpDataResponseData();
             }
 
-            public ResultResponseData ResultData { get; set; }
+            public VuResultResponseData ResultData { get; set; }
 
             public ErrorCodeResponseData ErrorCodeData { get; set; }
 
@@ -69,11 +69,6 @@ namespace LanteVo.Command.Cdb
             public OpDataResponseData OpDataData { get; set; }
         }
 
-        internal sealed class ResultResponseData : CdbResultResponseBase
-        {
-            public override int Start { get { return (0); } }
-            public override int End { get { return (1); } }
-        }
         internal sealed class ErrorCodeResponseData : CdbResultResponseBase
         {
             public override int Start { get { return (2); } }

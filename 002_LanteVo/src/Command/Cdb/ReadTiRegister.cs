@@ -53,16 +53,11 @@ namespace LanteVo.Command.Cdb
 
         public sealed class ResponseData : CdbResponseData
         {
-            public ResultResponseData ResultData { get; } = new ResultResponseData();
+            public VuResultResponseData ResultData { get; } = new VuResultResponseData();
 
             public RegisterValueResponseData RegisterValue { get; } = new RegisterValueResponseData();
         }
 
-        internal sealed class ResultResponseData : CdbResultResponseBase
-        {
-            public override int Start { get { return (0); } }
-            public override int End { get { return (1); } }
-        }
         internal sealed class RegisterValueResponseData : CdbResultResponseBase
         {
             public override int Start { get { return (2); } }

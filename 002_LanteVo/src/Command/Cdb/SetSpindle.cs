@@ -25,7 +25,7 @@ namespace LanteVo.Command.Cdb
                 this.command[4] = req.Rpm[1];
 
                 RequestData requestData = this.CreateRequestCdbData<RequestData>(new RequestData(), this.command, DataIn);
-                requestData.AllocationLength = ResultOnlyResponseData.Length;
+                requestData.AllocationLength = VuResultResponseData.Length;
                 return requestData;
             }
             catch (Exception ex)

@@ -23,7 +23,7 @@ namespace LanteVo.Command.Cdb
                 this.command[3] = (byte)req.Mode;
 
                 RequestData requestData = this.CreateRequestCdbData<RequestData>(new RequestData(), this.command, DataIn);
-                requestData.AllocationLength = ResultOnlyResponseData.Length;
+                requestData.AllocationLength = VuResultResponseData.Length;
                 return requestData;
             }
             catch (Exception ex)
@@ -66,7 +66,7 @@ namespace LanteVo.Command.Cdb
 
         public sealed class ResponseData : CdbResponseData
         {
-            public ResultOnlyResponseData Result { get; } = new ResultOnlyResponseData();
+            public VuResultResponseData Result { get; } = new VuResultResponseData();
         }
     }
 }

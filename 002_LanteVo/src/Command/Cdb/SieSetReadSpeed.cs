@@ -33,7 +33,7 @@ namespace LanteVo.Command.Cdb
                 this.command[4] = req.Speed[1];
 
                 RequestData requestData = this.CreateRequestCdbData<RequestData>(new RequestData(), this.command, DataIn);
-                requestData.AllocationLength = ResultOnlyResponseData.Length;
+                requestData.AllocationLength = VuResultResponseData.Length;
                 return requestData;
             }
             catch (Exception ex)

@@ -24,7 +24,7 @@ namespace LanteVo.Command.Cdb
                 this.command[3] = (byte)req.ModeB;
 
                 RequestData requestData = this.CreateRequestCdbData<RequestData>(new RequestData(), this.command, DataIn);
-                requestData.AllocationLength = (uint)ResultOnlyResponseData.Length;
+                requestData.AllocationLength = (uint)VuResultResponseData.Length;
                 return requestData;
             }
             catch (Exception ex)
@@ -76,18 +76,7 @@ namespace LanteVo.Command.Cdb
 
         public sealed class ResponseData : CdbResponseData
         {
-            public ResultOnlyResponseData Result { get; } = new ResultOnlyResponseData();
+            public VuResultResponseData Result { get; } = new VuResultResponseData();
         }
-    }
-
-    /// <summary>
-    /// The reply of the vendor commands that answer only their result: bytes 0 to 1, "OK" on
-    /// success (TrackServo, SetShiya, SetTeMode).
-    /// </summary>
-    public sealed class ResultOnlyResponseData : CdbResultResponseBase
-    {
-        public const int Length = 2;
-        public override int Start { get { return (0); } }
-        public override int End { get { return (Length - 1); } }
     }
 }

@@ -1,12 +1,14 @@
 namespace LanteVo.Command.Cdb
 {
     /// <summary>
-    /// Bytes 0 to 1 of a vendor (0xFC) command's reply: the result, "OK" (0x4F 0x4B) on success.
+    /// Bytes 0 to 1 of a vendor (0xFC) command's reply: the result, "OK" (0x4F 0x4B) on success;
+    /// the whole reply of the commands that answer only their result (Length bytes).
     /// </summary>
     internal sealed class VuResultResponseData : CdbResultResponseBase
     {
+        public const int Length = 2;
         public override int Start { get { return (0); } }
-        public override int End { get { return (1); } }
+        public override int End { get { return (Length - 1); } }
     }
 
     /// <summary>
