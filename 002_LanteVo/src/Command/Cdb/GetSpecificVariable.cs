@@ -95,23 +95,5 @@ namespace LanteVo.Command.Cdb
             public Field ResultFbRoughAdjustL2 { get; set; } = new Field(17, 17);
             public Field ResultSaRoughAdjustL2 { get; set; } = new Field(18, 19);
         }
-
-        /// <summary>
-        /// One field of the reply, at the inclusive offsets given.
-        /// </summary>
-        internal sealed class Field : CdbResultResponseBase
-        {
-            private readonly int start;
-            private readonly int end;
-
-            public Field(int start, int end)
-            {
-                this.start = start;
-                this.end = end;
-            }
-
-            public override int Start { get { return (this.start); } }
-            public override int End { get { return (this.end); } }
-        }
     }
 }

@@ -172,23 +172,5 @@ namespace LanteVo.Command.Cdb
             public Field RfvgaRealgainData { get; set; } = new Field(68, 68);
             public Field RfvgaRealgainIniData { get; set; } = new Field(69, 69);
         }
-
-        /// <summary>
-        /// One field of the reply, at the inclusive offsets given.
-        /// </summary>
-        internal sealed class Field : CdbResultResponseBase
-        {
-            private readonly int start;
-            private readonly int end;
-
-            public Field(int start, int end)
-            {
-                this.start = start;
-                this.end = end;
-            }
-
-            public override int Start { get { return (this.start); } }
-            public override int End { get { return (this.end); } }
-        }
     }
 }

@@ -70,17 +70,10 @@ namespace LanteVo.Command.Cdb
         {
             public ResponseData()
             {
-                this.ErrorCodeData = new ErrorCodeResponseData();
+                this.ErrorCodeData = new VuErrorCodeResponseData();
             }
 
-            public ErrorCodeResponseData ErrorCodeData { get; set; }
-        }
-
-        /// <summary>Bytes 0 to 1 hold the result; the error code (big-endian, 0: done) follows.</summary>
-        internal sealed class ErrorCodeResponseData : CdbResultResponseBase
-        {
-            public override int Start { get { return (2); } }
-            public override int End { get { return (3); } }
+            public VuErrorCodeResponseData ErrorCodeData { get; set; }
         }
     }
 }

@@ -19,4 +19,23 @@ namespace LanteVo.Command.Cdb
         public override int Start { get { return (2); } }
         public override int End { get { return (3); } }
     }
+
+    /// <summary>
+    /// One field of the reply at the inclusive offsets given (for replies with many fields: ServoAdjust,
+    /// GetSpecificVariable).
+    /// </summary>
+    internal sealed class Field : CdbResultResponseBase
+    {
+        private readonly int start;
+        private readonly int end;
+
+        public Field(int start, int end)
+        {
+            this.start = start;
+            this.end = end;
+        }
+
+        public override int Start { get { return (this.start); } }
+        public override int End { get { return (this.end); } }
+    }
 }
