@@ -53,6 +53,9 @@ namespace ConsoleStub
         public void FailNext(byte opcode, int sub = -1, (uint key, uint asc, uint ascq)? sense = null)
             => failures[new CdbAttribute(opcode, sub).Key] = sense ?? (0x04, 0x44, 0x00);
 
+        /// <summary>The value as width bytes, big-endian (as the drive answers numbers).</summary>
+        public static byte[] Be(long value, int width) => Enumerable.Range(0, width).Select(i => (byte)(value >> (8 * (width - 1 - i)))).ToArray();
+
         public static DriveModel Of(ConsoleServer server) => (DriveModel)server.State.GetOrAdd("drive", _ => new DriveModel());
 
         private readonly Dictionary<int, (uint, uint, uint)> failures = new Dictionary<int, (uint, uint, uint)>();

@@ -8,6 +8,8 @@ using System;
 using System.Linq;
 using System.Threading;
 
+using static ConsoleStub.DriveModel;
+
 namespace ConsoleStub
 {
     public sealed partial class DriveModel
@@ -89,7 +91,6 @@ namespace ConsoleStub
         /// <summary>Layer type bits: 1 read-only, 2 recordable, 4 rewritable.</summary>
         private static byte LayerType(DriveModel d) => (byte)(Rewritable(d) ? 4 : Disc(d).kind.EndsWith("R") ? 2 : 1);
 
-        private static byte[] Be(int value, int length) => Enumerable.Range(0, length).Select(i => (byte)(value >> 8 * (length - 1 - i))).ToArray();
 
         private static byte[] NoDiscFail(Atapi a) => a.Fail(DriveModel.NoDisc.Item1, DriveModel.NoDisc.Item2, DriveModel.NoDisc.Item3);
 

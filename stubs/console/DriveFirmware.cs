@@ -44,7 +44,6 @@ namespace ConsoleStub
 
         private static byte[] Ascii(string s, int n) => Encoding.ASCII.GetBytes(s.PadRight(n).Substring(0, n));
         private static byte[] Hex(string s) => Enumerable.Range(0, s.Length / 2).Select(i => Convert.ToByte(s.Substring(i * 2, 2), 16)).ToArray();
-        private static byte[] Be(int v) => new[] { (byte)(v >> 8), (byte)v };
 
         private static byte[] Refuse(Atapi a, uint key, uint asc, uint ascq = 0)
         {
@@ -110,8 +109,8 @@ namespace ConsoleStub
             int page = a.Cdb[2] & 0x3F;
             if (page != 0x30 && page != 0x31) return a.Fail(0x05, 0x24);
             var entries = a.Drive.History.Where(e => page == 0x30 || e[1] != 0).ToList();
-            var parameters = entries.SelectMany((e, i) => Be(i + 1).Concat(new byte[] { 0x01, (byte)e.Length }).Concat(e)).ToArray();
-            return new[] { (byte)page, (byte)0 }.Concat(Be(parameters.Length)).Concat(parameters).ToArray();
+            var parameters = entries.SelectMany((e, i) => Be(i + 1, 2).Concat(new byte[] { 0x01, (byte)e.Length }).Concat(e)).ToArray();
+            return new[] { (byte)page, (byte)0 }.Concat(Be(parameters.Length, 2)).Concat(parameters).ToArray();
         }
 
         /// <summary>VU permit: First then Second (or Permit); release firmware knows no VU command.</summary>
@@ -133,7 +132,7 @@ namespace ConsoleStub
             var version = Hex(d.Revision);
             var error = d.ProductVersion != null && !d.ProductVersion.SequenceEqual(version) ? 2 : 0;
             if (error == 0) d.ProductVersion = version;
-            return ResultOk.Concat(Be(error)).Concat(d.ProductVersion).ToArray();
+            return ResultOk.Concat(Be(error, 2)).Concat(d.ProductVersion).ToArray();
         }
 
         [Cdb(0xFC, 0x03)]
@@ -148,7 +147,7 @@ namespace ConsoleStub
         private static byte[] EraseDriveHistory(Atapi a)
         {
             a.Drive.History.Clear();
-            return ResultOk.Concat(Be(0)).ToArray();
+            return ResultOk.Concat(Be(0, 2)).ToArray();
         }
 
         /// <summary>Mode 1 (BGS on/off): 0 = off, 0x10 | delay (0 = auto) = on; else result "NG".</summary>

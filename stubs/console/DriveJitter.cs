@@ -6,6 +6,8 @@
 using System;
 using System.Linq;
 
+using static ConsoleStub.DriveModel;
+
 namespace ConsoleStub
 {
     public sealed partial class DriveModel
@@ -47,7 +49,6 @@ namespace ConsoleStub
     /// <summary>The drive's answers to the read-quality commands.</summary>
     internal static class DriveJitter
     {
-        private static byte[] Be(long value, int width) => Enumerable.Range(0, width).Select(i => (byte)(value >> (8 * (width - 1 - i)))).ToArray();
 
         private static byte[] Ok(params byte[][] fields) => DriveModel.ResultOk.Concat(fields.SelectMany(f => f)).ToArray();
 

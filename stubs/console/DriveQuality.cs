@@ -7,6 +7,8 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 
+using static ConsoleStub.DriveModel;
+
 namespace ConsoleStub
 {
     public sealed partial class DriveModel
@@ -53,7 +55,6 @@ namespace ConsoleStub
     {
         private static readonly byte[] Ng = { 0x4E, 0x47 };
 
-        private static byte[] Be(long value, int width) => Enumerable.Range(0, width).Select(i => (byte)(value >> (8 * (width - 1 - i)))).ToArray();
 
         private static byte[] Ok(params byte[][] fields) => DriveModel.ResultOk.Concat(fields.SelectMany(f => f)).ToArray();
 

@@ -94,7 +94,6 @@ namespace ConsoleStub
 
         private static bool IsDvd(Atapi a) => a.Drive.Media.StartsWith("DVD");
 
-        private static byte[] Be(int value, int width) => Enumerable.Range(0, width).Select(i => (byte)(value >> (8 * (width - 1 - i)))).ToArray();
 
         /// <summary>DISC DET STUDY: the counts asked for, the times and level of the disc and the temperature.</summary>
         [Cdb(0xFC, 0x2E)]
