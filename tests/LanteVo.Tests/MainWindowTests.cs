@@ -11,7 +11,7 @@ namespace LanteVo.Tests
 {
     /// <summary>
     /// The main window's jobs, each tried as an operator would, on the data shipped in the project
-    /// (data/sequence/PI: one main "Main" with one empty sub).
+    /// (data/sequence/PI: one main "Main" with one sub, the 1 s wait of Command/Arbitrary.json).
     /// </summary>
     [Collection("LanteVo")]
     public class MainWindowTests
@@ -36,14 +36,18 @@ namespace LanteVo.Tests
                     Assert.Contains("[PASS] Successfully completed!!", File.ReadAllText(log));
                     Assert.Empty(Directory.GetDirectories(Path.Combine(JigSession.Folder, "Log", "Tmp")));
                     Assert.False(Directory.Exists(Path.Combine(JigSession.Folder, "Log", "Fail")));
+
+                    // Yes runs the next cycle, and the window counts it.
+                    jig.Answer(jig.WaitDialog("Do next inspection"), "Yes");
+                    JigSession.Until(() => Directory.GetDirectories(Path.Combine(JigSession.Folder, "Log", "Pass", Today), "PI_L01_1_*").Length == 2, "second cycle's log");
+                    jig.WaitDialog("Do next inspection");
+                    JigSession.Until(() => jig.Text("PassCountLabel") == "2", "PASS count 2");
                 }
             });
         }
 
         /// <summary>
-        /// No leaves the jig waiting with Start shown; Start runs the next cycle. (Stop shows only
-        /// while a cycle runs; with no command family in the build a cycle has no step that lasts,
-        /// and the end-of-cycle question keeps the window disabled, so it cannot be pressed.)
+        /// No leaves the jig waiting with Start shown; Start runs the next cycle.
         /// </summary>
         [Fact]
         public void Start_AfterNo_RunsNextCycle()
@@ -57,6 +61,28 @@ namespace LanteVo.Tests
                     jig.Click("StartButton");
                     jig.WaitDialog("Do next inspection");
                     Assert.Equal(2, jig.Whole.PassCount);
+                }
+            });
+        }
+
+        /// <summary>Stop, pressed while the cycle's wait runs, ends the cycle as FAIL after that step and shows Start.</summary>
+        [Fact]
+        public void Stop_DuringCycle_AbortsAsFailAndShowsStart()
+        {
+            Isolated.Run(() =>
+            {
+                using (var jig = new JigSession())
+                {
+                    JigSession.Until(() => jig.Text("StatusDisplay") == "RUN" && jig.Ui(() => jig.Control<Button>("StopButton").Visible), "Stop while the cycle runs");
+                    jig.Click("StopButton");
+                    JigSession.Until(() => jig.Text("FailCountLabel") == "1", "FAIL count 1");
+                    JigSession.Until(() => jig.Ui(() => jig.Control<Button>("StartButton").Visible && !jig.Control<Button>("StopButton").Visible), "Start only");
+                    var fail = Path.Combine(JigSession.Folder, "Log", "Fail", Today);
+                    JigSession.Until(() => Directory.Exists(fail) && Directory.GetDirectories(fail, "PI_L01_1_*").Length == 1, "the log moved to Log/Fail");
+                    var log = File.ReadAllText(Directory.GetFiles(Directory.GetDirectories(fail).Single(), "JigLog-*.log").Single());
+                    Assert.Contains("STOP button was pushed.", log);
+                    Assert.Contains("Executing Abort!!!", log);
+                    Assert.Equal("0", jig.Text("PassCountLabel"));
                 }
             });
         }
