@@ -34,7 +34,7 @@ namespace LanteVo.Tests
                 using (var console = Start("KernelDiag"))
                 {
                     Step("KernelDiag.Connect", "KernelDiag.StartKernelMessage");
-                    System.Threading.Thread.Sleep(1000);
+                    JigSession.Until(() => console.Received.Count(r => r.Command == "GetKernelMessage") >= 2, "two polls");
                     Step("KernelDiag.StopKernelMessage");
                     Assert.True(console.Received.Count(r => r.Command == "GetKernelMessage") >= 3);
                     Assert.Contains("KernelDiag: kernel message ", System.IO.File.ReadAllText(Saved(".oslog").First()));
