@@ -56,6 +56,9 @@ namespace ConsoleStub
         /// <summary>The value as width bytes, big-endian (as the drive answers numbers).</summary>
         public static byte[] Be(long value, int width) => Enumerable.Range(0, width).Select(i => (byte)(value >> (8 * (width - 1 - i)))).ToArray();
 
+        /// <summary>A reply of "OK" followed by the fields.</summary>
+        public static byte[] Ok(params byte[][] fields) => ResultOk.Concat(fields.SelectMany(f => f)).ToArray();
+
         public static DriveModel Of(ConsoleServer server) => (DriveModel)server.State.GetOrAdd("drive", _ => new DriveModel());
 
         private readonly Dictionary<int, (uint, uint, uint)> failures = new Dictionary<int, (uint, uint, uint)>();

@@ -91,7 +91,6 @@ namespace ConsoleStub
         /// <summary>Layer type bits: 1 read-only, 2 recordable, 4 rewritable.</summary>
         private static byte LayerType(DriveModel d) => (byte)(Rewritable(d) ? 4 : Disc(d).kind.EndsWith("R") ? 2 : 1);
 
-
         private static byte[] NoDiscFail(Atapi a) => a.Fail(DriveModel.NoDisc.Item1, DriveModel.NoDisc.Item2, DriveModel.NoDisc.Item3);
 
         [Cdb(0x1B)]

@@ -49,9 +49,6 @@ namespace ConsoleStub
     /// <summary>The drive's answers to the read-quality commands.</summary>
     internal static class DriveJitter
     {
-
-        private static byte[] Ok(params byte[][] fields) => DriveModel.ResultOk.Concat(fields.SelectMany(f => f)).ToArray();
-
         /// <summary>True (the command failed with sense) when no disc is in or the CDB's PSN at offset is beyond it.</summary>
         private static bool Off(Atapi a, int offset)
         {

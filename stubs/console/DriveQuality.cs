@@ -55,9 +55,6 @@ namespace ConsoleStub
     {
         private static readonly byte[] Ng = { 0x4E, 0x47 };
 
-
-        private static byte[] Ok(params byte[][] fields) => DriveModel.ResultOk.Concat(fields.SelectMany(f => f)).ToArray();
-
         private static bool NoDisc(Atapi a)
         {
             if (a.Drive.DiscPresent) return false;

@@ -94,7 +94,6 @@ namespace ConsoleStub
 
         private static bool IsDvd(Atapi a) => a.Drive.Media.StartsWith("DVD");
 
-
         /// <summary>DISC DET STUDY: the counts asked for, the times and level of the disc and the temperature.</summary>
         [Cdb(0xFC, 0x2E)]
         private static byte[] DiscDetStudy(Atapi a)
