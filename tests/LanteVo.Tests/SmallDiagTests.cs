@@ -120,7 +120,7 @@ namespace LanteVo.Tests
                 using (var console = Start("SmallDiag"))
                 {
                     Step("SmallDiag.Connect", "SmallDiag.StartKernelMessage");
-                    System.Threading.Thread.Sleep(1000);
+                    JigSession.Until(() => console.Received.Count(r => r.Command == "GetKernelMessage") >= 2, "two polls");
                     Step("SmallDiag.StopKernelMessage");
                     int reads = console.Received.Count(r => r.Command == "GetKernelMessage");
                     Assert.True(reads >= 3, reads + " reads");
