@@ -163,14 +163,15 @@ namespace LanteVo
                             res += readstr;
                             // Only the last received character is tested: "AB\r" completes, but
                             // "AB\rC" keeps reading.
-                            if (this.ReadEndStr.Contains(res.Last().ToString()))
+                            if (this.ReadEndStr.Contains(res.Last().ToString())
+                                && res.Split(this.ReadEndStr, StringSplitOptions.RemoveEmptyEntries).Length > 0)
                             {
                                 break;
                             }
                         }
 
-                        // Example: "\r\nABC\r\n" gives "ABC". If only terminators arrived, the
-                        // array is empty and Last throws.
+                        // Example: "\r\nABC\r\n" gives "ABC". The loop keeps reading while only
+                        // terminators have arrived, so the array is never empty here.
                         var resarry = res.Split(this.ReadEndStr, StringSplitOptions.RemoveEmptyEntries);
 
                         Common.JigLogManager.Instance.SetInfoAsync("RES : " + resarry.Last());
