@@ -606,9 +606,8 @@ namespace LanteVo.Command.Diag
         {
             try
             {
-                // The check is only whether a value is present; a value of false still triggers
-                // the shutdown.
-                if (resData.IsShutdownOnError.HasValue)
+                // The shutdown runs only when a value is present and set to true.
+                if (resData.IsShutdownOnError.HasValue && resData.IsShutdownOnError.Value)
                 {
                     JigLogManager.Instance.SetInfoAsync("ShutdownOnError Start.");
                     // Shutdown goes through the same DiagCommand instance, and its
