@@ -162,12 +162,15 @@ namespace LanteVo.Command.Diag
                                 LanteVo.Common.JigLogManager.Instance.SetInfoAsync("Drive AV Key is not exist");
                             }
                             break;
+                        default:
+                            JudgeDiagCommandResponseStatus(parsedResult.CommandBlock, responseData.Judge);
+                            throw new InvalidOperationException("Diag command returned an error code.");
                     }
                 }
                 else
                 {
-                    // Status is judged only when no error code is present. Other error codes fall
-                    // through the switch without throwing.
+                    // Status is judged here when no error code is present. Other error codes are
+                    // judged and thrown in the switch.
                     JudgeDiagCommandResponseStatus(parsedResult.CommandBlock, responseData.Judge);
 
                     //--------------------------------------------------
