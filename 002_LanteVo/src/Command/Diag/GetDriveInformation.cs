@@ -175,7 +175,7 @@ namespace LanteVo.Command.Diag
             string errorCode = string.Empty;
             string errorDetail = string.Empty;
 
-            if (resultMsgPack.CommandBlock.ErrorCode.HasValue)
+            if (resultMsgPack.CommandBlock?.ErrorCode.HasValue == true)
             {
                 // The code is formatted as eight lowercase hex digits; for example 255 becomes
                 // "0x000000ff".
@@ -183,7 +183,7 @@ namespace LanteVo.Command.Diag
                 JigLogManager.Instance.SetErrorAsync("Diag Error Code:0x" + resultMsgPack.CommandBlock.ErrorCode.Value.ToString("x8"));
             }
 
-            if (resultMsgPack.CommandBlock.DetailErrorCode != null)
+            if (resultMsgPack.CommandBlock?.DetailErrorCode != null)
             {
                 SetDetailErrorCode("Generation", resultMsgPack.CommandBlock.DetailErrorCode.Generation, ref cex);
                 SetDetailErrorCode("DriveSerial", resultMsgPack.CommandBlock.DetailErrorCode.DriveSerial, ref cex);
