@@ -159,7 +159,7 @@ namespace LanteVo.Command.Diag
                 // Both an error code and a value are required; a failed status without an error
                 // code saves nothing.
                 if (resultMsgPack.CommandBlock.ErrorCode.HasValue &&
-                    resultMsgPack.CommandBlock.Parameter.OtpValue != null)
+                    resultMsgPack.CommandBlock.Parameter?.OtpValue != null)
                 {
                     byte[] otpValue = resultMsgPack.CommandBlock.Parameter.OtpValue;
                     JigLogManager.Instance.SetTraceAsync($"OTP Value:{otpValue.ToByteString()}");
