@@ -1,6 +1,7 @@
 using MessagePack;
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Threading.Tasks;
 using LanteVo.Command.Picsy.Interface;
@@ -825,11 +826,11 @@ namespace LanteVo.Command.Diag
             // Both texts must match this pattern exactly, or ParseExact throws a FormatException,
             // and that exception is caught and wrapped by the caller.
             string format = "yyyy/MM/dd HH:mm:ss";
-            // A null provider means the current culture is used, and "/" in a custom format stands
-            // for that culture's date separator.
-            var serverTime = DateTime.ParseExact(picsyDate, format, null);
+            // The invariant culture is used, so "/" in the custom format matches a literal slash
+            // whatever the station's culture is.
+            var serverTime = DateTime.ParseExact(picsyDate, format, CultureInfo.InvariantCulture);
             JigLogManager.Instance.SetDebugAsync("ServerTime:" + serverTime);
-            var rtcDate = DateTime.ParseExact(rtc, format, null);
+            var rtcDate = DateTime.ParseExact(rtc, format, CultureInfo.InvariantCulture);
             JigLogManager.Instance.SetDebugAsync("RTC:" + rtcDate);
             // second is a uint, and it is negated only after the implicit widening to double that
             // AddSeconds takes, so large values do not wrap around.
