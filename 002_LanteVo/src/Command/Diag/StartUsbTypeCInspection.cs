@@ -302,9 +302,8 @@ namespace LanteVo.Command.Diag
 
                             if (JigForm.Instance.ModalDialog($"{message}\n\n{dialogText}", "", MessageBoxButtons.RetryCancel, MessageBoxIcon.Error) != DialogResult.Retry)
                             {
-                                // Cancel leaves the loop without an exception, so the call returns
-                                // normally with the mismatch only logged.
-                                break;
+                                // Cancel fails the sequence, and the exception is wrapped below.
+                                throw new ArgumentException(message);
                             }
                             JigLogManager.Instance.SetInfoAsync("Plug Orientation Retry.");
                         }
