@@ -107,6 +107,7 @@ namespace LanteVo.Command.Drive
                     // and the negative side is then not measured there.
                     if (pJitterP > Convert.ToDouble(resData["P-Jitter-P"].Max))
                     {
+                        await SetFb(diagIf, fbalInit);
                         retry++;
                     }
                     else
@@ -128,6 +129,7 @@ namespace LanteVo.Command.Drive
 
                         if (pJitterN > Convert.ToDouble(resData["P-Jitter-N"].Max))
                         {
+                            await SetFb(diagIf, fbalInit);
                             retry++;
                         }
                         else
