@@ -763,9 +763,10 @@ namespace LanteVo.Command.Drive
                             continue;
                         }
 
-                        // A second startup-time NG is thrown with every collected spec message.
+                        // A startup-time NG after the retry, or when no retry is allowed, is thrown
+                        // with every collected spec message.
                         // This includes a loading-time NG only if it was recorded on this pass.
-                        if (isSpecErrorStartupTime && allignmentF)
+                        if (isSpecErrorStartupTime && (allignmentF || !isAutoRetry))
                         {
                             var logMessage = $"NG Startup Time Judge Error.";
                             JigLogManager.Instance.SetErrorAsync(logMessage);
