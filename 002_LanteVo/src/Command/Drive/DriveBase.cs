@@ -108,7 +108,7 @@ namespace LanteVo.Command.Drive
 
         public DriveBase( DiagCommand diagCommand )
         {
-            DiagCommand = new DiagCommand();
+            DiagCommand = diagCommand;
             DiagIf = new LanteVo.Command.Diag.Interface.DiagIf(DiagCommand);
         }
 
@@ -764,8 +764,12 @@ namespace LanteVo.Command.Drive
                 // An empty StartupTimeMin or StartupTimeMax means that side has no limit. A
                 // non-empty value must parse as uint.
                 bool belowMin = !string.IsNullOrEmpty(spec.StartupTimeMin) && startupTime < uint.Parse(spec.StartupTimeMin);
-                if (!belowMin && !string.IsNullOrEmpty(spec.StartupTimeMax) && startupTime > uint.Parse(spec.StartupTimeMax)) { /* NG 判定は呼び出し元で行う */ }
                 string judge = string.Format("StartupTime {0}ms [SPEC: Min{1} Max{2}]", startupTime, spec.StartupTimeMin, spec.StartupTimeMax);
+                if (belowMin || (!string.IsNullOrEmpty(spec.StartupTimeMax) && startupTime > uint.Parse(spec.StartupTimeMax)))
+                {
+                    JigLogManager.Instance.SetErrorAsync("NG " + judge);
+                    throw new ArgumentException("Judgement is false.");
+                }
                 JigLogManager.Instance.SetInfoAsync("OK " + judge);
             }
             catch (JigCustomException)
