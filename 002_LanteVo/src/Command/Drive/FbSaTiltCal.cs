@@ -133,6 +133,7 @@ namespace LanteVo.Command.Drive
                     JigJsonDrive.RequestFbSaTiltCal mediaReq = mediaDic[mediaName];
                     //PSN
                     int psn = System.Int32.Parse(mediaReq.Psn, System.Globalization.NumberStyles.AllowHexSpecifier);
+                    retryCount = 0;
 
                     // This loop leaves only through break, when deceleration is zero, or by
                     // throwing once the retry limit is passed.
