@@ -188,7 +188,7 @@ namespace LanteVo.Command.Drive
 
                     await SeekMeasurementArea(psn);
 
-                    var (result, errMsg) = await JamiMeasurement(resItem, false);
+                    var (result, errMsg) = await JamiMeasurement(resItem, true);
                     // A true result means the spec check failed, not that it passed. The counter
                     // moves first so that the retry measures at the next PSN.
                     if (result)
@@ -704,8 +704,8 @@ namespace LanteVo.Command.Drive
                 judgeError |= isErr;
                 errMsg.Add((ds, jd));
 
-                // The plus and minus readings are only taken when isAll is true, and every caller
-                // here passes false, so those log columns keep "-".
+                // The plus and minus readings are only taken when isAll is true, which only the
+                // middle area passes; for the other areas those log columns keep "-".
                 if (isAll)
                 {
                     // SHIYA_PLUS
