@@ -57,7 +57,7 @@ namespace LanteVo.Command.Drive
                     while (true)
                     {
                         //経過時間を計測（開始）
-                        stopwatch.Restart();
+                        if (!stopwatch.IsRunning) stopwatch.Start();
 
                         token.ThrowIfCancellationRequested();
                         var response = await this.TestUnitReady();
@@ -69,7 +69,7 @@ namespace LanteVo.Command.Drive
                         }
 
                         //経過時間の計算（終了）
-                        elapsedTime += stopwatch.Elapsed.TotalMilliseconds;
+                        elapsedTime = stopwatch.Elapsed.TotalMilliseconds;
 
                         //タイムアウトなので例外
                         if (elapsedTime > this.ReadTimeout)
