@@ -116,9 +116,8 @@ namespace LanteVo.Command.Drive
                         continue;
                     }
 
-                    // The first non-empty line containing the address text is taken, so a shorter
-                    // address can also match a longer one that contains it.
-                    if (line.Contains(reqDataValue.VepAddress))
+                    // The first non-empty line whose address column equals the address text is taken.
+                    if (line.Split('\t')[0] == reqDataValue.VepAddress)
                     {
                         var dataLines = line.Split('\t');
 
@@ -170,7 +169,7 @@ namespace LanteVo.Command.Drive
                     while (true)
                     {
                         //経過時間を計測（開始）
-                        stopwatch.Restart();
+                        if (!stopwatch.IsRunning) stopwatch.Start();
 
                         token.ThrowIfCancellationRequested();
                         var response = await this.TestUnitReady();
@@ -182,7 +181,7 @@ namespace LanteVo.Command.Drive
                         }
 
                         //経過時間の計算（終了）
-                        elapsedTime += stopwatch.Elapsed.TotalMilliseconds;
+                        elapsedTime = stopwatch.Elapsed.TotalMilliseconds;
 
                         //タイムアウトなので例外
                         if (elapsedTime > this.ReadTimeout)
