@@ -89,12 +89,11 @@ namespace LanteVo.Command.Drive
                     async Task TestUnitReady()
                     {
                         (uint? senseKey, uint? asc, uint? ascq) specSenseData = ((uint?)0x02, (uint?)0x04, (uint?)0x01);
+                        stopwatch.Restart();
                         while (true)
                         {
-                            // Each restart times only the current command, and elapsedTime adds up
-                            // those times. The one-second delays between polls are not counted, so
-                            // the real wait is longer than 60 s.
-                            stopwatch.Restart();
+                            // The stopwatch runs from the first poll, so elapsedTime covers both
+                            // the commands and the one-second delays between polls.
                             var token = cancelTokenSource.Token;
                             token.ThrowIfCancellationRequested();
                             var cdbData = new TestUnitReady().GetRequestCdbData();
@@ -102,7 +101,7 @@ namespace LanteVo.Command.Drive
                             var response = await DiagIf.TransportDriveAtapiCommand(requst, new JigJsonDiag.ResponseData { Judge = "finished|error" });
                             if ((response.SenseKey, response.Asc, response.Ascq) == specSenseData)
                             {
-                                elapsedTime += stopwatch.Elapsed.TotalMilliseconds;
+                                elapsedTime = stopwatch.Elapsed.TotalMilliseconds;
 
                                 // スタックデータチェック
                                 if (elapsedTime > ReadTimeout)
