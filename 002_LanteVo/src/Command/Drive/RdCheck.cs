@@ -762,7 +762,7 @@ namespace LanteVo.Command.Drive
                         var teRatioMaxD = double.Parse(teRatioMax);
                         // The limits are exclusive of failure: a value exactly equal to Max or Min
                         // passes.
-                        if (teRatioAve > teRatioMaxD)
+                        if (teRatioAve > teRatioMaxD || double.IsNaN(teRatioAve))
                         {
                             JigLogManager.Instance.SetErrorAsync($"TE Ratio Max Judge Error. Result : {teRatioAve} / Max : {teRatioMaxD}");
                             isNgJudge = true;
@@ -774,7 +774,7 @@ namespace LanteVo.Command.Drive
                     if (!string.IsNullOrEmpty(teRatioMin))
                     {   
                         var teRatioMinD = double.Parse(teRatioMin);
-                        if (teRatioAve < teRatioMinD)
+                        if (teRatioAve < teRatioMinD || double.IsNaN(teRatioAve))
                         {
                             JigLogManager.Instance.SetErrorAsync($"TE Ratio Min Judge Error. Result : {teRatioAve} / Min : {teRatioMinD}");
                             isNgJudge = true;
