@@ -149,6 +149,7 @@ namespace LanteVo.Command.Drive
         // 変数定義
         byte[] lbaA = null; byte[] lbaB = null;
         bool autoRetryFlag = false;
+        bool sledGainChanged = false;
 
         // データログ項目名をメディア名で更新
         this.UpdateDataLogItemName(mediaName);
@@ -209,14 +210,15 @@ namespace LanteVo.Command.Drive
 
               // The original SLED gain is read only on the first pass. A retry must not read back
               // the value this step wrote, because that value is what gets restored later.
-              if (!autoRetryFlag && mediaName.Contains("ElDec"))
+              if (mediaName.Contains("ElDec"))
               {
-                byte[] sledGain = await this.ReadEeprom(diagIf, this.vepAddress, this.vepDataLength);
+                byte[] sledGain = !autoRetryFlag ? await this.ReadEeprom(diagIf, this.vepAddress, this.vepDataLength) : sledTimeData;
                 sledTimeData = sledGain;
                 if (!string.IsNullOrEmpty(req0.SledGain))
                 {
                   JigLogManager.Instance.SetInfoAsync("SLED Gain: " + req0.SledGain);
                   await this.WriteEeprom(diagIf, this.vepAddress, this.vepDataLength, JigExtensions.HexChange2Byte(req0.SledGain));
+                  sledGainChanged = true;
                 }
                 else
                 {
@@ -312,11 +314,13 @@ namespace LanteVo.Command.Drive
 
             // This restores the SLED gain saved before the aging run. It happens before any spec
             // check throws, so the EEPROM is restored whether the counts pass or not. If an
-            // exception is thrown between the write and this line, the restore is skipped.
+            // exception is thrown between the write and this line, the restore runs as the
+            // exception leaves the loop.
             if (mediaName.Contains("ElDec"))
             {
               JigLogManager.Instance.SetInfoAsync("SLED Gain: " + sledTimeData.ToByteString());
               await this.WriteEeprom(diagIf, this.vepAddress, this.vepDataLength, sledTimeData);
+              sledGainChanged = false;
             }
 
             if (result.Parameter.MaxSlowDownCount != null)
@@ -552,6 +556,12 @@ namespace LanteVo.Command.Drive
           }
           catch
           {
+            if (sledGainChanged)
+            {
+              JigLogManager.Instance.SetInfoAsync("SLED Gain: " + sledTimeData.ToByteString());
+              await this.WriteEeprom(diagIf, this.vepAddress, this.vepDataLength, sledTimeData);
+              sledGainChanged = false;
+            }
             throw;
           }
         }
