@@ -112,8 +112,8 @@ namespace LanteVo.Command.NetworkLoader
             catch (JigCustomException)
             {
                 // When a parse fails, resultMsgPack keeps its initial instance, whose CommandBlock
-                // is null. ErrorCodeOutput then throws NullReferenceException, and that exception
-                // replaces the original error.
+                // is null. ErrorCodeOutput then logs no error code, and the original error is
+                // rethrown.
                 ErrorCodeOutput(resultMsgPack);
                 throw;
             }
@@ -132,7 +132,7 @@ namespace LanteVo.Command.NetworkLoader
 
         void ErrorCodeOutput(ResponseMessagePackData<ResponseMsgPackCmdBlock> resultMsgPack)
         {
-            if (resultMsgPack.CommandBlock.ErrorCode != null)
+            if (resultMsgPack.CommandBlock?.ErrorCode != null)
             {
                 // The error code is logged as 8 lowercase hex digits. For example, 255 appears as
                 // 000000ff.
