@@ -314,7 +314,7 @@ namespace LanteVo.Command.Picsy
                     ChipUniqId = LanteVo.Common.JigStoreCmdResponse.Common.SocCuid.Data,
                     HdcpKsv = LanteVo.Common.JigStoreCmdResponse.Diag.HdcpKsv.Data,
                     MacAddressGroup = new MacAddressGroup { MacAddress = macAddresses.ToArray() },
-                    HostCkpIndex = string.IsNullOrEmpty(LanteVo.Common.JigStoreCmdResponse.Diag.HostCkpIndex.Data) ? string.Empty : LanteVo.Common.JigStoreCmdResponse.Diag.HostCkpIndex.Data.Substring(0, 16),
+                    HostCkpIndex = string.IsNullOrEmpty(LanteVo.Common.JigStoreCmdResponse.Diag.HostCkpIndex.Data) ? string.Empty : LanteVo.Common.JigStoreCmdResponse.Diag.HostCkpIndex.Data.Substring(0, Math.Min(16, LanteVo.Common.JigStoreCmdResponse.Diag.HostCkpIndex.Data.Length)),
                     DriveCkpIndex = LanteVo.Common.JigStoreCmdResponse.Diag.DriveCkpIndex.Data,
                     Idps = LanteVo.Common.JigStoreCmdResponse.Diag.Idps.Data,
                     OpenPsid = LanteVo.Common.JigStoreCmdResponse.Diag.OpenPsid.Data,
