@@ -110,8 +110,8 @@ namespace LanteVo.Command.Picsy
                     JigLogManager.Instance.SetDebugAsync($"HDCP KSV:{JigStoreCmdResponse.Diag.HdcpKsv.Data}");
                 }
                 // MAC addresses are only logged, never stored. A missing mac-address-group makes
-                // MacAddressGroup null, and that dereference throws.
-                if (JsonConvert.DeserializeObject<ResponseData>(data).MacAddressGroup.MacAddress != null)
+                // MacAddressGroup null, and then nothing is logged.
+                if (JsonConvert.DeserializeObject<ResponseData>(data).MacAddressGroup?.MacAddress != null)
                 {
                     foreach (var addr in JsonConvert.DeserializeObject<ResponseData>(data).MacAddressGroup.MacAddress)
                     {
