@@ -313,6 +313,7 @@ namespace LanteVo.Command.Picsy
 					// Seeking the base stream this way relies on the reader continuing from that
 					// position on its next read.
 					sr.BaseStream.Seek(index, System.IO.SeekOrigin.Begin);
+					sr.DiscardBufferedData();
 
 					// PICSYデータチャンク解析
 					using (FileStream fws = new FileStream(targetPath, FileMode.Create))
