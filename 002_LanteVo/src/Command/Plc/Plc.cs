@@ -293,11 +293,11 @@ namespace LanteVo.Command.Plc
 
                 Task readTask = Task.Run(async () =>
                     {
-                        int deviceNo = 1101;
+                        int deviceNo = 0x1101;
                         string device = "B";
                         bool judge = false;
 
-                        // The device number is logged in hex, so 1101 appears as "44D".
+                        // The device number is logged in hex, so 0x1101 appears as "1101".
                         JigLogManager.Instance.SetInfoAsync($@"Read start: ""{device}{deviceNo.ToString("X3")}"" Judgement Value: [{judge}]");
 
                         bool result;
