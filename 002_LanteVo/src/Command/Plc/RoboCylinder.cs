@@ -388,7 +388,7 @@ namespace LanteVo.Command.Plc
                     name = roboData.Reverse.ToString();
                     await this.SetTargetPosition(name, 1);
                 }
-                catch (JigCustomException ex)
+                catch (JigCustomException ex) when (ex.DepartureException is TimeoutException)
                 {
                     if (ex.DepartureException is TimeoutException)
                     {
@@ -406,8 +406,8 @@ namespace LanteVo.Command.Plc
                         }
 
                         // A power-switch timeout ends in an operator confirmation instead of an
-                        // error. A JigCustomException that is not a timeout is swallowed and the
-                        // call returns normally.
+                        // error. A JigCustomException that is not a timeout goes to the handler
+                        // below.
                         await this.SetConfirmRequest(name, ex.AppendMessage);
                     }
                 }
@@ -502,11 +502,14 @@ namespace LanteVo.Command.Plc
                     }
                     catch (JigCustomException ex)
                     {
-                        // A non-timeout error, or a confirmation that is refused, leaves the loop
-                        // quietly. DiscOut may then stay written as 1 and no error is reported.
+                        // A non-timeout error, or a confirmation that is refused, clears DiscOut
+                        // and reports the error.
                         if (ex.DepartureException is TimeoutException == false
                             || await this.SetConfirmRequest(req.Name, "Check DiscDetectSensor is \"on\"") == false)
-                            break;
+                        {
+                            await this.WriteOffset(ControlName.DiscOut.ToString(), 0);
+                            throw;
+                        }
                     }
                 }
             }
