@@ -216,8 +216,8 @@ namespace LanteVo.Command.Plc
         {
             try
             {
-                // Only a timeout gives a retry; any other JigCustomException leaves the loop
-                // quietly without rethrowing.
+                // Only a timeout gives a retry; any other JigCustomException is rethrown to
+                // the outer catch.
                 while (true)
                 {
                     bool isRetry = false;
@@ -249,6 +249,10 @@ namespace LanteVo.Command.Plc
                         if (ex.DepartureException is System.TimeoutException)
                         {
                             isRetry = true;
+                        }
+                        else
+                        {
+                            throw;
                         }
                     }
 
@@ -315,6 +319,10 @@ namespace LanteVo.Command.Plc
                         if (ex.DepartureException is System.TimeoutException)
                         {
                             isRetry = true;
+                        }
+                        else
+                        {
+                            throw;
                         }
                     }
 
