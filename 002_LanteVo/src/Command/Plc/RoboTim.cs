@@ -82,6 +82,8 @@ namespace LanteVo.Command.Plc
                     // KIBAN ID取得済FlagをOnにしたら、Plcのメモリをリセットする
                     while (true)
                     {
+                        cancelTokenSource.Token.ThrowIfCancellationRequested();
+
                         kibanId = await ReadMultipleAddress(requestRoboRead, kibanIdAddress, kibanIdSize);
 
                         if (Regex.IsMatch(kibanId, pattern) == true)
