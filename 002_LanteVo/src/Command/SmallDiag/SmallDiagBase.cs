@@ -551,7 +551,7 @@ namespace LanteVo.Command.SmallDiag
         {
             try
             {
-                if (resData.IsShutdownOnError.HasValue)
+                if (resData.IsShutdownOnError == true)
                 {
                     JigLogManager.Instance.SetInfoAsync("ShutdownOnError Start.");
                     ShutdownSystem cmd = new ShutdownSystem(SmallDiagCommand);
