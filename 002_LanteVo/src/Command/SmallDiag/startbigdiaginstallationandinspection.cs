@@ -145,8 +145,8 @@ namespace LanteVo.Command.SmallDiag
                 // GetResult reply.
                 var bigDiagTask = StartBigDiagInstallationAndInspectionRequestAndResponse(reqData, resData);
                 // 終了ステータスが取れるまで0.5秒単位で待機
-                while (GetRunningStatus == RunningStatusInstallation ||
-                  GetRunningStatus == StartingStatusBigDiag || string.IsNullOrEmpty(GetRunningStatus))
+                while ((GetRunningStatus == RunningStatusInstallation ||
+                  GetRunningStatus == StartingStatusBigDiag || string.IsNullOrEmpty(GetRunningStatus)) && !bigDiagTask.IsCompleted)
                 {
                     await Task.Delay(500);
                 }
