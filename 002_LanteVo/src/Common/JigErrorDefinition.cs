@@ -231,9 +231,9 @@ namespace LanteVo.Common
                                 string errMes = lists[(int)ColumnName.Message];
                                 string info = string.Empty;
 
-                                // The Data built here stores an empty string as its message;
-                                // errMes and the Detail column are read but not passed on.
-                                Data data = new Data(clsNo, funcNo, info);
+                                // The Data built here stores errMes as its message;
+                                // the Detail column is not passed on.
+                                Data data = new Data(clsNo, funcNo, errMes);
 
                                 if (instance.temp.ContainsKey(className))
                                 {
