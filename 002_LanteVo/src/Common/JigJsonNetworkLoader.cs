@@ -115,14 +115,14 @@ namespace LanteVo.Common
                         // their KibanId.
                         if (data.DeployE == null || data.DeployI == null) { throw new ArgumentException(string.Format("File : {0}\nKey : {1}\nCmdName : {2}\nClass : {3}\nMethod : {4}\nMessage : {5}", this.JsonFileName, "req", cmd.Key, this.ClsName + cls, method, "Data is not set in deployI or deployE.")); }
                         // KibanId holds a '|' separated list. A null KibanId in either section
-                        // throws here or in Contains.
+                        // throws here.
                         string[] splitKibanIdE = data.DeployE.KibanId.Split('|');
+                        string[] splitKibanIdI = data.DeployI.KibanId.Split('|');
                         for (int i = 0; i < splitKibanIdE.Length; i++)
                         {
-                            // This is a substring test on the raw deployI text, so "12" in deployE
-                            // matches "123" in deployI. An empty element, as in "A||B", always
-                            // matches.
-                            if (data.DeployI.KibanId.Contains(splitKibanIdE[i])) { throw new ArgumentException(string.Format("File : {0}\nKey : {1}\nCmdName : {2}\nClass : {3}\nMethod : {4}\nMessage : {5}", this.JsonFileName, "req", cmd.Key, this.ClsName + cls, method, "Same KibanID set between deployI and deployE.")); }
+                            // Whole IDs are compared, so "12" in deployE does not match "123" in
+                            // deployI. An empty element, as in "A||B", is skipped.
+                            if (splitKibanIdE[i].Length != 0 && splitKibanIdI.Contains(splitKibanIdE[i])) { throw new ArgumentException(string.Format("File : {0}\nKey : {1}\nCmdName : {2}\nClass : {3}\nMethod : {4}\nMessage : {5}", this.JsonFileName, "req", cmd.Key, this.ClsName + cls, method, "Same KibanID set between deployI and deployE.")); }
                         }
                         if (string.IsNullOrEmpty(data.DeployE.FileName)) { throw new ArgumentException(string.Format("File : {0}\nKey : {1}\nCmdName : {2}\nClass : {3}\nMethod : {4}\nMessage : {5}", this.JsonFileName, "req", cmd.Key, this.ClsName + cls, method, "Data is not set in dataName of deployE.")); }
                         if (string.IsNullOrEmpty(data.DeployE.FileType)) { throw new ArgumentException(string.Format("File : {0}\nKey : {1}\nCmdName : {2}\nClass : {3}\nMethod : {4}\nMessage : {5}", this.JsonFileName, "req", cmd.Key, this.ClsName + cls, method, "Data is not set in dataName of deployE.")); }
