@@ -614,12 +614,10 @@ namespace LanteVo.Common
                             string[] kibanIdsE = param.DeliverE.KibanId.Split('|');
                             for (int i = 0; i < kibanIdsE.Length; i++)
                             {
-                                // String.Contains is a substring test on the whole deliverI
-                                // KibanId, not a split-and-compare, so a deliverE entry "AB" also
-                                // collides with a deliverI value "XABY" or "CD|AB". It also throws
-                                // when the deliverE KibanId holds an empty entry, as in "A||B" or
-                                // a trailing "|", because every string contains the empty string.
-                                if (param.DeliverI.KibanId.Contains(kibanIdsE[i]))
+                                // Each deliverE entry is compared with the split deliverI
+                                // entries for exact equality. Empty entries, as in "A||B" or a
+                                // trailing "|", are skipped.
+                                if (kibanIdsE[i].Length > 0 && param.DeliverI.KibanId.Split('|').Contains(kibanIdsE[i]))
                                 {
                                     throw new ArgumentException(String.Format("File : {0}\nKey : {1}\nCmdName : {2}\nClass : {3}\nMethod : {4}\nMessage : {5}",
                                         JsonFileName,
