@@ -175,6 +175,9 @@ namespace LanteVo.Common
         /// <summary> SKZファクトリー名 </summary>
         private static string factorySkz = "SKZ";
 
+        /// <summary> 印刷用静的フィールドの排他用オブジェクト </summary>
+        private static readonly object ngPrintLock = new object();
+
 
         /// <summary> NGプリンタSFTPクラスのインスタンス </summary>
         private NgPrinterSftp Sftp { get; set; }
@@ -256,6 +259,7 @@ namespace LanteVo.Common
             // The label fields are static, and the values from the record are appended to them.
             // Their starting text is saved here and restored in finally, so the next ticket does
             // not print the previous one's values after the label.
+            System.Threading.Monitor.Enter(ngPrintLock);
             string bk_date = date;
             string bk_line = line;
             string bk_pwbId = pwbId;
@@ -326,9 +330,9 @@ namespace LanteVo.Common
                         bk_picsyErrorCode += AddEndLineFeed(error.PicsyErrorCode);
                         bk_picsyErrorMessage += AddEndLineFeed(error.PicsyErrorMessage);
                         bk_diagErrorCode += AddEndLineFeed(error.DiagErrorCode);
-                        // If detailErrorCode is missing, string.Join on a null list throws. The
-                        // exception is caught below and logged, and no ticket is printed.
-                        bk_detailErrorCode += AddEndLineFeed(string.Join(", ", error.DetailErrorCode));
+                        // A missing detailErrorCode is treated as an empty list and adds
+                        // nothing.
+                        bk_detailErrorCode += AddEndLineFeed(string.Join(", ", error.DetailErrorCode ?? new List<string>()));
                         bk_senseCode += AddEndLineFeed(error.SenseCode);
                         bk_servoAdjustErrorCode += AddEndLineFeed(error.ServoAdjustErrorCode);
                         bk_specValue += AddEndLineFeed(error.SpecValue);
@@ -392,6 +396,7 @@ namespace LanteVo.Common
               trayId = bk_trayId;
               pdmDefectId = bk_pdmDefectId;
               maintenanceMessage = bk_maintenanceMessage;
+              System.Threading.Monitor.Exit(ngPrintLock);
             }
 
             JigLogManager.Instance.SetInfoAsync("NG Print End.");
