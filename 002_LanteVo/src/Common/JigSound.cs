@@ -116,9 +116,8 @@ namespace LanteVo.Common
                         {
                             logStr = "Can not found sound device. " + logStr;
                             JigLogManager.Instance.SetErrorAsync(logStr);
-                            // Not caught as-is: the general catch below wraps it in
-                            // JigCustomException, with IsRecording still true and no device or
-                            // writer created.
+                            // Not caught as-is: the general catch below clears IsRecording and wraps
+                            // it in JigCustomException; no device or writer has been created.
                             throw new ArgumentNullException(logStr);
                         }
                         else
@@ -156,6 +155,11 @@ namespace LanteVo.Common
                 }
                 catch (Exception ex)
                 {
+                    IsRecording = false;
+                    Wave?.Dispose();
+                    Wave = null;
+                    WaveWriter?.Dispose();
+                    WaveWriter = null;
                     throw new JigCustomException(ex);
                 }
             }
@@ -261,7 +265,7 @@ namespace LanteVo.Common
                     // channel per frame.
                     wavLen = waveFileReader.Length / waveFileReader.BlockAlign * waveFileReader.WaveFormat.Channels;
 
-                    for (var i = 0; i < wavLen; i++)
+                    for (var i = 0; i < waveFileReader.Length / waveFileReader.BlockAlign; i++)
                     {
                         wav.AddRange(waveFileReader.ReadNextSampleFrame());
                     }
