@@ -134,8 +134,12 @@ namespace LanteVo.Common.Log.Base
                             sw.Close();
                         }
 
-                        // もし、すでに同じファイル名で出力されていた場合は_2をつける。
-                        var multi = File.Exists(outputDir + fileName + ".json") ? "_2" : string.Empty;
+                        // もし、すでに同じファイル名で出力されていた場合は_2、_3…と空いている番号をつける。
+                        var multi = string.Empty;
+                        for (var n = 2; File.Exists(outputDir + fileName + multi + ".json"); n++)
+                        {
+                            multi = "_" + n;
+                        }
                         var saveFilePath = outputDir + fileName + multi + ".json";
                         File.Move(tmpFilePath, saveFilePath);
                         JigLogManager.Instance.SetInfoAsync("Output File: " + saveFilePath);
