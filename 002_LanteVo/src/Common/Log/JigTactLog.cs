@@ -451,7 +451,7 @@ namespace LanteVo.Common.Log
 									// For drive inspection the binary drive serial comes before
 									// the op serial; otherwise the sub board id is used in Cpbox
 									// mode and the board id in every other case.
-									if (JigConfigSetting.IsDriveInspection && driveidBin != string.Empty)
+									if (JigConfigSetting.IsDriveInspection && driveidBin != string.Empty && driveidBin != NoData)
 									{
 										sw2.Write(driveidBin);
 									}
