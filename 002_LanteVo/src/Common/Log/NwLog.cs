@@ -208,6 +208,7 @@ namespace LanteVo.Common.Log
 
                 // NwLog停止と共に hostname を変更する
                 ((LogFileName)LogName).HostName = $@"[{key}]";
+                string tempPath = LogName.TempPath;
 
                 await Task.Delay(1000);
 
@@ -220,12 +221,12 @@ namespace LanteVo.Common.Log
                     FileStream fs = null;
                     if (sw.ElapsedMilliseconds > 5_000)
                     {
-                        throw new ArgumentException($"Could not access Network Log file. \"{LogName.TempPath}\"");
+                        throw new ArgumentException($"Could not access Network Log file. \"{tempPath}\"");
                     }
 
                     try
                     {
-                        fs = new FileStream(LogName.TempPath, FileMode.Open, FileAccess.ReadWrite, FileShare.None);
+                        fs = new FileStream(tempPath, FileMode.Open, FileAccess.ReadWrite, FileShare.None);
                     }
                     catch
                     {
@@ -243,10 +244,11 @@ namespace LanteVo.Common.Log
                 }
 
                 // Name includes a timestamp, so each save gets its own file name.
+                ((LogFileName)LogName).HostName = $@"[{key}]";
                 LogName.SavedName = LogName.Name;
 
                 // tmp フォルダから データフォルダに移動
-                File.Move(LogName.TempPath, ((LogFileName)LogName).SavedTempPath);
+                File.Move(tempPath, ((LogFileName)LogName).SavedTempPath);
 
                 JigLogManager.Instance.SetInfoAsync($"Saved Network Log \"{((LogFileName)LogName).SavedTempPath}\"");
             }
