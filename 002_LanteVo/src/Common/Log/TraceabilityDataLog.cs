@@ -51,7 +51,7 @@ namespace LanteVo.Common.Log
         /// <summary>
         /// TraceabilityData LogFile Name
         /// </summary>
-        protected override sealed LogFileNameBase LogName => new LogFileName();
+        protected override sealed LogFileNameBase LogName { get; } = new LogFileName();
 
         private const string NoData = "-";
         private const Char Delimiter = '\t';
