@@ -132,7 +132,7 @@ namespace LanteVo.Common.Log
         /// <returns>最終更新日時の一番新しいファイルパス</returns>
         private string GetLatestFileAndDeleteOldFile(string id, string uvDataPath)
         {
-            // Returns the most recently written file whose name contains the ID. Returns
+            // Returns the most recently written file whose name starts with "<ID>_". Returns
             // String.Empty when the folder or any match is absent. Other matches are deleted, and
             // a failed delete is only logged so the remaining deletes still run.
             try
@@ -142,7 +142,7 @@ namespace LanteVo.Common.Log
                 if (!System.IO.Directory.Exists(uvDataPath)) { return latestFilePath; }
 
                 //idが一致しているファイルを取得する
-                var files = System.IO.Directory.EnumerateFiles(uvDataPath, "*" + id + "*", System.IO.SearchOption.AllDirectories);
+                var files = System.IO.Directory.EnumerateFiles(uvDataPath, id + "_*", System.IO.SearchOption.AllDirectories);
 
                 //idが一致しているファイルが一つの場合は何もしない
                 if (files.Count() == 1)
