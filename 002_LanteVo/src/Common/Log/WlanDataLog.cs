@@ -271,8 +271,6 @@ namespace LanteVo.Common.Log
                     {
                         // Key情報スキップ
                         reader.ReadLine();
-                        // 前回保存ステート読み飛ばし
-                        reader.ReadLine();
                         while (reader.Peek() != -1)
                         {
                             dataLines.Add(reader.ReadLine());
