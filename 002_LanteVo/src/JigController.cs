@@ -1917,14 +1917,15 @@ namespace LanteVo
             }
             finally
             {
-                // On any exit, the first still-listed main and its current sub are recorded as the
-                // production-system position. This relies on SubIdDic still holding that main's
+                // On any exit, the first still-listed main that has a current sub is recorded with
+                // that sub as the production-system position. This relies on SubIdDic still holding that main's
                 // entry, which only happens after a failure.
-                if (NowStatus.MainIdList.Count() > 0 && NowStatus.SubIdDic.Count > 0)
+                if (NowStatus.MainIdList.Any(id => NowStatus.SubIdDic.ContainsKey(id)))
                 {
-                    var process = ProcessInfo[NowStatus.MainIdList.First()];
+                    var listedId = NowStatus.MainIdList.First(id => NowStatus.SubIdDic.ContainsKey(id));
+                    var process = ProcessInfo[listedId];
                     JigStoreCmdResponse.ProductionSystem.MainSeqName.Data = process.Name;
-                    JigStoreCmdResponse.ProductionSystem.SubSeqName.Data = process.Sub[NowStatus.SubIdDic[NowStatus.MainIdList.First()]].Name;
+                    JigStoreCmdResponse.ProductionSystem.SubSeqName.Data = process.Sub[NowStatus.SubIdDic[listedId]].Name;
                 }
             }
         }
