@@ -1838,10 +1838,11 @@ namespace LanteVo
             }
 
 
-            if(!string.IsNullOrEmpty(JigStoreCmdResponse.Drive.OpSerial.Data ?? JigStoreCmdResponse.Diag.DriveOpSerial.Data?.Substring(5) ?? string.Empty))
+            var opSerial = JigStoreCmdResponse.Drive.OpSerial.Data ?? (JigStoreCmdResponse.Diag.DriveOpSerial.Data?.Length > 5 ? JigStoreCmdResponse.Diag.DriveOpSerial.Data.Substring(5) : null);
+            if(!string.IsNullOrEmpty(opSerial))
                 if (listViewDetailInfo.Items[11].SubItems.Count == 1)
             {
-                listViewDetailInfo.Items[11].SubItems.Add(JigStoreCmdResponse.Drive.OpSerial.Data);
+                listViewDetailInfo.Items[11].SubItems.Add(opSerial);
             }
 
             if (!string.IsNullOrEmpty(JigStoreCmdResponse.Drive.BuModelCode.Data))
