@@ -349,9 +349,9 @@ namespace LanteVo
                     // from 0 to 16,777,215, and higher bits are silently cut off.
                     device.DeviceNo = BitConverter.GetBytes(data.DeviceNo).Take(3).ToArray();
                     device.DeviceCode = McProtocol.GetDeviceCode(data.Device);
-                    // A set bit is sent as 0x10 and a cleared bit as 0x00, one byte per device, as
+                    // A set bit is sent as 0x01 and a cleared bit as 0x00, one byte per device, as
                     // the byte cast in the packet loop below shows.
-                    device.Data = data.Data ? (short)0x10 : (short)0x00;
+                    device.Data = data.Data ? (short)0x01 : (short)0x00;
                     devices.Add(device);
                 }
 
@@ -395,7 +395,7 @@ namespace LanteVo
                 {
                     packets.AddRange(d.DeviceNo);
                     packets.AddRange(new[] { d.DeviceCode });
-                    // Casting the short to byte keeps only the low byte, which is 0x10 or 0x00.
+                    // Casting the short to byte keeps only the low byte, which is 0x01 or 0x00.
                     packets.AddRange(new[] { ((byte)d.Data) });
                 }
 
@@ -1506,9 +1506,9 @@ namespace LanteVo
                 {"W",   Tuple.Create(DeviceCodeEnum.LinkRegister,         "word")},           //B4
                 {"SW",  Tuple.Create(DeviceCodeEnum.LinkSpecialRegister,  "word")},           //B5
                 {"TN",  Tuple.Create(DeviceCodeEnum.Timer,                "word")},           //C2
-                {"TS",  Tuple.Create(DeviceCodeEnum.ContactTimer,         "word")},           //C1
+                {"TS",  Tuple.Create(DeviceCodeEnum.ContactTimer,         "bit")},            //C1
                 {"CN",  Tuple.Create(DeviceCodeEnum.Counter,              "word")},           //C5
-                {"CS",  Tuple.Create(DeviceCodeEnum.ContactCounter,       "word")}            //C4
+                {"CS",  Tuple.Create(DeviceCodeEnum.ContactCounter,       "bit")}             //C4
             };
         }
 

@@ -306,7 +306,7 @@ D7001=1", outTime.Year / 100, outTime.Year % 100, outTime.Month, outTime.Day, ou
                     jig.Run("ReadD100", "WriteM100On", "WriteWordW20", "WaitM100On");
                     string Hex(int i) => BitConverter.ToString(jig.Plc.Frames[i]);
                     Assert.Equal("50-00-00-FF-FF-03-00-0C-00-0C-00-01-04-00-00-64-00-00-A8-02-00", Hex(0));
-                    Assert.Equal("50-00-00-FF-FF-03-00-0C-00-0C-00-02-14-01-00-01-64-00-00-90-10", Hex(1));
+                    Assert.Equal("50-00-00-FF-FF-03-00-0C-00-0C-00-02-14-01-00-01-64-00-00-90-01", Hex(1));
                     Assert.Equal("50-00-00-FF-FF-03-00-12-00-0C-00-01-14-00-00-20-00-00-B4-03-00-01-00-02-00-03-00", Hex(2));
                     Assert.Equal("50-00-00-FF-FF-03-00-0C-00-0C-00-01-04-01-00-64-00-00-90-01-00", Hex(3));
 
