@@ -259,9 +259,9 @@ namespace LanteVo
 
             try
             {
-                // OpenWrite does not truncate the file, so a shorter download over a longer
-                // existing local file leaves the old tail bytes at the end.
-                using (var ms = File.OpenWrite(saveFilePath))
+                // Create truncates any existing file, so a shorter download over a longer
+                // existing local file leaves no old tail bytes at the end.
+                using (var ms = File.Create(saveFilePath))
                 {
                     sftpClient.DownloadFile(getFilePath, ms);
                     // This is logged only after the download has fully returned, so the log line
