@@ -483,7 +483,7 @@ namespace LanteVo
 
                             // chunk receive 시 에러 방지.
                             resMsg += resMsgBuf;
-                        } while (!resMsgBuf.EndsWith(ReadEndStr));
+                        } while (!resMsg.EndsWith(ReadEndStr));
 
 
                     }, t_cancelToken.Token);
@@ -623,6 +623,9 @@ namespace LanteVo
                                 {
                                     string log = $"Data receive timeout. / time : {stopwatch.ElapsedMilliseconds}";
                                     JigLogManager.Instance.SetErrorAsync(log);
+                                    // Closing the connection ends the pending read so it cannot
+                                    // take data meant for a later read.
+                                    tcpClient.Close();
                                     throw new TimeoutException(log);
                                 }
 
@@ -715,6 +718,8 @@ namespace LanteVo
                         string buf = string.Empty;
                         string buf_old = string.Empty;
                         int readSize = 0;
+                        var decoder = encoding.GetDecoder();
+                        char[] chars = new char[encoding.GetMaxCharCount(resBytes.Length)];
 
                         do
                         {
@@ -723,13 +728,19 @@ namespace LanteVo
                             else
                                 readSize = await networkStream.ReadAsync(resBytes, 0, resBytes.Length, cts.Token);
 
+                            if (readSize == 0)
+                            {
+                                throw new InvalidOperationException($"Server disconnected.");
+                            }
+
                             // The previous chunk is kept so a terminator split across two reads is
                             // still found. For example, with ReadEndStr "\r\n", chunks "...\r" and
                             // "\n" give "...\r\n" when joined.
                             buf_old = buf;
-                            // Decoding each chunk separately can split a multi-byte character that
-                            // straddles two reads.
-                            buf = encoding.GetString(resBytes, 0, readSize);
+                            // The decoder keeps a multi-byte character that straddles two reads
+                            // intact.
+                            int charCount = decoder.GetChars(resBytes, 0, readSize, chars, 0);
+                            buf = new string(chars, 0, charCount);
 
                             await sw.WriteAsync(buf);
                             cts.Token.ThrowIfCancellationRequested();

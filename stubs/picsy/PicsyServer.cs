@@ -134,9 +134,7 @@ namespace PicsyStub
                         if (b != '\n') { line.Add((byte)b); continue; }
                         var answer = Answer(Encoding.ASCII.GetString(line.ToArray()));
                         line.Clear();
-                        // The terminator goes in a record of its own: the client tests each read for it.
-                        ssl.Write(Encoding.ASCII.GetBytes(answer));
-                        ssl.Write(Encoding.ASCII.GetBytes("</id-info>"));
+                        ssl.Write(Encoding.ASCII.GetBytes(answer + "</id-info>"));
                         ssl.Flush();
                     }
                 }
