@@ -52,6 +52,8 @@ namespace LanteVo
 
         public void Dispose()
         {
+            networkStream?.Close();
+            tcpClient?.Close();
             this.semaphore.Dispose();
         }
 
@@ -223,6 +225,8 @@ namespace LanteVo
 
             try
             {
+                networkStream?.Close();
+                tcpClient?.Close();
                 if (tcpListener.Server != null)
                 {
                     tcpListener.Stop();
@@ -277,7 +281,11 @@ namespace LanteVo
                     {
                         // 規定時間経過でクライアントを終了
                         if (readTimer.ElapsedMilliseconds > ReadTimeout)
+                        {
+                            // The stream is closed so the pending read cannot take later bytes.
+                            networkStream.Close();
                             throw new ArgumentException("Socket server read timeout.");
+                        }
 
                         // 継続
                         await Task.Delay(1);
