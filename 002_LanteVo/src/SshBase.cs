@@ -101,7 +101,7 @@ namespace LanteVo
                 }
 
                 // 接続判定
-                if (sshClient.IsConnected)
+                if (sshClient != null && sshClient.IsConnected)
                 {
                     sshClient.Disconnect();
                 }
@@ -174,8 +174,8 @@ namespace LanteVo
                     var systemTimer = new System.Diagnostics.Stopwatch();
 
                     JigLogManager.Instance.SetInfoAsync($"Non Response Timeout : {nonResTimeoutMs}");
-                    // nonResTimer is started only when a limit is set; it is never restarted, so
-                    // it measures time since the read began, not time since the last output.
+                    // nonResTimer is started only when a limit is set; it is restarted whenever
+                    // output arrives, so it measures time since the last output.
                     if (nonResTimeoutMs != 0)
                     {
                         nonResTimer.Start();
@@ -239,6 +239,11 @@ namespace LanteVo
                         }
 
                         JigLogManager.Instance.SetInfoAsync($"Recv : {res}");
+
+                        if (nonResTimeoutMs != 0)
+                        {
+                            nonResTimer.Restart();
+                        }
 
                         // okJudge is tested before ngJudge, so a line matching both counts as OK.
                         if (Regex.IsMatch(res, okJudge))
