@@ -180,8 +180,7 @@ namespace LanteVo.Command.Diag
             try
             {
                 // Exception filtering is based on the error code: only Kati173, a missing key, is
-                // logged as informational. Any other error code returns without throwing or
-                // marking a skip.
+                // logged as informational. Any other error code is judged and thrown.
                 result = MessagePackSerializer.Deserialize<ResponseMessagePackData<ResponseMsgPackCmdBlock>>(msgPack, StandardResolverAllowPrivate.Instance);
                 // ErrorCode がある時、Diag Response Data result の Parameter は空となるため、
                 // レスポンスステータスの判定は行わない。
@@ -192,6 +191,11 @@ namespace LanteVo.Command.Diag
                     if (unchecked((uint)result.CommandBlock.ErrorCode.Value) == (long)JigEnums.DiagHresult.Kati173)
                     {
                         JigLogManager.Instance.SetInfoAsync("AV Host Key is not exist");
+                    }
+                    else
+                    {
+                        JudgeDiagCommandResponseStatus(result.CommandBlock, responseData.Judge);
+                        throw new InvalidOperationException("Diag command returned an error code.");
                     }
                 }
                 else
