@@ -103,7 +103,7 @@ namespace LanteVo.Command.Diag
                 JigLogManager.Instance.SetErrorAsync("Diag Error Code:0x" + resultMsgPack.CommandBlock.ErrorCode.Value.ToString("x8"));
             }
             // Output title id list to log.
-            if ((resultMsgPack.CommandBlock.ErrorCode != null) && (resultMsgPack.CommandBlock.Parameter.TitleIdList != null))
+            if ((resultMsgPack.CommandBlock.ErrorCode != null) && (resultMsgPack.CommandBlock.Parameter?.TitleIdList != null))
             {
                 string titleIDList = resultMsgPack.CommandBlock.Parameter.TitleIdList;
                 JigLogManager.Instance.SetErrorAsync("Error TitleIDList Value:" + titleIDList);
