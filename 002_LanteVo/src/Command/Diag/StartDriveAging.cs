@@ -239,23 +239,21 @@ namespace LanteVo.Command.Diag
                 // NGだった時の処理
                 catch (JigCustomException caughtEx)
                 {
-                    // This reads cmdBlock.Parameter without a null check, so a failed response
-                    // with no parameter block raises a NullReferenceException inside this catch,
-                    // and that exception goes to the generic handler below.
+                    // A failed response with no parameter block gives empty sense data here.
                     var ngDialogMsgEachFault = JigNgDialogMsgMaker.Drive.SenseCode(
-                        (cmdBlock.Parameter.SenseKey, cmdBlock.Parameter.Asc, cmdBlock.Parameter.Ascq));
+                        (cmdBlock.Parameter?.SenseKey, cmdBlock.Parameter?.Asc, cmdBlock.Parameter?.Ascq));
 
                     caughtEx.AddNgDialogIndividualMessage(ngDialogMsgEachFault.Item1, ngDialogMsgEachFault.Item2, true);
                     // The trial count shown here is the requested value, not the value the drive
                     // reports back.
                     caughtEx.AddNgDialogIndividualMessage("number of trials", requestData.NumberOfTrials.ToString() ?? "", true);
 
-                    if (cmdBlock.Parameter.LastAccessLba != null && !string.IsNullOrEmpty(cmdBlock.Parameter.LastAccessLba.ToString()))
+                    if (cmdBlock.Parameter?.LastAccessLba != null && !string.IsNullOrEmpty(cmdBlock.Parameter.LastAccessLba.ToString()))
                     {
                         caughtEx.AddNgDialogIndividualMessage("Last Access LBA", cmdBlock.Parameter.LastAccessLba.ToString() ?? "", true);
                     }
 
-                    if (cmdBlock.Parameter.IsRetried.HasValue && !string.IsNullOrEmpty(cmdBlock.Parameter.IsRetried.ToString()))
+                    if (cmdBlock.Parameter?.IsRetried.HasValue == true && !string.IsNullOrEmpty(cmdBlock.Parameter.IsRetried.ToString()))
                     {
                         caughtEx.AddNgDialogIndividualMessage("Is Retried", cmdBlock.Parameter.IsRetried.ToString() ?? "", true);
                     }
