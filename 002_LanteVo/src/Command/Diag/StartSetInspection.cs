@@ -1128,12 +1128,11 @@ namespace LanteVo.Command.Diag
 
             //判定用RTCを算出
             const string format = "yyyy/MM/dd HH:mm:ss";
-            // Both strings must match the format exactly, or ParseExact throws FormatException. A
-            // null provider means the current culture, whose date and time separators replace "/"
-            // and ":" in the format.
-            var serverTime = DateTime.ParseExact(picsyDate, format, null);
+            // Both strings must match the format exactly, or ParseExact throws FormatException. The
+            // invariant culture keeps "/" and ":" literal whatever the station's culture is.
+            var serverTime = DateTime.ParseExact(picsyDate, format, System.Globalization.CultureInfo.InvariantCulture);
             JigLogManager.Instance.SetDebugAsync($"ServerTime:{serverTime}");
-            var judgeRTC = DateTime.ParseExact(rtc, format, null);
+            var judgeRTC = DateTime.ParseExact(rtc, format, System.Globalization.CultureInfo.InvariantCulture);
             JigLogManager.Instance.SetDebugAsync($"RTC:{judgeRTC}");
             var beforeTime = serverTime.AddSeconds(-(long)second);
             JigLogManager.Instance.SetDebugAsync($"Allowable Time(Before):{beforeTime}");
