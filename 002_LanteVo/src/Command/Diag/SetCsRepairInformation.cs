@@ -151,7 +151,7 @@ namespace LanteVo.Command.Diag
                 // Server time is sent as whole seconds since 2012-01-01 00:00:00; for example
                 // 2012-01-02 00:00:00 gives 86400. Fractions are truncated by the int cast.
                 string picsyServerTime = JigExtensions.ChangePicsyTime(JigStoreCmdResponse.Picsy.ServerTime.Data);
-                DateTime picsyDateTime = DateTime.ParseExact(picsyServerTime, "yyyy/MM/dd HH:mm:ss", null);
+                DateTime picsyDateTime = DateTime.ParseExact(picsyServerTime, "yyyy/MM/dd HH:mm:ss", System.Globalization.CultureInfo.InvariantCulture);
                 JigLogManager.Instance.SetInfoAsync("Reference time/UTC(Server):" + picsyDateTime);
                 int elapsedTime = (int)picsyDateTime.Subtract(new DateTime(2012, 1, 1)).TotalSeconds;
                 JigLogManager.Instance.SetInfoAsync("Elapsed time from 2012/UTC(NVS):" + elapsedTime);
@@ -196,7 +196,7 @@ namespace LanteVo.Command.Diag
             {
                 // Same seconds-since-2012 encoding as offset 20, for the MCB time field.
                 string picsyServerTime = JigExtensions.ChangePicsyTime(JigStoreCmdResponse.Picsy.ServerTime.Data);
-                DateTime picsyDateTime = DateTime.ParseExact(picsyServerTime, "yyyy/MM/dd HH:mm:ss", null);
+                DateTime picsyDateTime = DateTime.ParseExact(picsyServerTime, "yyyy/MM/dd HH:mm:ss", System.Globalization.CultureInfo.InvariantCulture);
                 JigLogManager.Instance.SetInfoAsync("Reference time/UTC(Server)/MCB:" + picsyDateTime);
                 int elapsedTime = (int)picsyDateTime.Subtract(new DateTime(2012, 1, 1)).TotalSeconds;
                 JigLogManager.Instance.SetInfoAsync("Elapsed time(MCB) from 2012/UTC(NVS):" + elapsedTime);
