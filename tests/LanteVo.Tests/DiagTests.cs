@@ -91,6 +91,27 @@ namespace LanteVo.Tests
             }
         }
 
+        /// <summary>
+        /// The plug not turned between the two USB-C runs: Cancel in the retry dialog fails the
+        /// sequence, as the dialog says.
+        /// </summary>
+        [Fact]
+        public void Start_PlugNotTurnedAndRetryCancelled_Fails()
+        {
+            using (new DataFile("data/sequence/PI/Inspection.json", "{\"Sub\": [\"Diag.SetUsbTypeCJigBoardCc1\", \"Diag.StartUsbTypeCInspection\", \"Diag.StartUsbTypeCInspection\"]}"))
+            {
+                Isolated.Run(() =>
+                {
+                    using (var jig = new JigSession())
+                    {
+                        jig.Answer(jig.WaitDialog("Plug Orientation Judge Error."), "Cancel");
+                        JigSession.Until(() => jig.Whole.PassCount + jig.Whole.FailCount == 1, "end of the cycle");
+                        Assert.Equal(1, jig.Whole.FailCount);
+                    }
+                });
+            }
+        }
+
         /// <summary>Identity stored from the answer; the auth exchange with the console as client.</summary>
         [Fact]
         public void Jobs_IdentityAndAuth()
