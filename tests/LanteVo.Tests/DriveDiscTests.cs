@@ -205,6 +205,16 @@ namespace LanteVo.Tests
             }
         }
 
+        /// <summary>A startup time over its maximum after the startup retry's reload fails the step.</summary>
+        [Fact]
+        public void Jobs_StartupRetry_StartupTimeOverMax_Fails()
+        {
+            var json = Json();
+            Dispatch.Run(json, "M_Disc_Insert_Ft_Setup_N");
+            Drive.StartupMs = 5100;
+            Assert.Contains("Judgement is false.", Dispatch.Fails(json, "M_Startup_Retry").DepartureException.Message);
+        }
+
         /// <summary>The CDBs the disc commands build and the reply fields they read.</summary>
         [Fact]
         public void Cdb_DiscCommandLayouts()

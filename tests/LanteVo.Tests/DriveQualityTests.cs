@@ -103,6 +103,22 @@ namespace LanteVo.Tests
             }
         }
 
+        /// <summary>The middle area also judges JAMI at the plus and minus SHIYA offsets: one over Max fails.</summary>
+        [Fact]
+        public void JamiCheck_Middle_PlusOffsetOverMax_Fails()
+        {
+            Dispatch.Run(json, "M_JAMI_Check_Setup_Middle");
+            Drive.JamiPercent = 11.0; // 11.0 % at offset 0, 12.9 % at +0x0754
+            try
+            {
+                Assert.Contains("JamiValue (Plus)", Text(Dispatch.Fails(json, "M_JAMI_Check_Middle", NoRetry("BD-ROM_SL_L0"))));
+            }
+            finally
+            {
+                Drive.JamiPercent = 8.0;
+            }
+        }
+
         /// <summary>The TE ratio (DPP/MPP outer over inner, two rounds averaged) is judged; an MPP falling outwards fails.</summary>
         [Fact]
         public void RdCheck_JudgesTeRatio()
