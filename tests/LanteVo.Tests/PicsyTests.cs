@@ -237,6 +237,25 @@ namespace LanteVo.Tests
                 PicsyJobs.Run("Disconnect");
             });
         }
+
+        /// <summary>
+        /// A host CKP/index shorter than 16 characters is committed as it is and read back.
+        /// </summary>
+        [Fact]
+        public void Jobs_ShortHostCkpIndexCommitted()
+        {
+            Isolated.Run(() =>
+            {
+                PicsyJobs.Start("Connect");
+                Store.Diag.HostCkpIndex.Data = "0123ABCD";
+                PicsyJobs.Run("ReportCommit");
+                Store.Diag.HostCkpIndex.Data = null;
+                PicsyJobs.Run("RequestActual");
+                Assert.Equal("0123ABCD", Store.Diag.HostCkpIndex.Data);
+                PicsyJobs.Run("RequestReset");
+                PicsyJobs.Run("Disconnect");
+            });
+        }
     }
 
     /// <summary>
