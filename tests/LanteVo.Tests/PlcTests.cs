@@ -272,6 +272,28 @@ D7001=1", outTime.Year / 100, outTime.Year % 100, outTime.Month, outTime.Day, ou
             });
         }
 
+        /// <summary>
+        /// A PLC that never clears the board ID after the acquired flag: stopping the inspection
+        /// ends the TIM step.
+        /// </summary>
+        [Fact]
+        public void TimPrintInformation_BoardIdNeverCleared_EndsOnStop()
+        {
+            Isolated.Run(() =>
+            {
+                using (var jig = new PlcJig(@"D16012=""KIBAN00000000001"" D16028=2026,12,13,10,15,30"))
+                {
+                    var monitor = JigTaskMonitor.Run();
+                    var step = System.Threading.Tasks.Task.Run(() => jig.Run("GetTimPrintInformation"));
+                    JigSession.Until(() => jig.Plc.Get("D16100.0") == 1, "board ID acquired flag");
+                    JigTaskMonitor.ForceExit().Wait();
+                    Assert.True(((IAsyncResult)step).AsyncWaitHandle.WaitOne(10000), "TIM step still running");
+                    Assert.IsAssignableFrom<OperationCanceledException>(Departure(() => step.GetAwaiter().GetResult()));
+                    monitor.Wait();
+                }
+            });
+        }
+
         [Fact]
         public void TestkitIp_EnteredModelMatchedWithWhatThePlcDetects()
         {
