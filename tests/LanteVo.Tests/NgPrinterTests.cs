@@ -56,5 +56,31 @@ namespace LanteVo.Tests
                 Assert.True(File.Exists(Path.Combine("NgPrint", "old", Path.GetFileName(sent))));
             });
         }
+
+        /// <summary>
+        /// An error stored without a message (so the record has no detail message and no detail
+        /// error codes) still prints its label.
+        /// </summary>
+        [Fact]
+        public void NgLabel_ErrorWithoutMessage_Printed()
+        {
+            var script = Path.GetFullPath(Path.Combine(JigSession.Folder, "../../../../../stubs/printer/start.sh"));
+            Process.Start("bash", "\"" + script + "\"").WaitForExit();
+            Isolated.Run(() =>
+            {
+                var pdfs = Path.Combine(Environment.GetEnvironmentVariable("HOME"), "PDF");
+                int Printed() => Directory.Exists(pdfs) ? Directory.GetFiles(pdfs, "*.pdf").Length : 0;
+                var before = Printed();
+
+                var ng = Dispatch.Load("NgPrinter");
+                TmpLogFolder.Data = Path.Combine(JigSession.Folder, "tmp", "ng" + DateTime.Now.Ticks);
+                Directory.CreateDirectory(TmpLogFolder.Data);
+                KibanId.Data = "K78";
+                NgPrinterLog.Instance.StoreSequence("Main", "RaspberryPi");
+                NgPrinterLog.Instance.StoreErrorMapps("0x0101", "");
+                Dispatch.Run(ng, "NgPrintTransfer");
+                JigSession.Until(() => Printed() == before + 1, "label PDF");
+            });
+        }
     }
 }
