@@ -46,6 +46,38 @@ namespace LanteVo.Tests
         }
 
         /// <summary>
+        /// A parallel main that has finished does not hide a later main's failure: the failing
+        /// main and sub are recorded as the production-system position and the fail finalize
+        /// runs. (A first main warms the cycle up, so the two mains do not start on empty state at
+        /// the same moment.)
+        /// </summary>
+        [Fact]
+        public void Cycle_MainFailingAfterParallelMainFinished_RecordsFailingSubAndFinalizes()
+        {
+            var arbitrary = File.ReadAllText(Path.Combine(JigSession.Folder, "data/sequence/Command/Arbitrary.json")).Replace("\"echo jig ready\"", "\"sleep 3\"");
+            using (new DataFile("data/sequence/Command/Arbitrary.json", arbitrary))
+            using (new DataFile("data/sequence/PI/Inspection.json", "{\"Sub\": [\"Arbitrary.Wait1s\"], \"Late\": [\"Arbitrary.CommandPromptEcho\"]}"))
+            using (new DataFile("data/sequence/PI/Sequence.json",
+                "{\"Setup\": [], \"First\": [\"Sub\"], \"Par\": [\"Sub\", {\"isMulti\": true}], \"Main\": [\"Late\"], \"PassFinalize\": [], \"FailFinalize\": [], \"RetryFinalize\": [], \"NextPreparate\": []}"))
+            {
+                Isolated.Run(() =>
+                {
+                    using (var jig = new JigSession())
+                    {
+                        var dialog = jig.WaitDialog("Do next inspection");
+                        Assert.Contains("Command result NG.", JigSession.MessageOf(dialog));
+                        Assert.Equal("Main", JigStoreCmdResponse.ProductionSystem.MainSeqName.Data);
+                        Assert.Equal("Late", JigStoreCmdResponse.ProductionSystem.SubSeqName.Data);
+                        JigSession.Until(() => jig.Text("FailCountLabel") == "1", "FAIL count 1");
+
+                        var folder = Directory.GetDirectories(Path.Combine(JigSession.Folder, "Log", "Fail", DateTime.Now.ToString("yyyyMMdd")), "PI_L01_1_*").Single();
+                        Assert.Contains("[PROCESS][FailFinalize][END]", File.ReadAllText(Directory.GetFiles(folder, "JigLog-*.log").Single()));
+                    }
+                });
+            }
+        }
+
+        /// <summary>
         /// A definition file that is not JSON stops the start: the error and its code are shown,
         /// and OK ends the application.
         /// </summary>
