@@ -279,7 +279,7 @@ namespace LanteVo.Common
 
         #endregion
 
-        // StarChart / Arbitrary (issue 10)
+        // StarChart / Arbitrary
         public static string ToLowerFirstChar(this string text) =>
             string.IsNullOrEmpty(text) ? text : char.ToLowerInvariant(text[0]) + text.Substring(1);
 

@@ -51,7 +51,6 @@ namespace LanteVo.Command.Drive
                 // check.
                 if (resData[ResponseKeyName].Spec != null && resData[ResponseKeyName].Spec.Count > 0)
                 {
-                    /*#115*/
                     JigLogManager.Instance.SetInfoAsync($"Judge firmware version.");
 
                     bool isMatchVersion = false;
@@ -66,12 +65,11 @@ namespace LanteVo.Command.Drive
                     // version bytes.
                     string version = asciiEncoding.GetString(inquiry.ExtractResponseCdbData(resDiagData.TransferData).InquiryData.ResultData) + fwVersion;
 
-                    // #134
                     JigStoreCmdResponse.Drive.DriveVersion.Data = version;
 
                     // Substring(0, 17) throws if the version is shorter than 17 characters, and
                     // the failure then surfaces through the outer catch.
-                    JigLogManager.Instance.SetInfoAsync("version.Substring17 : " + version.Substring(0, 17)); /*#115*/
+                    JigLogManager.Instance.SetInfoAsync("version.Substring17 : " + version.Substring(0, 17));
                     JigLogManager.Instance.SetInfoAsync($"Start matching for the first 17 characters");
                     JigLogManager.Instance.SetInfoAsync("Result : " + version);
 
@@ -84,7 +82,7 @@ namespace LanteVo.Command.Drive
                         string targetVersion = spec + this.GetInquiryFwMode();
                         string matchInfo = "Target : " + targetVersion;
 
-                        // 先頭17文字が一緻していれば合格と判断する #115
+                        // 先頭17文字が一緻していれば合格と判断する
                         if (version.Substring(0, 17).Equals(targetVersion.Substring(0, 17)))
                         {
                             isMatchVersion = true;
