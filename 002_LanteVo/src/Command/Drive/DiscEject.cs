@@ -335,13 +335,13 @@ namespace LanteVo.Command.Drive
 				if (this.ejectJudgeDic.Count > 0)
 				{
 					var judgeStore = this.ejectJudgeDic.First();
-					var pudininDriveNo = judgeStore.Key;
+					var mediaName = judgeStore.Key;
 					var isJudgeError = judgeStore.Value.IsError;
 					var judgeMessage = judgeStore.Value.Message;
 					(string rule, string value) judgeSpecMessage = judgeStore.Value.Spec;
 					this.ejectJudgeDic.Remove(judgeStore.Key);
 
-					DriveCmdLog.Instance.WriteJobTag($"DiscEjectLoader {pudininDriveNo}");
+					DriveCmdLog.Instance.WriteJobTag($"DiscEjectLoader {mediaName}");
 					DriveCmdLog.Instance.Write(judgeMessage);
 
 					if (isJudgeError == true)
