@@ -438,8 +438,8 @@ namespace LanteVo.Common.Log
                 foreach (var storeItem in StoreProcessList)
                 {
                     // It removes the same header as saved already
-                    var togo = savedProcessList.Where(item => item.KeyName == storeItem.KeyName).ToList();
-                    if (togo.Count > 0)
+                    var sameKeyItems = savedProcessList.Where(item => item.KeyName == storeItem.KeyName).ToList();
+                    if (sameKeyItems.Count > 0)
                     {
                         StoreProcess actualItem = savedProcessList.Where(item => item.KeyName == storeItem.KeyName).First();
                         savedProcessList.Remove(actualItem);
