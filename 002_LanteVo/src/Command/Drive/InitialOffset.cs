@@ -192,34 +192,34 @@ namespace LanteVo.Command.Drive {
         private static void CheckSpec<T>(string itemName, T result, Dictionary<string, ResponseInitialOffset> resData, ref List<string> errorMessage, ref List<(string, string)> errmsg) where T : IComparable {
 
             //SPECで定義されていない場合はOK扱い
-            bool isFalse = false;
+            bool isNg = false;
 
             // A missing item key in resData throws KeyNotFoundException, which reaches the outer
             // catch.
-            string son = resData[itemName].OffsetMin;
-            if (!String.IsNullOrEmpty(son)) {
+            string offsetMin = resData[itemName].OffsetMin;
+            if (!String.IsNullOrEmpty(offsetMin)) {
                 // Limits must be decimal strings from 0 to 255. Other text makes byte.Parse throw,
                 // and line 301 wraps that error. A null or empty limit leaves that side unchecked,
                 // so with both empty the item always passes. CompareTo is given a byte, which
                 // matches T only when T is byte, as it is for all three calls here.
-                isFalse |= result.CompareTo(byte.Parse(son)) < 0; //minより小さければfalse 
+                isNg |= result.CompareTo(byte.Parse(offsetMin)) < 0; //minより小さければfalse 
             }
-            string sox = resData[itemName].OffsetMax;
-            if (!String.IsNullOrEmpty(sox)) {
-                isFalse |= result.CompareTo(byte.Parse(sox)) > 0; //maxより大きければfalse
+            string offsetMax = resData[itemName].OffsetMax;
+            if (!String.IsNullOrEmpty(offsetMax)) {
+                isNg |= result.CompareTo(byte.Parse(offsetMax)) > 0; //maxより大きければfalse
             }
 
             //★値出力用のフォーマット
-            string logMsg = $"{itemName}:{result.ToString()} SPEC:[Min:{son} Max:{sox}]";
+            string logMsg = $"{itemName}:{result.ToString()} SPEC:[Min:{offsetMin} Max:{offsetMax}]";
 
             //NG判定の場合、異常ログ出力
-            if (isFalse) {
+            if (isNg) {
                 // The "NG" prefix is also carried into the text of the collected exception
                 // message.
                 logMsg = "NG " + logMsg;
                 JigLogManager.Instance.SetErrorAsync(logMsg);
                 errorMessage.Add(logMsg);
-                errmsg.Add(JigNgDialogMsgMaker.Common.SpecJudge(itemName, result.ToString(), $"Min:[{son}] Max:[{sox}]"));
+                errmsg.Add(JigNgDialogMsgMaker.Common.SpecJudge(itemName, result.ToString(), $"Min:[{offsetMin}] Max:[{offsetMax}]"));
             } else {
                 JigLogManager.Instance.SetInfoAsync("OK " + logMsg);
             }
