@@ -383,8 +383,8 @@ namespace LanteVo.Command.Drive
                                         // step runs. This keeps the stored number in step with the
                                         // count that DiscInsertEl keeps.
                                         --JigStoreCmdResponse.Drive.DiscInsertNum.Data;
-                                        var tlc = new DiscInsertEl(this.DiagCommand);
-                                        await tlc.RequestAndResponse(reqDiscInsert, resDiscInsert);
+                                        var discInsertEl = new DiscInsertEl(this.DiagCommand);
+                                        await discInsertEl.RequestAndResponse(reqDiscInsert, resDiscInsert);
                                         // Setting isRestart and breaking leaves the foreach early.
                                         // The while loop then starts again from
                                         // AdjustPosition.Init. The homing and spindle flags are
