@@ -242,8 +242,8 @@ namespace LanteVo.Command.SmallDiag
                             decimal srt = int.Parse("0180", System.Globalization.NumberStyles.AllowHexSpecifier);           // アドレス開始
                             decimal ofst = int.Parse("018D", System.Globalization.NumberStyles.AllowHexSpecifier) - srt; // オフセットアドレスに変換
                             int ofstHex = Convert.ToInt32(ofst * 2);
-                            int leg = 2;
-                            string zissekiFlag = JigStoreCmdResponse.Common.KouteiFlag.Data.Substring(ofstHex, leg);
+                            int flagLength = 2;
+                            string zissekiFlag = JigStoreCmdResponse.Common.KouteiFlag.Data.Substring(ofstHex, flagLength);
 
                             JigLogManager.Instance.SetInfoAsync("ZissekiFlag :" + zissekiFlag);
 
