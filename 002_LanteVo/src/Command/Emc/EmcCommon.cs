@@ -224,13 +224,13 @@ namespace LanteVo.Command.Emc
                 {
                     // If no entry has this value, FirstOrDefault returns a default pair whose Key
                     // is null. The header line then shows an empty symptom code.
-                    var tmpsc = JigStoreCmdResponse.Common.SymptomCodeDic.Data
+                    var symptomCodeEntry = JigStoreCmdResponse.Common.SymptomCodeDic.Data
                     .FirstOrDefault( x => x.Value == JigStoreCmdResponse.Diag.SymptomCode.Data );
 
-                    var k = tmpsc.Key;
+                    var k = symptomCodeEntry.Key;
                     JigLogManager.Instance.SetInfoAsync($"SymptomCode(Key):{k}");
                     JigLogManager.Instance.SetInfoAsync($"SymptomCode(Value):{JigStoreCmdResponse.Diag.SymptomCode.Data}");
-                    tmpConsoleSymptomCode = tmpsc.Key;
+                    tmpConsoleSymptomCode = symptomCodeEntry.Key;
                     // Fills the info item only when it is still empty, so a symptom code already
                     // set earlier is kept.
                     JigStoreCmdResponse.Common.SymptomCodeForInfoItem.Data = string.IsNullOrEmpty(JigStoreCmdResponse.Common.SymptomCodeForInfoItem.Data) ? k : JigStoreCmdResponse.Common.SymptomCodeForInfoItem.Data;
