@@ -356,17 +356,17 @@ namespace LanteVo.Common
                     }
                     else if (requestType == typeof(DiagArgsOptionRequestData))
                     {
-                        var dianArgs = (req != null) ?
+                        var diagArgs = (req != null) ?
                             (DiagArgsOptionRequestData)((JObject)req).ToObject(requestType) : new DiagArgsOptionRequestData();
 
                         // IsNullOrEmpty rejects both a missing key and "".
-                        if (string.IsNullOrEmpty(dianArgs.DiagArgsOptionConf))
+                        if (string.IsNullOrEmpty(diagArgs.DiagArgsOptionConf))
                         {
                             throw new ArgumentException(string.Format("File : {0}\nKey : {1}\nCmdName : {2}\nClass : {3}\nMethod : {4}\nMessage : {5}"
                                 , JsonFileName, "req", node.Key, ClsName + className, methodName, "diagArgsOptionConf."));
                         }
 
-                        requestData = dianArgs;
+                        requestData = diagArgs;
 
                     }
                     else if (requestType == typeof(SetRepairStyleRequestData))
