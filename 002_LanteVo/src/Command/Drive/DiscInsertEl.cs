@@ -685,8 +685,8 @@ namespace LanteVo.Command.Drive
             {
                 JigLogManager.Instance.SetInfoAsync("Reduced Voltage Mode : " + electricDecreaseRate + "%");
                 ReducedVoltageMode reduceModeRate = new ReducedVoltageMode();
-                byte rdvsp = byte.Parse(electricDecreaseRate);
-                ReducedVoltageMode.RequestData reduceModeRateReq = reduceModeRate.GetRequestCdbData(rdvsp);
+                byte voltageRate = byte.Parse(electricDecreaseRate);
+                ReducedVoltageMode.RequestData reduceModeRateReq = reduceModeRate.GetRequestCdbData(voltageRate);
                 DriveAtapiCommandRequestData reduceModeRateReqDiag = CdbRequestToDiagRequest(reduceModeRateReq);
                 await DiagIf.TransportDriveAtapiCommand(reduceModeRateReqDiag);
             }
