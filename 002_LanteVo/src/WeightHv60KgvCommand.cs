@@ -137,9 +137,9 @@ namespace LanteVo
 								// OKでない場合はNGか
 								else if (!string.IsNullOrEmpty(ngJudge) && Regex.IsMatch(res, ngJudge))
 								{
-									string fmr = "NG Judge match : " + res + " / judge string : " + okJudge;
-									JigLogManager.Instance.SetErrorAsync(fmr);
-									throw new FormatException(fmr);
+									string errMsg = "NG Judge match : " + res + " / judge string : " + okJudge;
+									JigLogManager.Instance.SetErrorAsync(errMsg);
+									throw new FormatException(errMsg);
 								}
 							}
 						}
