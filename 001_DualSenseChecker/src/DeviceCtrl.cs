@@ -2118,8 +2118,8 @@ namespace DualSense_Checker
             // Elsewhere these stay at their previous values.
             if (!usb && this.IsBtPpr)
             {
-                m_inputReportOffset.seqTag         = (byte)(1);
-                m_inputReportOffset.crc32          = (byte)(74);
+                m_inputReportOffset.seqTag         = 1;
+                m_inputReportOffset.crc32          = 74;
             }
         }
 

@@ -1293,7 +1293,7 @@ namespace LanteVo
                 if (tlength > 1)
                 {
                     var tp = this.Command;
-                    if ((long)tlength != (tp.Length/2))
+                    if (tlength != (tp.Length/2))
                     {
                         throw new ArgumentException($"Command length error. exp : {tlength} / res : {tp.Length}");
                     }

@@ -382,8 +382,8 @@ namespace LanteVo.Common
                     {
                         StartDriveAgingRequestData ReqDataConvert = ReqJToken != null ? ((JObject)ReqJToken).ToObject(ReqType) as StartDriveAgingRequestData : new StartDriveAgingRequestData();
 
-                        int randomRead = (int)0;
-                        int sequentialWrite = (int)1;
+                        int randomRead = 0;
+                        int sequentialWrite = 1;
 
                         //コマンドバージョンの子Json存在確認
                         if (ReqDataConvert.CommandVersion == null)

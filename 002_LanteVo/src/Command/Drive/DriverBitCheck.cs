@@ -98,7 +98,7 @@ namespace LanteVo.Command.Drive
                     specException.AddCommandName(
                         JigNgDialogMsgMaker.Diag.GetCommandName(typeof(TransportDriveAtapiCommand)));
                     var (item1, item2) = 
-                        JigNgDialogMsgMaker.Common.SpecJudge("TI DriverIC Version", ti.ToString(), (Convert.ToUInt32(resData["Ti"].TiBit) << TiDriverBitShift).ToString().ToString());
+                        JigNgDialogMsgMaker.Common.SpecJudge("TI DriverIC Version", ti.ToString(), (Convert.ToUInt32(resData["Ti"].TiBit) << TiDriverBitShift).ToString());
                     specException.AddNgDialogIndividualMessage(item1, item2, true);
                     throw specException;
                 }
