@@ -3226,8 +3226,7 @@ namespace DualSense_Checker
         /// </summary>
         public bool SoftReset()
         {
-            bool isOk = SetTestCommand(TestDeviceId.SYSTEM, TestActionId.RESET);
-            return isOk;
+            return SetTestCommand(TestDeviceId.SYSTEM, TestActionId.RESET);
         }
 
         /// <summary>

@@ -33,8 +33,7 @@ namespace LanteVo.Command.KernelDiag
 
             // Serialized with the contractless resolver so the request block needs no key
             // attributes of its own.
-            byte[] sendMsgPack = MessagePackSerializer.Serialize(msgPackData, MessagePack.Resolvers.ContractlessStandardResolverAllowPrivate.Instance);
-            return sendMsgPack;
+            return MessagePackSerializer.Serialize(msgPackData, MessagePack.Resolvers.ContractlessStandardResolverAllowPrivate.Instance);
         }
 
         /// <summary>

@@ -149,8 +149,7 @@ namespace LanteVo.Command.KernelDiag
             var msgpackCmdBlock = new RequestMsgPackCmdBlock { Command = command, CommandVersion = Convert.ToUInt32(requestData.CommandVersion) };
             var msgPackData = CreateMessagePack(msgpackCmdBlock);
 
-            byte[] sendMsgPack = MessagePackSerializer.Serialize(msgPackData, MessagePack.Resolvers.ContractlessStandardResolverAllowPrivate.Instance);
-            return sendMsgPack;
+            return MessagePackSerializer.Serialize(msgPackData, MessagePack.Resolvers.ContractlessStandardResolverAllowPrivate.Instance);
         }
 
         /// <summary>
