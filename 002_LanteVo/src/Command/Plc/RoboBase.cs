@@ -694,38 +694,38 @@ namespace LanteVo.Command.Plc
 			///<summary>Maintance counter read M2（デバイス : D,アドレス: 3330）</summary>
 			{ ControlName.MaintenanceM2.ToString(), new RoboPlcData("D", 3330, 0xFFFF, false) },
 
-			///<outmary>Sub-UV MAPPS PLC Status 3001（デバイス : D,アドレス: 0x4650）</outmary>
+			///<summary>Sub-UV MAPPS PLC Status 3001（デバイス : D,アドレス: 0x4650）</summary>
 			{ ControlName.UvMappsStatus.ToString(), new RoboPlcData("D", 0x4650, 0xFFFF, false) },
-			///<outmary>Sub-UV MAPPS PLC Status bit : In-Line Sorter Data Read Done (デバイス : D,アドレス 0x4650 [b0]）(signal output area) </outmary>
+			///<summary>Sub-UV MAPPS PLC Status bit : In-Line Sorter Data Read Done (デバイス : D,アドレス 0x4650 [b0]）(signal output area) </summary>
 			{ ControlName.UvInDataReadDone.ToString(), new RoboPlcData("D", 0x4650, 00, false) },
-			///<outmary>Sub-UV MAPPS PLC Status bit : Out-Line Sorter Data Read Done (デバイス : D,アドレス 0x4650 [b1]）(signal output area) </outmary>
+			///<summary>Sub-UV MAPPS PLC Status bit : Out-Line Sorter Data Read Done (デバイス : D,アドレス 0x4650 [b1]）(signal output area) </summary>
 			{ ControlName.UvOutDataReadDone.ToString(), new RoboPlcData("D", 0x4650, 01, false) },
-			///<outmary>Sub-UV MAPPS PLC Status bit : Out-Line Sorter Regist Data Read Done (デバイス : D,アドレス 0x4650 [b2]）(signal output area) </outmary>
+			///<summary>Sub-UV MAPPS PLC Status bit : Out-Line Sorter Regist Data Read Done (デバイス : D,アドレス 0x4650 [b2]）(signal output area) </summary>
 			{ ControlName.UvOutDataRegistDone.ToString(), new RoboPlcData("D", 0x4650, 02, false) },
-			///<outmary>Sub-UV MAPPS PLC Status bit : Radiation total energy write done (デバイス : D,アドレス 0x4650 [b3]）(signal output area) </outmary>
+			///<summary>Sub-UV MAPPS PLC Status bit : Radiation total energy write done (デバイス : D,アドレス 0x4650 [b3]）(signal output area) </summary>
 			{ ControlName.UvRadiationTotalTimeWriteDone.ToString(), new RoboPlcData("D", 0x4650, 03, false) },
-			///<outmary>Sub-UV PLC Status 3002（デバイス : D,アドレス: 0x4651）</outmary>
+			///<summary>Sub-UV PLC Status 3002（デバイス : D,アドレス: 0x4651）</summary>
 			{ ControlName.UvPlcStatus.ToString(), new RoboPlcData("D", 0x4651, 0xFFFF, false) },
-			///<outmary>Sub-UV MAPPS PLC Status bit : In-Line Sorter Data Write Done (デバイス : D,アドレス 0x4651 [b0]）(signal input area)</outmary>
+			///<summary>Sub-UV MAPPS PLC Status bit : In-Line Sorter Data Write Done (デバイス : D,アドレス 0x4651 [b0]）(signal input area)</summary>
 			{ ControlName.UvInDataWriteDone.ToString(), new RoboPlcData("D", 0x4651, 00, false) },
-			///<outmary>Sub-UV MAPPS PLC Status bit : Out-Line Sorter Data Write Done (デバイス : D,アドレス 0x4651 [b1]）(signal input area)</outmary>
+			///<summary>Sub-UV MAPPS PLC Status bit : Out-Line Sorter Data Write Done (デバイス : D,アドレス 0x4651 [b1]）(signal input area)</summary>
 			{ ControlName.UvOutDataWriteDone.ToString(), new RoboPlcData("D", 0x4651, 01, false) },
-			///<outmary>Sub-UV MAPPS PLC Status bit : Uv Unit type (車両用or電装） (デバイス : D,アドレス 0x4651 [b2]）(signal input area)</outmary>
+			///<summary>Sub-UV MAPPS PLC Status bit : Uv Unit type (車両用or電装） (デバイス : D,アドレス 0x4651 [b2]）(signal input area)</summary>
 			{ ControlName.UvKibanOrHs.ToString(), new RoboPlcData("D", 0x4651, 02, false) },
-			///<outmary>Sub-UV MAPPS PLC Status bit : Uv Set Exist(セットの有無国斑） (デバイス : D,アドレス 0x4651 [b3]）(signal input area)</outmary>
+			///<summary>Sub-UV MAPPS PLC Status bit : Uv Set Exist(セットの有無国斑） (デバイス : D,アドレス 0x4651 [b3]）(signal input area)</summary>
 			{ ControlName.UvSetExist.ToString(), new RoboPlcData("D", 0x4651, 03, false) },
 
-			///<outmary>Sub-UV Radiation Time (デバイス : D,アドレス 0x4655（ワード単位）(signal input area)</outmary>
+			///<summary>Sub-UV Radiation Time (デバイス : D,アドレス 0x4655（ワード単位）(signal input area)</summary>
 			{ ControlName.UvRadiationTime.ToString(), new RoboPlcData("D", 0x4655, 0xFFFF, false) },
-			///<outmary>Sub-UV id bit (Board ID) (デバイス : D,アドレス 0x465a（ワード単位）(signal input area)</outmary>
+			///<summary>Sub-UV id bit (Board ID) (デバイス : D,アドレス 0x465a（ワード単位）(signal input area)</summary>
 			{ ControlName.UvKibanId.ToString(), new RoboPlcData("D", 0x465A, 0xFFFF, false) },
-			///<outmary>Sub-UV id bit (HS board ID) (デバイス : D,アドレス 0x4664（ワード単位）(signal input area)</outmary>
+			///<summary>Sub-UV id bit (HS board ID) (デバイス : D,アドレス 0x4664（ワード単位）(signal input area)</summary>
 			{ ControlName.UvHsId.ToString(), new RoboPlcData("D", 0x4664, 0xFFFF, false) },
-			///<outmary>Sub-UV TimeStamp bit (in) (デバイス : D,アドレス 0x466e（ワード単位）(signal input area)</outmary>
+			///<summary>Sub-UV TimeStamp bit (in) (デバイス : D,アドレス 0x466e（ワード単位）(signal input area)</summary>
 			{ ControlName.UvInTime.ToString(), new RoboPlcData("D", 0x466E, 0xFFFF, false) },
-			///<outmary>Sub-UV time stamp bit (out) (デバイス : D,アドレス 0x4678（ワード単位）(signal input area)</outmary>
+			///<summary>Sub-UV time stamp bit (out) (デバイス : D,アドレス 0x4678（ワード単位）(signal input area)</summary>
 			{ ControlName.UvOutTime.ToString(), new RoboPlcData("D", 0x4678, 0xFFFF, false) },
-			///<outmary>Sub-UV Radiation total time bit (デバイス : D,アドレス 0x4682（ワード単位）(signal input area)</outmary>
+			///<summary>Sub-UV Radiation total time bit (デバイス : D,アドレス 0x4682（ワード単位）(signal input area)</summary>
 			{ ControlName.UvRadiationTotalTime.ToString(), new RoboPlcData("D", 0x4682, 0xFFFF, false) },
 		};
 
