@@ -858,7 +858,7 @@ namespace LanteVo.Command.Drive
 
                 dataLogDic[key][2] = digits.ToString();
 
-                string sulfate = $"JamiValue{logAdd} {digits}(%) " + "[SPEC: Max " +
+                string judge = $"JamiValue{logAdd} {digits}(%) " + "[SPEC: Max " +
                    (digits_max.HasValue ? digits_max.Value.ToString() : "-") + "(%) Min " +
                    (digits_min.HasValue ? digits_min.Value.ToString() : "-") + "(%)]";
 
@@ -874,7 +874,7 @@ namespace LanteVo.Command.Drive
 
                 if (isNG)
                 {
-                    JigLogManager.Instance.SetErrorAsync("NG " + sulfate);
+                    JigLogManager.Instance.SetErrorAsync("NG " + judge);
 
                     (specDataStr, jamiDataStr) =
                         JigNgDialogMsgMaker.Common.SpecJudge("JamiValue" + logAdd, $"{digits}%",
@@ -883,7 +883,7 @@ namespace LanteVo.Command.Drive
                 }
                 else
                 {
-                    JigLogManager.Instance.SetInfoAsync("OK " + sulfate);
+                    JigLogManager.Instance.SetInfoAsync("OK " + judge);
                 }
 
                 // For a passing value both message strings stay empty, but the caller still adds
