@@ -1758,8 +1758,8 @@ namespace LanteVo
                     // Counts whole finished main jobs plus finished subs of the running one. For
                     // example, 30 of 40 sub jobs gives 75. The bar tops out at 97 so that only
                     // PASSED shows 100.
-                    int gorgeValue = 100 * doneJob / totalJob;
-                    toolStripProgressBar.Value = gorgeValue < 98 ? gorgeValue : 97;
+                    int progressValue = 100 * doneJob / totalJob;
+                    toolStripProgressBar.Value = progressValue < 98 ? progressValue : 97;
                 }
 
                 statusStripProgress.Refresh();
