@@ -935,10 +935,10 @@ namespace LanteVo.Command.Drive
     /// <param name="mediaName">Media Name</param>
     private void StoreDataLog(DataLogKey key, ref string mediaName)
     {
-      var man = this.GetDataLogItemName(mediaName);
+      var itemName = this.GetDataLogItemName(mediaName);
       // mediaName is passed by ref, so each call appends "(name)" to the caller's variable. When a
       // name is found, repeated calls in the same run stack the suffix on the stored key names.
-      mediaName = mediaName + (!string.IsNullOrEmpty(man) ? "(" + man + ")" : string.Empty);
+      mediaName = mediaName + (!string.IsNullOrEmpty(itemName) ? "(" + itemName + ")" : string.Empty);
 
       DriveFtDataLog.StoreProcess sp;
       sp = new DriveFtDataLog.StoreProcess();
