@@ -305,7 +305,7 @@ namespace LanteVo.Common
                 // index 269 and 3100 Hz to 287.
                 var startFreqD = startHz / 2;
                 var endFreqD = endHz / 2;
-                var resolution = ((float)SampleRate / 2) / 4096;
+                var resolution = ((float)SampleRate / 2) / FFTLength;
                 var startFreqIdx = (int)(startFreqD / resolution);
                 var endFreqIdx = (int)(endFreqD / resolution);
                 // Take excludes the end index; equal start and end give an empty range and Max

@@ -90,7 +90,7 @@ namespace LanteVo.Command.Drive
                     // The balance arrives big-endian, so it is reversed before BitConverter reads
                     // it and reversed again before sending. The sum is cast to ushort, so it wraps
                     // past 0xFFFF. For example, 0x10 0x00 (4096) plus 2048 gives 0x18 0x00 (6144).
-                    byte[] fbalP = BitConverter.GetBytes((ushort)((int)BitConverter.ToUInt16(fbalInit.Reverse().ToArray(), 0) + this.Step)).Reverse().ToArray();
+                    byte[] fbalP = BitConverter.GetBytes((ushort)(BitConverter.ToUInt16(fbalInit.Reverse().ToArray(), 0) + this.Step)).Reverse().ToArray();
                     await SetFb(diagIf, fbalP);
 
                     JitterMeasure jitterMeasure = new JitterMeasure();
