@@ -190,7 +190,7 @@ namespace LanteVo.Command.Diag
         private void ErrorCodeOutput(ResponseMessagePackData<ResponseMsgPackCmdBlock> resultMsgPack)
         {
             // エラーコード出力
-            if (resultMsgPack.CommandBlock.ErrorCode != null)
+            if (resultMsgPack.CommandBlock?.ErrorCode != null)
             {
                 // The code is logged as eight hex digits with no 0x prefix.
                 JigLogManager.Instance.SetErrorAsync("Diag Error Code:" + resultMsgPack.CommandBlock.ErrorCode.Value.ToString("x8"));

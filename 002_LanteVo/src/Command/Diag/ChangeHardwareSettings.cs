@@ -227,7 +227,7 @@ namespace LanteVo.Command.Diag
             string errorCode = string.Empty;
             string errorDetail = string.Empty;
 
-            if (resultMsgPack.CommandBlock.ErrorCode.HasValue)
+            if (resultMsgPack.CommandBlock?.ErrorCode.HasValue == true)
             {
                 errorCode = "0x" + resultMsgPack.CommandBlock.ErrorCode.Value.ToString("x8");
                 JigLogManager.Instance.SetErrorAsync("Diag Error Code:0x" + resultMsgPack.CommandBlock.ErrorCode.Value.ToString("x8"));
@@ -235,7 +235,7 @@ namespace LanteVo.Command.Diag
 
             // The detail block uses keys fan, led and buzzer, so different keys from the device
             // are ignored.
-            if (resultMsgPack.CommandBlock.DetailError != null)
+            if (resultMsgPack.CommandBlock?.DetailError != null)
             {
                 SetDetailErrorCode("Fan", resultMsgPack.CommandBlock.DetailError.Fan, ref cex);
                 SetDetailErrorCode("Led", resultMsgPack.CommandBlock.DetailError.Led, ref cex);

@@ -207,7 +207,7 @@ namespace LanteVo.Command.Diag
             var detailErrorCode = string.Empty;
 
             // エラーコード取得
-            if (resultMsgPack.CommandBlock.ErrorCode.HasValue)
+            if (resultMsgPack.CommandBlock?.ErrorCode.HasValue == true)
             {
                 // Codes are printed as eight lowercase hex digits with a 0x prefix.
                 errorCode = "0x" + resultMsgPack.CommandBlock.ErrorCode.Value.ToString("x8");

@@ -97,13 +97,13 @@ namespace LanteVo.Command.Diag
             string factoryErrorCode = string.Empty; // For print command.
 
             // Set print data to store.
-            if (resultMsgPack.CommandBlock.ErrorCode != null)
+            if (resultMsgPack.CommandBlock?.ErrorCode != null)
             {
                 errorCode = $"0x{resultMsgPack.CommandBlock.ErrorCode.Value.ToString("x8")}";
                 JigLogManager.Instance.SetErrorAsync("Diag Error Code:0x" + resultMsgPack.CommandBlock.ErrorCode.Value.ToString("x8"));
             }
             // Output title id list to log.
-            if ((resultMsgPack.CommandBlock.ErrorCode != null) && (resultMsgPack.CommandBlock.Parameter?.TitleIdList != null))
+            if ((resultMsgPack.CommandBlock?.ErrorCode != null) && (resultMsgPack.CommandBlock.Parameter?.TitleIdList != null))
             {
                 string titleIDList = resultMsgPack.CommandBlock.Parameter.TitleIdList;
                 JigLogManager.Instance.SetErrorAsync("Error TitleIDList Value:" + titleIDList);

@@ -206,7 +206,7 @@ namespace LanteVo.Command.Diag
             string printDetail = string.Empty;
 
             // エラーコード出力
-            if (resultMsgPack.CommandBlock.ErrorCode != null)
+            if (resultMsgPack.CommandBlock?.ErrorCode != null)
             {
                 // The code is written as eight lowercase hex digits, so 255 becomes 0x000000ff.
                 errorCode = "0x" + resultMsgPack.CommandBlock.ErrorCode.Value.ToString("x8");
@@ -215,7 +215,7 @@ namespace LanteVo.Command.Diag
 
             // Hub speeds are added to the detail only when the device returned them; each one ends
             // with a newline so the detail shows one speed per line.
-            if (resultMsgPack.CommandBlock.Parameter != null)
+            if (resultMsgPack.CommandBlock?.Parameter != null)
             {
                 if (resultMsgPack.CommandBlock.Parameter.ExternalHub1Speed != null)
                 {

@@ -85,7 +85,7 @@ namespace LanteVo.Command.Diag
 
             // With no error code in the reply, an empty code and detail are still passed on, so
             // the error print is always set.
-            if (resultMsgPack.CommandBlock.ErrorCode != null)
+            if (resultMsgPack.CommandBlock?.ErrorCode != null)
             {
                 errorCode = "0x" + resultMsgPack.CommandBlock.ErrorCode.Value.ToString("x8");
                 JigLogManager.Instance.SetErrorAsync("Diag Error Code:0x" + resultMsgPack.CommandBlock.ErrorCode.Value.ToString("x8"));

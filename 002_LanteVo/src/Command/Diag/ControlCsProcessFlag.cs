@@ -115,7 +115,7 @@ namespace LanteVo.Command.Diag
             string factoryErrorCode = string.Empty; // For print command.
 
             // Set print data to store.
-            if (resultMsgPack.CommandBlock.ErrorCode != null)
+            if (resultMsgPack.CommandBlock?.ErrorCode != null)
             {
                 errorCode = $"0x{resultMsgPack.CommandBlock.ErrorCode.Value.ToString("x8")}";
                 // This log line leaves out the 0x prefix, unlike the other commands.

@@ -121,7 +121,7 @@ namespace LanteVo.Command.Diag
             string printDetail = string.Empty;
 
             // エラーコード出力
-            if (resultMsgPack.CommandBlock.ErrorCode != null)
+            if (resultMsgPack.CommandBlock?.ErrorCode != null)
             {
                 errorCode = "0x" + resultMsgPack.CommandBlock.ErrorCode.Value.ToString("x8");
                 // Unlike the value passed to SetErrorPrintDetail, this log line has no 0x prefix.

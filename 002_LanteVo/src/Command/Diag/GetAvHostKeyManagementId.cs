@@ -234,7 +234,7 @@ namespace LanteVo.Command.Diag
         {
             string errorCd = string.Empty;
             string errorNm = string.Empty;
-            if (resultMsgPack.CommandBlock.ErrorCode != null)
+            if (resultMsgPack.CommandBlock?.ErrorCode != null)
             {
                 errorCd = "0x" + resultMsgPack.CommandBlock.ErrorCode.Value.ToString("x8");
                 JigLogManager.Instance.SetErrorAsync("Diag Error Code:0x" + resultMsgPack.CommandBlock.ErrorCode.Value.ToString("x8"));

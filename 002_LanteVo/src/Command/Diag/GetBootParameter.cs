@@ -187,7 +187,7 @@ namespace LanteVo.Command.Diag
 
             // With no error code, empty strings are still passed on so the print detail is set on
             // every failure.
-            if (resultMsgPack.CommandBlock.ErrorCode.HasValue)
+            if (resultMsgPack.CommandBlock?.ErrorCode.HasValue == true)
             {
                 // Formatted as eight lowercase hex digits, e.g. 255 gives "0x000000ff".
                 errorCode = $"0x{resultMsgPack.CommandBlock.ErrorCode.Value:x8}";

@@ -288,7 +288,7 @@ namespace LanteVo.Command.Diag
             var message = string.Empty;
             // Without an error code, an empty code and message are passed on, which still resets
             // the error print detail.
-            if (resultMsgPack.CommandBlock.ErrorCode != null)
+            if (resultMsgPack.CommandBlock?.ErrorCode != null)
             {
                 errCode = "0x" + resultMsgPack.CommandBlock.ErrorCode.Value.ToString("x8");
                 LanteVo.Common.JigLogManager.Instance.SetErrorAsync("Diag Error Code:" + resultMsgPack.CommandBlock.ErrorCode.Value.ToString("x8"));

@@ -49,7 +49,7 @@ namespace LanteVo.Command.Diag
         {
             string errorCode = string.Empty;
             string errorDetail = string.Empty;
-            if (resultMsgPack.CommandBlock.ErrorCode.HasValue)
+            if (resultMsgPack.CommandBlock?.ErrorCode.HasValue == true)
             {
                 errorCode = "0x" + resultMsgPack.CommandBlock.ErrorCode.Value.ToString("x8");
                 JigLogManager.Instance.SetErrorAsync("Diag Error Code:0x" + resultMsgPack.CommandBlock.ErrorCode.Value.ToString("x8"));

@@ -212,7 +212,7 @@ namespace LanteVo.Command.Diag
         {
             var errCode = string.Empty;
             var detailMsg = string.Empty;
-            if (resultMsgPack.CommandBlock.ErrorCode != null)
+            if (resultMsgPack.CommandBlock?.ErrorCode != null)
             {
                 errCode = "0x" + resultMsgPack.CommandBlock.ErrorCode.Value.ToString("x8");
                 LanteVo.Common.JigLogManager.Instance.SetErrorAsync("Diag Error Code:0x" + resultMsgPack.CommandBlock.ErrorCode.Value.ToString("x8"));

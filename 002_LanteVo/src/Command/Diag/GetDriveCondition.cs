@@ -218,14 +218,14 @@ namespace LanteVo.Command.Diag
             string errorCode = string.Empty;
             string errorDetail = string.Empty;
 
-            if (resultMsgPack.CommandBlock.ErrorCode.HasValue)
+            if (resultMsgPack.CommandBlock?.ErrorCode.HasValue == true)
             {
                 errorCode = $"0x{resultMsgPack.CommandBlock.ErrorCode.Value:x8}";
                 JigLogManager.Instance.SetErrorAsync($@"Diag Error Code:0x{resultMsgPack.CommandBlock.ErrorCode.Value:x8}");
             }
 
             // Detail codes are optional in the response; a null block adds no detail text.
-            if (resultMsgPack.CommandBlock.DetailErrorCode != null)
+            if (resultMsgPack.CommandBlock?.DetailErrorCode != null)
             {
                 // The call order here sets the order of lines in errorDetail and of dialog
                 // messages.

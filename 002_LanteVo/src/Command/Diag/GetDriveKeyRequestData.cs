@@ -225,7 +225,7 @@ namespace LanteVo.Command.Diag
             string errorCode = string.Empty;
             string errorDetail = string.Empty;
 
-            if (resultMsgPack.CommandBlock.ErrorCode != null)
+            if (resultMsgPack.CommandBlock?.ErrorCode != null)
             {
                 // Formatted as eight lowercase hex digits, so 255 becomes 0x000000ff.
                 errorCode = "0x" + resultMsgPack.CommandBlock.ErrorCode.Value.ToString("x8");//hex

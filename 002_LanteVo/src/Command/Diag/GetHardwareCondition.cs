@@ -363,7 +363,7 @@ namespace LanteVo.Command.Diag
             string errorDetail = string.Empty;
 
             //Error Code
-            if (resultMsgPack.CommandBlock.ErrorCode != null)
+            if (resultMsgPack.CommandBlock?.ErrorCode != null)
             {
                 errorCode = "0x" + resultMsgPack.CommandBlock.ErrorCode.Value.ToString("x8");//hex
                 // Unlike the drive key step, the log line here leaves out the 0x prefix, though
@@ -372,7 +372,7 @@ namespace LanteVo.Command.Diag
             }
 
             //Detail Error Code
-            if (resultMsgPack.CommandBlock.DetailError != null)
+            if (resultMsgPack.CommandBlock?.DetailError != null)
             {
                 DetailErrorOutput(nameof(resultMsgPack.CommandBlock.DetailError.MainSocTemperature), resultMsgPack.CommandBlock.DetailError.MainSocTemperature, ref cex, ref errorDetail);
                 DetailErrorOutput(nameof(resultMsgPack.CommandBlock.DetailError.LocalSensor1Temperature), resultMsgPack.CommandBlock.DetailError.LocalSensor1Temperature, ref cex, ref errorDetail);

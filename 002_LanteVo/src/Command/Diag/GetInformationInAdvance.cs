@@ -330,14 +330,14 @@ namespace LanteVo.Command.Diag
         {
             var errorCode = string.Empty;
             var errorDetail = string.Empty;
-            if (resultMsgPack.CommandBlock.ErrorCode != null)
+            if (resultMsgPack.CommandBlock?.ErrorCode != null)
             {
                 errorCode = "0x" + resultMsgPack.CommandBlock.ErrorCode.Value.ToString("x8");
                 JigLogManager.Instance.SetErrorAsync($"Diag Error Code:{errorCode}");
             }
             // In this command the print detail is set only when a detail-code block is present; a
             // main error code on its own is logged and left out of the print.
-            if (resultMsgPack.CommandBlock.DetailErrorCode != null)
+            if (resultMsgPack.CommandBlock?.DetailErrorCode != null)
             {
                 //--------------------------------------------------------
                 // GetInformationInAdvance

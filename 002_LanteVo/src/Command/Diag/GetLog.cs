@@ -200,7 +200,7 @@ namespace LanteVo.Command.Diag
         {
             var num = string.Empty;
             string errorDetail = string.Empty;
-            if (resultMsgPack.CommandBlock.ErrorCode != null)
+            if (resultMsgPack.CommandBlock?.ErrorCode != null)
             {
                 num = "0x" + resultMsgPack.CommandBlock.ErrorCode.Value.ToString("x8");
                 // Unlike num, this log line has no "0x" prefix.

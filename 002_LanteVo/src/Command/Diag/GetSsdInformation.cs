@@ -206,7 +206,7 @@ namespace LanteVo.Command.Diag
             string deviceResponse = string.Empty;
 
             // diag error code number
-            if (resultMsgPack.CommandBlock.ErrorCode != null)
+            if (resultMsgPack.CommandBlock?.ErrorCode != null)
             {
                 // The error code is printed as eight hex digits, for example 255 becomes
                 // "0x000000ff".

@@ -217,7 +217,7 @@ namespace LanteVo.Command.Diag
         {
             var errorDetail = string.Empty;
             var detailErrorCode = string.Empty;
-            if(resultMsgPack.CommandBlock.ErrorCode.HasValue)
+            if(resultMsgPack.CommandBlock?.ErrorCode.HasValue == true)
             {
                 // Formatted as eight lowercase hex digits. For example, 26 becomes "0x0000001a",
                 // and -1 becomes "0xffffffff" because the int is formatted as its two's-complement
@@ -225,7 +225,7 @@ namespace LanteVo.Command.Diag
                 detailErrorCode = "0x" + resultMsgPack.CommandBlock.ErrorCode.Value.ToString("x8");
                 JigLogManager.Instance.SetErrorAsync("Diag Error Code:0x" + resultMsgPack.CommandBlock.ErrorCode.Value.ToString("x8"));
             }
-            if (resultMsgPack.CommandBlock.DetailError != null)
+            if (resultMsgPack.CommandBlock?.DetailError != null)
             {
                 // The order of these calls sets the order of lines in the printed detail and of
                 // dialog messages. Each label is also the key passed to JigNgDialogMsgMaker, so

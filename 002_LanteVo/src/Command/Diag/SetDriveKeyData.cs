@@ -538,13 +538,13 @@ namespace LanteVo.Command.Diag
             string errorDetail = string.Empty;
             // ErrorCode is optional in the response. With no code, num stays empty and
             // SetErrorPrintDetail gets an empty number.
-            if (resultMsgPack.CommandBlock.ErrorCode != null)
+            if (resultMsgPack.CommandBlock?.ErrorCode != null)
             {
                 num = "0x" + resultMsgPack.CommandBlock.ErrorCode.Value.ToString("x8");
                 JigLogManager.Instance.SetErrorAsync("Diag Error Code:0x" + resultMsgPack.CommandBlock.ErrorCode.Value.ToString("x8"));
             }
 
-            if (resultMsgPack.CommandBlock.DetailError != null)
+            if (resultMsgPack.CommandBlock?.DetailError != null)
             {
                 // Each field of the detail block is reported on its own, in a fixed order. A null
                 // field is skipped inside OutputDetailErrorCode.

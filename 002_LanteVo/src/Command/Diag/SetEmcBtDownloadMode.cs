@@ -191,7 +191,7 @@ namespace LanteVo.Command.Diag
             var errorCode = string.Empty;
             var errorDetail = string.Empty; // エラーの詳細(現報無し)
 
-            if (resultMsgPack.CommandBlock.ErrorCode != null)
+            if (resultMsgPack.CommandBlock?.ErrorCode != null)
             {
                 errorCode = "0x" + resultMsgPack.CommandBlock.ErrorCode.Value.ToString("x8");
                 JigLogManager.Instance.SetErrorAsync("Diag Error Code:0x" +

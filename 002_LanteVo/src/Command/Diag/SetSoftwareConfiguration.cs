@@ -352,7 +352,7 @@ namespace LanteVo.Command.Diag
             string errorPrint = string.Empty;
             string errorDetail = string.Empty;
 
-            if (resultMsgPack.CommandBlock.ErrorCode.HasValue)
+            if (resultMsgPack.CommandBlock?.ErrorCode.HasValue == true)
             {
                 // The code is written as eight lowercase hex digits. For example, 42 becomes
                 // 0x0000002a and -1 becomes 0xffffffff.
@@ -362,7 +362,7 @@ namespace LanteVo.Command.Diag
 
             // Each detail field is nullable. Only fields that are present in the reply add text
             // and dialog messages, in the fixed order below.
-            if (resultMsgPack.CommandBlock.DetailError != null)
+            if (resultMsgPack.CommandBlock?.DetailError != null)
             {
                 DetailErrorChecker("IDps", resultMsgPack.CommandBlock.DetailError.Idps, ref cex, ref errorDetail);
                 DetailErrorChecker("RTC", resultMsgPack.CommandBlock.DetailError.Rtc, ref cex, ref errorDetail);

@@ -437,14 +437,14 @@ namespace LanteVo.Command.Diag
             string errorCodeDetail = string.Empty;
 
             // ErrorCode
-            if (resultMsgPack.CommandBlock.ErrorCode.HasValue)
+            if (resultMsgPack.CommandBlock?.ErrorCode.HasValue == true)
             {
                 errorCode = "0x" + resultMsgPack.CommandBlock.ErrorCode.Value.ToString("x8");
                 JigLogManager.Instance.SetErrorAsync("Diag Error Code:0x" + resultMsgPack.CommandBlock.ErrorCode.Value.ToString("x8"));
             }
 
             // Sense [SenseKey / ASC / ASCQ]
-            if (resultMsgPack.CommandBlock.Parameter != null)
+            if (resultMsgPack.CommandBlock?.Parameter != null)
             {
                 if (resultMsgPack.CommandBlock.Parameter.SenseKey.HasValue)
                 {

@@ -238,7 +238,7 @@ namespace LanteVo.Command.Diag
             string deviceResponse = string.Empty;
 
             // diag error code number
-            if (resultMsgPack.CommandBlock.ErrorCode != null)
+            if (resultMsgPack.CommandBlock?.ErrorCode != null)
             {
                 // Eight hex digits, for example 255 becomes "0x000000ff".
                 diagResponse = "0x" + resultMsgPack.CommandBlock.ErrorCode.Value.ToString("x8");

@@ -244,14 +244,14 @@ namespace LanteVo.Command.Diag
             var errorDetail = string.Empty;
             // Only the main error code is stored in the shared Diag result; detail codes go only
             // to the log, the printed detail and the dialog.
-            if (resultMsgPack.CommandBlock.ErrorCode != null)
+            if (resultMsgPack.CommandBlock?.ErrorCode != null)
             {
                 // Formatted as eight lowercase hex digits, for example 255 becomes 0x000000ff.
                 errorCode = "0x" + resultMsgPack.CommandBlock.ErrorCode.Value.ToString("x8");
                 JigStoreCmdResponse.Diag.ErrorCode.Data = resultMsgPack.CommandBlock.ErrorCode.Value;
                 JigLogManager.Instance.SetErrorAsync($"Diag Error Code:0x{JigStoreCmdResponse.Diag.ErrorCode.Data:x8}");
             }
-            if (resultMsgPack.CommandBlock.DetailErrorCode != null)
+            if (resultMsgPack.CommandBlock?.DetailErrorCode != null)
             {
                 //--------------------------------------------------------
                 // StartPwbInspection

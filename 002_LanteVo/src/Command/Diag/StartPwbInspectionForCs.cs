@@ -212,7 +212,7 @@ namespace LanteVo.Command.Diag
         {
             var errorResult = string.Empty;
             var errorDetail = string.Empty;
-            if (resultMsgPack.CommandBlock.ErrorCode != null)
+            if (resultMsgPack.CommandBlock?.ErrorCode != null)
             {
                 // Codes are shown as eight lowercase hex digits; an error code of 255 becomes
                 // "0x000000ff".
@@ -225,7 +225,7 @@ namespace LanteVo.Command.Diag
 
             // Only the detail fields that are present add a line; their order here fixes the order
             // of lines in the detail text and of dialog messages.
-            if (resultMsgPack.CommandBlock.DetailErrorCode != null)
+            if (resultMsgPack.CommandBlock?.DetailErrorCode != null)
             {
                 //詳細エラーコードSetCPU
                 DetailErrorCodeOutput("Set CPU Number",

@@ -224,12 +224,12 @@ namespace LanteVo.Command.KernelDiag
         /// </summary>
         private void ErrorCodeOutput(ResponseMessagePackData<ResponseMsgPackCmdBlock> resultMsgPack,ref JigCustomException cex)
         {
-            if (resultMsgPack.CommandBlock.ErrorCode != null)
+            if (resultMsgPack.CommandBlock?.ErrorCode != null)
             {
                 JigLogManager.Instance.SetErrorAsync("Diag Error Code:0x" + resultMsgPack.CommandBlock.ErrorCode.Value.ToString("x8"));
             }
 
-            if (resultMsgPack.CommandBlock.DetailErrorCode != null)
+            if (resultMsgPack.CommandBlock?.DetailErrorCode != null)
             {
                 OutputDetailErrorCode("KibanId", resultMsgPack.CommandBlock.DetailErrorCode.BoardId, ref cex);
                 OutputDetailErrorCode("DiagVersion", resultMsgPack.CommandBlock.DetailErrorCode.DiagVersion, ref cex);

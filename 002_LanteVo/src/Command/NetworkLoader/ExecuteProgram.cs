@@ -151,7 +151,7 @@ namespace LanteVo.Command.NetworkLoader
         {
             // The device error code is logged only when the response carries one, written as 8 hex
             // digits.
-            if (resultMsgPack.CommandBlock.ErrorCode.HasValue)
+            if (resultMsgPack.CommandBlock?.ErrorCode.HasValue == true)
             {
                 JigLogManager.Instance.SetErrorAsync("Diag Error Code:" + resultMsgPack.CommandBlock.ErrorCode.Value.ToString("x8"));
             }

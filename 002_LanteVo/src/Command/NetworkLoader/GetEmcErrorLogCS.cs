@@ -286,7 +286,7 @@ namespace LanteVo.Command.NetworkLoader
             string detail = string.Empty;
             // The error code is logged only when the response carried one. SetErrorPrintDetail is
             // still called with an empty code otherwise.
-            if (resultMsgPack.CommandBlock.ErrorCode.HasValue)
+            if (resultMsgPack.CommandBlock?.ErrorCode.HasValue == true)
             {
                 errorCode = "0x" + resultMsgPack.CommandBlock.ErrorCode.Value.ToString("x8");
                 Common.JigLogManager.Instance.SetErrorAsync("Diag Error Code:" + resultMsgPack.CommandBlock.ErrorCode.Value.ToString("x8"));

@@ -135,12 +135,12 @@ namespace LanteVo.Command.NetworkLoader {
         /// code the device sent. Fields with no code are skipped.
         /// </summary>
         private void ErrorCodeOutput (ResponseMessagePackData<ResponseMsgPackCmdBlock> resultMsgPack, ref JigCustomException cex) {
-            if (resultMsgPack.CommandBlock.ErrorCode != null) {
+            if (resultMsgPack.CommandBlock?.ErrorCode != null) {
                 // "x8" gives eight lower-case hex digits, e.g. 255 gives "0x000000ff"; a negative
                 // code shows its two's-complement form, e.g. -1 gives "0xffffffff".
                 JigLogManager.Instance.SetErrorAsync ($"Diag Error Code:0x{resultMsgPack.CommandBlock.ErrorCode.Value.ToString ("x8")}");
             }
-            if (resultMsgPack.CommandBlock.DetailErrorCode != null) {
+            if (resultMsgPack.CommandBlock?.DetailErrorCode != null) {
                 // The literal "KibanId" is used instead of nameof(BoardId), so the log and dialog
                 // use that label for the board ID.
                 DetailErrorCodeOutput ("KibanId", resultMsgPack.CommandBlock.DetailErrorCode.BoardId, ref cex);

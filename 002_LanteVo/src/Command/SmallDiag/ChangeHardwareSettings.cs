@@ -285,7 +285,7 @@ namespace LanteVo.Command.SmallDiag
             string errorDetail = string.Empty;
 
             // ResultCode
-            if (resultMsgPack.CommandBlock.ErrorCode != null)
+            if (resultMsgPack.CommandBlock?.ErrorCode != null)
             {
                 // "x8" gives eight zero-padded lowercase hex digits. For example, 255 becomes
                 // "0x000000ff".
@@ -294,7 +294,7 @@ namespace LanteVo.Command.SmallDiag
             }
 
             // Detail Error
-            if (resultMsgPack.CommandBlock.DetailError != null)
+            if (resultMsgPack.CommandBlock?.DetailError != null)
             {
                 // The calls run in a fixed order of Fan, Led, Buzzer, which sets the order of the
                 // detail lines and of the dialog messages.

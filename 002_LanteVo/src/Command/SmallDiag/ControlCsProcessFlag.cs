@@ -119,7 +119,7 @@ namespace LanteVo.Command.SmallDiag
             string IVICErrorCode = string.Empty;
 
             // Only the device-side code is reported; the IVIC code stays empty for this command.
-            if (resultMsgPack.CommandBlock.ErrorCode != null)
+            if (resultMsgPack.CommandBlock?.ErrorCode != null)
             {
                 smallDiagErrorCode = "0x" + resultMsgPack.CommandBlock.ErrorCode.Value.ToString("x8");
                 JigLogManager.Instance.SetErrorAsync("SmallDiag Error Code:" + resultMsgPack.CommandBlock.ErrorCode.Value.ToString("x8"));

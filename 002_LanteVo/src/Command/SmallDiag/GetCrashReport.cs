@@ -117,7 +117,7 @@ namespace LanteVo.Command.SmallDiag
 
             // A reply without an error code still sets an empty print detail, so earlier detail is
             // overwritten.
-            if (resultMsgPack.CommandBlock.ErrorCode != null)
+            if (resultMsgPack.CommandBlock?.ErrorCode != null)
             {
                 hexCode = "0x" + resultMsgPack.CommandBlock.ErrorCode.Value.ToString("x8");
                 JigLogManager.Instance.SetErrorAsync("SmallDiag Error Code:" + hexCode);

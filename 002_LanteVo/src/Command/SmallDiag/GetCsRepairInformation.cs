@@ -289,7 +289,7 @@ namespace LanteVo.Command.SmallDiag
 
             // CommandBlock is read without a null check; ErrorCode being null only means no device
             // code is logged.
-            if (resultMsgPack.CommandBlock.ErrorCode != null)
+            if (resultMsgPack.CommandBlock?.ErrorCode != null)
             {
                 smallDiagErrorCode = "0x" + resultMsgPack.CommandBlock.ErrorCode.Value.ToString("x8");
                 JigLogManager.Instance.SetErrorAsync("SmallDiag Error Code:" + resultMsgPack.CommandBlock.ErrorCode.Value.ToString("x8"));

@@ -129,7 +129,7 @@ namespace LanteVo.Command.SmallDiag
             string errorDetail = string.Empty;
 
             // エラーコードの出力
-            if (resultMsgPack.CommandBlock.ErrorCode != null)
+            if (resultMsgPack.CommandBlock?.ErrorCode != null)
             {
                 featureCode = "0x" + resultMsgPack.CommandBlock.ErrorCode.Value.ToString("x8");
                 JigLogManager.Instance.SetErrorAsync("SmallDiag Error Code:" + featureCode);

@@ -258,7 +258,7 @@ namespace LanteVo.Command.SmallDiag
             string hexCode = string.Empty;
             string note = string.Empty;
 
-            if (resultMsgPack.CommandBlock.ErrorCode != null)
+            if (resultMsgPack.CommandBlock?.ErrorCode != null)
             {
                 hexCode = "0x" + resultMsgPack.CommandBlock.ErrorCode.Value.ToString("x8");
                 // The log message leaves out the "0x" prefix that the print detail uses.

@@ -373,7 +373,7 @@ namespace LanteVo.Command.SmallDiag
             string err = string.Empty;
             string errDetail = string.Empty;
 
-            if (resultMsgPack.CommandBlock.ErrorCode != null)
+            if (resultMsgPack.CommandBlock?.ErrorCode != null)
             {
                 // Eight lower-case hex digits, e.g. 255 gives 0x000000ff. A negative value prints
                 // its two's-complement form, e.g. -1 gives 0xffffffff.
@@ -382,7 +382,7 @@ namespace LanteVo.Command.SmallDiag
             }
 
             // NULLの場合は出力しないようにする
-            if (resultMsgPack.CommandBlock.DetailErrorCode != null)
+            if (resultMsgPack.CommandBlock?.DetailErrorCode != null)
             {
                 // BoardId is reported under the label "KibanId". The call order sets the line
                 // order in the detail text and in the dialog.

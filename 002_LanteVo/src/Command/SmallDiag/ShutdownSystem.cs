@@ -87,7 +87,7 @@ namespace LanteVo.Command.SmallDiag
             var err = string.Empty;
             string errDetail = string.Empty;
 
-            if (resultMsgPack.CommandBlock.ErrorCode != null)
+            if (resultMsgPack.CommandBlock?.ErrorCode != null)
             {
                 err = $"0x{resultMsgPack.CommandBlock.ErrorCode.Value.ToString("x8")}";
                 // This log line prints the code without the 0x prefix, unlike err.

@@ -511,7 +511,7 @@ namespace LanteVo.Command.SmallDiag
             // If deserialization failed before assignment, resultMsgPack is the empty default from
             // its caller. Its CommandBlock may then be null, and this access would throw inside
             // the error path.
-            if (resultMsgPack.CommandBlock.ErrorCode != null)
+            if (resultMsgPack.CommandBlock?.ErrorCode != null)
             {
                 // The format is x8, so -1 prints as 0xffffffff and 1 prints as 0x00000001.
                 errorCode = "0x" + resultMsgPack.CommandBlock.ErrorCode.Value.ToString("x8");
@@ -519,7 +519,7 @@ namespace LanteVo.Command.SmallDiag
                 JigLogManager.Instance.SetErrorAsync("Diag Error Code:0x" + JigStoreCmdResponse.Diag.ErrorCode.Data.ToString("x8"));
             }
 
-            if (resultMsgPack.CommandBlock.DetailError != null)
+            if (resultMsgPack.CommandBlock?.DetailError != null)
             {
                 GetDetailErrorCode("LsiBigDiag", resultMsgPack.CommandBlock.DetailError.LsiBigDiag, ref cex, ref errorDetail);
                 GetDetailErrorCode("Crash", resultMsgPack.CommandBlock.DetailError.Crash, ref cex, ref errorDetail);

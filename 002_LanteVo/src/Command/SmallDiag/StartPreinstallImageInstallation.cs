@@ -492,7 +492,7 @@ namespace LanteVo.Command.SmallDiag
 
             // The error code is kept in the shared store so later steps can report it, and it is
             // logged as 8 hex digits, for example 0x0000001f.
-            if (resultMsgPack.CommandBlock.ErrorCode.HasValue)
+            if (resultMsgPack.CommandBlock?.ErrorCode.HasValue == true)
             {
                 errMsg = "0x" + resultMsgPack.CommandBlock.ErrorCode.Value.ToString("x8");
                 JigStoreCmdResponse.Diag.ErrorCode.Data = resultMsgPack.CommandBlock.ErrorCode.Value;
