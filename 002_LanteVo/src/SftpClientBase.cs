@@ -78,7 +78,7 @@ namespace LanteVo
             try
             {
                 // 接続判定
-                if (sftpClient.IsConnected)
+                if (sftpClient != null && sftpClient.IsConnected)
                 {
                     // The disconnect is skipped when the link has already dropped. The finally
                     // block still clears the field in both cases.
