@@ -20,22 +20,10 @@ namespace LanteVo.Tests
         public void NgLabel_PrintedHereOrSentAndPrintedOnBox()
         {
             Dispatch.StartSshd();
-            var script = Path.GetFullPath(Path.Combine(JigSession.Folder, "../../../../../stubs/printer/start.sh"));
-            Process.Start("bash", "\"" + script + "\"").WaitForExit();
+            StartPrinter();
             Isolated.Run(() =>
             {
-                var pdfs = Path.Combine(Environment.GetEnvironmentVariable("HOME"), "PDF");
-                int Printed() => Directory.Exists(pdfs) ? Directory.GetFiles(pdfs, "*.pdf").Length : 0;
-                var before = Printed();
-
-                var ng = Dispatch.Load("NgPrinter");
-                TmpLogFolder.Data = Path.Combine(JigSession.Folder, "tmp", "ng" + DateTime.Now.Ticks);
-                Directory.CreateDirectory(TmpLogFolder.Data);
-                KibanId.Data = "K77";
-                NgPrinterLog.Instance.StoreSequence("Main", "RaspberryPi");
-                NgPrinterLog.Instance.StoreErrorMapps("0x0101", "Pi answer NG");
-                Dispatch.Run(ng, "NgPrintTransfer");
-                JigSession.Until(() => Printed() == before + 1, "label PDF");
+                var (ng, Printed, before) = PrintHere("K77", "Pi answer NG");
 
                 // SFTP printing: the label file goes to the print box's folder, not to the printer here.
                 Properties.Settings.Default["NgSftpPrint"] = true;
@@ -64,23 +52,37 @@ namespace LanteVo.Tests
         [Fact]
         public void NgLabel_ErrorWithoutMessage_Printed()
         {
+            StartPrinter();
+            Isolated.Run(() => PrintHere("K78", ""));
+        }
+
+        /// <summary>Starts the CUPS print-to-file queue (stubs/printer).</summary>
+        private static void StartPrinter()
+        {
             var script = Path.GetFullPath(Path.Combine(JigSession.Folder, "../../../../../stubs/printer/start.sh"));
             Process.Start("bash", "\"" + script + "\"").WaitForExit();
-            Isolated.Run(() =>
-            {
-                var pdfs = Path.Combine(Environment.GetEnvironmentVariable("HOME"), "PDF");
-                int Printed() => Directory.Exists(pdfs) ? Directory.GetFiles(pdfs, "*.pdf").Length : 0;
-                var before = Printed();
+        }
 
-                var ng = Dispatch.Load("NgPrinter");
-                TmpLogFolder.Data = Path.Combine(JigSession.Folder, "tmp", "ng" + DateTime.Now.Ticks);
-                Directory.CreateDirectory(TmpLogFolder.Data);
-                KibanId.Data = "K78";
-                NgPrinterLog.Instance.StoreSequence("Main", "RaspberryPi");
-                NgPrinterLog.Instance.StoreErrorMapps("0x0101", "");
-                Dispatch.Run(ng, "NgPrintTransfer");
-                JigSession.Until(() => Printed() == before + 1, "label PDF");
-            });
+        /// <summary>
+        /// Stores a Main/RaspberryPi error 0x0101 with the given appended message for the board and
+        /// prints its label here; returns the NgPrinter commands, the PDF counter and its count
+        /// before the label.
+        /// </summary>
+        private static (JigJsonBase ng, Func<int> printed, int before) PrintHere(string kibanId, string message)
+        {
+            var pdfs = Path.Combine(Environment.GetEnvironmentVariable("HOME"), "PDF");
+            Func<int> printed = () => Directory.Exists(pdfs) ? Directory.GetFiles(pdfs, "*.pdf").Length : 0;
+            var before = printed();
+
+            var ng = Dispatch.Load("NgPrinter");
+            TmpLogFolder.Data = Path.Combine(JigSession.Folder, "tmp", "ng" + DateTime.Now.Ticks);
+            Directory.CreateDirectory(TmpLogFolder.Data);
+            KibanId.Data = kibanId;
+            NgPrinterLog.Instance.StoreSequence("Main", "RaspberryPi");
+            NgPrinterLog.Instance.StoreErrorMapps("0x0101", message);
+            Dispatch.Run(ng, "NgPrintTransfer");
+            JigSession.Until(() => printed() == before + 1, "label PDF");
+            return (ng, printed, before);
         }
     }
 }
