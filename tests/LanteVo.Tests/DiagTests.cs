@@ -145,21 +145,22 @@ namespace LanteVo.Tests
         }
 
         /// <summary>
-        /// Board, set (the jig's Wi-Fi settings), USB-C (the plug must be turned between the two
-        /// runs), USB link and HDMI inspections.
+        /// Board, set and repair-set (the jig's Wi-Fi settings), USB-C (the plug must be turned
+        /// between the two runs), USB link and HDMI inspections.
         /// </summary>
         [Fact]
         public void Jobs_Inspections()
         {
             Isolated.Run(() =>
             {
-                DiagJobs.Start("Diag.StartPwbInspection", "Diag.StartSetInspection", "Diag.SetUsbTypeCJigBoardCc1", "Diag.StartUsbTypeCInspection");
+                DiagJobs.Start("Diag.StartPwbInspection", "Diag.StartSetInspection", "Diag.StartSetInspectionForCs", "Diag.SetUsbTypeCJigBoardCc1", "Diag.StartUsbTypeCInspection");
                 Assert.Equal("normal", Store.Diag.PlugOrientation.Data);
                 DiagJobs.Fails("Diag.StartUsbTypeCInspection");
                 DiagJobs.Start("Diag.SetUsbTypeCJigBoardCc2", "Diag.StartUsbTypeCInspection", "Diag.CheckUsbLinkSpeed", "Diag.ChangeHdmiVideoOutput");
             });
             Assert.Equal("1080p60", stub.State["hdmiFormat"]);
             Assert.Equal("jig-5g", stub.Received.Single(r => r.Command == "StartSetInspection").Str("wlan5gTargetSsid"));
+            Assert.Equal(36, stub.Received.Single(r => r.Command == "StartSetInspectionForCs").Num("wlan5gChannel"));
         }
 
         /// <summary>Process flags, CS repair information and the manufacturing-mode expiry, kept by the console.</summary>

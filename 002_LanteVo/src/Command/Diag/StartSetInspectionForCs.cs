@@ -401,6 +401,7 @@ namespace LanteVo.Command.Diag
                     Wlan24gaRssiSpecMax = requestData.Wlan24gaRssiSpecMax.Value,
                     Wlan24gbRssiSpecMin = requestData.Wlan24gbRssiSpecMin.Value,
                     Wlan24gbRssiSpecMax = requestData.Wlan24gbRssiSpecMax.Value,
+                    Wlan5gChannel = JigFactoryIni.LineSettings.Wlan.Ch5g.Value,
                     Wlan5gTargetSsid = JigFactoryIni.LineSettings.Wlan.Ssid5g,
                     Wlan5gaRssiSpecMin = requestData.Wlan5gaRssiSpecMin.Value,
                     Wlan5gaRssiSpecMax = requestData.Wlan5gaRssiSpecMax.Value,
