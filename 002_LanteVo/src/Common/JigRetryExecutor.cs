@@ -111,9 +111,9 @@ namespace LanteVo.Common
             //Add TaskMoniter
             var cancelTokenSource = new CancellationTokenSource();
             cancelTokenSource.Token.ThrowIfCancellationRequested();
-            // Target is null for a static method, so onAction must be an instance or closure
-            // delegate here or this line throws.
-            var sourceClass = onAction.Target.GetType().ReflectedType.Name;
+            // A closure's class is nested in the caller's class; a static method or a lambda of a
+            // top-level class has no such outer class, so its declaring class is named.
+            var sourceClass = (onAction.Target?.GetType().ReflectedType ?? onAction.Method.DeclaringType).Name;
             // Takes the text between angle brackets in a lambda's generated method name; a named
             // method gives an empty string.
             var sourceMethod = Regex.Match(onAction.Method.Name, @"(?<=\<).*?(?=\>)").Value; //リフレクションで元メソッド名を取得
@@ -199,7 +199,7 @@ namespace LanteVo.Common
             //Add TaskMoniter
             var cancelTokenSource = new CancellationTokenSource();
             cancelTokenSource.Token.ThrowIfCancellationRequested();
-            var sourceClass = (onAction.Target.GetType().ReflectedType ?? onAction.Target.GetType()).Name;
+            var sourceClass = (onAction.Target?.GetType().ReflectedType ?? onAction.Method.DeclaringType).Name;
             var sourceMethod = Regex.Match(onAction.Method.Name, @"(?<=\<).*?(?=\>)").Value; //リフレクションで元メソッド名を取得
 
             var task = Task.Run(async () =>
@@ -293,7 +293,7 @@ namespace LanteVo.Common
             //Add TaskMoniter
             var cancelTokenSource = new CancellationTokenSource();
             cancelTokenSource.Token.ThrowIfCancellationRequested();
-            var sourceClass = onAction.Target.GetType().ReflectedType.Name;
+            var sourceClass = (onAction.Target?.GetType().ReflectedType ?? onAction.Method.DeclaringType).Name;
             var sourceMethod = Regex.Match(onAction.Method.Name, @"(?<=\<).*?(?=\>)").Value; //リフレクションで元メソッド名を取得
 
             //ログの重複を防ぐ為のチェッカー
