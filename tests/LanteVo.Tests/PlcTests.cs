@@ -314,6 +314,30 @@ D7001=1", outTime.Year / 100, outTime.Year % 100, outTime.Month, outTime.Day, ou
         }
 
         /// <summary>
+        /// A PLC that never turns on the console or the test kit signal: stopping the inspection
+        /// ends the test kit IP step and lowers the request signal.
+        /// </summary>
+        [Fact]
+        public void TestkitIp_NoSignalEver_EndsOnStop()
+        {
+            Isolated.Run(() =>
+            {
+                using (var jig = new PlcJig(""))
+                {
+                    JigStoreCmdResponse.Common.ModelInfo.Data = JigStoreCmdResponse.Common.Model.Eiger;
+                    var monitor = JigTaskMonitor.Run();
+                    var step = System.Threading.Tasks.Task.Run(() => jig.Run("StartTestkitIP"));
+                    JigSession.Until(() => jig.Plc.Get("W200.12") == 1, "request signal");
+                    JigTaskMonitor.ForceExit().Wait();
+                    Assert.True(((IAsyncResult)step).AsyncWaitHandle.WaitOne(10000), "test kit IP step still running");
+                    Assert.IsAssignableFrom<OperationCanceledException>(Departure(() => step.GetAwaiter().GetResult()));
+                    Assert.Equal(0, jig.Plc.Get("W200.12"));
+                    monitor.Wait();
+                }
+            });
+        }
+
+        /// <summary>
         /// The 3E binary requests as the PLC receives them, and a PLC that answers an error end
         /// code or a device the code does not know.
         /// </summary>

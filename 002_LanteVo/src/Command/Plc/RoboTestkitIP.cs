@@ -58,12 +58,14 @@ namespace LanteVo.Command.Plc
                 cancelTokenSource.Token.ThrowIfCancellationRequested();
 
                 // The error handler rethrows, so one failure ends the test and there is no retry.
-                await JigRetryExecutor.RetryCountDesignationErrorAsync(async () =>
+                var task = JigRetryExecutor.RetryCountDesignationErrorAsync(async () =>
                 {
-                    // No timeout here: the poll repeats every second until one signal turns on, or
-                    // until both are on, which throws.
+                    // No timeout here: the poll repeats every second until one signal turns on,
+                    // until both are on, which throws, or until the inspection is stopped.
                     while (true)
                     {
+                        cancelTokenSource.Token.ThrowIfCancellationRequested();
+
                         //コンソール/テストキットどちらが動いているかをチェック
                         bool isConsole = await ReadBitOffset(ControlName.IpConsole.ToString(), true, 4, 0);
                         bool isTestkit = await ReadBitOffset(ControlName.IpTestkit.ToString(), true, 4, 0);
@@ -85,7 +87,7 @@ namespace LanteVo.Command.Plc
                             result = isTestkit ? "EigerTestkit" : "Console";
                             break; //結果確認できればループ脱出
                         }
-                        await Task.Delay(1000); //チェックしない機械に当たらぬよう多少小休止を挟みながら永久に繰り返す...
+                        await Task.Delay(1000); //チェックしない機械に当たらぬよう多少小休止を挟みながら停止されるまで繰り返す...
                     }
                 }, null,
                 ex =>
@@ -93,6 +95,10 @@ namespace LanteVo.Command.Plc
                     //リトライしない設計
                     throw ex;
                 }, null);
+
+                await JigTaskMonitor.AddTaskCancelToken(task, cancelTokenSource, this.GetType().FullName, "StartTestkitIP");
+
+                await task;
 
                 // A model mismatch is rejected and shown in the print detail without an error
                 // code.
