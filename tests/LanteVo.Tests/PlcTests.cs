@@ -260,6 +260,9 @@ D7001=1", outTime.Year / 100, outTime.Year % 100, outTime.Month, outTime.Day, ou
                     Assert.Equal("KIBAN00000000001", JigStoreCmdResponse.Common.KibanId.Data);
                     Assert.Equal(0xF, jig.Plc.Get("D18100"));
                     Assert.Equal(new[] { 5000, 0 }, Words(jig, "D", 18150, 2));
+                    // A four-digit year in one word makes 16 digits, not a time.
+                    jig.Plc.Apply("D18140=2026,12,13,10,15,30,0");
+                    Assert.IsType<FormatException>(Departure(() => jig.Run("UvReadUvTime")));
 
                     jig.Run("GetTimPrintInformation");
                     Assert.True(File.Exists(Path.Combine(JigSession.Folder, "Tim", "KIBAN00000000001_20261213101530.txt")));

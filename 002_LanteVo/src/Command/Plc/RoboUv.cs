@@ -245,10 +245,8 @@ namespace LanteVo.Command.Plc
                 timeString = ((UInt16)((UInt16)(uvTime[i] << 8) | uvTime[i + 1])).ToString().PadLeft(2, '0') + timeString;
             }
 
-            // The result is cut to two characters per word read; with 7 words that gives 14
-            // digits, and the check below demands exactly TimeLength (14).
-            timeString = timeString.Substring(0, readAreaLength * 2);
-
+            // Seven words give at least 14 digits; a word of three or more digits (e.g. a
+            // four-digit year) gives more, which the check below rejects as not TimeLength (14).
             if (timeString.Length != TimeLength)
             {
                 JigLogManager.Instance.SetErrorAsync($"Incorrect number of digits in UV {inOrOutString} Time. \"{timeString}\"");
