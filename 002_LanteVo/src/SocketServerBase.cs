@@ -324,7 +324,7 @@ namespace LanteVo
                     }
 
                     //受信データの長さより読み取り文字列が小さい間は動き続ける
-                } while (networkStream.DataAvailable || resMsg.Length != receiveDataLength);
+                } while (networkStream.DataAvailable || resMsg.Length < receiveDataLength);
 
                 return resMsg;
             }
