@@ -21,6 +21,9 @@ namespace ConsoleStub
 
         public int Answered { get; private set; }
 
+        /// <summary>The next answer goes out twice in one write, as a peer that repeats itself.</summary>
+        public bool RepeatNext { get; set; }
+
         public AuthClient Start()
         {
             Task.Run(() =>
@@ -56,6 +59,7 @@ namespace ConsoleStub
                 var body = data.Length > 0 ? SHA256.Create().ComputeHash(data) : new byte[0];
                 var words = new uint[] { 0x87654321, Word(header, 1), Word(header, 2), (uint)body.Length, data.Length > 0 ? 0u : 1u, 0, 0, 0 };
                 var answer = words.SelectMany(w => BitConverter.GetBytes(w).Reverse()).Concat(body).ToArray();
+                if (RepeatNext) { answer = answer.Concat(answer).ToArray(); RepeatNext = false; }
                 stream.Write(answer, 0, answer.Length);
                 Answered++;
                 stream.ReadTimeout = 2000;

@@ -89,6 +89,9 @@ namespace ConsoleStub
 
         public string Folder { get; }
 
+        /// <summary>The console's side of the diag auth exchange.</summary>
+        public AuthClient Auth => auth;
+
         /// <summary>State the handlers keep between requests (flags, settings written by the jig).</summary>
         public ConcurrentDictionary<string, object> State { get; } = new ConcurrentDictionary<string, object>();
 

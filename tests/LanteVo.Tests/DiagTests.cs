@@ -126,6 +126,19 @@ namespace LanteVo.Tests
             });
         }
 
+        /// <summary>An auth answer sent twice in one write is read at once and fails on its length.</summary>
+        [Fact]
+        public void Jobs_AuthAnswerSentTwice_FailsOnItsLength()
+        {
+            stub.Auth.RepeatNext = true;
+            Isolated.Run(() =>
+            {
+                DiagJobs.Start("DiagAuth.Connect");
+                Assert.Contains("Command length error", DiagJobs.Fails("DiagAuth.Auth"));
+                DiagJobs.Run("DiagAuth.Disconnect");
+            });
+        }
+
         /// <summary>
         /// Settings written, then read back through running/GetResult; a temperature over its maximum
         /// fails the judge.
