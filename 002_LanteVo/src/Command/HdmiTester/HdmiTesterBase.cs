@@ -562,7 +562,6 @@ namespace LanteVo.Command.HdmiTester
 
 				string resultData = string.Empty;
 
-				var cancelTokenSource = new CancellationTokenSource();
 				// Runs under a token registered with JigTaskMonitor, so the monitor can cancel the
 				// read from outside.
 				var task = Task.Run(async () =>
@@ -577,7 +576,7 @@ namespace LanteVo.Command.HdmiTester
 						int dataSize;
 						do
 						{
-							cancelTokenSource.Token.ThrowIfCancellationRequested();
+							cancelToken.Token.ThrowIfCancellationRequested();
 
 							if(systemTimer.ElapsedMilliseconds > timeOut)
 							{
