@@ -163,6 +163,22 @@ namespace LanteVo.Tests
         }
 
         /// <summary>
+        /// An upload of more than 256 packets wraps the one-byte packet number to 00, so every
+        /// frame keeps its length and the data reads back whole (the read's judge).
+        /// </summary>
+        [Fact]
+        public void Hdmi_UploadPast256Packets_ReadsBackWhole()
+        {
+            var data = string.Concat(Enumerable.Range(0, 258).Select(i => ((byte)i).ToString("X2")));
+            using (new StandIn("HdmiTester"))
+            using (new DataFile("data/sequence/Command/HdmiTester.json", "{\"Connect\": {\"call\": \"HdmiTester.Connect\"}, \"Upload\": {\"call\": \"HdmiTester.Type6Command\", \"req\": {\"command1\": \"51\", \"command2\": \"20\", \"sendData\": \"" + data + "\", \"sendSize\": 1}}, \"Read\": {\"call\": \"HdmiTester.Type5Command\", \"req\": {\"command1\": \"41\", \"command2\": \"20\"}, \"res\": {\"judge\": \"^" + data + "$\"}}}"))
+            using (Steps("HdmiTester.Connect", "HdmiTester.Upload", "HdmiTester.Read"))
+            {
+                Isolated.Run(() => Cycle("PASS"));
+            }
+        }
+
+        /// <summary>
         /// A stable weight above max fails the weighing step (no retry dialog configured).
         /// </summary>
         [Fact]

@@ -401,8 +401,8 @@ namespace LanteVo.Command.HdmiTester
 					{
 						sendParam = req.SendData.Substring(i * sendSize * 2, sendSize * 2);
 						// Example: SendSize 4 gives length "0007". The packet number is one byte,
-						// so it wraps the hex width past 255 packets.
-						sendData = (sendSize + 3).ToString("X4") + packetNo.ToString("X2") + sendParam;
+						// so past 255 packets it wraps to 00; packetNo itself keeps the offset.
+						sendData = (sendSize + 3).ToString("X4") + (packetNo & 0xFF).ToString("X2") + sendParam;
 						// Intermediate packets end with ETB and get the same single-recovery
 						// handling as Type2SendCmd.
 						resStr = await DataWriteReadHex(sendData, AckLen);
@@ -432,7 +432,7 @@ namespace LanteVo.Command.HdmiTester
 				// Here packetNo equals repeat - 1, so this offset points just past the packets
 				// already sent.
 				sendParam = req.SendData.Substring(packetNo * sendSize * 2, lastDataLength);
-				sendData = (sendParam.Length / 2 + 3).ToString("X4") + packetNo.ToString("X2") + sendParam;
+				sendData = (sendParam.Length / 2 + 3).ToString("X4") + (packetNo & 0xFF).ToString("X2") + sendParam;
 
 				// With Command2 unset, the final packet goes out as STX, TRDT, data, ETX, BCC. The
 				// ETX marks the end of the upload.
