@@ -38,7 +38,8 @@ namespace LanteVo.Tests
             {
                 var runner = (Runner)domain.CreateInstanceAndUnwrap(typeof(Runner).Assembly.FullName, typeof(Runner).FullName);
                 string failure = null;
-                var thread = new Thread(() => failure = runner.Run(body));
+                // A body that cannot cross the domain throws here, on this side: that is a failure too.
+                var thread = new Thread(() => { try { failure = runner.Run(body); } catch (Exception e) { failure = e.ToString(); } });
                 thread.Start();
                 if (!thread.Join(TimeoutMs))
                 {
