@@ -27,6 +27,21 @@ SW29F=1";
         private static Exception Departure(Action step) => Assert.Throws<JigCustomException>(step).DepartureException;
 
         /// <summary>
+        /// Runs a step that waits on the PLC, stops the inspection once the given bit is on, and
+        /// checks that the step ends, cancelled.
+        /// </summary>
+        private static void StopWhileWaiting(PlcJig jig, string step, string bit)
+        {
+            var monitor = JigTaskMonitor.Run();
+            var running = System.Threading.Tasks.Task.Run(() => jig.Run(step));
+            JigSession.Until(() => jig.Plc.Get(bit) == 1, bit);
+            JigTaskMonitor.ForceExit().Wait();
+            Assert.True(((IAsyncResult)running).AsyncWaitHandle.WaitOne(10000), step + " still running");
+            Assert.IsAssignableFrom<OperationCanceledException>(Departure(() => running.GetAwaiter().GetResult()));
+            monitor.Wait();
+        }
+
+        /// <summary>
         /// factoryIni.json naming the inspection data/sequence/PLC for one test.
         /// </summary>
         private static DataFile PlcInspection() => new DataFile("data/config/factoryIni.json",
@@ -286,13 +301,7 @@ D7001=1", outTime.Year / 100, outTime.Year % 100, outTime.Month, outTime.Day, ou
             {
                 using (var jig = new PlcJig(@"D16012=""KIBAN00000000001"" D16028=2026,12,13,10,15,30"))
                 {
-                    var monitor = JigTaskMonitor.Run();
-                    var step = System.Threading.Tasks.Task.Run(() => jig.Run("GetTimPrintInformation"));
-                    JigSession.Until(() => jig.Plc.Get("D16100.0") == 1, "board ID acquired flag");
-                    JigTaskMonitor.ForceExit().Wait();
-                    Assert.True(((IAsyncResult)step).AsyncWaitHandle.WaitOne(10000), "TIM step still running");
-                    Assert.IsAssignableFrom<OperationCanceledException>(Departure(() => step.GetAwaiter().GetResult()));
-                    monitor.Wait();
+                    StopWhileWaiting(jig, "GetTimPrintInformation", "D16100.0");
                 }
             });
         }
@@ -328,14 +337,8 @@ D7001=1", outTime.Year / 100, outTime.Year % 100, outTime.Month, outTime.Day, ou
                 using (var jig = new PlcJig(""))
                 {
                     JigStoreCmdResponse.Common.ModelInfo.Data = JigStoreCmdResponse.Common.Model.Eiger;
-                    var monitor = JigTaskMonitor.Run();
-                    var step = System.Threading.Tasks.Task.Run(() => jig.Run("StartTestkitIP"));
-                    JigSession.Until(() => jig.Plc.Get("W200.12") == 1, "request signal");
-                    JigTaskMonitor.ForceExit().Wait();
-                    Assert.True(((IAsyncResult)step).AsyncWaitHandle.WaitOne(10000), "test kit IP step still running");
-                    Assert.IsAssignableFrom<OperationCanceledException>(Departure(() => step.GetAwaiter().GetResult()));
+                    StopWhileWaiting(jig, "StartTestkitIP", "W200.12");
                     Assert.Equal(0, jig.Plc.Get("W200.12"));
-                    monitor.Wait();
                 }
             });
         }
